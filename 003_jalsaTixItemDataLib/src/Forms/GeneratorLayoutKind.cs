@@ -1,0 +1,10 @@
+namespace jalsaTix.ItemDataLib.Forms
+{
+    /// <summary>
+    /// Selects how the password generator controls are laid out.
+    /// </summary>
+    public enum GeneratorLayoutKind
+    {
+        SingleRow, TwoRows
+    }
+}

@@ -1,0 +1,13 @@
+namespace jalsaTix.ItemDataLib.Forms
+{
+    /// <summary>
+    /// Records where the current password value came from.
+    /// </summary>
+    public enum PasswordOrigin
+    {
+        Empty,
+        GeneratedInForm,
+        Manual,
+        Saved
+    }
+}

@@ -1,0 +1,10 @@
+namespace jalsaTix.ItemDataLib.QuickAccess
+{
+    /// <summary>
+    /// Result of enabling discount quick access.
+    /// </summary>
+    public enum DiscountQuickAccessEnableResult
+    {
+        Enabled, BuildFailed, VaultLocked, NoVault, NotSupported
+    }
+}

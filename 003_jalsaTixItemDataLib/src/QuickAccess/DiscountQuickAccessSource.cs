@@ -1,0 +1,10 @@
+namespace jalsaTix.ItemDataLib.QuickAccess
+{
+    /// <summary>
+    /// Where quick access cards were read from.
+    /// </summary>
+    public enum DiscountQuickAccessSource
+    {
+        Mirror, LegacyV1
+    }
+}

@@ -1,0 +1,10 @@
+namespace jalsaTix.ItemDataLib.Scanning
+{
+    public enum ScanPlatform
+    {
+        /// <summary>
+        /// Platform the scan runs on.
+        /// </summary>
+        Android, Windows
+    }
+}

@@ -1,0 +1,13 @@
+namespace jalsaTix.ItemDataLib.Services
+{
+    /// <summary>
+    /// What a dropped file is meant to become.
+    /// </summary>
+    public enum DropTargetKind
+    {
+        DocumentImage,
+        DiscountCardImage,
+        ImportFile,
+        CodeImage
+    }
+}

@@ -1,0 +1,10 @@
+namespace jalsaTix.ItemDataLib.Updates
+{
+    /// <summary>
+    /// How the app is installed, which decides whether it can update itself.
+    /// </summary>
+    public enum InstallKind
+    {
+        MsiPerUser, DevelopmentBuild, NotInstalled
+    }
+}

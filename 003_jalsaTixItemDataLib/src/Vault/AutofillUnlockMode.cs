@@ -1,0 +1,10 @@
+namespace jalsaTix.ItemDataLib.Vault
+{
+    /// <summary>
+    /// How autofill gets vault access.
+    /// </summary>
+    public enum AutofillUnlockMode
+    {
+        ReadNormally, UnlockedSilently, RequiresAuthentication
+    }
+}

@@ -1,0 +1,11 @@
+namespace jalsaTix.ItemDataLib.Vault
+{
+    /// <summary>
+    /// Startup state of the vault.
+    /// </summary>
+    public enum VaultStartupMode
+    {
+        V1StorageCorrupted, FirstRunFork, LegacyV1LowSpace, LegacyV1MigrationFailed, UnlockPin,
+Unlocked, RequireMasterPassword
+    }
+}

@@ -1,0 +1,11 @@
+namespace jalsaTix.Services.EmailAuth;
+
+/// <summary>
+/// Why a signed-in session stopped being valid.
+/// </summary>
+public enum AuthSessionEndReason
+{
+    Expired,
+    Revoked,
+    IdentityUnlinked
+}

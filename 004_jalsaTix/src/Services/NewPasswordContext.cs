@@ -1,0 +1,7 @@
+namespace jalsaTix.Services;
+
+public enum NewPasswordContext
+{
+    MasterPassword,
+    ExportPassword,
+}

@@ -1,0 +1,15 @@
+using System.ComponentModel.DataAnnotations;
+using jalsaTix.Services.Logging;
+
+
+namespace jalsaTix.ViewModels
+{
+    /// <summary>
+    /// Stored as numbers, so keep the explicit values stable.
+    /// </summary>
+    public enum DiscountCardViewType
+    {
+        Sequential = 0,
+        TwoColumn = 1
+    }
+}

@@ -1,0 +1,22 @@
+using jalsaTix.Services.Auth;
+using jalsaTix.Services.EmailAuth;
+using jalsaTix.Services.Identity;
+using jalsaTix.Services.Platform;
+using jalsaTix.Services.Localization;
+using jalsaTix.Services.Logging;
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
+
+namespace jalsaTix.Views.Auth
+{
+    /// <summary>
+    /// Tone of a notice shown to the user.
+    /// </summary>
+    public enum NoticeKind
+    {
+        Success,
+        Error,
+        Warning,
+    }
+
+}

@@ -1,0 +1,9 @@
+using jalsaTix.ItemDataLib.Layout;
+using jalsaTix.ItemDataLib.Models;
+
+namespace jalsaTix.Views.ItemViews;
+
+public partial class StandardItemTemplate : ContentView
+{
+    
+}

@@ -1,0 +1,11 @@
+using jalsaTix.Core.Models;
+using jalsaTix.Services.Layout;
+using jalsaTix.ViewModels;
+using jalsaTix.Views.Cards;
+
+namespace jalsaTix.Views.Panes;
+
+public partial class ItemsPaneView : ContentView
+    , IPaneView
+{
+}

@@ -1,0 +1,11 @@
+using jalsaTix.Services.Layout;
+using jalsaTix.Constants;
+using jalsaTix.ViewModels;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+
+namespace jalsaTix.Views.Panes;
+
+public partial class TotpPaneView : ContentView, IPaneView
+{
+}
