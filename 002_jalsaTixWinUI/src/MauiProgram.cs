@@ -60,6 +60,8 @@ public static class MauiProgram
 
     private static void InitSqliteProvider()
     {
+        // sqlite-net's static constructor sets the plain provider; run it first so the cipher one wins.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(SQLite.SQLiteConnection).TypeHandle);
         Batteries_V2.Init();
     }
 

@@ -27,8 +27,9 @@ public sealed class ImportResult
 
 /// <summary>
 /// ИМПОРТ: переносит записи контейнера экспорта обратно в <see cref="Models"/>-сущности и
-/// кладёт их через <c>UniDataStore.AddCategoryAsync</c> / <c>UniDataStore.AddItemAsync(..., isDeleted: false)</c>.
-/// Записи, GUID которых уже есть в хранилище, пропускаются.
+/// кладёт их через <c>UniDataStore.AddCategoryAsync</c> / <c>UniDataStore.AddItemAsync(..., bCheck: false)</c> (GUID и даты записи сохраняются).
+/// Записи, GUID которых уже есть в хранилище, пропускаются; удалённые (Flag = Delete) тоже
+/// считаются известными: GUID в таблице уникален, и повторная вставка такого GUID упала бы.
 /// </summary>
 public static class ImportBuilder
 {
@@ -46,7 +47,7 @@ public static class ImportBuilder
         var result = new ImportResult();
 
         // Категории всегда идут первыми: записи ниже ссылаются на CategoryGuid.
-        var knownCategories = ToGuidSet((await dataStore.GetCategoriesAsync(noDeleted: true))?.Select(category => category.GUID));
+        var knownCategories = ToGuidSet((await dataStore.GetCategoriesAsync(forceRefresh: true))?.Select(category => category.GUID));
         foreach (ExportCategory category in container.Categories)
         {
             // Empty-GUID categories are dropped rather than given a new GUID, since items could
@@ -74,7 +75,7 @@ public static class ImportBuilder
         // later collections intact.
         container.Categories.Clear();
 
-        var knownItems = ToGuidSet((await dataStore.GetItemsAsync(noDeleted: true))?.Select(item => item.GUID));
+        var knownItems = ToGuidSet((await dataStore.GetItemsAsync(forceRefresh: true))?.Select(item => item.GUID));
         foreach (ExportItem exported in container.Items)
         {
             // Known GUIDs are skipped before EnsureGuid, so an empty GUID never counts as a
@@ -97,12 +98,12 @@ public static class ImportBuilder
                 DatePasswordModify = exported.DatePasswordModify,
                 Color = exported.Color,
                 Flag = 0
-            }, isDeleted: false);
+            }, bCheck: false);
             result.AddedCount++;
         }
         container.Items.Clear();
 
-        var knownCards = ToGuidSet((await dataStore.GetCreditCardsAsync(noDeleted: true))?.Select(card => card.GUID));
+        var knownCards = ToGuidSet((await dataStore.GetCreditCardsAsync(forceRefresh: true))?.Select(card => card.GUID));
         foreach (ExportCreditCard exported in container.CreditCards)
         {
             if (IsAlreadyPresent(exported.Guid, knownCards, result))
@@ -124,12 +125,12 @@ public static class ImportBuilder
                 DateModify = exported.DateModify,
                 Color = exported.Color,
                 Flag = 0
-            }, isDeleted: false);
+            }, bCheck: false);
             result.AddedCount++;
         }
         container.CreditCards.Clear();
 
-        var knownTotp = ToGuidSet((await dataStore.GetTOTPItemsAsync(noDeleted: true))?.Select(totp => totp.GUID));
+        var knownTotp = ToGuidSet((await dataStore.GetTOTPItemsAsync(forceRefresh: true))?.Select(totp => totp.GUID));
         foreach (ExportTotpItem exported in container.Totp)
         {
             if (IsAlreadyPresent(exported.Guid, knownTotp, result))
@@ -151,12 +152,12 @@ public static class ImportBuilder
                 DateModify = exported.DateModify,
                 Color = exported.Color,
                 Flag = 0
-            }, isDeleted: false);
+            }, bCheck: false);
             result.AddedCount++;
         }
         container.Totp.Clear();
 
-        var knownDiscountCards = ToGuidSet((await dataStore.GetDiscountCardsAsync(noDeleted: true))?.Select(card => card.GUID));
+        var knownDiscountCards = ToGuidSet((await dataStore.GetDiscountCardsAsync(forceRefresh: true))?.Select(card => card.GUID));
         foreach (ExportDiscountCard exported in container.DiscountCards)
         {
             if (IsAlreadyPresent(exported.Guid, knownDiscountCards, result))
@@ -179,12 +180,12 @@ public static class ImportBuilder
                 DateModify = exported.DateModify,
                 Color = exported.Color,
                 Flag = 0
-            }, isDeleted: false);
+            }, bCheck: false);
             result.AddedCount++;
         }
         container.DiscountCards.Clear();
 
-        var knownDocuments = ToGuidSet((await dataStore.GetDocumentsAsync(noDeleted: true))?.Select(document => document.GUID));
+        var knownDocuments = ToGuidSet((await dataStore.GetDocumentsAsync(forceRefresh: true))?.Select(document => document.GUID));
         foreach (ExportDocument exported in container.Documents)
         {
             if (IsAlreadyPresent(exported.Guid, knownDocuments, result))
@@ -219,7 +220,7 @@ public static class ImportBuilder
                 DateModify = exported.DateModify,
                 Color = exported.Color,
                 Flag = 0
-            }, isDeleted: false);
+            }, bCheck: false);
             result.AddedCount++;
         }
         container.Documents.Clear();

@@ -5,6 +5,6 @@ namespace jalsaTix.ItemDataLib.Forms
     /// </summary>
     public enum GeneratorLayoutKind
     {
-        SingleRow, TwoRows
+        Row, Stacked
     }
 }

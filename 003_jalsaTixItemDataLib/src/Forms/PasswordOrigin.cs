@@ -5,9 +5,9 @@ namespace jalsaTix.ItemDataLib.Forms
     /// </summary>
     public enum PasswordOrigin
     {
-        Empty,
+        None,
         GeneratedInForm,
-        Manual,
+        TypedByUser,
         Saved
     }
 }

@@ -11,6 +11,7 @@ namespace jalsaTix.ItemDataLib.Forms
         CreditCard,
         Document,
         DiscountCard,
-        Totp
+        Totp,
+        Pgp
     }
 }

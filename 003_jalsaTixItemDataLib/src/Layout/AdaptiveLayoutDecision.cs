@@ -71,7 +71,7 @@ public static class AdaptiveLayoutDecision
         // Leaving BottomTabs (or starting fresh) needs the full 720 grow line; any rail state
         // already showing holds down to 696. Example: 710 stays IconsRail from IconsRail but
         // resolves BottomTabs from null.
-        var growLine = previousBand is null or NavRailState.None ? CompactGrow : CompactShrink;
+        var growLine = previousBand is null or NavRailState.BottomTabs ? CompactGrow : CompactShrink;
 
         if (width >= shrinkLine) return NavRailState.LabeledRail;
         if (width >= growLine) return NavRailState.IconsRail;

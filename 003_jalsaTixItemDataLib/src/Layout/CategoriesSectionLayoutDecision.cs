@@ -51,6 +51,6 @@ public static class CategoriesSectionLayoutDecision
         return new CategoriesSectionPlacement(
             false,
             true,
-            hasSelectedCategory ? ItemsPaneState.Content : ItemsPaneState.NoItemsGuard);
+            hasSelectedCategory ? ItemsPaneState.Content : ItemsPaneState.Hint);
     }
 }

@@ -13,7 +13,7 @@ public static class RecordHostDecision
         {
             RecordType.Password or RecordType.CreditCard or RecordType.Document =>
                 RecordHostKind.UnderRow,
-            RecordType.DiscountCard or RecordType.TotpAccount => RecordHostKind.SidePanel,
+            RecordType.DiscountCard or RecordType.Totp => RecordHostKind.SidePanel,
             _ => throw new ArgumentOutOfRangeException(nameof(type), type, "Неизвестный тип записи.")
         };
     }

@@ -638,7 +638,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
                     {
                         // The full integrity check runs only in IfStale mode. Other modes that are
                         // not a forced rebuild read the mirror without it.
-                        DiscountCardMirrorReadResult read = DiscountCardMirrorFile.Read(MirrorPath, mirrorKey, header.VaultId, verifyIntegrity: mode == DiscountMirrorRefreshMode.IfStale);
+                        DiscountCardMirrorReadResult read = DiscountCardMirrorFile.Read(MirrorPath, mirrorKey, header.VaultId, metaOnly: mode != DiscountMirrorRefreshMode.IfStale);
                         if (read.Reason == DiscountMirrorInvalidReason.None
                             && read.Meta != null
                             && read.Meta.SourceFingerprint == newFingerprint)
@@ -709,7 +709,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
                     MirrorBuildCount++;
                     // The distinct outcome tells the caller that a new key was generated and the
                     // previous mirror was discarded.
-                    return freshKey ? DiscountMirrorRefreshOutcome.RebuiltRecoveredMissingKey : DiscountMirrorRefreshOutcome.Rebuilt;
+                    return freshKey ? DiscountMirrorRefreshOutcome.RebuiltWithNewKey : DiscountMirrorRefreshOutcome.Rebuilt;
                 }
                 catch (Exception)
                 {
@@ -930,9 +930,9 @@ namespace jalsaTix.ItemDataLib.QuickAccess
 
                     try
                     {
-                        // The display path skips the integrity check for speed; IfStale refreshes
-                        // perform it instead.
-                        DiscountCardMirrorReadResult read = DiscountCardMirrorFile.Read(MirrorPath, mirrorKey, header.VaultId, verifyIntegrity: false);
+                        // The display path needs every card row, so it reads the full mirror (which
+                        // also checks the row count against the meta row).
+                        DiscountCardMirrorReadResult read = DiscountCardMirrorFile.Read(MirrorPath, mirrorKey, header.VaultId, metaOnly: false);
                         if (read.Reason != DiscountMirrorInvalidReason.None)
                         {
                             return new DiscountQuickAccessLoadResult

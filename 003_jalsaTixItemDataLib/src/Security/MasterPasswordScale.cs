@@ -21,14 +21,14 @@ public static class MasterPasswordScale
             return MasterPasswordScaleLevel.Empty;
         }
 
-        // Strong splits on length: 20 or more runes gives Strong, fewer gives Good.
+        // Strong splits on length: 20 or more runes gives Excellent, fewer gives Strong.
         return evaluation.Strength switch
         {
             PasswordStrengthLevel.Weak => MasterPasswordScaleLevel.Weak,
             PasswordStrengthLevel.Medium => MasterPasswordScaleLevel.Medium,
             _ => evaluation.Length >= PasswordStrengthEvaluator.ExcellentLength
-                ? MasterPasswordScaleLevel.Strong
-                : MasterPasswordScaleLevel.Good,
+                ? MasterPasswordScaleLevel.Excellent
+                : MasterPasswordScaleLevel.Strong,
         };
     }
 }

@@ -142,7 +142,7 @@ public static class PasswordStrengthEvaluator
         // The Common warning takes precedence over Weak.
         PasswordWarningKind warning = common
             ? PasswordWarningKind.Common
-            : (strength == PasswordStrengthLevel.Weak ? PasswordWarningKind.Weak : PasswordWarningKind.Ok);
+            : (strength == PasswordStrengthLevel.Weak ? PasswordWarningKind.Weak : PasswordWarningKind.None);
 
         return new PasswordEvaluation(
             strength,

@@ -21,6 +21,9 @@ public enum DropTargetKind
 
     /// <summary>The import-file field in the backup dialog.</summary>
     ImportFile,
+
+    /// <summary>The code-image drop on the TOTP pane. Decided by DecideCodeImage, not Decide.</summary>
+    CodeImage,
 }
 
 /// <summary>Outcome of the drop guards, in the order the checks are applied.</summary>

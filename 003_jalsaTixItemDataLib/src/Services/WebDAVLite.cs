@@ -219,10 +219,10 @@ namespace jalsaTix.ItemDataLib.Services
                 // A 404 is reported as NotFound with no failure, not as an error.
                 if (!cancelled && statusCode == 404)
                 {
-                    return new RemoteResourceProbe(RemoteExistence.NotFound, WebDavProbeFailure.None);
+                    return new RemoteResourceProbe(RemoteExistence.NotFound, WebDavProbeFailure.None, null);
                 }
 
-                return new RemoteResourceProbe(RemoteExistence.Error, failure);
+                return new RemoteResourceProbe(RemoteExistence.Error, failure, null);
             }
         }
 

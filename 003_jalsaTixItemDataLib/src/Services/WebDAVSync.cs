@@ -248,7 +248,7 @@ public class WebDAVSync
     private async Task<WebDavSyncResult> EmptyServerFlowAsync(IWebDavClient client, UniDataStore dataStore, CancellationToken ct)
     {
         if (!await UploadV2WithReconnectAsync(client, dataStore, ct)) return WebDavSyncResult.Failed("upload_failed");
-        return WebDavSyncResult.Completed(uploadedNewHeader: false, deletedV1FromServer: false);
+        return WebDavSyncResult.Completed(removedPlaintextFromServer: false, oldAppVersionDetected: false);
     }
 
     private async Task<WebDavSyncResult> OnlyV1FlowAsync(IWebDavClient client, UniDataStore dataStore, CancellationToken ct)
@@ -281,7 +281,7 @@ public class WebDAVSync
             finally { remoteStore.CloseDB(); }
 
             if (!await UploadV2WithReconnectAsync(client, dataStore, ct)) return WebDavSyncResult.Failed("upload_failed");
-            return WebDavSyncResult.Completed(uploadedNewHeader: false, deletedV1FromServer: false);
+            return WebDavSyncResult.Completed(removedPlaintextFromServer: false, oldAppVersionDetected: false);
         }
         finally { WebDavSyncHelpers.DeleteTempDir(tempDir); }
     }

@@ -56,7 +56,7 @@ public static class WebDavConnectionDecision
         ArgumentNullException.ThrowIfNull(current);
         if (isBusy || string.IsNullOrWhiteSpace(current.Host)) return false;
         // Manual triggers may check without a password; only the settled trigger waits for one.
-        if (trigger == WebDavCheckTrigger.Settled && string.IsNullOrEmpty(current.Password)) return false;
+        if (trigger == WebDavCheckTrigger.PasswordUnfocused && string.IsNullOrEmpty(current.Password)) return false;
         // Relies on value equality of the snapshot, so an unchanged form is never rechecked.
         return current != lastChecked;
     }

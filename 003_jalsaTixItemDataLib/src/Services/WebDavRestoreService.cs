@@ -435,9 +435,9 @@ public sealed class WebDavRestoreService
                 {
                     case CreateVaultResult.InsufficientMemory:
                         return WebDavRestoreResult.InsufficientMemory();
-                    // Any create result other than Success or InsufficientMemory becomes a generic
+                    // Any create result other than Created or InsufficientMemory becomes a generic
                     // failure, and no merge takes place.
-                    case not CreateVaultResult.Success:
+                    case not CreateVaultResult.Created:
                         return WebDavRestoreResult.Failed("local_vault_create_failed");
                 }
 

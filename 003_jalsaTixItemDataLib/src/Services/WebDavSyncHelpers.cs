@@ -413,7 +413,7 @@ namespace jalsaTix.ItemDataLib.Services
             }
             // Missing counts as success because there is nothing to back up. Error fails without
             // trying the MOVE.
-            if (exists == RemoteExistence.Missing)
+            if (exists == RemoteExistence.NotFound)
                 return true;
             if (exists == RemoteExistence.Error)
                 return false;
@@ -575,7 +575,7 @@ namespace jalsaTix.ItemDataLib.Services
                 RemoteExistence exists = await client.ExistsAsync(path, ct);
                 // The existence check turns a missing file into success instead of relying on how
                 // DELETE reports a missing file.
-                if (exists == RemoteExistence.Missing)
+                if (exists == RemoteExistence.NotFound)
                     return true; // нечего удалять — норма
                 if (exists == RemoteExistence.Error)
                     return false;

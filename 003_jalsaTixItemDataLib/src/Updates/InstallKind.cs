@@ -5,6 +5,6 @@ namespace jalsaTix.ItemDataLib.Updates
     /// </summary>
     public enum InstallKind
     {
-        MsiPerUser, DevelopmentBuild, NotInstalled
+        Msi, DevelopmentBuild, NotInstalled
     }
 }

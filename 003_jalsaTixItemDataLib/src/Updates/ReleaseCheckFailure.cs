@@ -5,6 +5,6 @@ namespace jalsaTix.ItemDataLib.Updates
     /// </summary>
     public enum ReleaseCheckFailure
     {
-        None, Invalid, NotAuthentic
+        None, BadOrUnsigned, NoTrustedSignature
     }
 }

@@ -17,8 +17,8 @@ public static class UpdateFailureClassifier
     {
         TransportFailure.NotFound
             or TransportFailure.Forbidden
-            or TransportFailure.MalformedResponse
-            or TransportFailure.OversizedResponse => UpdateFailureReason.CheckInvalid,
+            or TransportFailure.InvalidContent
+            or TransportFailure.TooLarge => UpdateFailureReason.CheckInvalid,
         _ => UpdateFailureReason.CheckUnreachable,
     };
 

@@ -85,7 +85,7 @@ public static class UpdateStartupRules
 
         // A missing or invalid installer file drops the pending state, and the true flag reports
         // that.
-        if (fileCheck != InstallerFileCheck.Present)
+        if (fileCheck != InstallerFileCheck.Ok)
         {
             return new StartupChoice(null, StartupInstallAction.None, true);
         }

@@ -50,7 +50,7 @@ public static class UpdateStateMachine
             UpdateEventKind.NotEnoughSpace when phase is UpdateUiPhase.Idle or
                 UpdateUiPhase.Checking or UpdateUiPhase.Downloading =>
                 new UpdateUiState(
-                    UpdateUiPhase.NotEnoughSpace,
+                    UpdateUiPhase.Failed,
                     Failure: UpdateFailureReason.NotEnoughSpace,
                     RequiredBytes: updateEvent.RequiredBytes),
             UpdateEventKind.NotEnoughSpace => current,
@@ -108,7 +108,7 @@ public static class UpdateStateMachine
     /// <summary>
     /// Only a check in progress can fail; a late failure after the phase moved on is ignored.
     /// Automatic failures fall back silently to Idle, while manual ones surface Failed, defaulting
-    /// to RepositoryUnavailable when no reason is given.
+    /// to CheckUnreachable when no reason is given.
     /// </summary>
     private static UpdateUiState ApplyCheckFailed(UpdateUiState current, UpdateEvent updateEvent)
     {
@@ -118,7 +118,7 @@ public static class UpdateStateMachine
         return updateEvent.IsManual
             ? new UpdateUiState(
                 UpdateUiPhase.Failed,
-                Failure: updateEvent.Reason ?? UpdateFailureReason.RepositoryUnavailable)
+                Failure: updateEvent.Reason ?? UpdateFailureReason.CheckUnreachable)
             : UpdateUiState.Idle;
     }
 

@@ -1,0 +1,16 @@
+namespace jalsaTix.ItemDataLib.Forms
+{
+    /// <summary>
+    /// Where a form is shown.
+    /// </summary>
+    public enum FormHostKind
+    {
+        CompactPage,
+        CompactOverlay,
+        RecordPane,
+        SidePanel,
+        ItemsPaneTop,
+        CategoryGridBelowRow,
+        SectionsListInPlace
+    }
+}

@@ -1,0 +1,1 @@
+namespace Microsoft.Maui; internal static class Placeholder {}
