@@ -1,1 +1,0 @@
-namespace Microsoft.Maui; internal static class Placeholder {}

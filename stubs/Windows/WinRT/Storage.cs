@@ -1,0 +1,135 @@
+// Stands in for Windows.Storage (application data folders, storage files and their properties),
+// Windows.Storage.Streams (random-access streams) and the CsWinRT System.IO shims
+// (AsStreamForRead, OpenStreamForReadAsync).
+using Windows.Foundation;
+using Windows.Storage;
+using Windows.Storage.FileProperties;
+using Windows.Storage.Streams;
+
+namespace Windows.Storage
+{
+    public interface IStorageItem
+    {
+        string Name { get; }
+
+        string Path { get; }
+    }
+
+    public interface IStorageFile : IStorageItem
+    {
+        IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync();
+    }
+
+    public sealed class StorageFolder : IStorageItem
+    {
+        internal StorageFolder(string path) => Path = path;
+
+        public string Name => System.IO.Path.GetFileName(Path.TrimEnd(System.IO.Path.DirectorySeparatorChar));
+
+        public string Path { get; }
+    }
+
+    public sealed class StorageFile : IStorageFile
+    {
+        internal StorageFile(string path) => Path = path;
+
+        public string Name => System.IO.Path.GetFileName(Path);
+
+        public string Path { get; }
+
+        public IAsyncOperation<BasicProperties> GetBasicPropertiesAsync()
+        {
+            var info = new FileInfo(Path);
+            return AsyncInfo.FromResult(new BasicProperties((ulong)info.Length, info.LastWriteTimeUtc));
+        }
+
+        public IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync() =>
+            AsyncInfo.FromResult<IRandomAccessStreamWithContentType>(new RandomAccessStream(File.OpenRead(Path)));
+    }
+
+    /// <summary>
+    /// The app's per-package data folders. Only a packaged app has them: this app runs unpackaged,
+    /// so, as on Windows, reaching them throws InvalidOperationException.
+    /// </summary>
+    public sealed class ApplicationData
+    {
+        private ApplicationData(StorageFolder localFolder, StorageFolder localCacheFolder)
+        {
+            LocalFolder = localFolder;
+            LocalCacheFolder = localCacheFolder;
+        }
+
+        public static ApplicationData Current =>
+            throw new InvalidOperationException("The process has no package identity, so it has no application data.");
+
+        public StorageFolder LocalFolder { get; }
+
+        public StorageFolder LocalCacheFolder { get; }
+    }
+}
+
+namespace Windows.Storage.FileProperties
+{
+    public sealed class BasicProperties
+    {
+        internal BasicProperties(ulong size, DateTimeOffset dateModified)
+        {
+            Size = size;
+            DateModified = dateModified;
+        }
+
+        public ulong Size { get; }
+
+        public DateTimeOffset DateModified { get; }
+    }
+}
+
+namespace Windows.Storage.Streams
+{
+    public interface IRandomAccessStream : IDisposable
+    {
+        ulong Size { get; }
+    }
+
+    public interface IRandomAccessStreamWithContentType : IRandomAccessStream
+    {
+        string ContentType { get; }
+    }
+
+    /// <summary>A random-access stream over a seekable .NET stream.</summary>
+    internal sealed class RandomAccessStream(Stream stream, string contentType = "application/octet-stream")
+        : IRandomAccessStreamWithContentType
+    {
+        internal Stream Stream { get; } = stream;
+
+        public ulong Size => (ulong)Stream.Length;
+
+        public string ContentType { get; } = contentType;
+
+        public void Dispose() => Stream.Dispose();
+    }
+
+    public sealed class RandomAccessStreamReference
+    {
+        private readonly Func<IRandomAccessStreamWithContentType> _open;
+
+        internal RandomAccessStreamReference(Func<IRandomAccessStreamWithContentType> open) => _open = open;
+
+        public IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync() => AsyncInfo.FromResult(_open());
+    }
+}
+
+namespace System.IO
+{
+    public static class WindowsRuntimeStreamExtensions
+    {
+        public static Stream AsStreamForRead(this IRandomAccessStream windowsRuntimeStream) =>
+            ((RandomAccessStream)windowsRuntimeStream).Stream;
+    }
+
+    public static class WindowsRuntimeStorageExtensions
+    {
+        public static async Task<Stream> OpenStreamForReadAsync(this IStorageFile windowsRuntimeFile) =>
+            (await windowsRuntimeFile.OpenReadAsync()).AsStreamForRead();
+    }
+}
