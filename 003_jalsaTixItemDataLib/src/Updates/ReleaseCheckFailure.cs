@@ -5,6 +5,6 @@ namespace jalsaTix.ItemDataLib.Updates
     /// </summary>
     public enum ReleaseCheckFailure
     {
-        None, BadOrUnsigned, NoTrustedSignature
+        None, BadOrUnsigned, NoTrustedSignature, NewerVersionRequired
     }
 }

@@ -5,6 +5,6 @@ namespace jalsaTix.ItemDataLib.Updates
     /// </summary>
     public enum TransportFailure
     {
-        NetworkError, Timeout, TlsError, HttpStatus, NotFound, Forbidden, Redirect, TooLarge, InvalidContent
+        NetworkError, Timeout, TlsError, HttpStatus, NotFound, Forbidden, Redirect, TooLarge, InvalidContent, InsecureScheme
     }
 }

@@ -6,6 +6,6 @@ namespace jalsaTix.ItemDataLib.Updates
     public enum UpdateFailureReason
     {
         CheckUnreachable, CheckInvalid, NotAuthentic, NotEnoughSpace,
-VerificationFailed, Interrupted, InstallFailed
+VerificationFailed, Interrupted, InstallFailed, UnsupportedArchitecture, NewerVersionRequired
     }
 }

@@ -96,6 +96,24 @@ public partial class NumericTextFilterBehavior : Behavior<Entry>
         return false;
     }
 
+    private static string FilterAllowedCharacters(string? text, MaskedBehavior? maskedBehavior)
+    {
+        if (string.IsNullOrEmpty(text))
+        {
+            return string.Empty;
+        }
+
+        var sb = new System.Text.StringBuilder(text.Length);
+        foreach (var c in text)
+        {
+            if (IsCharacterAllowed(c, maskedBehavior))
+            {
+                sb.Append(c);
+            }
+        }
+        return sb.ToString();
+    }
+
     /// <summary>
     /// Возвращает строку, состоящую только из цифр (удаляет пробелы, скобки, дефисы и др.).
     /// </summary>

@@ -89,7 +89,14 @@ internal sealed class HostDispatcher : IDispatcher
                 continue;
             }
 
-            onIdle();
+            try
+            {
+                onIdle();
+            }
+            catch (Exception ex)
+            {
+                onError(ex);
+            }
             lock (_gate)
             {
                 if (_stopped)

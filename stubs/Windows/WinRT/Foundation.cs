@@ -26,8 +26,6 @@ namespace Windows.Foundation
 
     internal static class AsyncInfo
     {
-        public static IAsyncOperation<T> From<T>(Task<T> task) => new AsyncOperation<T>(task);
-
         public static IAsyncOperation<T> FromResult<T>(T value) => new AsyncOperation<T>(Task.FromResult(value));
 
         public static IAsyncAction FromTask(Task task) => new AsyncOperation<bool>(Wrap(task));

@@ -20,11 +20,9 @@ namespace Windows.Storage
         IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync();
     }
 
-    public sealed class StorageFolder : IStorageItem
+    public sealed class StorageFolder
     {
         internal StorageFolder(string path) => Path = path;
-
-        public string Name => System.IO.Path.GetFileName(Path.TrimEnd(System.IO.Path.DirectorySeparatorChar));
 
         public string Path { get; }
     }
@@ -33,14 +31,13 @@ namespace Windows.Storage
     {
         internal StorageFile(string path) => Path = path;
 
-        public string Name => System.IO.Path.GetFileName(Path);
+        public string Name => global::System.IO.Path.GetFileName(Path);
 
         public string Path { get; }
 
         public IAsyncOperation<BasicProperties> GetBasicPropertiesAsync()
         {
-            var info = new FileInfo(Path);
-            return AsyncInfo.FromResult(new BasicProperties((ulong)info.Length, info.LastWriteTimeUtc));
+            return AsyncInfo.FromResult(new BasicProperties((ulong)new FileInfo(Path).Length));
         }
 
         public IAsyncOperation<IRandomAccessStreamWithContentType> OpenReadAsync() =>
@@ -72,15 +69,9 @@ namespace Windows.Storage.FileProperties
 {
     public sealed class BasicProperties
     {
-        internal BasicProperties(ulong size, DateTimeOffset dateModified)
-        {
-            Size = size;
-            DateModified = dateModified;
-        }
+        internal BasicProperties(ulong size) => Size = size;
 
         public ulong Size { get; }
-
-        public DateTimeOffset DateModified { get; }
     }
 }
 
@@ -88,23 +79,16 @@ namespace Windows.Storage.Streams
 {
     public interface IRandomAccessStream : IDisposable
     {
-        ulong Size { get; }
     }
 
     public interface IRandomAccessStreamWithContentType : IRandomAccessStream
     {
-        string ContentType { get; }
     }
 
     /// <summary>A random-access stream over a seekable .NET stream.</summary>
-    internal sealed class RandomAccessStream(Stream stream, string contentType = "application/octet-stream")
-        : IRandomAccessStreamWithContentType
+    internal sealed class RandomAccessStream(Stream stream) : IRandomAccessStreamWithContentType
     {
         internal Stream Stream { get; } = stream;
-
-        public ulong Size => (ulong)Stream.Length;
-
-        public string ContentType { get; } = contentType;
 
         public void Dispose() => Stream.Dispose();
     }

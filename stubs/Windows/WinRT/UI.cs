@@ -2,7 +2,7 @@
 // Windows.UI.ViewManagement (UISettings) and Windows.Graphics (RectInt32).
 namespace Windows.UI
 {
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public byte A;
         public byte R;
@@ -10,16 +10,6 @@ namespace Windows.UI
         public byte B;
 
         public static Color FromArgb(byte a, byte r, byte g, byte b) => new() { A = a, R = r, G = g, B = b };
-
-        public bool Equals(Color other) => A == other.A && R == other.R && G == other.G && B == other.B;
-
-        public override bool Equals(object? obj) => obj is Color other && Equals(other);
-
-        public override int GetHashCode() => HashCode.Combine(A, R, G, B);
-
-        public static bool operator ==(Color left, Color right) => left.Equals(right);
-
-        public static bool operator !=(Color left, Color right) => !left.Equals(right);
     }
 }
 
@@ -47,7 +37,7 @@ namespace Windows.UI.ViewManagement
 
 namespace Windows.Graphics
 {
-    public struct RectInt32 : IEquatable<RectInt32>
+    public struct RectInt32
     {
         public int X;
         public int Y;
@@ -61,15 +51,5 @@ namespace Windows.Graphics
             Width = width;
             Height = height;
         }
-
-        public bool Equals(RectInt32 other) => X == other.X && Y == other.Y && Width == other.Width && Height == other.Height;
-
-        public override bool Equals(object? obj) => obj is RectInt32 other && Equals(other);
-
-        public override int GetHashCode() => HashCode.Combine(X, Y, Width, Height);
-
-        public static bool operator ==(RectInt32 left, RectInt32 right) => left.Equals(right);
-
-        public static bool operator !=(RectInt32 left, RectInt32 right) => !left.Equals(right);
     }
 }

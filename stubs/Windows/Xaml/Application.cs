@@ -30,8 +30,6 @@ namespace Microsoft.UI.Xaml
 
         public Exception Exception { get; }
 
-        public string Message => Exception.Message;
-
         public bool Handled { get; set; }
     }
 
@@ -132,8 +130,6 @@ namespace Microsoft.UI.Xaml
     public sealed class WindowEventArgs
     {
         internal WindowEventArgs() { }
-
-        public bool Handled { get; set; }
     }
 
     public class Window
@@ -145,8 +141,6 @@ namespace Microsoft.UI.Xaml
         public Window() => AppWindow = new AppWindow(this);
 
         public AppWindow AppWindow { get; }
-
-        public string Title { get; set; } = string.Empty;
 
         public UIElement? Content
         {

@@ -1,11 +1,10 @@
 // Stands in for Microsoft.UI.Xaml.Controls (and .Primitives, .Input, .Media, .Media.Animation):
 // the WinUI controls, menus, flyouts, input arguments and brushes that jalsaTix reaches through
 // a MAUI handler's PlatformView.
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
+using Brush = Microsoft.UI.Xaml.Media.Brush;
+using FlyoutBase = Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase;
 
 namespace Microsoft.UI.Xaml.Controls
 {

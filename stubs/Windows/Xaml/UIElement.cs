@@ -1,7 +1,7 @@
 // Stands in for the WinUI 3 element tree (Microsoft.UI.Xaml): DependencyObject, UIElement with
 // routed events, FrameworkElement, Thickness, XamlRoot, ResourceDictionary and the drag arguments.
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Windows.ApplicationModel.DataTransfer;
+using FlyoutBase = Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase;
+using DataPackageView = Windows.ApplicationModel.DataTransfer.DataPackageView;
 
 namespace Microsoft.UI.Xaml
 {

@@ -1,4 +1,3 @@
-using jalsaTix.DbContext.SqLiteDb.MSSQL;
 using jalsaTix.Models;
 using jalsaTix.Services.Subscriptions;
 using jalsaTix.Services.SubscriptionSync;

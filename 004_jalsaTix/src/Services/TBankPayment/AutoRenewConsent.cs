@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using jalsaTix.Services.Dialog;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace jalsaTix.Services.TBankPayment;

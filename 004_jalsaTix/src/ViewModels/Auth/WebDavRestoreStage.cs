@@ -1,6 +1,4 @@
 using jalsaTix.Services.Auth;
-using jalsaTix.Services.Dialog;
-using jalsaTix.Services.Localization;
 
 namespace jalsaTix.ViewModels.Auth;
 

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using System.Security.Cryptography;
-using jalsaTix.ViewModels.Base;
 using Microsoft.Maui;
 
 namespace jalsaTix.Views.Auth

@@ -1,8 +1,5 @@
 using jalsaTix.Services.Auth;
 using jalsaTix.Services.EmailAuth;
-using jalsaTix.Services.Identity;
-using jalsaTix.Services.Platform;
-using jalsaTix.Services.Localization;
 using jalsaTix.Services.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;

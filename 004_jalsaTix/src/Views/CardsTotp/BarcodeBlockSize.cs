@@ -3,8 +3,6 @@ using Microsoft.Maui.Controls.Shapes;
 using ZXing;
 using ZXing.Net.Maui;
 using ZXing.Net.Maui.Controls;
-using jalsaTix.Services.Dialog;
-using jalsaTix.ViewModels.ComboBox;
 using static Microsoft.Maui.ApplicationModel.Permissions;
 
 namespace jalsaTix.Views.CardsTotp

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls.Shapes;
 using jalsaTix.ItemDataLib.Models;
 using Microsoft.Maui.Storage;
-using jalsaTix.Services.Dialog;
 
 namespace jalsaTix.Views.CardsTotp
 {

@@ -1,6 +1,5 @@
 using jalsaTix.ItemDataLib.Scanning;
 using jalsaTix.Resources;
-using jalsaTix.Resources.Theme;
 using jalsaTix.Services.CardsTotp;
 using Microsoft.Maui.Controls;
 using System.Linq;

@@ -4,7 +4,6 @@ using jalsaTix.ItemDataLib.Layout;
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.Resources;
 using jalsaTix.Services;
-using jalsaTix.ViewModels.CollectionsVM;
 
 namespace jalsaTix.Views.ItemViews;
 

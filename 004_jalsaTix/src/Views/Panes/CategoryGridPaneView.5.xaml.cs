@@ -1,4 +1,3 @@
-using jalsaTix.Controls;
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.Resources;
 using jalsaTix.Services.Layout;

@@ -1,6 +1,5 @@
 using jalsaTix.ItemDataLib;
 using jalsaTix.ItemDataLib.Layout;
-using jalsaTix.Popups;
 using jalsaTix.Services;
 using jalsaTix.Services.Layout;
 using jalsaTix.Views.CardsTotp;

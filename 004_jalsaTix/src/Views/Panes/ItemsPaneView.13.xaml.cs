@@ -1,10 +1,6 @@
 using System.Net.Http;
-using jalsaTix.ItemDataLib.Managers;
 using jalsaTix.ItemDataLib.Models;
-using jalsaTix.Services.Click;
 using jalsaTix.Services.Layout;
-using jalsaTix.Services.Networking;
-using jalsaTix.Utils;
 using jalsaTix.Views.ItemViews;
 using Microsoft.Maui.Controls;
 using ZXing.Net.Maui;

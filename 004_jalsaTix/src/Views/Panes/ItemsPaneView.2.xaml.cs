@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Threading.Tasks;
 using CommunityToolkit.Maui.Extensions;
-using jalsaTix.ItemDataLib.Helpers;
 using jalsaTix.ItemDataLib.Layout;
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.Resources;

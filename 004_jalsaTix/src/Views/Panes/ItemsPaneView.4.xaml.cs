@@ -2,7 +2,6 @@ using CommunityToolkit.Maui.Extensions;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using jalsaTix.ItemDataLib.Attachments;
 using jalsaTix.ItemDataLib.Cards;
 using jalsaTix.ItemDataLib.Layout;
 using jalsaTix.ItemDataLib.Models;

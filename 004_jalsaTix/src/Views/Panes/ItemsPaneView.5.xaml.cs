@@ -1,4 +1,3 @@
-using jalsaTix.Core.Models;
 using jalsaTix.Services.Layout;
 using jalsaTix.ViewModels;
 using jalsaTix.Views.Cards;

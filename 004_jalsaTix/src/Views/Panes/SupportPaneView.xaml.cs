@@ -1,6 +1,3 @@
-using jalsaTix.Extensions;
-using jalsaTix.PageModels;
-using jalsaTix.PageModels.CardsPageModels;
 using jalsaTix.Resources;
 using jalsaTix.Services;
 using jalsaTix.Services.Layout;

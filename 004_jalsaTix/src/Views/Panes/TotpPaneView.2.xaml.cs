@@ -1,14 +1,9 @@
 #nullable enable
 using CommunityToolkit.Maui.Views;
-using jalsaTix.Models.View;
 using jalsaTix.Resources;
 using jalsaTix.Services;
 using jalsaTix.Services.Accessibility;
 using jalsaTix.Services.Layout;
-using jalsaTix.Services.TotpQr;
-using jalsaTix.Services.Telemetry;
-using jalsaTix.Services.SecurityUi;
-using jalsaTix.Services.Purchase;
 using jalsaTix.Services.Settings;
 using jalsaTix.ViewModels;
 using Microsoft.Maui.Controls;
@@ -17,7 +12,6 @@ using jalsaTix.ItemDataLib.Totp;
 using jalsaTix.ItemDataLib.Security;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
-using jalsaTix.Services.Navigation;
 
 namespace jalsaTix.Views.Panes;
 

@@ -1,5 +1,4 @@
 using jalsaTix.Services.Layout;
-using jalsaTix.Constants;
 using jalsaTix.ViewModels;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;

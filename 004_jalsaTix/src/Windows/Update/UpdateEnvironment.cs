@@ -98,7 +98,7 @@ public sealed class UpdateEnvironment
             dataRoot);
     }
 
-    internal static UpdateContour CurrentContour => UpdateContour.Stable;
+    internal static UpdateContour CurrentContour => UpdateContour.Prod;
 
     private static bool IsDebugConfiguration
     {

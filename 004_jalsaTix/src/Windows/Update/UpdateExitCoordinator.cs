@@ -33,7 +33,7 @@ internal static class UpdateExitCoordinator
         var (decision, pending) = await Task.Run(() => Decide(service, env, intent));
         UpdateExitLog.Write($"decision={decision} intent={intent}");
 
-        if (decision is ExitDecision.NotLaunched || pending is null)
+        if (decision is ExitDecision.None || pending is null)
         {
             return ExitPreparation.NotLaunched;
         }
@@ -42,7 +42,7 @@ internal static class UpdateExitCoordinator
         // launch.
         WindowStateService.CurrentAppWindow?.Hide();
 
-        var mode = decision is ExitDecision.LaunchNow ? "now" : "close";
+        var mode = decision is ExitDecision.LaunchHelperNow ? "now" : "close";
         // The pending state is marked launched and saved before the helper starts, so the helper
         // and the next startup see the same mode.
         var launched = UpdateStartupRules.MarkLaunched(pending, mode, DateTimeOffset.UtcNow);
@@ -60,7 +60,7 @@ internal static class UpdateExitCoordinator
         // On failure the pending state and notice are rewritten from the launch result and the
         // Win32 error, which may be null.
         await Task.Run(() => RecordLaunchFailure(service, env, launched, result.Win32Error));
-        if (intent is ExitIntent.UserQuit)
+        if (intent is ExitIntent.Close)
         {
             WindowStateService.CurrentAppWindow?.Show();
         }

@@ -78,12 +78,12 @@ internal static class UpdateFiles
             var hash = Convert.ToHexString(SHA256.HashData(stream));
             return stream.Length == pending.Size && string.Equals(hash, pending.Sha256, StringComparison.OrdinalIgnoreCase)
                 ? InstallerFileCheck.Ok
-                : InstallerFileCheck.Broken;
+                : InstallerFileCheck.Mismatch;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             Log("installer check io failed: " + exception.GetType().Name);
-            return InstallerFileCheck.Broken;
+            return InstallerFileCheck.Mismatch;
         }
     }
 

@@ -36,7 +36,7 @@ public static class UpdateStartupGate
         try
         {
             var env = UpdateEnvironment.Create();
-            if (env.InstallKind != InstallKind.Windows)
+            if (env.InstallKind != InstallKind.Msi)
             {
                 return;
             }
@@ -53,7 +53,7 @@ public static class UpdateStartupGate
             // if the launch kills this process.
             SaveState(env, document, processing, choice);
 
-            if (choice.Action == StartupInstallAction.LaunchHelper)
+            if (choice.Action == StartupInstallAction.InstallAtStartup)
             {
                 var launchable = choice.Pending;
                 if (launchable is not null)
@@ -104,13 +104,13 @@ public static class UpdateStartupGate
             .Contains("--jalsatix-skip-pending-update", StringComparer.OrdinalIgnoreCase);
         var installer = processing.Pending is { } installerCandidate
             && UpdateStartupRules.RequiresInstallerCheck(
-                installerCandidate, InstallKind.Windows, skip, processing.ProcessedResultMode)
+                installerCandidate, InstallKind.Msi, skip, processing.ProcessedResultMode)
                 ? UpdateFiles.CheckInstaller(env.UpdatesDirectory, installerCandidate)
-                : InstallerFileCheck.Absent;
+                : InstallerFileCheck.Missing;
         return UpdateStartupRules.ChooseAction(
             processing.Pending,
-            InstallKind.Windows,
-            refreshIsNewer: false,
+            InstallKind.Msi,
+            isSimulation: false,
             skip,
             processing.ProcessedResultMode,
             installer);

@@ -201,14 +201,14 @@ public sealed class HttpsUpdateTransport : IUpdateTransport
     }
 
     /// <summary>
-    /// Only 200 succeeds; any other 2xx, including 206, is classed as Misconfigured.
+    /// Only 200 succeeds; any other 2xx, including 206, is classed as HttpStatus.
     /// </summary>
     private static TransportFailure? ClassifyStatus(int status) => status switch
     {
         200 => null,
         404 or 410 => TransportFailure.NotFound,
-        >= 300 and < 400 => TransportFailure.RedirectBlocked,
-        _ => TransportFailure.Misconfigured
+        >= 300 and < 400 => TransportFailure.Redirect,
+        _ => TransportFailure.HttpStatus
     };
 
     private static TransportFailure MapException(Exception exception)
@@ -218,19 +218,19 @@ public sealed class HttpsUpdateTransport : IUpdateTransport
             return TransportFailure.Timeout;
         }
 
-        // Every TLS authentication failure is reported as a pin mismatch, whatever its actual
+        // Every TLS authentication failure is reported as a TLS error, whatever its actual
         // cause.
         if (exception is AuthenticationException)
-            return TransportFailure.CertificatePinMismatch;
+            return TransportFailure.TlsError;
         if (exception is HttpRequestException requestException)
         {
             if (requestException.HttpRequestError == HttpRequestError.SecureConnectionError
                 || exception.InnerException is AuthenticationException)
             {
-                return TransportFailure.CertificatePinMismatch;
+                return TransportFailure.TlsError;
             }
         }
 
-        return TransportFailure.Network;
+        return TransportFailure.NetworkError;
     }
 }

@@ -1,9 +1,4 @@
-using jalsaTix.ItemDataLib.Data.Configuration;
 using jalsaTix.ItemDataLib.Updates;
-using jalsaTix.Resources.Localization;
-using jalsaTix.Services.Dialog;
-using jalsaTix.Services.Localization;
-using jalsaTix.Services.Platform;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Win32;
 using System.IO.Pipes;

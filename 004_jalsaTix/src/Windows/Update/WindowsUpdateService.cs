@@ -250,24 +250,24 @@ public sealed class WindowsUpdateService : IUpdateController
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
             Log($"state write failed: {ex.GetType().Name} 0x{ex.HResult:X8}");
-            PublishCheckFailed(UpdateFailureReason.LocalFile);
+            PublishCheckFailed(UpdateFailureReason.Interrupted);
         }
         catch (Exception ex)
         {
             Log(logcontext + ex.GetType().Name);
-            PublishCheckFailed(UpdateFailureReason.Unknown);
+            PublishCheckFailed(UpdateFailureReason.CheckUnreachable);
         }
         finally
         {
-            // CheckFinished is published on every path, including cancellation, so the state
+            // CheckCompleted is published on every path, including cancellation, so the state
             // machine never stays in a checking state.
-            Publish(new UpdateEvent(UpdateEventKind.CheckFinished));
+            Publish(new UpdateEvent(UpdateEventKind.CheckCompleted));
         }
     }
 
     private void PublishCheckFailed(UpdateFailureReason reason)
     {
-        Publish(new UpdateEvent(UpdateEventKind.CheckFailed, IsManual: IsCheckManual, FailureReason: reason));
+        Publish(new UpdateEvent(UpdateEventKind.CheckFailed, IsManual: IsCheckManual, Reason: reason));
     }
 
     private async Task CheckCoreAsync(CancellationToken cancellationToken)
@@ -344,9 +344,9 @@ public sealed class WindowsUpdateService : IUpdateController
     {
         Log($"state write failed: {error.GetType().Name} 0x{error.HResult:X8}");
         var mapped = UpdateFailureClassifier.MapLocalFileFailure(error.HResult);
-        // Only a full disk gets the NoSpace event with a size; other local file errors fail the
+        // Only a full disk gets the NotEnoughSpace event with a size; other local file errors fail the
         // check with their mapped reason.
-        if (mapped != UpdateFailureReason.NoSpace)
+        if (mapped != UpdateFailureReason.NotEnoughSpace)
         {
             PublishCheckFailed(mapped);
             return;
@@ -357,8 +357,8 @@ public sealed class WindowsUpdateService : IUpdateController
         {
             // The free space asked for is derived from the installer size by UpdateDiskSpaceRule,
             // not taken as the raw size.
-            Publish(new UpdateEvent(UpdateEventKind.NoSpace,
-                FreeSpaceNeeded: UpdateDiskSpaceRule.RequiredFreeBytes(installer.Size)));
+            Publish(new UpdateEvent(UpdateEventKind.NotEnoughSpace,
+                RequiredBytes: UpdateDiskSpaceRule.RequiredFreeBytes(installer.Size)));
             return;
         }
 
@@ -387,7 +387,7 @@ public sealed class WindowsUpdateService : IUpdateController
     {
         switch (result.Outcome)
         {
-            case UpdateCheckOutcome.NoUpdate:
+            case UpdateCheckOutcome.UpToDate:
                 // The running download is stopped and awaited before its files are deleted, so it
                 // cannot write a partial file again after the delete.
                 await CancelPipelineAsync();
@@ -396,8 +396,8 @@ public sealed class WindowsUpdateService : IUpdateController
                 Publish(new UpdateEvent(UpdateEventKind.UpToDate));
                 return;
 
-            case UpdateCheckOutcome.DevBuildNewerAvailable:
-                PublishVersioned(UpdateEventKind.DevBuildNewerAvailable, release.Version);
+            case UpdateCheckOutcome.DevBuildNotice:
+                PublishVersioned(UpdateEventKind.DevBuildDetected, release.Version);
                 // A manual check shows its result through the state alone; the banner notice is
                 // only for automatic checks.
                 if (!isManual)
@@ -406,13 +406,13 @@ public sealed class WindowsUpdateService : IUpdateController
                 }
                 return;
 
-            case UpdateCheckOutcome.OlderNotInstalled:
-                PublishVersioned(UpdateEventKind.OlderNotInstalled, release.Version);
+            case UpdateCheckOutcome.NotInstalledNotice:
+                PublishVersioned(UpdateEventKind.NotInstalledDetected, release.Version);
                 ShowNotice(UpdateNoticeKind.NotInstalled, release.Version);
                 return;
 
-            case UpdateCheckOutcome.NewUpdateAvailable:
-            case UpdateCheckOutcome.ReplaceRejectedFingerprint:
+            case UpdateCheckOutcome.StartDownload:
+            case UpdateCheckOutcome.ReplaceCurrent:
                 // With no installer entry in the result the outcome is dropped silently.
                 if (result.Installer is { } entry)
                 {
@@ -424,7 +424,7 @@ public sealed class WindowsUpdateService : IUpdateController
                 ContinueCurrent(document, isManual);
                 return;
 
-            case UpdateCheckOutcome.NoMatchingInstaller:
+            case UpdateCheckOutcome.InvalidRelease:
                 PublishCheckFailed(UpdateFailureReason.UnsupportedArchitecture);
                 return;
         }
@@ -443,7 +443,8 @@ public sealed class WindowsUpdateService : IUpdateController
             Size: entry.Size,
             Sha256: entry.Sha256,
             ETag: null,
-            Phase: PendingPhase.Downloading);
+            Phase: PendingPhase.Downloading,
+            FailedAttempts: 0, Interruptions: 0, LastFailure: null, InstallLaunch: null, RebootRequired: false);
 
         // A manual check lifts a remembered rejection: the user explicitly asked to take a fresh look
         ModifyDocument(document => document with
@@ -474,14 +475,14 @@ public sealed class WindowsUpdateService : IUpdateController
 
         if (pending.Phase == PendingPhase.InstallFailed)
         {
-            Publish(new UpdateEvent(UpdateEventKind.InstallFailed, Version: pending.Version,
-                FailureDetail: FailureDetailOf(pending)));
+            Publish(new UpdateEvent(UpdateEventKind.InstallAttemptsExhausted, Version: pending.Version,
+                InstallFailure: FailureDetailOf(pending)));
             return;
         }
 
-        if (pending.Phase == PendingPhase.Downloaded)
+        if (pending.Phase == PendingPhase.Ready)
         {
-            PublishVersioned(UpdateEventKind.InstallerVerified, pending.Version);
+            PublishVersioned(UpdateEventKind.ReadyForInstall, pending.Version);
         }
     }
 
@@ -524,15 +525,15 @@ public sealed class WindowsUpdateService : IUpdateController
         }
 
         var pending = processed.Pending;
-        // For any install kind other than Portable, outside simulation, pending state and update
+        // For any install kind other than Msi, outside simulation, pending state and update
         // files are dropped at startup; only the helper's result file is kept.
-        if (pending is not null && env.InstallKind is not InstallKind.Portable && !IsSimulationEnabled)
+        if (pending is not null && env.InstallKind is not InstallKind.Msi && !IsSimulationEnabled)
         {
             DeleteFiles(env.UpdatesDirectory, UpdateFiles.UpdateFilePatterns, keepNames: ["install-result.json"]);
             pending = null;
         }
 
-        // ChooseStartupAction always passes the Portable install kind and no installer present,
+        // ChooseStartupAction always passes the Msi install kind and no installer present,
         // whatever the environment says.
         var choice = ChooseStartupAction(pending, processed.ProcessedResultMode, env);
 
@@ -557,9 +558,9 @@ public sealed class WindowsUpdateService : IUpdateController
 
     private StartupProcessing ProcessInstallResult(UpdateStateDocument document, UpdateEnvironment env)
     {
-        // The helper's result file is read only for Portable installs or in simulation; otherwise
+        // The helper's result file is read only for Msi installs or in simulation; otherwise
         // the pending state passes through untouched.
-        if (env.InstallKind is not InstallKind.Portable && !IsSimulationEnabled)
+        if (env.InstallKind is not InstallKind.Msi && !IsSimulationEnabled)
         {
             return new StartupProcessing(document.Pending, null, false, false, null);
         }
@@ -604,16 +605,16 @@ public sealed class WindowsUpdateService : IUpdateController
     {
         // The installer file is only checked when the rules need it for this phase; otherwise the
         // check is reported as present.
-        var installerCheck = pending is not null && UpdateStartupRules.RequiresInstallerCheck(pending, InstallKind.Portable, false, processedResultMode)
+        var installerCheck = pending is not null && UpdateStartupRules.RequiresInstallerCheck(pending, InstallKind.Msi, false, processedResultMode)
             ? CheckInstallerFile(pending, env)
-            : InstallerFileCheck.Present;   // not needed for this phase
+            : InstallerFileCheck.Ok;   // not needed for this phase
         return UpdateStartupRules.ChooseAction(
             pending: pending,
-            installKind: InstallKind.Portable,
+            kind: InstallKind.Msi,
             isSimulation: IsSimulationEnabled,
-            installerPresent: false,
+            skipRequested: false,
             processedResultMode: processedResultMode,
-            installerCheck: installerCheck);
+            fileCheck: installerCheck);
     }
 
     private static InstallerFileCheck CheckInstallerFile(UpdatePendingState pending, UpdateEnvironment env)
@@ -647,7 +648,7 @@ public sealed class WindowsUpdateService : IUpdateController
     private void PublishRestoredState(StartupChoice choice, bool resultVerificationFailed)
     {
         // Files are deleted only when the startup check failed verification; a failure in the
-        // result alone publishes InstallerInvalid without deleting.
+        // result alone publishes VerificationFailed without deleting.
         if (choice.VerificationFailed)
         {
             DeleteInstallerFiles();
@@ -655,7 +656,7 @@ public sealed class WindowsUpdateService : IUpdateController
 
         if (choice.VerificationFailed || resultVerificationFailed)
         {
-            Publish(new UpdateEvent(UpdateEventKind.InstallerInvalid));
+            Publish(new UpdateEvent(UpdateEventKind.VerificationFailed));
             return;
         }
 
@@ -674,18 +675,18 @@ public sealed class WindowsUpdateService : IUpdateController
                     ResumePipeline(pending);
                 }
                 break;
-            case PendingPhase.Downloaded:
-                PublishVersioned(UpdateEventKind.InstallerVerified, pending.Version);
-                break;
             case PendingPhase.Ready:
-                // The banner is told the offer was already shown at startup before UpdateAvailable
+                PublishVersioned(UpdateEventKind.ReadyForInstall, pending.Version);
+                break;
+            case PendingPhase.Deferred:
+                // The banner is told the offer was already shown at startup before DeferredRestored
                 // is published.
                 m_banner?.MarkOfferShownAtStart(pending.Version);
-                PublishVersioned(UpdateEventKind.UpdateAvailable, pending.Version);
+                PublishVersioned(UpdateEventKind.DeferredRestored, pending.Version);
                 break;
             case PendingPhase.InstallFailed:
-                Publish(new UpdateEvent(UpdateEventKind.InstallFailed, Version: pending.Version,
-                    FailureDetail: FailureDetailOf(pending)));
+                Publish(new UpdateEvent(UpdateEventKind.InstallAttemptsExhausted, Version: pending.Version,
+                    InstallFailure: FailureDetailOf(pending)));
                 break;
         }
     }
@@ -703,7 +704,7 @@ public sealed class WindowsUpdateService : IUpdateController
     private async Task VerifyDownloadedAsync(UpdatePendingState pending, string partialPath, CancellationToken cancellationToken)
     {
         var verdict = await VerifyFileAsync(partialPath, pending, cancellationToken);
-        if (verdict != InstallerVerdict.Accepted)
+        if (verdict != InstallerVerdict.Ok)
         {
             FailVerification(pending, verdict);
             return;
@@ -712,11 +713,11 @@ public sealed class WindowsUpdateService : IUpdateController
         // The file gets its final name only after it passed verification, so a file under the
         // final name has always been verified at least once.
         File.Move(partialPath, InstallerPath(pending), overwrite: true);
-        // The Downloaded phase is stored before InstallerVerified is published, following the rule
+        // The Ready phase is stored before ReadyForInstall is published, following the rule
         // above.
-        SetPhase(PendingPhase.Downloaded);
+        SetPhase(PendingPhase.Ready);
         Publish(new UpdateEvent(UpdateEventKind.DownloadProgress, ProgressPercent: 100));
-        PublishVersioned(UpdateEventKind.InstallerVerified, pending.Version);
+        PublishVersioned(UpdateEventKind.ReadyForInstall, pending.Version);
     }
 
     private async Task<InstallerVerdict> VerifyFileAsync(string path, UpdatePendingState pending, CancellationToken cancellationToken)
@@ -734,7 +735,7 @@ public sealed class WindowsUpdateService : IUpdateController
                 hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken));
             }
             var integrity = UpdateInstallerVerifier.VerifyIntegrity(size, hash, expected);
-            if (integrity != InstallerVerdict.Accepted)
+            if (integrity != InstallerVerdict.Ok)
             {
                 return integrity;
             }
@@ -745,9 +746,9 @@ public sealed class WindowsUpdateService : IUpdateController
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
             Log("verify io failed: " + ex.GetType().Name);
-            // An I/O failure while reading counts as a WrongSize verdict, which is not an
+            // An I/O failure while reading counts as a SizeMismatch verdict, which is not an
             // authenticity failure, so the same version is downloaded again on the next check.
-            return InstallerVerdict.WrongSize;
+            return InstallerVerdict.SizeMismatch;
         }
     }
 
@@ -783,7 +784,7 @@ public sealed class WindowsUpdateService : IUpdateController
         // version with a different hash is not blocked.
         ResetPending(rememberFingerprint: fingerprint);
         Log($"verification failed: {verdict}");
-        Publish(new UpdateEvent(UpdateEventKind.InstallerInvalid));
+        Publish(new UpdateEvent(UpdateEventKind.VerificationFailed));
     }
 
     // --- Cooperative pipeline cancellation ---
@@ -854,7 +855,7 @@ public sealed class WindowsUpdateService : IUpdateController
         catch (Exception ex)
         {
             Log("pipeline failed: " + ex.GetType().Name);
-            Publish(new UpdateEvent(UpdateEventKind.DownloadInterrupted));
+            Publish(new UpdateEvent(UpdateEventKind.DownloadFailed));
         }
     }
 
@@ -880,8 +881,8 @@ public sealed class WindowsUpdateService : IUpdateController
         {
             DeleteInstallerFiles();
             ResetPending();
-            Publish(new UpdateEvent(UpdateEventKind.NoSpace,
-                FreeSpaceNeeded: UpdateDiskSpaceRule.RequiredFreeBytes(pending.Size)));
+            Publish(new UpdateEvent(UpdateEventKind.NotEnoughSpace,
+                RequiredBytes: UpdateDiskSpaceRule.RequiredFreeBytes(pending.Size)));
             return;
         }
 
@@ -889,10 +890,10 @@ public sealed class WindowsUpdateService : IUpdateController
         if (!UpdatePackageLocator.TryResolve(env.ManifestUri, pending.FileName, out var packageUri) || packageUri is null)
         {
             Log("installer address rejected");
-            // A package address that cannot be resolved is treated as a NotInstaller verdict, so
+            // A package address that cannot be resolved is treated as an Unreadable verdict, so
             // the fingerprint is remembered if the verifier counts that as an authenticity
             // failure.
-            FailVerification(pending, InstallerVerdict.NotInstaller);
+            FailVerification(pending, InstallerVerdict.Unreadable);
             return;
         }
 
@@ -913,14 +914,14 @@ public sealed class WindowsUpdateService : IUpdateController
             case DownloadOutcome.NoSpace:
                 DeleteInstallerFiles();
                 ResetPending();
-                Publish(new UpdateEvent(UpdateEventKind.NoSpace,
-                    FreeSpaceNeeded: UpdateDiskSpaceRule.RequiredFreeBytes(pending.Size)));
+                Publish(new UpdateEvent(UpdateEventKind.NotEnoughSpace,
+                    RequiredBytes: UpdateDiskSpaceRule.RequiredFreeBytes(pending.Size)));
                 break;
             case DownloadOutcome.Verification:
-                FailVerification(pending, InstallerVerdict.WrongSize);
+                FailVerification(pending, InstallerVerdict.SizeMismatch);
                 break;
             default:
-                Publish(new UpdateEvent(UpdateEventKind.DownloadInterrupted));
+                Publish(new UpdateEvent(UpdateEventKind.DownloadFailed));
                 break;
         }
     }
@@ -967,12 +968,12 @@ public sealed class WindowsUpdateService : IUpdateController
 
             var request = DownloadResumePlanner.PlanRequest(existing, pending.Size, eTag);
 
-            if (request == ResumePlan.Complete)
+            if (request == ResumePlan.AlreadyComplete)
             {
                 return DownloadOutcome.Completed;  // killed after the last write: move to verify
             }
 
-            if (request == ResumePlan.Restart)
+            if (request == ResumePlan.DiscardPartial)
             {
                 File.Delete(partialPath);
                 existing = 0;
@@ -980,7 +981,7 @@ public sealed class WindowsUpdateService : IUpdateController
 
             // Only an Attempt plan asks for a range from the existing length; Restart and a fresh
             // start ask from offset 0.
-            var offset = request == ResumePlan.Attempt ? existing : 0L;
+            var offset = request == ResumePlan.RequestRange ? existing : 0L;
             using var response = await TransportFor(packageUri).OpenPackageAsync(packageUri, offset, eTag, UserAgent, cancellationToken);
             if (response.Failure is { } failure)
             {
@@ -991,18 +992,18 @@ public sealed class WindowsUpdateService : IUpdateController
             var responsePlan = DownloadResumePlanner.InterpretResponse(response.StatusCode, offset, response.ContentRangeStart,
                 response.ContentRangeTotal, response.ContentLength, pending.Size);
 
-            if (responsePlan == ResponsePlan.RestartFresh)
+            if (responsePlan == ResponsePlan.RetryFresh)
             {
                 File.Delete(partialPath);
                 continue;  // the server no longer accepts the ETag: one clean retry
             }
 
-            if (responsePlan == ResponsePlan.VerificationFailure)
+            if (responsePlan == ResponsePlan.SizeMismatch)
             {
                 return DownloadOutcome.Verification;
             }
 
-            if (responsePlan == ResponsePlan.Error)
+            if (responsePlan == ResponsePlan.Fail)
             {
                 Log($"package response rejected: status={response.StatusCode}");
                 return DownloadOutcome.Interrupted;
@@ -1012,7 +1013,7 @@ public sealed class WindowsUpdateService : IUpdateController
             // the same version of the file.
             SaveETag(pending, response.ETag);
 
-            var append = responsePlan == ResponsePlan.Append;
+            var append = responsePlan == ResponsePlan.AppendFromOffset;
             // A full response rewrites the file from byte 0 even when a range was asked for.
             var startOffset = append ? offset : 0L;
             return await CopyBodyAsync(response, partialPath, append, startOffset, pending, cancellationToken);
@@ -1141,9 +1142,9 @@ public sealed class WindowsUpdateService : IUpdateController
     private static DownloadOutcome OutcomeOfWriteError(Exception exception)
     {
         Log("download write failed: " + exception.GetType().Name);
-        // Only a disk full error maps to NoSpace, which drops the pending attempt; any other write
+        // Only a disk full error maps to NotEnoughSpace, which drops the pending attempt; any other write
         // error keeps it for a retry.
-        return UpdateFailureClassifier.MapLocalFileFailure(exception.HResult) == UpdateFailureReason.NoSpace
+        return UpdateFailureClassifier.MapLocalFileFailure(exception.HResult) == UpdateFailureReason.NotEnoughSpace
             ? DownloadOutcome.NoSpace
             : DownloadOutcome.Interrupted;
     }
@@ -1202,7 +1203,7 @@ public sealed class WindowsUpdateService : IUpdateController
         catch (Exception ex)
         {
             Log("install cycle failed: " + ex.GetType().Name);
-            Publish(new UpdateEvent(UpdateEventKind.InstallAborted));
+            Publish(new UpdateEvent(UpdateEventKind.InstallDeclined));
         }
         finally
         {
@@ -1248,7 +1249,7 @@ public sealed class WindowsUpdateService : IUpdateController
         }
         else
         {
-            Publish(new UpdateEvent(UpdateEventKind.InstallAborted));
+            Publish(new UpdateEvent(UpdateEventKind.InstallDeclined));
         }
     }
 
@@ -1264,11 +1265,11 @@ public sealed class WindowsUpdateService : IUpdateController
             // can change while waiting.
             var decision = await MainThread.InvokeOnMainThreadAsync(() => DecideInstallNow(isConfirmed));
 
-            if (decision is InstallNowDecision.ConfirmPayment or InstallNowDecision.ConfirmUnsaved)
+            if (decision is InstallNowDecision.AskConfirmationPayment or InstallNowDecision.AskConfirmationUnsaved)
             {
-                if (!await ConfirmInstallAsync(pending.Version, decision == InstallNowDecision.ConfirmPayment))
+                if (!await ConfirmInstallAsync(pending.Version, decision == InstallNowDecision.AskConfirmationPayment))
                 {
-                    Publish(new UpdateEvent(UpdateEventKind.InstallAborted));
+                    Publish(new UpdateEvent(UpdateEventKind.InstallDeclined));
                     return false;
                 }
                 // After one confirmation the gate is asked again with isConfirmed set, so the same
@@ -1277,7 +1278,7 @@ public sealed class WindowsUpdateService : IUpdateController
                 continue;
             }
 
-            if (decision != InstallNowDecision.Wait)
+            if (decision != InstallNowDecision.WaitForOperation)
             {
                 return true;
             }
@@ -1351,7 +1352,7 @@ public sealed class WindowsUpdateService : IUpdateController
         DeleteInstallerFiles();
         ResetPending();
         Log("installer missing at install");
-        Publish(new UpdateEvent(UpdateEventKind.InstallerInvalid));
+        Publish(new UpdateEvent(UpdateEventKind.VerificationFailed));
     }
 
     private void ReportLaunchFailure()
@@ -1379,19 +1380,19 @@ public sealed class WindowsUpdateService : IUpdateController
 
         if (pending.Phase == PendingPhase.InstallFailed)
         {
-            Publish(new UpdateEvent(UpdateEventKind.InstallFailed, Version: pending.Version,
-                FailureDetail: FailureDetailOf(pending)));
+            Publish(new UpdateEvent(UpdateEventKind.InstallAttemptsExhausted, Version: pending.Version,
+                InstallFailure: FailureDetailOf(pending)));
             return;
         }
 
         // A notice with a pending state that has not failed means the install can be tried again.
         if (notice is not null)
         {
-            PublishVersioned(UpdateEventKind.InstallRetryReady, pending.Version);
+            PublishVersioned(UpdateEventKind.InstallAttemptFailed, pending.Version);
             return;
         }
 
-        Publish(new UpdateEvent(UpdateEventKind.InstallAborted));
+        Publish(new UpdateEvent(UpdateEventKind.InstallDeclined));
     }
 
     // --- State document ---
