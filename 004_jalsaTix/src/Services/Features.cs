@@ -1,6 +1,7 @@
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.ItemDataLib.Services;
 using jalsaTix.Subscriptions;
+using static jalsaTix.Subscriptions.Subscriptions;
 
 namespace jalsaTix.Services;
 
@@ -9,7 +10,7 @@ public static class Features {
     public static bool IsAvailableNewCategory() {
         // Only the Trial tier is blocked; every other tier returns true, including any tier added
         // later.
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
@@ -35,7 +36,7 @@ public static class Features {
     public static bool IsAvailableNewItems(int count) {
         // count is the number the user already has; on Trial, creation stops at 5, so a count of 5
         // or more is refused.
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial
             && count >= GetCountAvailableNewItems()) {
             return false;
         }
@@ -50,42 +51,42 @@ public static class Features {
     }
 
     public static bool IsAvalableSynchronize() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
     }
 
     public static bool IsAvailableAutofill() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
     }
 
     public static bool IsAvailableSupport() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
     }
 
     public static bool IsAvailableImport() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
     }
 
     public static bool IsAvailableHighlightingColor() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
     }
     
     public static bool IsAvailableTOTP() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;
@@ -95,7 +96,7 @@ public static class Features {
     /// Same Trial cap of 5 as for items, counted separately for discount cards.
     /// </summary>
     public static bool IsAvailableNewDiscountCard(int count) {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial
             && count >= GetCountAvailableNewDiscountCard()) {
             return false;
         }
@@ -110,7 +111,7 @@ public static class Features {
     /// Unlike categories, new documents are refused on Trial outright, with no count allowance.
     /// </summary>
     public static bool IsAvailableNewDocuments() {
-        if (Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
+        if (jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription() == TypeSubscription.Trial) {
             return false;
         }
         return true;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using jalsaTix.Services.Logging;
 
 
 namespace jalsaTix.ViewModels

@@ -21,7 +21,7 @@ internal static class WindowStateService
     /// <summary>Time for the compositor to drop the hidden window before the screen is read.</summary>
     private static readonly TimeSpan CaptureHideDelay = TimeSpan.FromMilliseconds(250);
 
-    private static Window? s_window;
+    private static Microsoft.Maui.Controls.Window? s_window;
     private static string? s_titleBeforeLock;
     private static bool s_isHiddenForCapture;
 
@@ -31,7 +31,7 @@ internal static class WindowStateService
     private static Microsoft.UI.Xaml.Window? PlatformWindow => s_window?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
 
     /// <summary>Takes the window as the app's window and restores its saved geometry.</summary>
-    public static void Apply(Window window)
+    public static void Apply(Microsoft.Maui.Controls.Window window)
     {
         s_window = window;
         if (string.IsNullOrEmpty(window.Title))

@@ -180,10 +180,10 @@ public sealed class AuthButtonController
 
 				// Only a subscription tied to the account is switched off. Store subscriptions
 				// stay as they are.
-				if (Subscriptions.Subscriptions.Instance.IsTALVETECSubscription())
+				if (jalsaTix.Subscriptions.Subscriptions.Instance.IsTALVETECSubscription())
 				{
-					Subscriptions.Subscriptions.Instance.SubscriptionOff();
-					Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
+					jalsaTix.Subscriptions.Subscriptions.Instance.SubscriptionOff();
+					jalsaTix.Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
 
 					await SubscriptionView.CheckAndShowSubscription();
 				}
@@ -472,10 +472,10 @@ public sealed class AuthButtonController
 				});
 
 				// Отключаем подписку, привязанную к аккаунту
-				if (Subscriptions.Subscriptions.Instance.IsTALVETECSubscription())
+				if (jalsaTix.Subscriptions.Subscriptions.Instance.IsTALVETECSubscription())
 				{
-					Subscriptions.Subscriptions.Instance.SubscriptionOff();
-					Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
+					jalsaTix.Subscriptions.Subscriptions.Instance.SubscriptionOff();
+					jalsaTix.Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
 
 					await SubscriptionView.CheckAndShowSubscription();
 				}
@@ -529,7 +529,7 @@ public sealed class AuthButtonController
 				case SyncStatus.SubscriptionMustBeUpdated:
 					{
 						// Обновление состояния подписки
-						Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
+						jalsaTix.Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
 						break;
 					}
 				case SyncStatus.SubscriptionMustBeChecked:
@@ -544,8 +544,8 @@ public sealed class AuthButtonController
 						{
 							// The handlers are added on every such sync, and nothing shown removes
 							// them. Repeated logins on the same page add them again.
-							Subscriptions.Subscriptions.Instance.EventInitBillingRuStoreSuccess += subPage.OnEventInitBillingRuStoreSuccess;
-							Subscriptions.Subscriptions.Instance.EventSubscriptionError += OnEventSubscriptionError;
+							jalsaTix.Subscriptions.Subscriptions.Instance.EventInitBillingRuStoreSuccess += subPage.OnEventInitBillingRuStoreSuccess;
+							jalsaTix.Subscriptions.Subscriptions.Instance.EventSubscriptionError += OnEventSubscriptionError;
 						}
 
 						// Подтверждаем покупку

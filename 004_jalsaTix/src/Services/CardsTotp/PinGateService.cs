@@ -27,9 +27,9 @@ public static class PinGateService
         // Cases other than these two need a PIN and fall through to the prompt.
         switch (verifier.ResolveRequirement())
         {
-            case PinGateRequirement.NotRequired:
+            case PinGateRequirement.None:
                 return PinGateResult.Passed;
-            case PinGateRequirement.LockedOut:
+            case PinGateRequirement.MasterPassword:
                 await HandleLockedOutAsync(host);
                 return PinGateResult.LockedOut;
         }
@@ -51,7 +51,7 @@ public static class PinGateService
                     case PinGateVerifyOutcome.Passed:
                         passed = true;
                         return null;
-                    case PinGateVerifyOutcome.Incorrect:
+                    case PinGateVerifyOutcome.WrongPin:
                         return string.Format(
                             CultureInfo.CurrentCulture,
                             AppResource.LockerPinIncorrectTextAttemptsLeft,

@@ -51,7 +51,7 @@ public static class TotpExportService
             return;
         }
 
-        if (await PinGateService.RequireAsync(host, AppResource.TotpExportPinPrompt) != PinGateResult.Success
+        if (await PinGateService.RequireAsync(host, AppResource.TotpExportPinPrompt) != PinGateResult.Passed
             || VaultLockService.IsLocked)
         {
             return;

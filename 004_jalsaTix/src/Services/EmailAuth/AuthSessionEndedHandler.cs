@@ -69,7 +69,7 @@ namespace jalsaTix.Services.EmailAuth
 					VKIDUserInfoStorage.ClearCachedUserInfo();
 				}
 
-				var subs = Subscriptions.Subscriptions.Instance;
+				var subs = jalsaTix.Subscriptions.Subscriptions.Instance;
 				// Only a subscription tied to the account is switched off; other subscriptions are
 				// left as they are.
 				if (subs.IsTALVETECSubscription())

@@ -335,7 +335,7 @@ public sealed class SubscriptionSyncService
 
         _autoSyncRegistered = true;
 
-        Subscriptions.Subscriptions.UpdateSubscription += OnSubscriptionUpdated;
+        jalsaTix.Subscriptions.Subscriptions.UpdateSubscription += OnSubscriptionUpdated;
     }
 
     public static void UnregisterAutoSync()
@@ -345,7 +345,7 @@ public sealed class SubscriptionSyncService
 
         _autoSyncRegistered = false;
 
-        Subscriptions.Subscriptions.UpdateSubscription -= OnSubscriptionUpdated;
+        jalsaTix.Subscriptions.Subscriptions.UpdateSubscription -= OnSubscriptionUpdated;
     }
 
     /// <summary>
@@ -357,7 +357,7 @@ public sealed class SubscriptionSyncService
     {
         UnregisterAutoSync();
 
-        if (!Subscriptions.Subscriptions.Instance.IsSubscriptionChecked) return;
+        if (!jalsaTix.Subscriptions.Subscriptions.Instance.IsSubscriptionChecked) return;
 
         try
         {
@@ -421,7 +421,7 @@ public sealed class SubscriptionSyncService
                                 var retryServerSub = await retryResponse.Content.ReadFromJsonAsync<SubscriptionSyncResponse>();
                                 if (retryServerSub != null && !string.IsNullOrEmpty(retryServerSub.SubscriptionId))
                                 {
-                                    await ApplyServerSubscriptionAsync(Subscriptions.Subscriptions.Instance, retryServerSub);
+                                    await ApplyServerSubscriptionAsync(jalsaTix.Subscriptions.Subscriptions.Instance, retryServerSub);
                                     return true;
                                 }
                             }
@@ -450,7 +450,7 @@ public sealed class SubscriptionSyncService
             // This check always passes because the line above already returned on an empty id.
             if (!string.IsNullOrEmpty(serverSub.SubscriptionId))
             {
-                var subs = Subscriptions.Subscriptions.Instance;
+                var subs = jalsaTix.Subscriptions.Subscriptions.Instance;
 
                 try
                 {
@@ -493,7 +493,7 @@ public sealed class SubscriptionSyncService
             return SyncStatus.Error;
         }
 
-        var subs = Subscriptions.Subscriptions.Instance;
+        var subs = jalsaTix.Subscriptions.Subscriptions.Instance;
         // The body is built once, before the try, so the retry after a refresh sends the same
         // payload.
         var requestDto = new SubscriptionSyncRequest
@@ -620,7 +620,7 @@ public sealed class SubscriptionSyncService
     }
 
     private static async Task<SyncStatus> ProcessSyncResponseAsync(
-        Subscriptions.Subscriptions subs,
+        jalsaTix.Subscriptions.Subscriptions subs,
         SubscriptionSyncResponse serverSub)
     {
         // Analytics are tracked before any local state changes, so even a response that leads to
@@ -683,7 +683,7 @@ public sealed class SubscriptionSyncService
     }
 
     private static async Task ApplyServerSubscriptionAsync(
-        Subscriptions.Subscriptions subs,
+        jalsaTix.Subscriptions.Subscriptions subs,
         SubscriptionSyncResponse serverSub)
     {
         // The resolver normalizes raw server values before they reach the in-memory fields and
@@ -710,17 +710,17 @@ public sealed class SubscriptionSyncService
         try
         {
             // Write back to secure storage
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionId", subs.CurrentSubscriptionId);
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionName", subs.CurrentSubscriptionName);
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionMaxDevices", subs.CurrentSubscriptionMaxDevices.ToString());
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionSource", subs.CurrentSubscriptionSource);
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionType", subs.CurrentSubscriptionType);
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentPurchaseId", subs.CurrentPurchaseId);
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionId", subs.CurrentSubscriptionId);
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionName", subs.CurrentSubscriptionName);
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionMaxDevices", subs.CurrentSubscriptionMaxDevices.ToString());
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionSource", subs.CurrentSubscriptionSource);
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentSubscriptionType", subs.CurrentSubscriptionType);
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentPurchaseId", subs.CurrentPurchaseId);
             // DateTime.MinValue is stored as an empty string. Other dates are stored as FILETIME
             // ticks, which assume the value is UTC.
-            await Subscriptions.Subscriptions.SetStoredValueAsync("CurrentExpiresAt", subs.CurrentExpiresAt == DateTime.MinValue ? string.Empty : subs.CurrentExpiresAt.ToFileTimeUtc().ToString());
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("CurrentExpiresAt", subs.CurrentExpiresAt == DateTime.MinValue ? string.Empty : subs.CurrentExpiresAt.ToFileTimeUtc().ToString());
             // Records when the subscription was last confirmed, whatever values were applied.
-            await Subscriptions.Subscriptions.SetStoredValueAsync("DateCheckCurrentSubscription", DateTime.UtcNow.ToFileTimeUtc().ToString());
+            await jalsaTix.Subscriptions.Subscriptions.SetStoredValueAsync("DateCheckCurrentSubscription", DateTime.UtcNow.ToFileTimeUtc().ToString());
         }
         catch (Exception ex)
         {

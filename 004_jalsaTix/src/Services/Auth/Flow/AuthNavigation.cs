@@ -14,12 +14,9 @@ public interface IVaultAuthGateway
     bool IsVaultV2();
     Task<CreateVaultResult> CreateVaultAsync(string masterPassword);
     void SaveLegacyMasterPassword(string masterPassword);
-    /// <summary>
-    /// Null is a possible result, separate from a result object.
-    /// </summary>
-    Task<PasswordUnlockResult?> UnlockWithPasswordAsync(string masterPassword);
+    Task<PasswordUnlockResult> UnlockWithPasswordAsync(string masterPassword);
     bool CheckLegacyMasterPassword(string masterPassword);
-    PinUnlockResult? UnlockWithPin(string pin);
+    PinUnlockResult UnlockWithPin(string pin);
     bool CheckLegacyPin(string pin);
     /// <summary>
     /// Used together with IsPinLockedOut to decide when to fall back to the master password.
