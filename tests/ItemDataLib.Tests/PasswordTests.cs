@@ -1,3 +1,4 @@
+using jalsaTix.ItemDataLib.Forms;
 using jalsaTix.ItemDataLib.Security;
 using Xunit;
 
@@ -44,5 +45,40 @@ public class PasswordTests
         Assert.Equal(canSave, form.CanSave);
         Assert.Equal(mismatch, form.IsMismatch);
         Assert.Equal(metRules, string.Join(",", form.Rules.Where(r => r.IsMet).Select(r => r.Rule)));
+    }
+
+    [Fact]
+    public void Generator_MakesPasswordFromChosenSets_AndFollowsSettings()
+    {
+        var state = new PasswordGeneratorState(new SecurePasswordGenerator(), "", isSavedPassword: false);
+        state.Generate();
+        Assert.Equal(PasswordGeneratorState.DefaultLength, state.Password.Length);
+        var evaluation = PasswordStrengthEvaluator.Evaluate(state.Password);
+        Assert.True(evaluation.HasUppercase && evaluation.HasLowercase && evaluation.HasDigit && evaluation.HasSpecialChar);
+
+        Assert.True(state.SetLength(24));
+        Assert.True(state.TrySetSetEnabled(PasswordCharSets.Symbols, false, out var replaced) && replaced);
+        Assert.Equal(24, state.Password.Length);
+        Assert.All(state.Password, c => Assert.True(char.IsLetterOrDigit(c)));
+    }
+
+    [Theory]
+    [InlineData("saved", 100, false, 64)]   // a saved password is never replaced by a settings change; length clamped
+    [InlineData("typed", 2, false, 4)]
+    [InlineData("", 30, true, 30)]
+    public void Generator_SettingsChangeReplacesOnlyEmptyOrGenerated(string origin, int length, bool replaced, int expectedLength)
+    {
+        var state = new PasswordGeneratorState(new SecurePasswordGenerator(), origin == "saved" ? "old-saved" : "", origin == "saved");
+        if (origin == "typed")
+            state.OnPasswordTextChanged("typed-by-me");
+        var before = state.Password;
+
+        Assert.Equal(replaced, state.SetLength(length));
+        Assert.Equal(expectedLength, state.Length);
+        Assert.Equal(replaced, state.Password != before);
+        // The last enabled set cannot be switched off.
+        foreach (var set in new[] { PasswordCharSets.Lower, PasswordCharSets.Upper, PasswordCharSets.Digits })
+            state.TrySetSetEnabled(set, false, out _);
+        Assert.False(state.TrySetSetEnabled(PasswordCharSets.Symbols, false, out _));
     }
 }

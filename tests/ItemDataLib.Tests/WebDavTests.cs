@@ -76,6 +76,44 @@ public class WebDavTests
             File.ReadAllBytes(RemoteFile(server, UniDataStore.VaultHeaderFileName)));
     }
 
+    [Fact]
+    public async Task V1Backup_RestoredUnderNewMasterPassword_ServerMovedToV2()
+    {
+        using var server = new RcloneServer();
+        var remoteDir = Path.Combine(server.Root, "jalsaTix");
+        Directory.CreateDirectory(remoteDir);
+        var v1Dir = TestSetup.NewDir();
+        try
+        {
+            // A v1 vault as the old app wrote it: master row, then plain data and settings files.
+            var v1 = new UniDataStore(v1Dir);
+            Assert.True(v1.SaveMasterData(new MasterData { MasterPwd = "old-v1-pass" }));
+            Assert.True(v1.ConnectDB());
+            await v1.SaveItemAsync(new Item { Text = "legacy" });
+            v1.CloseDB();
+            foreach (var name in v1.StandartNames)
+                File.Copy(Path.Combine(v1Dir, name), Path.Combine(remoteDir, name));
+        }
+        finally
+        {
+            TestSetup.DeleteDir(v1Dir);
+        }
+
+        using var b = new TestVault(create: false);
+        var restore = new WebDavRestoreService(kdfOptions: TestSetup.FastKdf);
+        Assert.Equal(WebDavServerProbeResult.OnlyV1, await restore.ProbeServerAsync(server.Params()));
+        Assert.Equal(WebDavRestoreResultKind.Completed,
+            (await restore.RestoreFromV1WithNewPasswordAsync(server.Params(), b.Dir, "New-Master-Pass-9", b.DeviceKeys, b.Context)).Kind);
+
+        Assert.True(b.Store.ConnectDB());
+        Assert.Equal(new[] { "legacy" }, await Texts(b));
+        Assert.False(File.Exists(Path.Combine(remoteDir, "jalsatix.talvetec")));
+        Assert.Equal(WebDavServerProbeResult.HasV2, await restore.ProbeServerAsync(server.Params()));
+        b.Store.CloseDB();
+        b.Context.Clear();
+        Assert.Equal(PasswordUnlockResult.Success, b.Keys().UnlockWithPassword("New-Master-Pass-9"));
+    }
+
     [Theory]
     [InlineData("empty", WebDavServerProbeResult.Empty)]
     [InlineData("wrong-credentials", WebDavServerProbeResult.Unreachable)]

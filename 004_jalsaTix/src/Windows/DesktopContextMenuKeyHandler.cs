@@ -39,7 +39,7 @@ public static class DesktopContextMenuKeyHandler
 
         // The dedicated menu key, or Shift+F10.
         var targetKey =
-            e.Key == VirtualKey.ContextMenu ||
+            e.Key == VirtualKey.Application ||
             (e.Key == VirtualKey.F10 && IsShiftDown());
         if (!targetKey)
             return;

@@ -193,13 +193,13 @@ public sealed class WindowsAutoLockService
             // Workstation lock and the three cases below share one trigger, so they all report
             // LockReason.WorkstationLocked.
             case SessionSwitchReason.SessionLock:
-                Evaluate(OsLockTrigger.SessionSwitchLock);
+                Evaluate(OsLockTrigger.WorkstationLocked);
                 break;
 
             case SessionSwitchReason.SessionLogoff:
             case SessionSwitchReason.ConsoleDisconnect:
             case SessionSwitchReason.RemoteDisconnect:
-                Evaluate(OsLockTrigger.SessionSwitchLock);
+                Evaluate(OsLockTrigger.WorkstationLocked);
                 break;
 
             // Unlock, logon and connect reasons never lock.
@@ -260,7 +260,7 @@ public sealed class WindowsAutoLockService
         var reason = trigger switch
         {
             OsLockTrigger.SessionEnding => LockReason.SessionEnding,
-            OsLockTrigger.SessionSwitchLock => LockReason.WorkstationLocked,
+            OsLockTrigger.WorkstationLocked => LockReason.WorkstationLocked,
             OsLockTrigger.Suspend => LockReason.Suspend,
             _ => LockReason.Idle,
         };

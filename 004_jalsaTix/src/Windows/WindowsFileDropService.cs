@@ -36,12 +36,12 @@ public static class WindowsFileDropService
         /// </summary>
         public static string? DescribeRejection(DropVerdict verdict) => verdict switch
         {
-            DropVerdict.RejectedTooMany => AppResource.WindowsDropFileTooMany,
-            DropVerdict.RejectedFileTooLarge => string.Format(
+            DropVerdict.RejectTooMany => AppResource.WindowsDropFileTooMany,
+            DropVerdict.RejectTooLarge => string.Format(
                 AppResource.WindowsDropFileTooLarge,
                 FormatMaxFileSize()),
 
-            DropVerdict.RejectedNoData => AppResource.WindowsDropFileUnsupported,
+            DropVerdict.RejectUnsupported => AppResource.WindowsDropFileUnsupported,
             _ => null,
         };
 
@@ -114,7 +114,7 @@ public static class WindowsFileDropService
             var dataView = e.PlatformArgs?.DragEventArgs?.DataView;
             if (dataView == null || !dataView.Contains(global::Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems))
             {
-                onRejected(DropVerdict.RejectedNoData);
+                onRejected(DropVerdict.RejectUnsupported);
                 return;
             }
 
@@ -157,7 +157,7 @@ public static class WindowsFileDropService
                     isUnlocked,
                     MaxFileBytes);
             }
-            if (verdict != DropVerdict.Accepted)
+            if (verdict != DropVerdict.Accept)
             {
                 onRejected(verdict);
                 return;
