@@ -25,7 +25,7 @@ public class DocumentTypeToStringConverter : IValueConverter
             DocumentType.SNILS => AppResource.DocumentTypeSNILS,
             DocumentType.INN => AppResource.DocumentTypeINN,
             DocumentType.DriverLicense => AppResource.DocumentTypeDriverLicense,
-            DocumentType.Unknown => AppResource.DocumentTypeOther,
+            DocumentType.Other => AppResource.DocumentTypeOther,
             _ => string.Empty
         };
     }

@@ -15,7 +15,7 @@ public class ItemMenuActionsConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Every value that is not a CreditCard gets the item menu, including null.
-        var kind = value is CreditCard ? ItemKind.Card : ItemKind.Item;
+        var kind = value is CreditCard ? ItemKind.CreditCard : ItemKind.Password;
         return ItemActionSetDecision.ResolveSharedMenu(kind);
     }
 

@@ -11,8 +11,8 @@ public class ItemRowButtonsConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Вид берётся из типа value; для прочих значений кнопок нет.
-        ItemKind? kind = value is CreditCard ? ItemKind.Card
-            : value is Item ? ItemKind.Item
+        ItemKind? kind = value is CreditCard ? ItemKind.CreditCard
+            : value is Item ? ItemKind.Password
             : null;
 
         return kind is { } k

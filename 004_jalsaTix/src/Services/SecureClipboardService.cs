@@ -143,13 +143,13 @@ public static class SecureClipboardService
                 }
                 break;
 
-            case ClipboardClearAction.ForgetOnly:
+            case ClipboardClearAction.Keep:
                 // The clipboard is left alone but ownership is dropped, so later lock or timer
                 // events do nothing.
                 lock (s_gate) { s_ownedHash = null; }
                 break;
 
-            case ClipboardClearAction.Nothing:
+            case ClipboardClearAction.NotScheduled:
                 break;
         }
     }

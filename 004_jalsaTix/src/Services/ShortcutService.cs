@@ -20,7 +20,7 @@ namespace jalsaTix.Services
         public async Task<DiscountShortcutPinState> GetPinnedShortcutStateAsync()
         {
             await Task.CompletedTask;
-            return DiscountShortcutPinState.Unsupported;
+            return DiscountShortcutPinState.Unknown;
         }
 
         public async Task CreateDiscountCardShortcut()

@@ -230,7 +230,7 @@ public class WebAuthnService
             DateCreate = DateTime.Now
         };
 
-        await _dataStore.AddItemAsync(item);
+        await _dataStore.AddItemAsync(item, false);
     }
 
     // Retrieves passkey from UniDataStore by rpId and optional credentialId
@@ -294,7 +294,7 @@ public class WebAuthnService
                 metadata.LastUsedAt = DateTime.UtcNow;
                 item.Note1 = JsonSerializer.Serialize(metadata);
                 item.DateModify = DateTime.Now;
-                await _dataStore.UpdateItemAsync(item);
+                await _dataStore.UpdateItemAsync(item, false);
             }
         }
     }

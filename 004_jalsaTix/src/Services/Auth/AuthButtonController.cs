@@ -15,6 +15,11 @@ using jalsaTix.Views.Popups;
 
 namespace jalsaTix.Services.Auth;
 
+public interface IAuthButtonHost
+{
+    AuthButtonController AuthController { get; }
+}
+
 /// <summary>
 /// Контроллер кнопки аккаунта (вход через VK ID / Google)
 /// </summary>

@@ -51,11 +51,6 @@ public interface IAccountWindowHost
     void CloseAccountWindow();
 }
 
-public interface IAuthButtonHost
-{
-    AuthButtonController AuthController { get; }
-}
-
 public interface IPinKeyboardTarget
 {
     Microsoft.Maui.Controls.Page OwnerPage { get; }

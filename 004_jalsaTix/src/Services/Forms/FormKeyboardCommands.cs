@@ -40,7 +40,7 @@ public static class FormKeyboardCommands
             return true;
         }
 
-        if (session.Phase != FormPhase.Editing)
+        if (session.Phase != FormPhase.Open)
         {
             return false;
         }

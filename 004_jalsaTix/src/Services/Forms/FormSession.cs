@@ -28,7 +28,7 @@ public sealed class FormSession
         Placement = placement;
         Prefill = request.Prefill;
         DocumentType = request.DocumentType;
-        Phase = FormPhase.Editing;
+        Phase = FormPhase.Open;
     }
 
     public Guid Token { get; }

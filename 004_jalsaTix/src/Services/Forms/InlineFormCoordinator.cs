@@ -101,7 +101,7 @@ using jalsaTix.Services.Layout;
 				// Any other status returns the form to Active so the user can retry the save or
 				// cancel.
 				default:
-					session.Phase = FormPhase.Active;
+					session.Phase = FormPhase.Open;
 					SessionChanged?.Invoke(this, new FormSessionChangedEventArgs(FormSessionChangeKind.PhaseChanged, session));
 					FormAnnouncer.Announce(Resources.AppResource.ErrorSavingItem);
 					break;
@@ -232,7 +232,7 @@ using jalsaTix.Services.Layout;
 		public void CloseWithoutQuestion()
 		{
 			FormSession session = Active;
-			if (session == null || session.Phase != FormPhase.Active)
+			if (session == null || session.Phase != FormPhase.Open)
 			{
 				return;
 			}
@@ -386,7 +386,7 @@ using jalsaTix.Services.Layout;
 			// Setting the phase to QuestionPending keeps other triggers from acting while the
 			// dialog is open.
 			Guid token = current.Token;
-			current.Phase = FormPhase.QuestionPending;
+			current.Phase = FormPhase.Confirming;
 			DiscardChoice choice = await FormDialogService.AskDiscardChangesAsync(current.Host);
 
 			// The form may have been closed or replaced while the dialog was open. In that case
@@ -398,7 +398,7 @@ using jalsaTix.Services.Layout;
 
 			if (choice == DiscardChoice.Cancel)
 			{
-				current.Phase = FormPhase.Active;
+				current.Phase = FormPhase.Open;
 				return false;
 			}
 

@@ -15,12 +15,12 @@ namespace jalsaTix.Services.Forms
 		{
 			if (item is Item)
 			{
-				return RecordType.Login;
+				return RecordType.Password;
 			}
 
 			if (item is CreditCard)
 			{
-				return RecordType.BankCard;
+				return RecordType.CreditCard;
 			}
 
 			if (item is DocumentItem)

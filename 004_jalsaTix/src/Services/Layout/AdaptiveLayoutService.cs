@@ -90,7 +90,7 @@ namespace jalsaTix.Services.Layout
         /// Current resolved layout dimensions (last resolved actual band width).
         /// </summary>
         public AdaptiveLayout CurrentLayout { get; private set; } =
-            new AdaptiveLayout(NavRailState.Expanded, ContentPaneCount.Single);
+            new AdaptiveLayout(NavRailState.LabeledRail, ContentPaneCount.Single);
 
         /// <summary>
         /// Effective rail state accounting for runtime user collapse toggles.

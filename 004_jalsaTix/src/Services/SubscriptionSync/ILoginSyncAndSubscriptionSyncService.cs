@@ -35,5 +35,6 @@ public enum SyncStatus
     Error,
     Success,
     SubscriptionMustBeUpdated,
-    SubscriptionMustBeChecked
+    SubscriptionMustBeChecked,
+    NotAuthenticated
 }

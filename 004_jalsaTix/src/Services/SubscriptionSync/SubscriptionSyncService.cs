@@ -490,7 +490,7 @@ public sealed class SubscriptionSyncService
         if (authInfo == null)
         {
             Trace.WriteLine("[SubscriptionSync] No authenticated provider found, skipping fetch");
-            return SyncStatus.Error;
+            return SyncStatus.NotAuthenticated;
         }
 
         var subs = jalsaTix.Subscriptions.Subscriptions.Instance;
@@ -794,9 +794,9 @@ public sealed class SubscriptionSyncService
             if (await TalvetecSession.IsAuthenticatedAsync())
             {
                 var authHeader = await TalvetecSession.GetAuthHeaderAsync();
-                if (authHeader != null && !string.IsNullOrEmpty(authHeader.Value.token))
+                if (authHeader != null && !string.IsNullOrEmpty(authHeader.Value.Secret))
                 {
-                    return new AuthInfo("jalsatix", authHeader.Value.token);
+                    return new AuthInfo("jalsatix", authHeader.Value.Secret);
                 }
             }
 
@@ -813,7 +813,7 @@ public sealed class SubscriptionSyncService
                     if (expired || bLogin)
                     {
                         var refreshResult = await VKIDAuthService.RefreshStoredTokensAsync();
-                        if (refreshResult == VKIDAuthService.RefreshResult.OK)
+                        if (refreshResult == RefreshStatus.Success)
                         {
                             Trace.WriteLine("[SubscriptionSync] VK ID token refreshed successfully");
 
