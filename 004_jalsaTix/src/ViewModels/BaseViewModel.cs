@@ -103,7 +103,7 @@ public class BaseViewModel : INotifyPropertyChanged
         // the same unlock context.
         commonDataStore.UnlockContext = SharedUnlockContext;
         commonDataStore.DiscountCardsChanged += (_, _) =>
-            DiscountQuickAccessService.RequestRefresh(DiscountMirrorRefreshReason.OriginalWritten);
+            DiscountQuickAccessService.RequestRefresh(DiscountMirrorRefreshReason.CardsChanged);
     }
 
     public UniDataStore DataStore => commonDataStore;

@@ -1,10 +1,22 @@
-// Stands in for Windows.Foundation (WinRT async operations and typed events) and for the CsWinRT
+// Stands in for Windows.Foundation (Point, WinRT async operations and typed events) and for the CsWinRT
 // System.WindowsRuntimeSystemExtensions shims (AsTask, await on an operation).
 using System.Runtime.CompilerServices;
 
 namespace Windows.Foundation
 {
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
+
+    public struct Point
+    {
+        public double X;
+        public double Y;
+
+        public Point(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
 
     public interface IAsyncAction
     {

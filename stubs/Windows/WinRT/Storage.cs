@@ -1,6 +1,6 @@
 // Stands in for Windows.Storage (application data folders, storage files and their properties),
-// Windows.Storage.Streams (random-access streams) and the CsWinRT System.IO shims
-// (AsStreamForRead, OpenStreamForReadAsync).
+// Windows.Storage.Streams (random-access streams, buffers) and the CsWinRT shims
+// (AsStreamForRead, OpenStreamForReadAsync, IBuffer.AsStream).
 using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.FileProperties;
@@ -93,6 +93,16 @@ namespace Windows.Storage.Streams
         public void Dispose() => Stream.Dispose();
     }
 
+    public interface IBuffer
+    {
+    }
+
+    /// <summary>A fixed-size block of bytes.</summary>
+    internal sealed class Buffer(byte[] bytes) : IBuffer
+    {
+        internal byte[] Bytes { get; } = bytes;
+    }
+
     public sealed class RandomAccessStreamReference
     {
         private readonly Func<IRandomAccessStreamWithContentType> _open;
@@ -115,5 +125,14 @@ namespace System.IO
     {
         public static async Task<Stream> OpenStreamForReadAsync(this IStorageFile windowsRuntimeFile) =>
             (await windowsRuntimeFile.OpenReadAsync()).AsStreamForRead();
+    }
+}
+
+namespace System.Runtime.InteropServices.WindowsRuntime
+{
+    public static class WindowsRuntimeBufferExtensions
+    {
+        /// <summary>A stream over the buffer's own bytes: writing to it changes the buffer; it cannot grow.</summary>
+        public static Stream AsStream(this IBuffer source) => new MemoryStream(((global::Windows.Storage.Streams.Buffer)source).Bytes, true);
     }
 }

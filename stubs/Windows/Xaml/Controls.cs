@@ -1,6 +1,6 @@
-// Stands in for Microsoft.UI.Xaml.Controls (and .Primitives, .Input, .Media, .Media.Animation):
-// the WinUI controls, menus, flyouts, input arguments and brushes that jalsaTix reaches through
-// a MAUI handler's PlatformView.
+// Stands in for Microsoft.UI.Xaml.Controls (and .Primitives, .Input, .Media, .Media.Imaging,
+// .Media.Animation, .Shapes): the WinUI controls, menus, flyouts, input arguments, brushes and
+// shapes that jalsaTix reaches through a MAUI handler's PlatformView or draws in its own windows.
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.System;
 using Brush = Microsoft.UI.Xaml.Media.Brush;
@@ -43,6 +43,19 @@ namespace Microsoft.UI.Xaml.Controls
         protected Panel() => Children = new UIElementCollection(this);
 
         public UIElementCollection Children { get; }
+
+        public Brush? Background { get; set; }
+    }
+
+    /// <summary>A panel that places each child at its attached Left/Top offset.</summary>
+    public class Canvas : Panel
+    {
+        internal const string LeftKey = "Canvas.Left";
+        internal const string TopKey = "Canvas.Top";
+
+        public static void SetLeft(UIElement element, double length) => element.SetAttached(LeftKey, length);
+
+        public static void SetTop(UIElement element, double length) => element.SetAttached(TopKey, length);
     }
 
     /// <summary>A panel's children; adding or removing one sets or clears its parent.</summary>
@@ -169,6 +182,21 @@ namespace Microsoft.UI.Xaml.Input
     public sealed class PointerRoutedEventArgs : RoutedEventArgs
     {
         public bool Handled { get; set; }
+
+        /// <summary>The pointer's position in the window's content.</summary>
+        internal global::Windows.Foundation.Point Position { get; set; }
+
+        /// <summary>The pointer's position relative to the element (less its and its parents' Canvas offsets).</summary>
+        public Microsoft.UI.Input.PointerPoint GetCurrentPoint(UIElement? relativeTo)
+        {
+            double x = Position.X, y = Position.Y;
+            for (var element = relativeTo; element != null; element = element.VisualParent)
+            {
+                x -= element.GetAttached(Controls.Canvas.LeftKey) as double? ?? 0;
+                y -= element.GetAttached(Controls.Canvas.TopKey) as double? ?? 0;
+            }
+            return new Microsoft.UI.Input.PointerPoint(new global::Windows.Foundation.Point(x, y));
+        }
     }
 
     public static class FocusManager
@@ -191,6 +219,25 @@ namespace Microsoft.UI.Xaml.Media
         public global::Windows.UI.Color Color { get; set; }
     }
 
+    public enum Stretch
+    {
+        None = 0,
+        Fill = 1,
+        Uniform = 2,
+        UniformToFill = 3,
+    }
+
+    public class ImageSource : DependencyObject
+    {
+    }
+
+    public class ImageBrush : Brush
+    {
+        public ImageSource? ImageSource { get; set; }
+
+        public Stretch Stretch { get; set; } = Stretch.Fill;
+    }
+
     public static class VisualTreeHelper
     {
         public static DependencyObject? GetParent(DependencyObject reference) => (reference as UIElement)?.VisualParent;
@@ -200,6 +247,37 @@ namespace Microsoft.UI.Xaml.Media
 namespace Microsoft.UI.Xaml.Media.Animation
 {
     public sealed class TransitionCollection : System.Collections.ObjectModel.Collection<object>
+    {
+    }
+}
+
+namespace Microsoft.UI.Xaml.Media.Imaging
+{
+    /// <summary>A bitmap whose 32-bit BGRA pixels the app writes through PixelBuffer.</summary>
+    public class WriteableBitmap : ImageSource
+    {
+        public WriteableBitmap(int pixelWidth, int pixelHeight) =>
+            PixelBuffer = new global::Windows.Storage.Streams.Buffer(new byte[checked(pixelWidth * pixelHeight * 4)]);
+
+        public global::Windows.Storage.Streams.IBuffer PixelBuffer { get; }
+
+        /// <summary>Asks for a redraw after the pixels changed; the host draws no pixels, so nothing is cached to drop.</summary>
+        public void Invalidate()
+        {
+        }
+    }
+}
+
+namespace Microsoft.UI.Xaml.Shapes
+{
+    public abstract class Shape : FrameworkElement
+    {
+        public Brush? Stroke { get; set; }
+
+        public double StrokeThickness { get; set; } = 1.0;
+    }
+
+    public sealed class Rectangle : Shape
     {
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for Microsoft.UI (Colors, ColorHelper), Microsoft.UI.Input (InputKeyboardSource) and
+// Stands in for Microsoft.UI (Colors, ColorHelper), Microsoft.UI.Input (InputKeyboardSource, PointerPoint) and
 // Microsoft.UI.Windowing (AppWindow, the system window around a XAML window).
 using Windows.Foundation;
 using Windows.System;
@@ -42,10 +42,26 @@ namespace Microsoft.UI.Input
             }
         }
     }
+
+    public sealed class PointerPoint
+    {
+        internal PointerPoint(global::Windows.Foundation.Point position) => Position = position;
+
+        /// <summary>Where the pointer is, relative to the element it was asked for.</summary>
+        public global::Windows.Foundation.Point Position { get; }
+    }
 }
 
 namespace Microsoft.UI.Windowing
 {
+    public enum AppWindowPresenterKind
+    {
+        Default = 0,
+        CompactOverlay = 1,
+        FullScreen = 2,
+        Overlapped = 3,
+    }
+
     public sealed class AppWindowClosingEventArgs
     {
         internal AppWindowClosingEventArgs() { }
@@ -63,6 +79,15 @@ namespace Microsoft.UI.Windowing
         public event TypedEventHandler<AppWindow, AppWindowClosingEventArgs>? Closing;
 
         public bool IsVisible { get; private set; }
+
+        internal AppWindowPresenterKind PresenterKind { get; private set; } = AppWindowPresenterKind.Overlapped;
+
+        /// <summary>The window's rectangle on the virtual screen, in physical pixels.</summary>
+        internal global::Windows.Graphics.RectInt32 Bounds { get; private set; }
+
+        public void SetPresenter(AppWindowPresenterKind appWindowPresenterKind) => PresenterKind = appWindowPresenterKind;
+
+        public void MoveAndResize(global::Windows.Graphics.RectInt32 rect) => Bounds = rect;
 
         public void Show() => IsVisible = true;
 

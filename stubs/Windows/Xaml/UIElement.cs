@@ -1,5 +1,5 @@
 // Stands in for the WinUI 3 element tree (Microsoft.UI.Xaml): DependencyObject, UIElement with
-// routed events, FrameworkElement, Thickness, XamlRoot, ResourceDictionary and the drag arguments.
+// routed events, Visibility, FrameworkElement, Thickness, XamlRoot, ResourceDictionary and the drag arguments.
 using FlyoutBase = Microsoft.UI.Xaml.Controls.Primitives.FlyoutBase;
 using DataPackageView = Windows.ApplicationModel.DataTransfer.DataPackageView;
 
@@ -29,6 +29,12 @@ namespace Microsoft.UI.Xaml
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
+    public enum Visibility
+    {
+        Visible = 0,
+        Collapsed = 1,
+    }
+
     public class UIElement : DependencyObject
     {
         private readonly List<(RoutedEvent Event, Delegate Handler, bool HandledEventsToo)> _handlers = new();
@@ -39,9 +45,15 @@ namespace Microsoft.UI.Xaml
 
         public static RoutedEvent PointerPressedEvent { get; } = new("PointerPressed");
 
+        public static RoutedEvent PointerMovedEvent { get; } = new("PointerMoved");
+
+        public static RoutedEvent PointerReleasedEvent { get; } = new("PointerReleased");
+
         public static RoutedEvent PointerWheelChangedEvent { get; } = new("PointerWheelChanged");
 
         public XamlRoot? XamlRoot => VisualParent?.XamlRoot ?? OwnXamlRoot;
+
+        public Visibility Visibility { get; set; }
 
         public Input.XYFocusKeyboardNavigationMode XYFocusKeyboardNavigation { get; set; }
 
@@ -97,6 +109,10 @@ namespace Microsoft.UI.Xaml
         public FlyoutBase? ContextFlyout { get; set; }
 
         public DependencyObject? Parent => VisualParent;
+
+        public double Width { get; set; } = double.NaN;
+
+        public double Height { get; set; } = double.NaN;
 
         public ResourceDictionary Resources { get; set; } = new();
     }

@@ -43,7 +43,7 @@ namespace jalsaTix.Services.EmailAuth
 		{
 			await HandleAsync(reason == AuthSessionEndReason.IdentityUnlinked
 					? jalsaTix.Services.SubscriptionSync.LoginStatus.IdentityUnlinked
-					: jalsaTix.Services.SubscriptionSync.LoginStatus.DeviceRevoked);
+					: jalsaTix.Services.SubscriptionSync.LoginStatus.SessionEnded);
 		}
 
 		/// <summary>

@@ -24,9 +24,9 @@ public static class FormKeyboardCommands
         }
 
         // Форма принадлежит своему разделу оболочки; вне его сочетание не срабатывает.
-        var ownerArea = FormPlacementDecision.ResolveOwnerArea(session.RecordType) == FormOwnerArea.Form
-            ? ShellSection.Form
-            : ShellSection.Main;
+        var ownerArea = FormPlacementDecision.ResolveOwnerArea(session.RecordType) == FormOwnerArea.Totp
+            ? Layout.ShellSection.Totp
+            : Layout.ShellSection.Categories;
         // Keyboard saves only fire while the shell shows the section that owns this record type's
         // form.
         if (AdaptiveSessionState.Current.SelectedSection != ownerArea)

@@ -54,7 +54,7 @@ using jalsaTix.Services.Layout;
 			}
 
 			if (FormSessionDecision.Resolve(session.Phase, session.ViewModel.IsDirty(), FormTrigger.Save)
-				!= FormDecision.SaveAfterValidation)
+				!= FormDecision.StartSave)
 			{
 				return;
 			}
@@ -148,7 +148,7 @@ using jalsaTix.Services.Layout;
 			// A new desktop record clears the selected record so the form takes its place. The
 			// earlier selection is kept on the session.
 			if (request.Kind == FormKind.NewRecord && placement.Host != FormHostKind.None
-				&& FormPlacementDecision.ResolveOwnerArea(request.RecordType) == FormOwnerArea.Desktop)
+				&& FormPlacementDecision.ResolveOwnerArea(request.RecordType) == FormOwnerArea.Categories)
 			{
 				AdaptiveSessionState state = AdaptiveSessionState.Current;
 				opened.PreviouslyOpenRecord = state.SelectedItem;
@@ -189,12 +189,12 @@ using jalsaTix.Services.Layout;
 
 			switch (FormSessionDecision.Resolve(session.Phase, session.ViewModel.IsDirty(), trigger))
 			{
-				case FormDecision.Close:
+				case FormDecision.CloseThenProceed:
 					FinishClose(session, trigger);
 					return true;
-				case FormDecision.AskDiscard:
+				case FormDecision.AskThenProceed:
 					return await AskDiscardAndCloseAsync(session, trigger);
-				case FormDecision.Allow:
+				case FormDecision.ProceedKeepForm:
 					return true;
 				default:
 					return false;
@@ -211,15 +211,15 @@ using jalsaTix.Services.Layout;
 
 			switch (FormSessionDecision.Resolve(session.Phase, session.ViewModel.IsDirty(), trigger))
 			{
-				case FormDecision.Close:
+				case FormDecision.CloseThenProceed:
 					FinishClose(session, trigger);
 					return;
-				case FormDecision.AskDiscard:
+				case FormDecision.AskThenProceed:
 					await AskDiscardAndCloseAsync(session, trigger);
 					return;
 				// Destroy is the lock path. It is handled by DestroyForLock, which clears data
 				// without asking.
-				case FormDecision.Destroy:
+				case FormDecision.DestroyThenProceed:
 					DestroyForLock();
 					break;
 			}
@@ -237,7 +237,7 @@ using jalsaTix.Services.Layout;
 				return;
 			}
 
-			FinishClose(session, FormTrigger.Cancel);
+			FinishClose(session, FormTrigger.CancelButton);
 		}
 
 		public void NotifyLayoutChanged()
@@ -250,8 +250,8 @@ using jalsaTix.Services.Layout;
 
 			// The form is moved only when the decision for its phase allows it; for example, it is
 			// not moved during a save or a pending question.
-			if (FormSessionDecision.Resolve(session.Phase, session.ViewModel.IsDirty(), FormTrigger.LayoutChanged)
-				!= FormDecision.Allow)
+			if (FormSessionDecision.Resolve(session.Phase, session.ViewModel.IsDirty(), FormTrigger.WidthChange)
+				!= FormDecision.ProceedKeepForm)
 			{
 				return;
 			}
@@ -367,10 +367,10 @@ using jalsaTix.Services.Layout;
 		{
 			switch (FormSessionDecision.Resolve(current.Phase, current.ViewModel.IsDirty(), FormTrigger.OpenOtherForm))
 			{
-				case FormDecision.Close:
+				case FormDecision.CloseThenProceed:
 					FinishClose(current, FormTrigger.OpenOtherForm);
 					return true;
-				case FormDecision.AskDiscard:
+				case FormDecision.AskThenProceed:
 					return await AskDiscardAndCloseAsync(current, FormTrigger.OpenOtherForm);
 				default:
 					return false;
@@ -396,7 +396,7 @@ using jalsaTix.Services.Layout;
 				return false;
 			}
 
-			if (choice == DiscardChoice.Cancel)
+			if (choice == DiscardChoice.KeepEditing)
 			{
 				current.Phase = FormPhase.Open;
 				return false;
@@ -456,7 +456,7 @@ using jalsaTix.Services.Layout;
 		private async Task FinishRecordDeletedElsewhereAsync(FormSession session)
 		{
 			// The record no longer exists, so the exit is always Closed, whatever the trigger.
-			session.EditExitKind = EditRecordExit.Closed;
+			session.EditExitKind = EditRecordExit.CloseRecordCard;
 			Active = null;
 			session.Phase = FormPhase.Closed;
 			session.Presenter.Dismiss(session, FormDismissReason.Cancelled);

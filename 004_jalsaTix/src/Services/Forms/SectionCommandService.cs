@@ -31,7 +31,7 @@ public static class SectionCommandService
         }
 
         var request = new FormOpenRequest(
-            FormKind.SectionCreate, null, null, null, origin, presenter, host);
+            FormKind.NewSection, null, null, null, origin, presenter, host);
         await InlineFormCoordinator.Current.RequestOpenAsync(request);
     }
 
@@ -48,19 +48,19 @@ public static class SectionCommandService
         ArgumentNullException.ThrowIfNull(host);
         ArgumentNullException.ThrowIfNull(showSubscriptionOfferAsync);
 
-        // Forbidden returns silently, while RequiresSubscription shows the offer; both stop before
+        // Unavailable returns silently, while SubscriptionOffer shows the offer; both stop before
         // any form request is made.
         var availability = Resolve(SectionCommand.Edit, section);
-        if (availability == SectionCommandAvailability.Forbidden)
+        if (availability == SectionCommandAvailability.Unavailable)
             return;
-        if (availability == SectionCommandAvailability.RequiresSubscription)
+        if (availability == SectionCommandAvailability.SubscriptionOffer)
         {
             await showSubscriptionOfferAsync();
             return;
         }
 
         var request = new FormOpenRequest(
-            FormKind.SectionEdit, null, section, null, origin, presenter, host);
+            FormKind.EditSection, null, section, null, origin, presenter, host);
         await InlineFormCoordinator.Current.RequestOpenAsync(request);
     }
 
@@ -77,9 +77,9 @@ public static class SectionCommandService
         ArgumentNullException.ThrowIfNull(showSubscriptionOfferAsync);
 
         var availability = Resolve(SectionCommand.Delete, section);
-        if (availability == SectionCommandAvailability.Forbidden)
+        if (availability == SectionCommandAvailability.Unavailable)
             return;
-        if (availability == SectionCommandAvailability.RequiresSubscription)
+        if (availability == SectionCommandAvailability.SubscriptionOffer)
         {
             await showSubscriptionOfferAsync();
             return;
@@ -119,7 +119,7 @@ public static class SectionCommandService
         // records close; in other modes only the section form is matched.
         InlineFormCoordinator.Current.CloseSectionFormIfMatching(
             section.GUID,
-            mode == SectionDeleteMode.DeleteRecords ? childGuids : null);
+            mode == SectionDeleteMode.SectionWithRecords ? childGuids : null);
 
         // Analytics and list refreshes run only after a non-failed delete, so a failed attempt
         // leaves the UI and the tracking unchanged.
@@ -127,7 +127,7 @@ public static class SectionCommandService
 
         // The item list is refreshed only when records were deleted; the category list below is
         // always refreshed because the section is gone.
-        if (mode == SectionDeleteMode.DeleteRecords)
+        if (mode == SectionDeleteMode.SectionWithRecords)
         {
             CategoryDetailViewModel.RaiseUpdateListItems(null);
         }

@@ -12,7 +12,7 @@ public sealed record GoogleAuthConfig
     /// <summary>
     /// URL авторизации Google.
     /// </summary>
-    public string AuthorizeUrl { get; init; } = "https://accounts.google.com/o/oauth2/v2/auth";
+    public string AuthorizeUrl { get; init; } = ApiBaseUrl.Rebase("https://accounts.google.com/o/oauth2/v2/auth");
 
     /// <summary>
     /// OAuth client id registered in Google Cloud Console.
@@ -42,7 +42,7 @@ public sealed record GoogleAuthConfig
             AuthorizeUrl = AuthorizeUrl,
             ClientId = ClientId,
             RedirectUri = RedirectUri,
-            DirectTokenUrl = "https://oauth2.googleapis.com/token",
+            DirectTokenUrl = ApiBaseUrl.Rebase("https://oauth2.googleapis.com/token"),
             CodeChallengeMethod = CodeChallengeMethod,
             AdditionalAuthParams = new Dictionary<string, string>
             {

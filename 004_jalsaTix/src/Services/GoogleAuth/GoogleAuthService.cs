@@ -13,7 +13,7 @@ public static class GoogleAuthService
     /// <summary>
     /// Google token endpoint.
     /// </summary>
-    private const string TokenUrl = "https://oauth2.googleapis.com/token";
+    private static readonly string TokenUrl = ApiBaseUrl.Rebase("https://oauth2.googleapis.com/token");
 
     /// <summary>
     /// Full token refresh: exchange the stored refresh_token (grant_type=refresh_token)

@@ -16,7 +16,7 @@ public sealed class GoogleUserInfoService
     /// The OIDC userinfo endpoint; the fields returned depend on the openid/email/profile scopes
     /// requested at sign-in.
     /// </summary>
-    private const string UserInfoUrl = "https://www.googleapis.com/oauth2/v3/userinfo";
+    private static readonly string UserInfoUrl = Auth.ApiBaseUrl.Rebase("https://www.googleapis.com/oauth2/v3/userinfo");
     private const string PrefKeyPhotoUrl = "google_user_photo_url";
     private const string PrefKeyName = "google_user_name";
     private const string PrefKeyEmail = "google_user_email";

@@ -75,7 +75,7 @@ namespace jalsaTix.Services.QuickAccess
         public static async Task<DiscountQuickAccessEnableResult> EnableAsync()
         {
             await Task.CompletedTask;
-            return DiscountQuickAccessEnableResult.Unsupported;
+            return DiscountQuickAccessEnableResult.NotSupported;
         }
 
         public static async Task DisableAsync(DiscountQuickAccessDisableReason reason)
@@ -101,8 +101,8 @@ namespace jalsaTix.Services.QuickAccess
             await Task.CompletedTask;
             return new DiscountQuickAccessLoadResult
             {
-                Status = DiscountMirrorLoadStatus.Invalid,
-                Reason = DiscountMirrorInvalidReason.ManifestMissing
+                Status = DiscountMirrorLoadStatus.Unavailable,
+                Reason = DiscountMirrorInvalidReason.MirrorMissing
             };
         }
 
@@ -124,10 +124,10 @@ namespace jalsaTix.Services.QuickAccess
             string dbPath = FileDataStore.GetDatabasePath();
             DiscountQuickAccessVaultKind vaultKind = DiscountQuickAccessVaultKind.None;
             if (File.Exists(Path.Combine(dbPath, "jalsatix4.talvetec")))
-                vaultKind = DiscountQuickAccessVaultKind.DataV4;
+                vaultKind = DiscountQuickAccessVaultKind.V2;
             else if (File.Exists(Path.Combine(dbPath, "jalsatix.talvetec")) ||
                      File.Exists(Path.Combine(dbPath, "jalsatix2.talvetec")))
-                vaultKind = DiscountQuickAccessVaultKind.DataV3OrLegacy;
+                vaultKind = DiscountQuickAccessVaultKind.LegacyV1;
 
             // With mirroring unsupported, no snapshot is ever treated as current.
             bool snapshotCurrent = false;

@@ -11,7 +11,7 @@ namespace jalsaTix.Services.VKIDAuth;
 /// </summary>
 public sealed class VKIDApiClient : IDisposable
 {
-    private const string BaseUrl = "https://id.vk.ru";
+    private static readonly string BaseUrl = Auth.ApiBaseUrl.Rebase("https://id.vk.ru");
     private readonly HttpClient _httpClient;
     private bool _disposed;
 

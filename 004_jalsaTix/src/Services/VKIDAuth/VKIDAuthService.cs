@@ -287,7 +287,7 @@ public sealed class VKIDAuthService : IDisposable
 
     private string BuildAuthorizeUrl(string codeChallenge, string state)
     {
-        var builder = new UriBuilder("https://id.vk.ru/authorize");
+        var builder = new UriBuilder(ApiBaseUrl.Rebase("https://id.vk.ru/authorize"));
         var query = HttpUtility.ParseQueryString(string.Empty);
 
         query["response_type"] = "code";

@@ -5,6 +5,10 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using System.Runtime.InteropServices.WindowsRuntime;
+using SolidColorBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
+using Stretch = Microsoft.UI.Xaml.Media.Stretch;
+using Visibility = Microsoft.UI.Xaml.Visibility;
 
 namespace jalsaTix.Windows.ScreenCapture;
 
