@@ -118,7 +118,7 @@ public partial class App : Application
     private bool IsMainUiRoot()
     {
         if (Windows.Count <= 0
-            || Windows[0].Page is not NavigationPage { RootPage: MainPage or AdaptiveShellPage })
+            || Windows[0].Page is not NavigationPage { RootPage: Views.MainPage or AdaptiveShellPage })
             return false;
 
         return true;
@@ -135,7 +135,7 @@ public partial class App : Application
 
         // Основной интерфейс (вкладки/адаптивная оболочка) достигнут — это не flow первоначальной
         // настройки.
-        if (rootPage is NavigationPage { RootPage: MainPage or AdaptiveShellPage })
+        if (rootPage is NavigationPage { RootPage: Views.MainPage or AdaptiveShellPage })
             return false;
 
         if (IsSetupFlowPage(rootPage))
@@ -176,7 +176,7 @@ public partial class App : Application
         bool isMainUiRoot, bool isSetupFlowInProgress)
     {
         // At most two decisions are taken: if migration is still running after one wait, the
-        // second decision is also WaitForMigration and the loop ends with null, so the caller
+        // second decision is also WaitForConversion and the loop ends with null, so the caller
         // falls back to the normal startup path.
         const int maxRetries = 2;
         for (var attempt = 0; attempt < maxRetries; attempt++)
@@ -184,7 +184,7 @@ public partial class App : Application
             var mode = await DiscountQuickAccessService.DecideShortcutLaunchAsync(
                 isMainUiRoot, isSetupFlowInProgress);
 
-            if (mode == DiscountShortcutLaunchMode.WaitForMigration)
+            if (mode == DiscountShortcutLaunchMode.WaitForConversion)
             {
                 // Пока идет конвертация хранилища, показываем экран обновления.
                 if (Windows.Count > 0)
@@ -206,20 +206,20 @@ public partial class App : Application
     {
         switch (mode)
         {
-            // These modes produce no new root: WaitForMigration is handled by the retry loop,
-            // OpenCards pushes onto the existing root, and the setup-flow mode drops the shortcut.
-            case DiscountShortcutLaunchMode.WaitForMigration:
-            case DiscountShortcutLaunchMode.OpenCards:
-            case DiscountShortcutLaunchMode.IgnoreShortcutDuringSetup:
+            // These modes produce no new root: WaitForConversion is handled by the retry loop,
+            // FullModeExistingRoot pushes onto the existing root, and the setup-flow mode drops the shortcut.
+            case DiscountShortcutLaunchMode.WaitForConversion:
+            case DiscountShortcutLaunchMode.FullModeExistingRoot:
+            case DiscountShortcutLaunchMode.IgnoreSetupInProgress:
                 return null;
 
-            case DiscountShortcutLaunchMode.AuthorizationFlow:
+            case DiscountShortcutLaunchMode.FirstRunStartup:
                 return await DetermineRootPageAsync(ShowedPage.None);
 
-            case DiscountShortcutLaunchMode.DiscountCardsAuthorizationFlow:
+            case DiscountShortcutLaunchMode.StandardStartup:
                 return await DetermineRootPageAsync(ShowedPage.DiscountCards);
 
-            case DiscountShortcutLaunchMode.QuickAccess:
+            case DiscountShortcutLaunchMode.QuickAccessMirror:
                 // Cold quick access opens without an unlocked session, so any shared unlock
                 // context and open data store are dropped before the cards page is built.
                 BaseViewModel.SharedUnlockContext.Clear();
@@ -227,12 +227,12 @@ public partial class App : Application
 
                 return new NavigationPage(
                     new ItemsPage(CreateDiscountCardsCategory(),
-                        DiscountQuickAccessSource.ColdQuickAccess));
+                        DiscountQuickAccessSource.Mirror));
 
-            case DiscountShortcutLaunchMode.DiscountCardsPostUnlock:
+            case DiscountShortcutLaunchMode.FullModeNewRoot:
                 return await CreatePostUnlockRootPageAsync(ShowedPage.DiscountCards);
 
-            case DiscountShortcutLaunchMode.FullAppPostUnlock:
+            case DiscountShortcutLaunchMode.QuickAccessLegacyV1:
             // Unknown modes fall back to the full-app cards page, again with the shared session
             // cleared first.
             default:
@@ -240,7 +240,7 @@ public partial class App : Application
                 BaseViewModel.CloseSharedDataStore();
 
                 return new NavigationPage(
-                    new ItemsPage(CreateDiscountCardsCategory(), DiscountQuickAccessSource.OpenFullApp));
+                    new ItemsPage(CreateDiscountCardsCategory(), DiscountQuickAccessSource.LegacyV1));
         }
     }
 
@@ -253,7 +253,7 @@ public partial class App : Application
         var mode = await DiscountQuickAccessService.DecideShortcutLaunchAsync(
             isMainUiRoot, isSetupFlowInProgress);
 
-        if (mode == DiscountShortcutLaunchMode.OpenCards)
+        if (mode == DiscountShortcutLaunchMode.FullModeExistingRoot)
         {
             // Основной интерфейс уже открыт: показываем раздел карт поверх корневой страницы.
             if (Windows.Count > 0 && Windows[0].Page is NavigationPage nav)
@@ -269,7 +269,7 @@ public partial class App : Application
             return;
         }
 
-        if (mode == DiscountShortcutLaunchMode.IgnoreShortcutDuringSetup)
+        if (mode == DiscountShortcutLaunchMode.IgnoreSetupInProgress)
             return;
 
         // Иначе заменяем корневую страницу окна.
@@ -538,11 +538,11 @@ public partial class App : Application
                         // login page, nothing is rebuilt, so an unlocked session or a sign-in in
                         // progress is not interrupted.
                         var currentRoot = navPage.RootPage ?? navPage.CurrentPage;
-                        if (currentRoot is MainPage or PinLockerPage or PinSettingPage or WelcomeAuthPage)
+                        if (currentRoot is Views.MainPage or PinLockerPage or PinSettingPage or WelcomeAuthPage)
                             return;
 
                         if (navPage.Navigation?.NavigationStack?.Any(
-                                p => p is MainPage or PinLockerPage or PinSettingPage or WelcomeAuthPage) == true)
+                                p => p is Views.MainPage or PinLockerPage or PinSettingPage or WelcomeAuthPage) == true)
                             return;
                     }
 
@@ -956,37 +956,37 @@ public partial class App : Application
 
         switch (decision.Mode)
         {
-            case VaultStartupMode.FatalDatabaseError:
+            case VaultStartupMode.V1StorageCorrupted:
                 await ShowBlockingStorageErrorAsync();
                 return null;
 
-            case VaultStartupMode.FirstRun:
+            case VaultStartupMode.FirstRunFork:
                 return new NavigationPage(new VaultFirstRunPage());
 
-            case VaultStartupMode.LegacyMigrationBlock:
+            case VaultStartupMode.LegacyV1LowSpace:
                 // The legacy vault still opens, with a notice shown once the new root page has
                 // loaded.
                 _pendingVaultNoticeMessage = AppResource.VaultLowSpaceMessage;
                 return await BuildLegacyV1PageAsync(view, showedPage, returnToQuickAccess);
 
-            case VaultStartupMode.LegacyCorrupt:
+            case VaultStartupMode.LegacyV1MigrationFailed:
                 _pendingVaultNoticeMessage = AppResource.VaultMigrationFailedMessage;
                 return await BuildLegacyV1PageAsync(view, showedPage, returnToQuickAccess);
 
-            case VaultStartupMode.HybridPin:
+            case VaultStartupMode.UnlockPin:
                 var pinPage = new NavigationPage(
                     new PinLockerPage(view, showedPage, returnToQuickAccess: returnToQuickAccess));
                 return pinPage;
 
-            case VaultStartupMode.VaultedKek:
+            case VaultStartupMode.Unlocked:
                 return await CreatePostUnlockRootPageAsync(showedPage);
 
-            case VaultStartupMode.ObsoleteGateBlock:
+            case VaultStartupMode.RequireMasterPassword:
             default:
                 // Unknown modes fall back to the PIN-recovery page, so startup never ends without
                 // a root page.
                 return new NavigationPage(new ForgotPINPage(
-                    firstEnter: true, showedPage, returnToQuickAccess));
+                    isRootFlow: true, showedPage, returnToQuickAccess));
         }
     }
 
@@ -1009,7 +1009,7 @@ public partial class App : Application
     {
         // A wrong master-password result from the last connection closes the app instead of
         // showing any unlock page.
-        if (view.DataStore.LastConnectResult == ConnectDbResult.MasterPassError)
+        if (view.DataStore.LastConnectResult == ConnectDbResult.OpenFailed)
         {
             CloseApplicationBase.CloseApplication();
             return null;
@@ -1017,7 +1017,7 @@ public partial class App : Application
 
         if (!view.IsEnableMasterDB())
         {
-            if (view.DataStore.LastConnectResult == ConnectDbResult.MasterPassError)
+            if (view.DataStore.LastConnectResult == ConnectDbResult.OpenFailed)
             {
                 CloseApplicationBase.CloseApplication();
                 return null;
@@ -1325,10 +1325,10 @@ public partial class App : Application
 
     private async void OnAdaptiveLayoutBandChanged(
         object? sender, AdaptiveLayoutChangedEventArgs e) =>
-        await AdaptiveShellHost.ApplyBandChangeAsync(e);
+        await AdaptiveShellHost.ApplyBandChangeAsync(e, ShowedPage.None);
 
     private async void OnWindowModalPopped(object? sender, ModalPoppedEventArgs e) =>
-        await AdaptiveShellHost.RetryPostponedSwapAsync();
+        await AdaptiveShellHost.RetryPostponedSwapAsync(ShowedPage.None);
 
     private async void OnInlineFormSessionChanged(
         object? sender, FormSessionChangedEventArgs e)
@@ -1336,7 +1336,7 @@ public partial class App : Application
         // Only a closed form can let a postponed layout swap go ahead; other session changes are
         // ignored.
         if (e.Kind != FormSessionChangeKind.Closed) return;
-        await AdaptiveShellHost.RetryPostponedSwapAsync();
+        await AdaptiveShellHost.RetryPostponedSwapAsync(ShowedPage.None);
     }
 
     /// <summary>
@@ -1507,8 +1507,8 @@ public partial class App : Application
             await navigation.PushAsync(hostingPage, true);
 
             await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-                jalsaTix.ItemDataLib.Forms.FormKind.AddNew,
-                jalsaTix.ItemDataLib.Forms.RecordType.Secret,
+                jalsaTix.ItemDataLib.Forms.FormKind.NewRecord,
+                jalsaTix.ItemDataLib.Forms.RecordType.Password,
                 category,
                 null,
                 FormOrigin.Autofill,
@@ -1611,7 +1611,7 @@ public partial class App : Application
         {
         }
 
-        await UpdateExitCoordinator.PrepareExitAsync(ExitIntent.WindowClosing);
+        await UpdateExitCoordinator.PrepareExitAsync(ExitIntent.Close);
 
         // Must be set before Quit, otherwise the Closing event raised by Quit would be cancelled
         // again and the app would never exit.
@@ -1647,7 +1647,7 @@ public partial class App : Application
             }
 
             preparation = await UpdateExitCoordinator
-                .PrepareExitAsync(ExitIntent.InstallAndRestart);
+                .PrepareExitAsync(ExitIntent.InstallNow);
             // Quit is called only when the installer was launched; on any other result the app
             // keeps running.
             if (preparation == ExitPreparation.Launched)

@@ -11,6 +11,8 @@ namespace jalsaTix.ItemDataLib.Forms
         SidePanel,
         ItemsPaneTop,
         CategoryGridBelowRow,
-        SectionsListInPlace
+        SectionsListInPlace,
+        /// <summary>No host: the form is not shown inline.</summary>
+        None
     }
 }

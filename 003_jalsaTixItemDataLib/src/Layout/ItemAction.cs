@@ -19,5 +19,7 @@ namespace jalsaTix.ItemDataLib.Layout
         CopyTotp,
 		Details,
         ExportQr,
+        // Named by RowActionsPanel's icon map (clipboard icon); no other value means it.
+        AddQuickSlot,
     }
 }

@@ -10,6 +10,12 @@ namespace jalsaTix.Models
         public int MaxDevices { get; }
         public string Title { get; }
 
+        /// <summary>Width of this group's column on the subscription page; set by the page.</summary>
+        public double AvailableWidth { get; set; }
+
+        /// <summary>Widest the group may draw: the page's visible tariffs column.</summary>
+        public double UploadMaxWidth { get; set; }
+
         public bool IsSelected
         {
             get => m_isSelected;

@@ -1,4 +1,3 @@
-using jalsaTix.ItemDataLib.Extensions;
 using jalsaTix.ItemDataLib;
 using jalsaTix.ItemDataLib.Forms;
 using jalsaTix.ItemDataLib.Models;
@@ -38,7 +37,7 @@ public class CategoryDetailViewModel : BaseViewModel, IFormViewModel
     /// An Id of zero marks a section that has not been saved yet; the same rule picks add or update
     /// in SaveItem.
     /// </summary>
-    FormKind IFormViewModel.Kind => Item.Id == 0 ? FormKind.CategoryCreate : FormKind.CategoryEdit;
+    FormKind IFormViewModel.Kind => Item.Id == 0 ? FormKind.NewSection : FormKind.EditSection;
 
     string IFormViewModel.AnnouncementTitle => Item.Id != 0
         ? string.Format(AppResource.SectionEditButtonName, Item.Name)
@@ -121,9 +120,8 @@ public class CategoryDetailViewModel : BaseViewModel, IFormViewModel
         // Счётчик записей не копируется при клонировании, переносим его явно.
         ItemReal.CountItems = item.CountItems;
         InitData();
-        // Editing starts as not valid and creation starts as valid; the form shows its state from
-        // this flag.
-        Form.Initialize(initiallyValid: false);
+        // Editing is not a new section; the form shows its title and delete button from this flag.
+        Form.Initialize(isNew: false);
         SyncFormFromItem();
     }
 
@@ -144,7 +142,7 @@ public class CategoryDetailViewModel : BaseViewModel, IFormViewModel
         else
             Item.Color = Color.FromArgb("#87a96b").ToUint();
         InitData();
-        Form.Initialize(initiallyValid: true);
+        Form.Initialize(isNew: true);
         SyncFormFromItem();
     }
 
@@ -189,7 +187,7 @@ public class CategoryDetailViewModel : BaseViewModel, IFormViewModel
         try
         {
             var result = await DataStore.AddSectionAsync(Item);
-            if (result != SectionAddResult.Success)
+            if (result != SectionAddResult.Added)
             {
                 SaveErrorMessage = AppResource.SectionSaveError;
                 return;
@@ -231,7 +229,7 @@ public class CategoryDetailViewModel : BaseViewModel, IFormViewModel
                 RaiseUpdateListCategories(this);
                 break;
 
-            case SectionUpdateResult.AlreadyDeleted:
+            case SectionUpdateResult.DeletedElsewhere:
                 // Секция была удалена в другом месте до этого сохранения.
                 SaveErrorMessage = AppResource.SectionDeletedElsewhere;
                 break;

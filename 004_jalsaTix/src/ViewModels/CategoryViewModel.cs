@@ -242,9 +242,9 @@ namespace jalsaTix.ViewModels
         {            
             try {
                 var items = await DataStore.GetCategoriesAsync(true);
-                // A null result together with DbNeedUpdate means the database cannot be used by
+                // A null result together with OpenFailed means the database cannot be used by
                 // this build, so the app closes instead of showing an empty list.
-                if (items == null && DataStore.LastConnectResult == ConnectDbResult.DbNeedUpdate) {                    
+                if (items == null && DataStore.LastConnectResult == ConnectDbResult.OpenFailed) {                    
 
                     CloseApplicationBase.CloseApplication();
                     return;
@@ -258,7 +258,7 @@ namespace jalsaTix.ViewModels
                             // Deleted rows are dropped, higher Flag values come first, and ties
                             // are ordered by name, ignoring case in the current culture.
                             items = items
-                                .Where(p => p.Flag != (ushort)StateCategory.Deleted)
+                                .Where(p => p.Flag != (ushort)CategoryFlags.DELETE)
                                 .OrderByDescending(p => p.Flag)
                                 .ThenBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase);
                         }
@@ -266,7 +266,7 @@ namespace jalsaTix.ViewModels
                             // The name match ignores case, but the Note1 match uses the default
                             // Contains comparison.
                             items = items
-                                .Where(p => p.Flag != (ushort)StateCategory.Deleted &&
+                                .Where(p => p.Flag != (ushort)CategoryFlags.DELETE &&
                                             ((!string.IsNullOrEmpty(p.Name) && p.Name.Contains(Query, StringComparison.CurrentCultureIgnoreCase)) ||
                                             (!string.IsNullOrEmpty(p.Note1) && p.Note1.Contains(Query))))
                                 .OrderByDescending(p => p.Flag)
@@ -334,7 +334,7 @@ namespace jalsaTix.ViewModels
                     else {
                         // In picker mode the current category is excluded and only non-default
                         // categories are kept, with no count queries.
-                        items = items.Where(p => p.Flag != (ushort)StateCategory.Deleted && p.GUID != CategoryItemGUID)
+                        items = items.Where(p => p.Flag != (ushort)CategoryFlags.DELETE && p.GUID != CategoryItemGUID)
                                 .OrderByDescending(p => p.Flag)
                                 .ThenBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase);
                         if (items != null) {
@@ -428,7 +428,7 @@ namespace jalsaTix.ViewModels
             finally {
                 // Refreshes the discount quick-access mirror whether the sync succeeded, failed or
                 // threw.
-                DiscountQuickAccessService.RequestRefresh(DiscountMirrorRefreshReason.SyncCompleted);
+                DiscountQuickAccessService.RequestRefresh(DiscountMirrorRefreshReason.Sync);
             }
 
             return false;

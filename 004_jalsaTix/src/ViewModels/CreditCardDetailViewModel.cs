@@ -52,7 +52,7 @@ namespace jalsaTix.ViewModels
         /// Id 0 means the card has not been stored yet; AddItem is used on save instead of
         /// SaveItem.
         /// </summary>
-        FormKind IFormViewModel.Kind => Item!.Id == 0 ? FormKind.New : FormKind.Existing;
+        FormKind IFormViewModel.Kind => Item!.Id == 0 ? FormKind.NewRecord : FormKind.EditRecord;
 
         string IFormViewModel.AnnouncementTitle =>
             Item!.Id != 0 ? Item?.Text ?? string.Empty : string.Format(AppResource.NewRecordAnnouncement, _newRecordSectionName ?? string.Empty);
@@ -93,7 +93,7 @@ namespace jalsaTix.ViewModels
             catch (Exception)
             {
                 Form.SetSaveError(AppResource.ErrorSavingItem);
-                return new FormSaveResult(FormSaveStatus.Failed);
+                return new FormSaveResult(FormSaveStatus.Failed, null);
             }
             finally
             {
@@ -165,7 +165,7 @@ namespace jalsaTix.ViewModels
             _newRecordSectionName = category.Name;
             // Header text is set after the sync so the new-record title and category color are the
             // ones shown.
-            Form.InitializeHeader(AppResource.NewCreditCardTitle, isNewRecord: true,
+            Form.InitializeHeader(AppResource.NewCreditCardTitle, isNew: true,
                 category.Name, category.ColorRGB);
         }
 
@@ -248,7 +248,7 @@ namespace jalsaTix.ViewModels
 
         public async System.Threading.Tasks.Task AddItem()
         {
-            await DataStore.AddItemAsync(Item!, recalcCount: true);
+            await DataStore.AddItemAsync(Item!, bCheck: true);
             AnalyticsService.TrackCardAdded();
             AnalyticsFunnel.RecordCreated("card");
             BeginOnMainThread(() =>
@@ -263,7 +263,7 @@ namespace jalsaTix.ViewModels
             // The snapshot is taken before the store call, so a failed update still moves the
             // cancel point to the unsaved edits.
             ItemReal = Item!.Clone() as CreditCard;
-            await DataStore.UpdateItemAsync(Item!, recalcCount: true);
+            await DataStore.UpdateItemAsync(Item!, bCheck: true);
             AnalyticsService.TrackCardUpdated();
             BeginOnMainThread(() =>
             {
@@ -299,7 +299,7 @@ namespace jalsaTix.ViewModels
         internal async void ChangeCategory(Category selectedCategory)
         {
             Item!.CategoryGUID = selectedCategory.GUID;
-            await DataStore.UpdateItemAsync(Item, recalcCount: true);
+            await DataStore.UpdateItemAsync(Item, bCheck: true);
             BeginOnMainThread(() =>
             {
                 UpdateListItems?.Invoke(this, EventArgs.Empty);

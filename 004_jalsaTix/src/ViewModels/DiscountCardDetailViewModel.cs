@@ -35,7 +35,7 @@ namespace jalsaTix.ViewModels
 
         public bool IsScanning { get; set; }
 
-        FormKind IFormViewModel.Kind => _isEditForm ? FormKind.Edit : FormKind.New;
+        FormKind IFormViewModel.Kind => _isEditForm ? FormKind.EditRecord : FormKind.NewRecord;
         string? IFormViewModel.AnnouncementTitle => _isEditForm
             ? Item?.Text ?? string.Empty
             : string.Format(jalsaTix.Resources.AppResource.NewRecordAnnouncement, _newRecordSectionName ?? string.Empty);

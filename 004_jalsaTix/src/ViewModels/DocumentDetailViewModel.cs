@@ -722,7 +722,7 @@ namespace jalsaTix.ViewModels
         /// An Id of 0 means the item was never stored, so the form is in create mode. Any other Id
         /// means it is an edit.
         /// </summary>
-        FormKind IFormViewModel.Kind => Item.Id == 0 ? FormKind.Create : FormKind.Edit;
+        FormKind IFormViewModel.Kind => Item.Id == 0 ? FormKind.NewRecord : FormKind.EditRecord;
 
         /// <summary>
         /// New records are announced by section name, falling back to empty if none was given.

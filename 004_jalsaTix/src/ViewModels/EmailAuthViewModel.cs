@@ -10,34 +10,6 @@ using Microsoft.Maui.Dispatching;
 namespace jalsaTix.ViewModels;
 
 /// <summary>
-/// Состояния single-page auth-flow внутри MasterPasswordPopup.
-/// </summary>
-public enum EmailAuthStep
-{
-    /// <summary>Вход через email + пароль аккаунта jalsaTix.</summary>
-    SignIn,
-
-    /// <summary>Регистрация email + пароля с согласием на обработку персональных данных.</summary>
-    Register,
-
-    /// <summary>Запрос сброса пароля — указывается email и новый пароль.</summary>
-    ResetRequest,
-
-    /// <summary>Ввод 6-значного кода подтверждения из email.</summary>
-    Code
-}
-
-/// <summary>
-/// Назначение шага <see cref="EmailAuthStep.Code"/>: после регистрации (подтверждение адреса и активация
-/// учётки) или после сброса пароля (установка нового пароля + завершение входа).
-/// </summary>
-public enum EmailCodeFlow
-{
-    Registration,
-    PasswordReset
-}
-
-/// <summary>
 /// ViewModel для регистрации email+пароль, входа, сброса пароля и подтверждения кода
 /// в popup пароля мастер-ключа.
 /// </summary>

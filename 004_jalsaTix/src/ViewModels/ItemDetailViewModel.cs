@@ -39,7 +39,7 @@ namespace jalsaTix.ViewModels
         /// <summary>
         /// Id 0 means the record has not been stored yet, so the form runs in add mode.
         /// </summary>
-        FormKind IFormViewModel.Kind => Item.Id == 0 ? FormKind.AddTopLevel : FormKind.Edit;
+        FormKind IFormViewModel.Kind => Item.Id == 0 ? FormKind.NewRecord : FormKind.EditRecord;
 
         string IFormViewModel.AnnouncementTitle =>
             Item.Id == 0
@@ -62,7 +62,7 @@ namespace jalsaTix.ViewModels
 
         FormValidationResult IFormViewModel.Validate()
         {
-            return RequiredFieldRules.Validate(RequiredFieldRules.RequiredKeys(RecordType.Item), RecordFieldSnapshot.Of(Item));
+            return RequiredFieldRules.Validate(RequiredFieldRules.RequiredKeys(RecordType.Password), RecordFieldSnapshot.Of(Item));
         }
 
         void IFormViewModel.ShowValidationErrors(FormValidationResult result)
@@ -156,7 +156,7 @@ namespace jalsaTix.ViewModels
             InitData();
             SyncFormFromItem();
             _newRecordSectionName = category.Name;
-            Form.InitializeHeader(AppResource.NewItemTitle, showSectionPicker: true, category.Name, category.ColorRGB);
+            Form.InitializeHeader(AppResource.NewItemTitle, isNew: true, category.Name, category.ColorRGB);
         }
 
         void SyncFormFromItem()

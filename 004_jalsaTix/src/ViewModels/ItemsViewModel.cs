@@ -908,9 +908,9 @@ namespace jalsaTix.ViewModels
 
 		public void ToggleDiscountCardViewType()
 		{
-			DiscountCardView = DiscountCardView == DiscountCardViewType.List
+			DiscountCardView = DiscountCardView == DiscountCardViewType.Sequential
 				? DiscountCardViewType.TwoColumn
-				: DiscountCardViewType.List;
+				: DiscountCardViewType.Sequential;
 		}
 
 		private void SaveSortType(SortType sortType)
@@ -959,7 +959,7 @@ namespace jalsaTix.ViewModels
 		{
 			// Documents default to grouping by type; every other list defaults to modification
 			// date.
-			return IsCategoryDocuments ? (int)SortType.DocumentType : (int)SortType.DateModify;
+			return IsCategoryDocuments ? (int)SortType.DocumentType : (int)SortType.Date;
 		}
 
 		private void SaveDiscountCardViewType(DiscountCardViewType viewType)

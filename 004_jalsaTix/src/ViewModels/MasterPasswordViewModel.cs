@@ -1,5 +1,3 @@
-using jalsaTix.Data;
-
 namespace jalsaTix.ViewModels;
 
 public class MasterPasswordViewModel : BaseViewModel

@@ -89,7 +89,7 @@ namespace jalsaTix.ViewModels
         public bool IsBlockExitPage { get; set; }
 
         private AutofillSetupResult m_autofillSetup =
-            new AutofillSetupResult(AutofillSetupStatus.NotSupported, new string[0], new string[0]);
+            new AutofillSetupResult(AutofillSetupStatus.NotAvailable, new string[0], new string[0]);
         private string m_autofillSetupText = string.Empty;
 
         public SettingsViewModel(bool bBlockExitPage) : base()
@@ -150,8 +150,9 @@ namespace jalsaTix.ViewModels
         /// </summary>
         public bool IsEnablePIN()
         {
-            bool bVaultInitialized = VaultKeyService.IsVaultInitialized();
-            bool bHasPinValue = bVaultInitialized && VaultKeyService.IsPinConfigured();
+            VaultKeyService keys = VaultKeyService;
+            bool bVaultInitialized = keys.IsVaultInitialized();
+            bool bHasPinValue = bVaultInitialized && keys.IsPinConfigured();
             return PinToggleStateResolver.ResolveIsPinEnabled(bVaultInitialized, bHasPinValue, m_cashData.IsEnabledPIN);
         }
 
@@ -230,7 +231,7 @@ namespace jalsaTix.ViewModels
 
         public bool IsAutofillSetupVisible
         {
-            get { return m_autofillSetup.Status != AutofillSetupStatus.NotSupported; }
+            get { return m_autofillSetup.Status != AutofillSetupStatus.NotAvailable; }
         }
 
         public string AutofillSetupText
@@ -243,14 +244,14 @@ namespace jalsaTix.ViewModels
             get
             {
                 return m_autofillSetup.Status == AutofillSetupStatus.ServiceNotSelected ||
-                    m_autofillSetup.Status == AutofillSetupStatus.BrowserDisabled;
+                    m_autofillSetup.Status == AutofillSetupStatus.BrowserNotConfigured;
             }
         }
 
         public bool IsAutofillSetupOk
         {
             // Warning and OK are exclusive, and both are false when the section is hidden. That
-            // leaves ServiceEnabled and AllEnabled as the OK states.
+            // leaves BrowserStateUnknown and AllEnabled as the OK states.
             get { return !IsAutofillSetupWarning && IsAutofillSetupVisible; }
         }
 
@@ -265,7 +266,7 @@ namespace jalsaTix.ViewModels
             {
                 // The button also shows when nothing is disabled but some browsers could not be
                 // verified, so the user can check them by hand.
-                return m_autofillSetup.Status == AutofillSetupStatus.BrowserDisabled ||
+                return m_autofillSetup.Status == AutofillSetupStatus.BrowserNotConfigured ||
                     m_autofillSetup.UnverifiedBrowsers.Count > 0;
             }
         }
@@ -306,7 +307,7 @@ namespace jalsaTix.ViewModels
 
         /// <summary>
         /// Runs the checks in order: no autofill support means no service, and no selected service
-        /// means browser statuses are not queried. Any exception collapses to NotSupported, which
+        /// means browser statuses are not queried. Any exception collapses to NotAvailable, which
         /// hides the whole autofill block instead of showing a wrong state.
         /// </summary>
         public async Task RefreshAutofillSetupAsync()
@@ -323,7 +324,7 @@ namespace jalsaTix.ViewModels
             }
             catch (Exception)
             {
-                setup = new AutofillSetupResult(AutofillSetupStatus.NotSupported, new string[0], new string[0]);
+                setup = new AutofillSetupResult(AutofillSetupStatus.NotAvailable, new string[0], new string[0]);
             }
 
             // The result and its text are stored before any property is raised, so every bound
@@ -384,7 +385,7 @@ namespace jalsaTix.ViewModels
                 case AutofillSetupStatus.ServiceNotSelected:
                     text = string.Format(Res("SettingsAutofillStatusServiceNotSelected", "{0} is not selected as the system autofill service."), appName);
                     break;
-                case AutofillSetupStatus.BrowserDisabled:
+                case AutofillSetupStatus.BrowserNotConfigured:
                     text = string.Format(
                         Res("SettingsAutofillStatusBrowserDisabled", "{0} uses its own autofill, so {1} is not offered. In the browser settings choose “Autofill using another service”, then restart the browser."),
                         JoinBrowserLabels(result.DisabledBrowsers),
@@ -393,7 +394,7 @@ namespace jalsaTix.ViewModels
                 case AutofillSetupStatus.AllEnabled:
                     text = string.Format(Res("SettingsAutofillStatusAllEnabled", "✓ {0} autofill in browsers is active"), appName);
                     break;
-                case AutofillSetupStatus.ServiceEnabled:
+                case AutofillSetupStatus.BrowserStateUnknown:
                     text = string.Format(Res("SettingsAutofillStatusServiceEnabled", "✓ {0} is selected as the autofill service"), appName);
                     break;
                 default:
@@ -402,9 +403,9 @@ namespace jalsaTix.ViewModels
             }
 
             // Unverified browsers are appended under any visible status, even AllEnabled, so the
-            // user still sees which browsers could not be checked. Under NotSupported the section
+            // user still sees which browsers could not be checked. Under NotAvailable the section
             // is hidden, so nothing is appended.
-            if (result.UnverifiedBrowsers.Count > 0 && result.Status != AutofillSetupStatus.NotSupported)
+            if (result.UnverifiedBrowsers.Count > 0 && result.Status != AutofillSetupStatus.NotAvailable)
             {
                 text += Environment.NewLine
                     + string.Format(

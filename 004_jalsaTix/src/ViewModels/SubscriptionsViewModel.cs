@@ -515,14 +515,14 @@ public class SubscriptionsViewModel : BaseViewModel
 
             // A temporarily unavailable sync is retried once; a second failure is left as is and
             // the flow still goes on to the page change below.
-            if (syncStatus == SyncStatus.TemporarilyUnavailable)
+            if (syncStatus == SyncStatus.Error)
             {
                 syncStatus = await syncService.SyncAsync();
             }
 
             if (syncStatus == SyncStatus.SubscriptionMustBeUpdated)
             {
-                Subscriptions.Subscriptions.Instance.SendUpdateSubscription();
+                Subscriptions.Subscriptions.Instance.SendUpdateSubscription(null);
             }
 
             await SubscriptionPage.CloseVisiblePageAsync();

@@ -12,7 +12,6 @@ using Microsoft.Maui.ApplicationModel;
 using System.Security.Cryptography;
 using jalsaTix.Services.CardsTotp;
 using jalsaTix.Services.Layout;
-using jalsaTix.Services.Toasts;
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.ItemDataLib.Totp;
 
@@ -30,7 +29,7 @@ namespace jalsaTix.ViewModels
         private bool _showEmptyList;
         private TotpRowPresentation _rowPresentation
             = TotpRowPresentationDecision.Resolve(
-                true, ContentPaneCount.Four);
+                true, ContentPaneCount.Single);
         private string? _selectedGuid;
         private bool _isTimeSynced;
         private string _timeSyncStatus;
@@ -694,7 +693,7 @@ namespace jalsaTix.ViewModels
         {
             // Timer-tap layouts announce code and seconds; other layouts announce only expanded or
             // collapsed.
-            AutomationName = _presentation.TapAction == TotpRowTapAction.Timer
+            AutomationName = _presentation.TapAction != TotpRowTapAction.ExpandThenCopy
                 ? BuildRowName()
                 : BuildCollapsibleName();
         }

@@ -42,7 +42,7 @@ namespace jalsaTix.ViewModels
 
         public string PeriodText =>
             string.Format(CultureInfo.CurrentCulture,
-                Resources.AppResource.TotpPeriodValue, Row.Period);
+                Resources.AppResource.TotpPeriodValue, Row.Parameters.Period);
 
         /// <summary>Same condition as row code pane (valid decode).</summary>
         public bool ShowCodeTools => Row.IsKeyValid;

@@ -265,11 +265,11 @@ public class WelcomeAuthViewModel : BaseViewModel
 
         return new OAuthAuthPage(
             flowAdapter,
-            resolveVkIdUrl: null,
-            fallbackAuthErrorText: AppResource.AuthErrorMessage,
-            channelBlockedText: AppResource.AuthErrorMessage,
-            accessDeniedText: AppResource.AuthErrorMessage,
-            providerErrorText: AppResource.AuthErrorMessage);
+            subscribeDeepLink: null,
+            errorCodeNotFound: AppResource.AuthErrorMessage,
+            errorFlowNotStarted: AppResource.AuthErrorMessage,
+            errorLoadError: AppResource.AuthErrorMessage,
+            errorCancelled: AppResource.AuthErrorMessage);
     }
 
     private async void LoginGoogle()
@@ -329,8 +329,8 @@ public class WelcomeAuthViewModel : BaseViewModel
 
         await _googleAuthService.HandleCallbackAsync(
             callbackUri,
-            emptyCallbackError: AppResource.GoogleAuthCodeNotFound,
-            flowNotStartedError: AppResource.GoogleAuthFlowNotStarted);
+            errorCodeNotFound: AppResource.GoogleAuthCodeNotFound,
+            errorFlowNotStarted: AppResource.GoogleAuthFlowNotStarted);
     }
 
     private async void OnGoogleAuthCompleted(object? sender, OAuthTokenResponse tokenResponse)

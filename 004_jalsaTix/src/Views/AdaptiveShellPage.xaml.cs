@@ -9,6 +9,7 @@ using jalsaTix.Services.Auth;
 using jalsaTix.Services.CardsTotp;
 using jalsaTix.Services.Forms;
 using jalsaTix.Services.Layout;
+using ShellSection = jalsaTix.Services.Layout.ShellSection;
 using jalsaTix.Services.SubscriptionSync;
 using jalsaTix.Subscriptions;
 using jalsaTix.ViewModels;
@@ -171,9 +172,9 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
 
     private void ApplyCardFormPresentation(InlineRecordFormCard card)
     {
-        card.SetPresentation(ItemsPane.CurrentSidePanelMode == ItemDataLib.Layout.SidePanelMode.Persistent
-            ? FormCardPresentation.Inset
-            : FormCardPresentation.Surface);
+        card.SetPresentation(ItemsPane.CurrentSidePanelMode == ItemDataLib.Layout.SidePanelMode.Docked
+            ? FormCardPresentation.SidePanelDocked
+            : FormCardPresentation.SidePanelOverlay);
     }
 
     /// <summary>
@@ -267,8 +268,8 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
         if (session.Kind == FormKind.NewRecord)
         {
             // Auto-close keeps the previously open card chain's behavior.
-            if (session.CloseTrigger is FormTrigger.ActiveRecordChange or FormTrigger.CloseCommand
-                or FormTrigger.Back or FormTrigger.SectionChange)
+            if (session.CloseTrigger is FormTrigger.SelectOtherRecord or FormTrigger.CloseButton
+                or FormTrigger.Back or FormTrigger.RailSwitch)
             {
                 // Only these triggers bring back the card that was open before; an Escape or a
                 // selection change closes the panel.
@@ -283,7 +284,7 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
         }
 
         // A deleted card must not be shown again.
-        if (session.EditExitKind == EditRecordExit.Delete)
+        if (session.EditExitKind == EditRecordExit.CloseRecordCard)
         {
             CloseCardPanelAfterForm();
             return;
@@ -333,14 +334,14 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
             var action = PostSaveRevealDecision.Resolve(true, saved != null, filtered, true);
             // Reloads a second time once the search is cleared, because the first reload was still
             // filtered.
-            if (action == PostSaveAction.ClearSearchAndReveal)
+            if (action == PostSaveAction.ClearSearchThenOpen)
             {
                 ItemsPane.ClearSearchQuery();
                 await items.ReloadAsync();
                 saved = items.Items.OfType<DiscountCard>().FirstOrDefault(c => c.GUID == guid);
-                action = PostSaveAction.Reveal;
+                action = PostSaveAction.OpenInRecordPane;
             }
-            if (saved is null || action != PostSaveAction.Reveal)
+            if (saved is null || action != PostSaveAction.OpenInRecordPane)
                 return;
 
             ShowCardPanel(saved);
@@ -379,7 +380,7 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
     /// from this value.
     /// </summary>
     private string _appliedSubscriptionId = Subscriptions.Subscriptions.Instance.CurrentSubscriptionId ?? string.Empty;
-    private ContentPaneCount m_currentPanes = ContentPaneCount.One;
+    private ContentPaneCount m_currentPanes = ContentPaneCount.Single;
     /// <summary>
     /// This field is replaced, not reused, whenever a record is shown; see ReplaceRecordPane.
     /// </summary>
@@ -772,7 +773,7 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
             return;
         }
 
-        if (state == ItemsPaneState.SelectHint || content is null)
+        if (state == ItemsPaneState.Hint || content is null)
         {
             if (m_itemsPaneBoundContext is not null)
             {
@@ -810,7 +811,7 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
 
         bool hostedInRecordPane = selected is not null
                                   && RecordTypeMapping.Resolve(selected) is { } type
-                                  && RecordHostDecision.Resolve(type) == RecordHostKind.RecordPane;
+                                  && RecordHostDecision.Resolve(type) == RecordHostKind.UnderRow;
 
         // The record detail needs the Categories section, a record hosted in the record pane, pane
         // content and a visible items list. If any one is missing, the detail hides.
@@ -872,7 +873,7 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
             && string.Equals(active.RecordGuid, selected.GUID, StringComparison.Ordinal))
         {
             // An open edit of this record closes through the coordinator.
-            await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CloseCommand);
+            await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CloseButton);
             // The coordinator closes the record, possibly after asking about unsaved changes, so
             // CloseOpenRecord is skipped here.
             return;

@@ -90,7 +90,7 @@ public partial class AdaptiveShellPage
 
         // Only form-slot placement is handled here. Cards for other hosts are picked up by their
         // panes during ApplyLayout.
-        if (session.Placement.Host == FormHostKind.FormSlot)
+        if (session.Placement.Host == FormHostKind.ItemsPaneTop)
             ItemsPane.ShowFormSlotCard(card, session.Placement.MaxWidth,
                 session.ViewModel as IRecordPreviewSource);
         ApplyLayout();
@@ -160,17 +160,17 @@ public partial class AdaptiveShellPage
 
         switch (session.Placement.Host)
         {
-            // The record-pane host shows the form in the category grid; for edits the grid is
+            // The category-grid host shows the form below the row; for edits the grid is
             // given the tile being edited.
-            case FormHostKind.RecordPane:
+            case FormHostKind.CategoryGridBelowRow:
                 CategoryGridPane.ShowSectionForm(form,
                     session.Kind == FormKind.EditSection ? viewModel.Item : null);
                 break;
-            case FormHostKind.SectionsPane:
+            case FormHostKind.SectionsListInPlace:
                 SectionsPane.ShowSectionForm(form,
                     session.Kind == FormKind.EditSection ? viewModel.Item : null);
                 break;
-            case FormHostKind.FormSlot:
+            case FormHostKind.ItemsPaneTop:
                 // Replaces the Records list.
                 ItemsPane.ShowFormSlotCard(form, session.Placement.MaxWidth);
                 // Whether the record list is dimmed comes from the placement.
@@ -198,8 +198,8 @@ public partial class AdaptiveShellPage
     private static SectionFormVariant ResolveSectionFormVariant(FormHostKind host)
         => host switch
         {
-            FormHostKind.FormSlot => SectionFormVariant.HeaderCard,
-            FormHostKind.SectionsPane => SectionFormVariant.ListCard,
+            FormHostKind.ItemsPaneTop => SectionFormVariant.HeaderCard,
+            FormHostKind.SectionsListInPlace => SectionFormVariant.ListCard,
             _ => SectionFormVariant.GridCard
         };
 
@@ -219,7 +219,7 @@ public partial class AdaptiveShellPage
             return;
         var session = InlineFormCoordinator.Current.Active;
         if (session is null
-            || (session.Kind != FormKind.AddSection && session.Kind != FormKind.EditSection))
+            || (session.Kind != FormKind.NewSection && session.Kind != FormKind.EditSection))
         {
             return;
         }
@@ -245,13 +245,13 @@ public partial class AdaptiveShellPage
 
         switch (host)
         {
-            case FormHostKind.RecordPane:
+            case FormHostKind.CategoryGridBelowRow:
                 CategoryGridPane.HideSectionForm();
                 break;
-            case FormHostKind.SectionsPane:
+            case FormHostKind.SectionsListInPlace:
                 SectionsPane.HideSectionForm();
                 break;
-            case FormHostKind.FormSlot:
+            case FormHostKind.ItemsPaneTop:
                 ItemsPane.ClearFormSlotCard();
                 ItemsPane.SetFormSlotDimmed(false);
                 break;
@@ -297,7 +297,7 @@ public partial class AdaptiveShellPage
                 }
                 break;
 
-            case FormKind.AddSection:
+            case FormKind.NewSection:
             case FormKind.EditSection:
                 PresentSectionForm(session);
                 break;
@@ -328,7 +328,7 @@ public partial class AdaptiveShellPage
                 case FormDismissReason.Saved:
                     RecordPane.ReturnToViewMode();
                     break;
-                case FormDismissReason.Cancelled when session.EditExitKind == EditRecordExit.Delete:
+                case FormDismissReason.Cancelled when session.EditExitKind == EditRecordExit.CloseRecordCard:
                     CloseOpenRecord();
                     break;
                 case FormDismissReason.Cancelled:
@@ -345,7 +345,7 @@ public partial class AdaptiveShellPage
             return;
         }
 
-        if (session.Kind == FormKind.AddSection || session.Kind == FormKind.EditSection)
+        if (session.Kind == FormKind.NewSection || session.Kind == FormKind.EditSection)
             DismissSectionForm(session, reason);
     }
 
@@ -360,7 +360,7 @@ public partial class AdaptiveShellPage
             if (reason == FormDismissReason.Moved)
                 session.LastFocusedFieldKey = card.GetFocusedFieldKey();
         }
-        if (cardHost == FormHostKind.FormSlot)
+        if (cardHost == FormHostKind.ItemsPaneTop)
             ItemsPane.ClearFormSlotCard();
 
         m_activeNewRecordCard = null;
@@ -371,7 +371,7 @@ public partial class AdaptiveShellPage
         {
             case FormDismissReason.Cancelled:
                 // Restore the list position and re-show the previously open record.
-                if (session.CloseTrigger is not (FormTrigger.Escape or FormTrigger.SelectionChange or FormTrigger.Navigation))
+                if (session.CloseTrigger is not (FormTrigger.Escape or FormTrigger.SelectOtherSection or FormTrigger.RailSwitch))
                 {
                     ItemsPane.RestoreRememberedScroll();
                     if (session.PreviouslyOpenRecord is { } previous)
@@ -414,7 +414,7 @@ public partial class AdaptiveShellPage
 
         if (session.Kind == FormKind.NewRecord)
             m_activeNewRecordCard?.FocusFirstField();
-        else if (session.Kind == FormKind.AddSection || session.Kind == FormKind.EditSection)
+        else if (session.Kind == FormKind.NewSection || session.Kind == FormKind.EditSection)
             m_activeSectionForm?.FocusFirstField();
         else if (session.Kind == FormKind.EditRecord)
             RecordPane.FocusFirstEditField();
@@ -430,7 +430,7 @@ public partial class AdaptiveShellPage
         if (session.Kind == FormKind.NewRecord)
             return RevealNewRecordSavedAsync(session, result);
 
-        if (session.Kind == FormKind.AddSection || session.Kind == FormKind.EditSection)
+        if (session.Kind == FormKind.NewSection || session.Kind == FormKind.EditSection)
             return RevealSectionSavedAsync(session, result);
 
         // Edit-record saves need no reveal; the record pane returns to view mode in Dismiss.
@@ -445,7 +445,7 @@ public partial class AdaptiveShellPage
             return;
 
         await AdaptiveSessionState.Current.Categories.ReloadAsync();
-        if (session.Kind != FormKind.AddSection)
+        if (session.Kind != FormKind.NewSection)
             return;
 
         var created = AdaptiveSessionState.Current.Categories.Categories
@@ -468,7 +468,7 @@ public partial class AdaptiveShellPage
             return;
 
         var itemsViewModel = AdaptiveSessionState.Current.Items;
-        bool sameList = AdaptiveSessionState.Current.SelectedSection == ShellSection.Categories
+        bool sameList = AdaptiveSessionState.Current.SelectedSection == Services.Layout.ShellSection.Categories
                         && itemsViewModel is not null
                         && string.Equals(itemsViewModel.CategoryGUID, session.SectionGuid, StringComparison.Ordinal);
         // The list no longer shows the session's section, so nothing is revealed.
@@ -483,25 +483,25 @@ public partial class AdaptiveShellPage
         var action = PostSaveRevealDecision.Resolve(AdaptiveLayoutService.Current.CurrentLayout.IsCompact,
             m_currentPanes, true, saved is not null, filtered);
 
-        if (action == PostSaveAction.NotFoundInContext || action == PostSaveAction.ClearSearchAndReveal)
+        if (action == PostSaveAction.ClearSearchThenHighlight || action == PostSaveAction.ClearSearchThenOpen)
         {
             // Reveal inside a filtered window: clear the search, then reveal.
             ItemsPane.ClearSearchQuery();
             await itemsViewModel.ReloadAsync();
             saved = itemsViewModel.Items.FirstOrDefault(i => i.GUID == guid);
-            // NotFoundInContext turns into NotFound and does not open the record, but the record
+            // ClearSearchThenHighlight turns into HighlightInList and does not open the record, but the record
             // is still scrolled to and highlighted below.
-            action = action == PostSaveAction.NotFoundInContext
-                ? PostSaveAction.NotFound
-                : PostSaveAction.Reveal;
+            action = action == PostSaveAction.ClearSearchThenHighlight
+                ? PostSaveAction.HighlightInList
+                : PostSaveAction.OpenInRecordPane;
         }
 
         if (saved is null)
             return;
 
-        if (action == PostSaveAction.Reveal)
+        if (action == PostSaveAction.OpenInRecordPane)
             ((IRecordPaneHost)this).TryShowRecordInPane(saved, editMode: false);
-        // Runs for both Reveal and NotFound, so a found record is always highlighted.
+        // Runs for both OpenInRecordPane and HighlightInList, so a found record is always highlighted.
         ItemsPane.ScrollToAndHighlight(saved);
         await AdaptiveSessionState.Current.Categories.ReloadAsync();
     }
@@ -524,7 +524,7 @@ public partial class AdaptiveShellPage
             // Only a discount-card edit opened from the panel's Edit button returns focus there,
             // and not after a delete.
             if (session.Origin == FormOrigin.SidePanelEditButton && session.RecordType == RecordType.DiscountCard
-                && session.EditExitKind != EditRecordExit.Delete)
+                && session.EditExitKind != EditRecordExit.CloseRecordCard)
                 ItemsPane.FocusSidePanelEdit();
         }
     }
@@ -546,7 +546,7 @@ public partial class AdaptiveShellPage
 
         // The pending data's second item is given to the new Login form.
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.NewRecord, RecordType.Login, data.Item1, null, FormOrigin.Autofill, this, this,
+            FormKind.NewRecord, RecordType.Password, data.Item1, null, FormOrigin.Autofill, this, this,
             data.Item2));
     }
 }

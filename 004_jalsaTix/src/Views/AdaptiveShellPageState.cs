@@ -5,6 +5,7 @@ using jalsaTix.ItemDataLib.Models;
 using jalsaTix.Services.Auth;
 using jalsaTix.Services.Forms;
 using jalsaTix.Services.Layout;
+using ShellSection = jalsaTix.Services.Layout.ShellSection;
 using jalsaTix.Services.SubscriptionSync;
 using jalsaTix.Services.Vault;
 using jalsaTix.Subscriptions;
@@ -66,7 +67,7 @@ public partial class AdaptiveShellPage
             return;
 
         state.ReplaceItems(null);
-        if (m_currentPanes == ContentPaneCount.One)
+        if (m_currentPanes == ContentPaneCount.Single)
             _ = state.TrySelectCategoryAsync(null, this);
         else
             state.ClearSelectedCategoryKeepingSectionOpen();
@@ -102,7 +103,7 @@ public partial class AdaptiveShellPage
 
         // An open form can veto the change (unsaved changes), and then the selection stays as it
         // is.
-        if (!await InlineFormCoordinator.Current.RequestLeaveAsync(FormTrigger.SelectionChange))
+        if (!await InlineFormCoordinator.Current.RequestLeaveAsync(FormTrigger.SelectOtherSection))
             return;
 
         if (!await AdaptiveSessionState.Current.TrySelectCategoryAsync(category, this))
@@ -126,7 +127,7 @@ public partial class AdaptiveShellPage
         if (AdaptiveSessionState.Current.SelectedCategory is null)
             return;
         // Leaving the form comes first; a refusal keeps both the category and its list.
-        if (!await InlineFormCoordinator.Current.RequestLeaveAsync(FormTrigger.SelectionChange))
+        if (!await InlineFormCoordinator.Current.RequestLeaveAsync(FormTrigger.SelectOtherSection))
             return;
 
         await AdaptiveSessionState.Current.TrySelectCategoryAsync(null, this);
@@ -231,7 +232,7 @@ public partial class AdaptiveShellPage
         var effective = layoutService.EffectiveRail;
         ((ColumnDefinition)ShellRoot.ColumnDefinitions[0]).Width = new GridLength(effective switch
         {
-            NavRailState.PopOver => 232d, // full width for label display
+            NavRailState.LabeledRail => 232d, // full width for label display
             _ => OnPlatformIconWidth()
         });
         NavRail.ApplyRailBand(panes, effective, layoutService.RailCollapsedByUser);
@@ -335,18 +336,18 @@ public partial class AdaptiveShellPage
                     return true; // handled internally
                 CloseOverlay();
                 return true;
-            case ShellBackAction.CancelForm:
+            case ShellBackAction.CloseForm:
                 // Through the coordinator so a dirty form asks first.
                 _ = InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Back);
                 return true;
-            case ShellBackAction.ClosePanel:
+            case ShellBackAction.CloseSidePanel:
                 // Totp section pops its side panel, Records section its card panel.
                 if (IsTotpSectionActive)
                     CloseTotpPanel();
                 else
                     CloseCardPanel();
                 return true;
-            case ShellBackAction.ClearCategory:
+            case ShellBackAction.BackToOverview:
                 _ = CloseOpenCategoryAsync();
                 return true;
             case ShellBackAction.CloseRecord:

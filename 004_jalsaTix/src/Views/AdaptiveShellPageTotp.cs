@@ -70,7 +70,7 @@ public partial class AdaptiveShellPage
 
     private bool IsTotpPanelOpen => TotpPane.IsSidePanelVisible;
 
-    private bool IsTotpSectionActive => AdaptiveSessionState.Current.SelectedSection == ShellSection.Totp;
+    private bool IsTotpSectionActive => AdaptiveSessionState.Current.SelectedSection == Services.Layout.ShellSection.Totp;
 
     private void OnTotpRowSelectRequested(object? sender, TotpRowActionEventArgs e)
         => ShowTotpDetails(e.Row, e.Source);
@@ -186,7 +186,7 @@ public partial class AdaptiveShellPage
             TotpMenuActions.ForPanel(row.IsKeyValid));
 
         // The action is null when the menu is dismissed, and then nothing happens.
-        if (action == ItemDataLib.Layout.ItemAction.TotpExportQr)
+        if (action == ItemDataLib.Layout.ItemAction.ExportQr)
             await TotpExportService.ExportAsync(this, row, TotpPane.SidePanelMoreAnchor);
         else if (action == ItemDataLib.Layout.ItemAction.Delete)
             await TotpPane.DeleteRowFromPanelAsync(row);
@@ -234,7 +234,7 @@ public partial class AdaptiveShellPage
     }
 
     private static bool IsTotpFormSession(FormSession session)
-        => session.RecordType == RecordType.TOTP
+        => session.RecordType == RecordType.Totp
            && (session.Kind == FormKind.NewRecord || session.Kind == FormKind.EditRecord)
            && session.Placement.Host == FormHostKind.SidePanel;
 
@@ -278,7 +278,7 @@ public partial class AdaptiveShellPage
 
         var form = (TotpFormViewModel)session.ViewModel!;
         var card = new InlineRecordFormCard { Host = this };
-        card.Bind(RecordType.TOTP, form);
+        card.Bind(RecordType.Totp, form);
         card.SizeChanged += OnTotpFormSizeChanged;
 
         m_totpFormCard = card;
@@ -309,9 +309,9 @@ public partial class AdaptiveShellPage
     private void ApplyTotpFormPresentation(InlineRecordFormCard card)
     {
         // Persistent side panels get the inset card; overlays keep the surface card.
-        card.SetPresentation(TotpPane.CurrentSidePanelMode == ItemDataLib.Layout.SidePanelMode.Persistent
-            ? FormCardPresentation.Inset
-            : FormCardPresentation.Surface);
+        card.SetPresentation(TotpPane.CurrentSidePanelMode == ItemDataLib.Layout.SidePanelMode.Docked
+            ? FormCardPresentation.SidePanelDocked
+            : FormCardPresentation.SidePanelOverlay);
     }
 
     private void ApplyTotpFormMetrics(InlineRecordFormCard card, FormSession session)
@@ -331,7 +331,7 @@ public partial class AdaptiveShellPage
         if (sender is not InlineRecordFormCard card || card != m_totpFormCard)
             return;
         var session = InlineFormCoordinator.Current.Active;
-        if (session?.RecordType == RecordType.TOTP)
+        if (session?.RecordType == RecordType.Totp)
         {
             ApplyTotpFormMetrics(card, session);
         }
@@ -407,7 +407,7 @@ public partial class AdaptiveShellPage
         {
             // After a delete, or when the row is gone, the panel closes instead of showing a stale
             // row.
-            if (session.EditExitKind != EditRecordExit.Delete && detailsStillValid is not null)
+            if (session.EditExitKind != EditRecordExit.CloseRecordCard && detailsStillValid is not null)
                 ShowTotpDetails(detailsStillValid, returnFocus ?? TotpPane.AddButtonAnchor);
             else
                 TotpPane.HideSidePanel();
@@ -416,8 +416,8 @@ public partial class AdaptiveShellPage
 
         // New-record cancel: these triggers reopen the earlier row while it is
         // still listed; any other cancel returns to the list.
-        if (session.CloseTrigger is FormTrigger.ActiveRecordChange or FormTrigger.CloseCommand
-                or FormTrigger.Back or FormTrigger.SectionChange
+        if (session.CloseTrigger is FormTrigger.SelectOtherRecord or FormTrigger.CloseButton
+                or FormTrigger.Back or FormTrigger.RailSwitch
             && detailsStillValid is not null)
         {
             ShowTotpDetails(detailsStillValid, TotpPane.AddButtonAnchor);
@@ -472,7 +472,7 @@ public partial class AdaptiveShellPage
     /// <summary>
     /// Goes through the normal section request, so the rail and layout follow.
     /// </summary>
-    internal void ShowTotpSection() => OnSectionRequested(this, ShellSection.Totp);
+    internal void ShowTotpSection() => OnSectionRequested(this, Services.Layout.ShellSection.Totp);
 
     private void RestoreFocusAfterTotpForm(FormSession session)
     {
@@ -486,7 +486,7 @@ public partial class AdaptiveShellPage
         }
 
         // An edit cancelled out (Delete) must not retarget its stale guid.
-        if (session.EditExitKind != EditRecordExit.Delete && session.RecordGuid is { } guid)
+        if (session.EditExitKind != EditRecordExit.CloseRecordCard && session.RecordGuid is { } guid)
         {
             // An edit opened from the details panel returns to its Edit button.
             if (session.Origin == FormOrigin.SidePanelEditButton)
@@ -502,13 +502,13 @@ public partial class AdaptiveShellPage
         // The null argument is the section. The return focus is stored before the request because
         // PresentTotpForm reads it while the request is running.
         var opened = await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.EditRecord, RecordType.TOTP, null, row.Item, origin, this, this));
+            FormKind.EditRecord, RecordType.Totp, null, row.Item, origin, this, this));
         // A declined/failed open must not orphan the return focus for a later form.
         if (!opened)
         {
             var active = InlineFormCoordinator.Current.Active;
             // If a TOTP edit is still active, that edit keeps the stored focus.
-            if (active is null || active.RecordType != RecordType.TOTP || active.Kind != FormKind.EditRecord)
+            if (active is null || active.RecordType != RecordType.Totp || active.Kind != FormKind.EditRecord)
                 m_totpEditReturnFocus = null;
         }
     }
@@ -540,7 +540,7 @@ public partial class AdaptiveShellPage
             }
 
             var coordinator = InlineFormCoordinator.Current;
-            bool hasTotpForm = coordinator.Active is { RecordType: RecordType.TOTP, Kind: FormKind.NewRecord };
+            bool hasTotpForm = coordinator.Active is { RecordType: RecordType.Totp, Kind: FormKind.NewRecord };
             if (!hasTotpForm)
                 await TotpAddImportService.OpenNewFormAsync(this, FormOrigin.TotpDropImage);
 
@@ -548,7 +548,7 @@ public partial class AdaptiveShellPage
             // Checked again, since the open may have been declined or the active form may have
             // changed.
             if (card is not null
-                && coordinator.Active is { RecordType: RecordType.TOTP, Kind: FormKind.NewRecord })
+                && coordinator.Active is { RecordType: RecordType.Totp, Kind: FormKind.NewRecord })
                 await card.TotpFormPart.ApplyDroppedCodeImageAsync(e.Image);
         }
         finally

@@ -42,12 +42,13 @@ public partial class CardDetailPage : ContentPage, IFormPresenter
 
             InlineFormCoordinator.Current.RequestOpenAsync(
                 new FormOpenRequest(
-                    mode: FormKind.Edit,
-                    recordType: ItemDataLib.Forms.RecordType.CreditCard,
-                    item: _viewModel.Item,
-                    origin: FormOrigin.RecordRowEdit,
-                    presenter: this,
-                    host: this));
+                    Kind: FormKind.EditRecord,
+                    RecordType: ItemDataLib.Forms.RecordType.CreditCard,
+                    Section: null,
+                    Record: _viewModel.Item,
+                    Origin: FormOrigin.RecordRowEdit,
+                    Presenter: this,
+                    Host: this));
         }
     }
 
@@ -83,7 +84,7 @@ public partial class CardDetailPage : ContentPage, IFormPresenter
 
     private async void Cancel_Clicked(object sender, EventArgs e)
     {
-        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Cancel);
+        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CancelButton);
     }
 
     private async void Remove_Clicked(object sender, EventArgs e)

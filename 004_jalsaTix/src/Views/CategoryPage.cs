@@ -14,7 +14,7 @@ using jalsaTix.Services.GoogleAuth;
 using jalsaTix.Services.VKIDAuth;
 using jalsaTix.Windows;
 using CommunityToolkit.Maui.Extensions;
-using ItemDataLib;
+using jalsaTix.ItemDataLib;
 using jalsaTix.Services.Vault;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
@@ -446,14 +446,14 @@ public partial class CategoryPage : ContentPage, ISubscriptionPage, IAuthButtonH
     /// </summary>
     void IFormPresenter.Present(FormSession session)
     {
-        if (session.Kind is not (FormKind.CategoryEdit or FormKind.CategoryAdd))
+        if (session.Kind is not (FormKind.EditSection or FormKind.NewSection))
         {
             return;
         }
 
         // An existing view model is reused; a new edit works on a clone, so changes made in the
         // sheet do not touch the listed category until it is saved.
-        session.ViewModel ??= session.Kind == FormKind.CategoryEdit && session.Section is { } section
+        session.ViewModel ??= session.Kind == FormKind.EditSection && session.Section is { } section
             ? new CategoryDetailViewModel((Category)section.Clone())
             : new CategoryDetailViewModel();
 
@@ -464,7 +464,7 @@ public partial class CategoryPage : ContentPage, ISubscriptionPage, IAuthButtonH
 
     void IFormPresenter.Dismiss(FormSession session, FormDismissReason reason)
     {
-        if (session.Kind is not (FormKind.CategoryEdit or FormKind.CategoryAdd))
+        if (session.Kind is not (FormKind.EditSection or FormKind.NewSection))
         {
             return;
         }
@@ -478,7 +478,7 @@ public partial class CategoryPage : ContentPage, ISubscriptionPage, IAuthButtonH
 
     void IFormPresenter.FocusFirstField(FormSession session)
     {
-        if (session.Kind is FormKind.CategoryEdit or FormKind.CategoryAdd)
+        if (session.Kind is FormKind.EditSection or FormKind.NewSection)
         {
             SectionSheet.FocusFirstField();
         }
@@ -499,7 +499,7 @@ public partial class CategoryPage : ContentPage, ISubscriptionPage, IAuthButtonH
         bool isCompactAndroid = DeviceInfo.Platform == DevicePlatform.Android;
         FormMetrics metrics = FormMetricsDecision.Resolve(
             session.Kind,
-            FormHostKind.CompactFullscreen,
+            FormHostKind.CompactPage,
             ContentPaneCount.Single,
             true,
             isCompactAndroid,
@@ -527,7 +527,7 @@ public partial class CategoryPage : ContentPage, ISubscriptionPage, IAuthButtonH
 
         // A new category opens straight into its items page, while an edited one is only scrolled
         // into view.
-        if (session.Kind == FormKind.CategoryAdd)
+        if (session.Kind == FormKind.NewSection)
         {
             await ShowItemsPage(saved);
         }
@@ -613,7 +613,7 @@ public partial class CategoryPage : ContentPage, ISubscriptionPage, IAuthButtonH
             // Closing the popup after completing the synchronization.
             await this.Dispatcher.DispatchAsync(() =>
             {
-                popup.SetResult(bResult ? PopupProccessing.ResultType.Success : PopupProccessing.ResultType.Error);
+                popup.SetResult(bResult ? PopupProccessing.ResultType.SuccessAutoSync : PopupProccessing.ResultType.FailedAutoSync);
             });
 
             // Raised even after a failure so that any listener reloads whatever part of the merge
@@ -1046,7 +1046,7 @@ void ISubscriptionPage.OnEventInitBillingRuStoreSuccess(object? sender, EventArg
     {
         WindowsFileDropService.Attach(
             Content,
-            DropTargetKind.ChromePasswordCsv,
+            DropTargetKind.ImportFile,
             () => !VaultLockService.IsLocked,
             ApplyDroppedImportFileAsync,
             OnDroppedImportFileRejected);
@@ -1092,7 +1092,7 @@ void ISubscriptionPage.OnEventInitBillingRuStoreSuccess(object? sender, EventArg
         {
             // Runs even when the import throws, so the popup always gets a result and the list is
             // reloaded; the exception itself still propagates to the caller.
-            popup.SetResult(success ? PopupProccessing.ResultType.ImportSuccess : PopupProccessing.ResultType.ImportError);
+            popup.SetResult(success ? PopupProccessing.ResultType.SuccessFromImport : PopupProccessing.ResultType.FailedFromImport);
             m_viewModel.LoadItemsCommand.Execute(null);
         }
     }

@@ -18,12 +18,12 @@ public static class DesktopFocusVisualMapping
 
 		EntryHandler.Mapper.AppendToMapping("DesktopFocusVisual", (handler, _) =>
 		{
-			ApplyFocusVisual(handler.PlatformView);
+			if (handler.PlatformView is Microsoft.UI.Xaml.Controls.Control control) ApplyFocusVisual(control);
 		});
 
 		EditorHandler.Mapper.AppendToMapping("DesktopFocusVisual", (handler, _) =>
 		{
-			ApplyFocusVisual(handler.PlatformView);
+			if (handler.PlatformView is Microsoft.UI.Xaml.Controls.Control control) ApplyFocusVisual(control);
 		});
 	}
 

@@ -66,7 +66,7 @@ public partial class DiscountCardDetailPage : ContentPage, jalsaTix.Services.For
 
         Category cat = await BaseViewModel.SharedDataStore.GetCategoryAsync(_card.CategoryGUID);
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            ItemDataLib.Forms.FormKind.Edit, ItemDataLib.Forms.RecordType.DiscountCard, cat,
+            ItemDataLib.Forms.FormKind.EditRecord, ItemDataLib.Forms.RecordType.DiscountCard, cat,
             _card, FormOrigin.RecordEditButton, this, this, null, null));
     }
 
@@ -75,7 +75,7 @@ public partial class DiscountCardDetailPage : ContentPage, jalsaTix.Services.For
         var card = session.Record as DiscountCard;
         // Only edit sessions for a discount card are presented here; anything else is ignored and
         // no page is pushed.
-        if (session.Kind != ItemDataLib.Forms.FormKind.Edit || card == null)
+        if (session.Kind != ItemDataLib.Forms.FormKind.EditRecord || card == null)
             return;
 
         // The form edits a clone, so the card shown here and the stored record stay unchanged
@@ -89,7 +89,7 @@ public partial class DiscountCardDetailPage : ContentPage, jalsaTix.Services.For
 
     void jalsaTix.Services.Forms.IFormPresenter.Dismiss(jalsaTix.Services.Forms.FormSession session, jalsaTix.Services.Forms.FormDismissReason reason)
     {
-        if (session.Kind != ItemDataLib.Forms.FormKind.Edit)
+        if (session.Kind != ItemDataLib.Forms.FormKind.EditRecord)
             return;
 
         _activeFormPage = null;

@@ -41,7 +41,7 @@ public partial class DocumentDetailPage : ContentPage, IFormPresenter
 		{
 			_formSessionRequested = true;
 			InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-				FormKind.Edit,
+				FormKind.EditRecord,
 				RecordType.Document,
 				null,
 				_viewModel.Item,
@@ -84,7 +84,7 @@ public partial class DocumentDetailPage : ContentPage, IFormPresenter
 
 	private async void Cancel_Clicked(object sender, EventArgs e)
 	{
-		await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Discard);
+		await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CancelButton);
 	}
 
 	private async void Remove_Clicked(object sender, EventArgs e)
@@ -106,7 +106,7 @@ public partial class DocumentDetailPage : ContentPage, IFormPresenter
 
 	void IFormPresenter.Dismiss(FormSession session, FormDismissReason reason)
 	{
-		if (reason is FormDismissReason.SavedCloseFrame or FormDismissReason.Abandoned)
+		if (reason is FormDismissReason.Saved or FormDismissReason.Cancelled)
 		{
 			_ = Navigation.PopAsync(animated: true);
 		}

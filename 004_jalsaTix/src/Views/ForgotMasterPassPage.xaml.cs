@@ -48,6 +48,6 @@ public partial class ForgotMasterPassPage : ContentPage
     private void ApplyLayout(AuthLayout layout)
     {
         // Wide layout gets 52; anything else keeps the 48 set in XAML.
-        ResetButton.HeightRequest = layout == AuthLayout.Wide ? 52 : 48;
+        ResetButton.HeightRequest = layout == AuthLayout.TwoColumn ? 52 : 48;
     }
 }

@@ -101,7 +101,7 @@ public partial class ForgotPINPage : ContentPage
 
     private void ApplyLayout(AuthLayout layout)
     {
-        Boolean desktop = layout == AuthLayout.Desktop;
+        Boolean desktop = layout == AuthLayout.TwoColumn;
         // Desktop gets 16/52, mobile 15/48, matching the XAML default height of 48.
         PasswordField.FieldFontSize = desktop ? 16d : 15d;
         CheckButton.HeightRequest   = desktop ? 52d : 48d;

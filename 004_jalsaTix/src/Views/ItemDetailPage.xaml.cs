@@ -38,12 +38,13 @@ public partial class ItemDetailPage : ContentPage, IFormPresenter
         {
             _formSessionRequested = true;
             _ = InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-                FormKind.Edit,
-                RecordType.PasswordRecord,
-                item: _viewModel.Item,
-                origin: FormOrigin.RecordRowEdit,
-                presenter: this,
-                hostPage: this));
+                FormKind.EditRecord,
+                RecordType.Password,
+                Section: null,
+                Record: _viewModel.Item,
+                Origin: FormOrigin.RecordRowEdit,
+                Presenter: this,
+                Host: this));
         }
     }
 
@@ -80,7 +81,7 @@ public partial class ItemDetailPage : ContentPage, IFormPresenter
 
     async void Cancel_Clicked(object sender, EventArgs e)
     {
-        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.ToolbarClose);
+        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CloseButton);
     }
 
     async void Remove_Clicked(object sender, EventArgs e)
@@ -105,7 +106,7 @@ public partial class ItemDetailPage : ContentPage, IFormPresenter
     void IFormPresenter.Dismiss(FormSession session, FormDismissReason reason)
     {
         // Only a saved or closed session leaves the page; any other dismiss reason keeps it shown.
-        if (reason != FormDismissReason.Saved && reason != FormDismissReason.Closed)
+        if (reason != FormDismissReason.Saved && reason != FormDismissReason.Cancelled)
         {
             return;
         }

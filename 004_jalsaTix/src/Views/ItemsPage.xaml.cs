@@ -215,7 +215,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
                 {
                     // Запускаем автоматически с параметрами: многократное свечение
                     // с задержками между циклами (1 сек, 7 сек, 10 сек)
-                    _shimmerService.Start(delayMs: 1000, shimmerPause: 7000, maxRunTime: 10000);
+                    _shimmerService.Start(initialDelay: 1000, minInterval: 7000, maxInterval: 10000);
                 }
                 catch (Exception ex)
                 {
@@ -618,13 +618,13 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
         var queryActive = !string.IsNullOrEmpty(viewModel.Query);
 
         var action = ItemDataLib.Forms.PostSaveRevealDecision.Resolve(
-            justSaved: true,
-            paneCount: ItemDataLib.Layout.ContentPaneCount.One,
-            recordType: true,
-            itemInList: saved is not null,
-            queryActive: queryActive);
+            isCompact: true,
+            panes: ItemDataLib.Layout.ContentPaneCount.Single,
+            isListAvailable: true,
+            isVisibleInList: saved is not null,
+            hasSearchQuery: queryActive);
 
-        if (action == ItemDataLib.Forms.PostSaveAction.ClearQueryAndReveal)
+        if (action == ItemDataLib.Forms.PostSaveAction.ClearSearchThenHighlight)
         {
             // Clear query THEN reload — read the live `Items`, not a snapshot (#600).
             ItemsPane.ClearSearchQuery();

@@ -8,7 +8,7 @@ using Microsoft.Maui.Storage;
 
 namespace jalsaTix.Views;
 
-public partial class MainPage : TabbedPage
+public partial class MainPage : Microsoft.Maui.Controls.TabbedPage
 {
     private CategoryPage _categoryPage;
     private TOTPPage _totpPage;
@@ -44,7 +44,7 @@ public partial class MainPage : TabbedPage
         }
 
         // Отмечаем, что вход в аккаунт завершен
-        ((App)Application.Current).NotifyAuthorizationCompleted();
+        ((App)App.Current).NotifyAuthorizationCompleted();
 
         // Трекинг главного экрана
         AnalyticsService.TrackMainPage();

@@ -84,9 +84,9 @@ public partial class MasterPasswordPage
     private void ApplyLayout(ItemDataLib.Layout.AuthLayout layout)
     {
         var compact = layout == ItemDataLib.Layout.AuthLayout.Compact;
-        StepIndicator.Text = compact ? Resources.AppResource.AuthStepMasterShort : Resources.AppResource.AuthStepMasterThenPin;
-        TitleLabel.Text = compact ? Resources.AppResource.MasterCreateTitleShort : Resources.AppResource.MasterCreateTitle;
-        SubtitleLabel.Text = compact ? Resources.AppResource.MasterCreateSubtitleShort : Resources.AppResource.MasterCreateSubtitle;
+        StepIndicator.Text = compact ? jalsaTix.Resources.AppResource.AuthStepMasterShort : jalsaTix.Resources.AppResource.AuthStepMasterThenPin;
+        TitleLabel.Text = compact ? jalsaTix.Resources.AppResource.MasterCreateTitleShort : jalsaTix.Resources.AppResource.MasterCreateTitle;
+        SubtitleLabel.Text = compact ? jalsaTix.Resources.AppResource.MasterCreateSubtitleShort : jalsaTix.Resources.AppResource.MasterCreateSubtitle;
         // Compact layout uses the larger font and button height, and it hides the warning to save
         // vertical space.
         PasswordForm.FieldFontSize = compact ? 16 : 15;

@@ -1,6 +1,7 @@
 using jalsaTix.ItemDataLib.Layout;
 using jalsaTix.Resources;
 using jalsaTix.Services.Layout;
+using ShellSection = jalsaTix.Services.Layout.ShellSection;
 
 namespace jalsaTix.Views;
 
@@ -59,7 +60,7 @@ public partial class NavRailView
     /// </summary>
     public void ApplyRailBand(NavRailState rawRailBand, NavRailState effectiveRail, bool collapsedByUser)
     {
-        var expanded = effectiveRail == NavRailState.Expanded;
+        var expanded = effectiveRail == NavRailState.LabeledRail;
 
         AppNameLabel.IsVisible = expanded;
         AppNameButton.IsVisible = expanded;
@@ -73,7 +74,7 @@ public partial class NavRailView
         // The chevron follows the raw band, not the effective one, so it stays visible while the
         // user has collapsed a rail that has room to expand; hiding it on the effective state
         // would leave no way back.
-        ChevronButton.IsVisible = rawRailBand == NavRailState.Expanded;
+        ChevronButton.IsVisible = rawRailBand == NavRailState.LabeledRail;
         // The glyph and its accessible name both flip on collapsedByUser, so they must change
         // together: "›" means expand, "‹" means collapse.
         ChevronButton.Text = collapsedByUser ? "›" : "‹";

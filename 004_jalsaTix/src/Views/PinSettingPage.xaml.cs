@@ -90,7 +90,7 @@ public partial class PinSettingPage : ContentPage
 
 	private void ApplyLayout(AuthLayout layout)
 	{
-		var horizontal = layout == AuthLayout.Horizontal;
+		var horizontal = layout == AuthLayout.TwoColumn;
 
 		// Wide windows get a 48-unit top margin and larger keys: 84 against 72, spacing 14 against
 		// 10.

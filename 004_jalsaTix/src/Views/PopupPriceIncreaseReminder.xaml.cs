@@ -126,7 +126,7 @@ public partial class PopupPriceIncreaseReminder
         else
         {
             // Для остальных магазинов используем стандартный метод
-            jalsaTix.Subscriptions.Subscriptions.Instance.PurchaseProduct(subscriptionId);
+            jalsaTix.Subscriptions.Subscriptions.Instance.PurchaseProduct(subscriptionId, this);
         }
     }
 

@@ -72,33 +72,33 @@ public partial class PopupProccessing : Popup
         switch (result)
         {
             case ResultType.SuccessFromSetting:
-                LabelResultData.Text = Resources.AppResource.SettingsSuccessSync;
+                LabelResultData.Text = jalsaTix.Resources.AppResource.SettingsSuccessSync;
                 break;
 
             // Only the two auto-sync results close by themselves. Settings and import results stay
             // until the user dismisses them.
             case ResultType.SuccessAutoSync:
-                LabelResultData.Text = Resources.AppResource.SettingsSuccessSync;
+                LabelResultData.Text = jalsaTix.Resources.AppResource.SettingsSuccessSync;
                 StartDelayedClose();
                 break;
 
             case ResultType.FailedFromSetting:
-                LabelResultData.Text = Resources.AppResource.SettingsIncorrectText;
+                LabelResultData.Text = jalsaTix.Resources.AppResource.SettingsIncorrectText;
                 LabelResultData.TextColor = Colors.Red;
                 break;
 
             case ResultType.FailedAutoSync:
-                LabelResultData.Text = Resources.AppResource.SettingsFailedSync;
+                LabelResultData.Text = jalsaTix.Resources.AppResource.SettingsFailedSync;
                 LabelResultData.TextColor = Colors.Red;
                 StartDelayedClose();
                 break;
 
             case ResultType.SuccessFromImport:
-                LabelResultData.Text = Resources.AppResource.SettingsImportSuccess;
+                LabelResultData.Text = jalsaTix.Resources.AppResource.SettingsImportSuccess;
                 break;
 
             case ResultType.FailedFromImport:
-                LabelResultData.Text = Resources.AppResource.SettingsImportFailed;
+                LabelResultData.Text = jalsaTix.Resources.AppResource.SettingsImportFailed;
                 break;
         }
 

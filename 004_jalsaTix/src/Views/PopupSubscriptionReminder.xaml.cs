@@ -102,11 +102,11 @@ namespace jalsaTix.Views
                 // Product ids containing "_talvetec_" go through the TBank route; all others go
                 // through the store purchase.
                 await TBankPaymentHelper.StartTBankSubscriptionAsync(
-                    productId: productId);
+                    subscriptionId: productId);
             }
             else
             {
-                Subscriptions.Subscriptions.Instance.PurchaseProduct(productId);
+                Subscriptions.Subscriptions.Instance.PurchaseProduct(productId, this);
             }
         }
 

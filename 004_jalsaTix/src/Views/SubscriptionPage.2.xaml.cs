@@ -4,12 +4,9 @@ using System.Threading.Tasks;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using jalsaTix.ViewModels;
-using jalsaTix.Pages;
-using jalsaTix.Views.Cards;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using jalsaTix.Services;
-using jalsaTix.Services.talvetecData;
 using jalsaTix.Models;
 
 namespace jalsaTix.Views;
@@ -18,6 +15,22 @@ public partial class SubscriptionPage : ContentPage
 {
     /// <summary>View is visible — guards duplicate calls on every SizeChanged from MainPage.</summary>
     private static bool s_isVisible;
+
+    public static bool IsVisiblePage => s_isVisible;
+
+    /// <summary>
+    /// Closes the SubscriptionPage when it is the top modal page (a completed payment replaces it
+    /// with the current-plan page).
+    /// </summary>
+    public static Task CloseVisiblePageAsync() => MainThread.InvokeOnMainThreadAsync(async () =>
+    {
+        var navigation = Application.Current?.MainPage?.Navigation;
+        if (navigation?.ModalStack?.LastOrDefault() is SubscriptionPage)
+        {
+            s_isVisible = false;
+            await navigation.PopModalAsync(false);
+        }
+    });
 
     private SubscriptionsViewModel ViewModel { get; set; }
 
@@ -73,21 +86,8 @@ public partial class SubscriptionPage : ContentPage
 
     // ── Page ──────────────────────────────────────────────────────────────
 
-    public SubscriptionPage()
-    {
-        InitializeComponent();
-
-        // Use cached VM from service (survives page recreation).
-        // This means the second open is instant — no full reload needed.
-        var svc    = SubscriptionService.Instance;
-        // The null-forgiving operator assumes the service already holds a view model; when
-        // IfCached returns null, the property read in the next log line throws.
-        ViewModel  = svc.IfCached()!;
-        BindingContext = ViewModel;
-
-        System.Diagnostics.Debug.WriteLine($"[SubscriptionPage] ctor — using cached VM, HasDeviceGroups={ViewModel.HasDeviceGroups}");
-
-    }
+    // The constructor is SubscriptionPage.xaml.cs's (the fuller one); OnAppearing below takes
+    // the cached view model from SubscriptionService.
 
     // ── Event handlers ────────────────────────────────────────────────────
 
@@ -98,7 +98,7 @@ public partial class SubscriptionPage : ContentPage
             s_isVisible = false;
 
             // Clear the modal/error message when user dismisses the page.
-            ViewModel.Cleartitle();
+            ViewModel.HasError = false;
 
             // The flag is cleared before the pop so that the layout pass during dismissal does not
             // queue a second pop.
@@ -112,17 +112,17 @@ public partial class SubscriptionPage : ContentPage
 
     private async void OnRetryClicked(object? sender, EventArgs e)
     {
-        System.Diagnostics.Debug.WriteLine($"[SubscriptionPage] OnRetryClicked fired, LoadSubscriptionsCommand={ViewModel.LoadSubscriptionsCommand != null}, CanExecute={ViewModel.LoadSubscriptionsCommand?.CanExecute(null)}");
+        System.Diagnostics.Debug.WriteLine($"[SubscriptionPage] OnRetryClicked fired, RetryLoadCommand={ViewModel.RetryLoadCommand != null}, CanExecute={ViewModel.RetryLoadCommand?.CanExecute(null)}");
         try
         {
             // If a Retry command is wired on the VM, use that.  Otherwise rebuild
             // everything from scratch — same as a fresh page open.
-            var cmd = ViewModel.LoadSubscriptionsCommand;
+            var cmd = ViewModel.RetryLoadCommand;
             // The command path returns right away and leaves _lastItemsCount unchanged, so
             // OnAppearing will still rebind the next time it runs.
             if (cmd != null && cmd.CanExecute(null))
             {
-                System.Diagnostics.Debug.WriteLine("[SubscriptionPage] OnRetryClicked — executing LoadSubscriptionsCommand");
+                System.Diagnostics.Debug.WriteLine("[SubscriptionPage] OnRetryClicked — executing RetryLoadCommand");
                 cmd.Execute(null);
                 return;
             }
@@ -147,7 +147,7 @@ public partial class SubscriptionPage : ContentPage
     {
         try
         {
-            await ViewModel.SubscribeCommand.ExecuteAsync(null);
+            await ViewModel.ProcessSubscriptionPurchaseAsync(ViewModel.SelectedSubscription?.ProductId, ViewModel.IsAutoRenewAccepted, this);
         }
         catch (Exception ex)
         {
@@ -247,12 +247,12 @@ public partial class SubscriptionPage : ContentPage
         if (sender is not Grid grid || grid.BindingContext is not SubscriptionItems item)
             return;
 
-        System.Diagnostics.Debug.WriteLine($"[SubscriptionPage] tapped subscription EntryId={item.EntryId}");
-        // The selection has to be set before the command runs, because SubscribeCommand acts on
+        System.Diagnostics.Debug.WriteLine($"[SubscriptionPage] tapped subscription ProductId={item.ProductId}");
+        // The selection has to be set before the purchase runs, because it is made for
         // SelectedSubscription.
         ViewModel.SelectedSubscription = item;
         // Unlike OnSubscribeClicked, this call has no try/catch, so an exception escapes the async
         // void handler.
-        await ViewModel.SubscribeCommand.ExecuteAsync(null);
+        await ViewModel.ProcessSubscriptionPurchaseAsync(ViewModel.SelectedSubscription?.ProductId, ViewModel.IsAutoRenewAccepted, this);
     }
 }

@@ -27,7 +27,7 @@ namespace jalsaTix.Views
 
             // Only the first server address goes into the code, followed by the port and the
             // subscriptions data path.
-            QrCodeImage.BarcodeValue =
+            QrCodeImage.Value =
             $"http://{VM.ServerInfo?.serverInfo.InfoAdresses[0]}:{VM.ServerInfo?.serverInfo.InfoPort}/api/subscriptions/data";
         }
 

@@ -2,13 +2,7 @@ namespace jalsaTix.Views;
 
 public partial class SubscriptionPage : ContentPage
 {
-	public SubscriptionPage()
-	{
-		InitializeComponent();
-        // This is set after InitializeComponent so markup cannot overwrite it.
-        TransitionBehavior = Extensions.TransitionExtension.NavigationTransition.Slide;
-
-    }
+	// The constructor is SubscriptionPage.xaml.cs's (the fuller one).
 
 	private object GetResource(string key)
 	{

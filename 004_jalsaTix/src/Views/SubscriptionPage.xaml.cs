@@ -1,7 +1,6 @@
 using System.Collections.Specialized;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Layouts;
-using jalsaTix.Data;
 using jalsaTix.Models;
 using jalsaTix.Resources;
 using jalsaTix.ViewModels;
@@ -19,11 +18,7 @@ public partial class SubscriptionPage : ContentPage
     Label LabelAutoRenewConsentPrice;
     Button BtnSubscription;
 
-    /// <summary>
-    /// Throws InvalidCastException if BindingContext is set to any other type, and returns null if
-    /// BindingContext is unset.
-    /// </summary>
-    SubscriptionsViewModel ViewModel => (SubscriptionsViewModel)BindingContext;
+    // ViewModel is SubscriptionPage.2.xaml.cs's (set with BindingContext when the page appears).
 
     public event EventHandler CloseButtonClicked;
 
@@ -31,10 +26,10 @@ public partial class SubscriptionPage : ContentPage
     {
         InitializeComponent();
 
-        // Runs after InitializeComponent because the fields it restyles are created there. Theme 0
-        // takes the Light resources and any other value takes Dark, replacing the page background
-        // and the styles set during construction.
-        if (DataService.AppSettings.ThemeId == 0)
+        // Runs after InitializeComponent because the fields it restyles are created there. Any
+        // theme but Dark takes the Light resources, replacing the page background and the styles
+        // set during construction.
+        if (Application.Current.RequestedTheme != AppTheme.Dark)
         {
             Application.Current.Resources.TryGetValue("BorderPageBackgroundColorLight", out object colorResource);
             Application.Current.Resources.TryGetValue("BorderSubscriptionInfoLight", out object borderResource);
@@ -188,14 +183,14 @@ public partial class SubscriptionPage : ContentPage
         };
         deviceGroupsLayout.SetBinding(BindableLayout.ItemsSourceProperty, "DeviceGroups");
         deviceGroupsLayout.SetBinding(VisualElement.IsVisibleProperty, "HasDeviceGroups");
-        BindableLayout.SetItemTemplate(deviceGroupsLayout, new DataTemplate(CreateDeviceGroupView));
+        BindableLayout.SetItemTemplate(deviceGroupsLayout, CreateDeviceGroupItemTemplate());
 
         SubscriptionCollectionView = new CollectionView
         {
             HeightRequest = 185,
             SelectionMode = SelectionMode.Single,
             ItemsLayout = new LinearItemsLayout(ItemsLayoutOrientation.Horizontal),
-            ItemTemplate = new DataTemplate(CreateSubscriptionItemView)
+            ItemTemplate = CreateSubscriptionTemplate()
         };
         SubscriptionCollectionView.SetBinding(ItemsView.ItemsSourceProperty, "ListSubscriptions");
         SubscriptionCollectionView.SetBinding(VisualElement.IsVisibleProperty, "HasSubscriptions");
@@ -324,17 +319,7 @@ public partial class SubscriptionPage : ContentPage
     static string UiId(string id) =>
         ((IMarkupExtension<string>)new UiIdExtension { Id = id }).ProvideValue(null);
 
-    protected override void OnAppearing()
-    {
-        base.OnAppearing();
-        ViewModel.OnAppearing();
-    }
-
-    protected override void OnDisappearing()
-    {
-        base.OnDisappearing();
-        ViewModel.OnDisappearing();
-    }
+    // OnAppearing and OnDisappearing are SubscriptionPage.2.xaml.cs's (the fuller ones).
 
     void OnSelectionChanged(object sender, EventArgs e)
     {
@@ -350,12 +335,6 @@ public partial class SubscriptionPage : ContentPage
         if (Width <= 0 || Height <= 0)
             return;
 
-        // Bootstraps DI when needed so Shell and its landscape style exist before they are read
-        // below.
-        if (App.DefaultContext == null)
-            DI.Bootstrap();
-
-        var shell = App.DefaultContext!.Shell;
         // Width greater than height counts as landscape, so a square size falls to the portrait
         // branch.
         if (Width > Height)
@@ -371,7 +350,7 @@ public partial class SubscriptionPage : ContentPage
 
             Grid.SetRow(BenefitsBlock, 0);
             Grid.SetColumn(BenefitsBlock, 0);
-            BenefitsBlock.Style = shell.SubscriptionPageResource.BorderSubscriptionInfoLandscape;
+            BenefitsBlock.Style = FindResource<Style>("BorderSubscriptionInfoLandscape");
 
             Grid.SetRow(TariffsColumn, 0);
             Grid.SetColumn(TariffsColumn, 1);
@@ -405,6 +384,12 @@ public partial class SubscriptionPage : ContentPage
         }
     }
 
+    // The widths OnDeviceGroupsChanged hands to the groups: the tariffs column shared evenly
+    // between them, and the whole visible column as the most any one may take.
+    double DeviceColumnWidth => TariffsColumn.Width / Math.Max(1, ViewModel?.DeviceGroups.Count ?? 1);
+
+    double UploadVisibleColumnWidth => TariffsColumn.Width;
+
     void OnDeviceGroupsChanged(object sender, NotifyCollectionChangedEventArgs e)
     {
         // Exits when there is no view model or no groups yet, so a change before binding is
@@ -422,8 +407,8 @@ public partial class SubscriptionPage : ContentPage
     void OnSubscribe_Clicked(object sender, EventArgs e)
     {
         // Fills the consent text with the current price before the purchase command runs.
-        LabelAutoRenewConsentPrice.Text = ViewModel.SubscriptionPrice;
-        ViewModel.CreateSubscriptionCommand.Execute(null);
+        LabelAutoRenewConsentPrice.Text = ViewModel.SelectedSubscription?.Price;
+        _ = ViewModel.ProcessSubscriptionPurchaseAsync(ViewModel.SelectedSubscription?.ProductId, ViewModel.IsAutoRenewAccepted, this);
     }
 
     void OnCloseButtonClicked(object sender, EventArgs e) => CloseButtonClicked?.Invoke(sender, e);

@@ -75,9 +75,9 @@ internal static class SubscriptionView
             if (bMustCheck || (!Subscriptions.Subscriptions.Instance.IsSubscriptionChecked))
             {
                 if (Subscriptions.Subscriptions.Instance.IsReady())
-                    Subscriptions.Subscriptions.Instance.GetPurchaseProduct();
+                    Subscriptions.Subscriptions.Instance.GetPurchaseProduct(page);
                 else
-                    Subscriptions.Subscriptions.SendEventInitBillingRuStore();
+                    Subscriptions.Subscriptions.SendEventInitBillingRuStore(page);
             }
         } 
     }
@@ -89,7 +89,7 @@ internal static class SubscriptionView
         Subscriptions.Subscriptions.Instance.EventInitBillingRuStoreSuccess -= OnEventInitBillingRuStoreSuccess;
         Subscriptions.Subscriptions.Instance.EventSubscriptionError -= OnEventSubscriptionError;
         Subscriptions.Subscriptions.UpdateSubscription += OnViewSubscription;
-        Subscriptions.Subscriptions.Instance.GetPurchaseProduct();
+        Subscriptions.Subscriptions.Instance.GetPurchaseProduct(sender);
     }
 
     private static async void OnViewSubscription(object? sender, System.EventArgs e)

@@ -216,9 +216,9 @@ public partial class TBankPaymentPage : ContentPage
         {
             var syncService = new SubscriptionSyncService();
             var status = await syncService.SyncAsync();
-            // A second sync runs only when the first returns None. Any other status is used as it
+            // A second sync runs only when the first finds no subscription yet. Any other status is used as it
             // is.
-            if (status == SyncStatus.None)
+            if (status == SyncStatus.SubscriptionMustBeChecked)
             {
                 status = await syncService.SyncAsync();
             }

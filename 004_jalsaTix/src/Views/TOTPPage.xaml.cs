@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Maui.Controls;
 using jalsaTix.ViewModels;
-using jalsaTix.ViewModels.Lists;
 using jalsaTix.Models;
 using jalsaTix.Resources;
 using CommunityToolkit.Maui.Views;
@@ -9,7 +8,7 @@ using System.Net.Http;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
-using jalsaTix.Crypto;
+using CommunityToolkit.Maui.Extensions;
 using jalsaTix.ItemDataLib.Models;
 using Microsoft.Maui.ApplicationModel;
 using System.Threading.Tasks;
@@ -47,18 +46,18 @@ public partial class TOTPPage : ContentPage, IFormPresenter, ISubscriptionPage, 
     /// </summary>
     void IFormPresenter.Present(FormSession session)
     {
-        if (session.Kind is not (FormKind.Add or FormKind.Edit) ||
-            session.RecordType != RecordType.TOTP)
+        if (session.Kind is not (FormKind.NewRecord or FormKind.EditRecord) ||
+            session.RecordType != RecordType.Totp)
             return;
 
         // Edit works on a clone of the record, so the stored item is untouched until the form
         // saves. A view model already set on the session is reused, not replaced.
-        session.ViewModel ??= session.Kind == FormKind.Edit && session.Record is TOTPItem totp
-            ? NewRecordViewModelFactory.CreateTotpEdit(totp.Clone(), _viewModel.AllItems)
+        session.ViewModel ??= session.Kind == FormKind.EditRecord && session.Record is TOTPItem totp
+            ? NewRecordViewModelFactory.CreateTotpEdit((TOTPItem)totp.Clone(), _viewModel.AllItems)
             : NewRecordViewModelFactory.CreateTotp(_viewModel.AllItems);
 
         _activeFormPage = new NewRecordPage();
-        _activeFormPage.Bind(RecordType.TOTP, session.ViewModel);
+        _activeFormPage.Bind(RecordType.Totp, session.ViewModel);
         // The push task is kept so WaitFormPushedAsync can let callers await the form page being
         // on the stack before they act on it.
         _formPushTask = Navigation.PushAsync(_activeFormPage, false);
@@ -66,8 +65,8 @@ public partial class TOTPPage : ContentPage, IFormPresenter, ISubscriptionPage, 
 
     void IFormPresenter.Dismiss(FormSession session, FormDismissReason reason)
     {
-        if (session.Kind is not (FormKind.Add or FormKind.Edit) ||
-            session.RecordType != RecordType.TOTP)
+        if (session.Kind is not (FormKind.NewRecord or FormKind.EditRecord) ||
+            session.RecordType != RecordType.Totp)
             return;
 
         // A Moved session still owns its view model and must not dispose it; every other reason
@@ -89,7 +88,7 @@ public partial class TOTPPage : ContentPage, IFormPresenter, ISubscriptionPage, 
 
     public TOTPPage()
     {
-        Shell.SetNavBarIsVisible(this, false);
+        Microsoft.Maui.Controls.Shell.SetNavBarIsVisible(this, false);
         NavigationPage.SetHasNavigationBar(this, false);
 
         // Loaded is attached before InitializeComponent, so no Loaded raised while the page is
@@ -149,9 +148,9 @@ public partial class TOTPPage : ContentPage, IFormPresenter, ISubscriptionPage, 
                     // Timings are in milliseconds: the first shimmer comes after 1 s, each pass
                     // runs 10 s, with 7 s between passes.
                     _shimmerService.Start(
-                        startDelayMs: 1000,
-                        pauseBetweenMs: 7000,
-                        animationDurationMs: 10000);
+                        initialDelay: 1000,
+                        minInterval: 7000,
+                        maxInterval: 10000);
                 }
                 catch (Exception ex)
                 {

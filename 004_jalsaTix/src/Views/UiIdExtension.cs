@@ -2,6 +2,9 @@ using System;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 
+// MessagePopup.xaml reaches UiId through this xmlns.
+[assembly: XmlnsDefinition("http://jalsaTix.automationid", "jalsaTix.Views")]
+
 namespace jalsaTix.Views;
 
 /// <summary>

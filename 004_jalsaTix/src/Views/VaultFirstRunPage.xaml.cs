@@ -105,6 +105,6 @@ public partial class VaultFirstRunPage : ContentPage
         CardCreate.Description = isCompact ? AppResource.AuthStartCreateTextShort : AppResource.AuthStartCreateText;
         CardRestore.Title = isCompact ? AppResource.AuthStartRestoreTitleShort : AppResource.VaultFirstRunRestoreButton;
         CardRestore.Description = isCompact ? AppResource.AuthStartRestoreTextShort : AppResource.AuthStartRestoreText;
-        ButtonSiteLink.IsVisible = layout != AuthLayout.Wide;
+        ButtonSiteLink.IsVisible = layout != AuthLayout.TwoColumn;
     }
 }

@@ -160,7 +160,7 @@ public partial class VaultRestoreWebDavPage : ContentPage
 
     private void ApplyLayout(AuthLayout layout)
         {
-        var isWideLayout = layout == AuthLayout.Wide40;
+        var isWideLayout = layout == AuthLayout.TwoColumn;
 
         var fontSize = isWideLayout ? 16d : 15d;
         var controlHeight = isWideLayout ? 52d : 48d;

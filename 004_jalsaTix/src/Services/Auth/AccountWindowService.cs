@@ -40,8 +40,8 @@ public static class AccountWindowService
         }
 
         var host = FindHost(origin);
-        var view = new AccountWindowView(AccountWindowMode.Profile, start,
-            host is not null ? AccountWindowPresentation.InHost : AccountWindowPresentation.Page, context);
+        var view = new AccountWindowView(AccountWindowMode.Picker, start,
+            host is not null ? AccountWindowPresentation.Window : AccountWindowPresentation.Page, context);
         // s_view is set before the await, so a parallel call already sees the window as open.
         s_view = view;
 

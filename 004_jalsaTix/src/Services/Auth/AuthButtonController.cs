@@ -137,7 +137,7 @@ public sealed class AuthButtonController
 				ConfirmationPopup.ConfirmationType.Question,
 				AppResource.AuthDisconnectConfirm,
 				AppResource.AuthDisconnectCancel,
-				isWarningAction: false);
+				focusCancelByDefault: false);
 			await _page.ShowPopupAsync(confirmPopup);
 			var result = confirmPopup.ConfirmResult;
 
@@ -190,7 +190,7 @@ public sealed class AuthButtonController
 					jalsaTix.Subscriptions.Subscriptions.Instance.SubscriptionOff();
 					jalsaTix.Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
 
-					await SubscriptionView.CheckAndShowSubscription();
+					await SubscriptionView.CheckAndShowSubscription(null);
 				}
 
 				// Обновляем UI
@@ -444,7 +444,7 @@ public sealed class AuthButtonController
 			}
 
 			// Обработка результата входа
-			if (loginResult.Status == LoginStatus.Error)
+			if (loginResult.Status == LoginStatus.Failed)
 			{
 				// On a server login error, only the local credentials of the method just used are
 				// dropped.
@@ -482,7 +482,7 @@ public sealed class AuthButtonController
 					jalsaTix.Subscriptions.Subscriptions.Instance.SubscriptionOff();
 					jalsaTix.Subscriptions.Subscriptions.Instance.SendUpdateSubscription(_page);
 
-					await SubscriptionView.CheckAndShowSubscription();
+					await SubscriptionView.CheckAndShowSubscription(null);
 				}
 
 				await _page.ShowPopupAsync(new MessagePopup(
@@ -554,7 +554,7 @@ public sealed class AuthButtonController
 						}
 
 						// Подтверждаем покупку
-						await SubscriptionView.CheckAndShowSubscription();
+						await SubscriptionView.CheckAndShowSubscription(null);
 						break;
 					}
 				default:

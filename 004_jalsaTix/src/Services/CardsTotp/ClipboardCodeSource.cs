@@ -74,10 +74,10 @@ public static class ClipboardCodeSource
         var decoder = new CodeImageDecoder();
         try
         {
-            var candidates = await decoder.DecodeImageAsync(bytes, target);
+            var candidates = await decoder.DecodeImageAsync(bytes, target, CancellationToken.None);
             var result = candidates.Count == 0
                 ? CodeSourceResult.NotFound
-                : new CodeSourceResult(CodeSourceStatus.Found, candidates);
+                : new CodeSourceResult(CodeSourceStatus.Found, candidates, null);
             return (result, token);
         }
         finally

@@ -22,7 +22,7 @@ public static class TotpCopyService
 
         // The moment uses the NTP-corrected clock, so the copied code matches the server's time
         // step.
-        TotpMoment moment = TotpTimeline.At(TotpClock.Current.CorrectedUtcNow, row.Period);
+        TotpMoment moment = TotpTimeline.At(TotpClock.Current.CorrectedUtcNow, row.Parameters.Period);
         TotpCopyChoice choice = TotpCopyDecision.Resolve(moment);
         // The chosen counter may be the next step's when the decision says the current code is
         // about to expire.

@@ -57,7 +57,7 @@ public static class TotpScanFlow
         {
             TotpScanOutcomeKind.Account => new TotpScanStep(TotpScanStepKind.Account, decision.Account, null, null),
             TotpScanOutcomeKind.Migration => new TotpScanStep(TotpScanStepKind.Migration, null, decision.RawValue, null),
-            TotpScanOutcomeKind.NoTotp => Message(result.Text is not null && fromClipboard
+            TotpScanOutcomeKind.NotTotp => Message(result.Text is not null && fromClipboard
                 ? AppResource.TotpNoLinkInClipboard
                 : AppResource.TotpQrNotTotp),
             TotpScanOutcomeKind.Hotp => Message(AppResource.TotpHotpNotSupported),

@@ -132,7 +132,7 @@ namespace jalsaTix.Services.EmailAuth
 					// Show welcome modal (login prompt).
 					if (!WelcomeAuthPage.IsVisible)
 					{
-						var welcomePage = new WelcomeAuthPage(showLogin: true);
+						var welcomePage = new WelcomeAuthPage(isModal: true);
 						// Page lookup is repeated on close because the window's root page may have
 						// changed while the modal was open.
 						welcomePage.OnClosed += async (s, e) =>

@@ -52,7 +52,7 @@ public static class FormDialogService
                 ConfirmationPopup.ConfirmationType.Warning,
                 AppResource.UnsavedChangesDiscard,
                 AppResource.UnsavedChangesKeepEditing,
-                cancelPrimary: true);
+                focusCancelByDefault: true);
 
             await host.ShowPopupAsync(popup);
             return popup.ConfirmResult ? DiscardChoice.Discard : DiscardChoice.KeepEditing;
@@ -114,7 +114,7 @@ public static class FormDialogService
                 ConfirmationPopup.ConfirmationType.Question,
                 confirmText,
                 cancelText,
-                cancelPrimary: false);
+                focusCancelByDefault: false);
 
             await host.ShowPopupAsync(popup);
             return popup.ConfirmResult;

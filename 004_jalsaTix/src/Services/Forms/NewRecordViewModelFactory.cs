@@ -19,10 +19,10 @@ namespace jalsaTix.Services.Forms
 		{
 			switch (type)
 			{
-				case RecordType.Login:
+				case RecordType.Password:
 					return new ItemDetailViewModel(section);
 
-				case RecordType.BankCard:
+				case RecordType.CreditCard:
 					return new CreditCardDetailViewModel(section);
 
 				case RecordType.Document:

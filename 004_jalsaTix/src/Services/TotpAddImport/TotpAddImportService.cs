@@ -48,7 +48,7 @@ public static class TotpAddImportService
             return;
 
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.NewRecord, RecordType.TOTP, null, null, origin, presenter, host, prefill));
+            FormKind.NewRecord, RecordType.Totp, null, null, origin, presenter, host, prefill));
     }
 
     /// <summary>

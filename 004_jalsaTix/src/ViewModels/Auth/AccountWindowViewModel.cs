@@ -46,7 +46,7 @@ public sealed class AccountWindowViewModel : AuthViewModelBase, IDisposable
             EmailFlow.GoToRegister();
         // Welcome exists only in Quick mode; in Picker mode the social commands are never run here
         // and IsBusy depends on EmailFlow alone.
-        if (mode == AccountWindowMode.Quick)
+        if (mode == AccountWindowMode.Welcome)
         {
             Welcome = new WelcomeAuthViewModel();
             Welcome.PropertyChanged += OnWelcomePropertyChanged;
@@ -152,7 +152,7 @@ public sealed class AccountWindowViewModel : AuthViewModelBase, IDisposable
     {
         // Funnel events are sent only from Quick mode outside the sandbox; tab switches through
         // SelectSignInTab and SelectRegisterTab are not tracked.
-        if (Mode != AccountWindowMode.Quick || Context.IsSandbox)
+        if (Mode != AccountWindowMode.Welcome || Context.IsSandbox)
             return;
         AnalyticsFunnel.Step("auth_method_selected", new()
         {

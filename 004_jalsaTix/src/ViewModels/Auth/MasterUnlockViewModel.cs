@@ -158,9 +158,9 @@ public sealed class MasterUnlockViewModel : AuthViewModelBase
         PasswordUnlockResult result = await m_context.Vault.UnlockWithPasswordAsync(m_password);
         return result switch
         {
-            PasswordUnlockResult.Unlocked => null,
+            PasswordUnlockResult.Success => null,
             PasswordUnlockResult.InsufficientMemory => AuthPlatformText.InsufficientMemory(),
-            PasswordUnlockResult.Locked or PasswordUnlockResult.Corrupted =>
+            PasswordUnlockResult.Failed or PasswordUnlockResult.HeaderInvalid =>
                 AuthPlatformText.VaultUnreadable(),
             _ => AppResource.ForgotPINIncorrectText
         };

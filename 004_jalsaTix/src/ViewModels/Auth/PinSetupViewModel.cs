@@ -137,7 +137,7 @@ namespace jalsaTix.ViewModels.Auth
         public void Erase()
         {
             if (m_isSaving) return;
-            if (m_entry.Erase().Kind == PinEntryEventKind.Erased)
+            if (m_entry.Erase().Kind == PinEntryEventKind.DigitRemoved)
                 FilledCount = m_entry.Length;
         }
 
@@ -150,17 +150,17 @@ namespace jalsaTix.ViewModels.Auth
         {
             switch (result.Kind)
             {
-                case PinEntryEventKind.Updated:
+                case PinEntryEventKind.DigitAdded:
                     FilledCount = m_entry.Length;
                     break;
                 // The first PIN is held by the entry; only the dots and prompt reset here, so the
                 // repeat is compared against it.
-                case PinEntryEventKind.Confirming:
+                case PinEntryEventKind.RepeatRequested:
                     m_isRepeatPhase = true;
                     FilledCount = 0;
                     OnPropertyChanged(nameof(PromptText));
                     break;
-                case PinEntryEventKind.Mismatched:
+                case PinEntryEventKind.Mismatch:
                     await ShowMismatchAsync();
                     break;
                 case PinEntryEventKind.Created:

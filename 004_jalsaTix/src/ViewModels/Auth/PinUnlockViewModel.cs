@@ -117,7 +117,7 @@ namespace jalsaTix.ViewModels.Auth
         public void Erase()
         {
             if (m_isLeaving) return;
-            if (m_entry.Erase().Kind == PinEntryEventKind.Erased)
+            if (m_entry.Erase().Kind == PinEntryEventKind.DigitRemoved)
                 FilledCount = m_entry.Length;
         }
 
@@ -152,11 +152,11 @@ namespace jalsaTix.ViewModels.Auth
             if (m_isLeaving) return;
 
             var confirmed = await FormDialogService.ConfirmAsync(
-                page: page,
+                host: page,
                 title: AppResource.LockerPinForgotPINButton,
                 message: AppResource.AuthHelpText,
-                accept: AppResource.PinUnlockWithMaster,
-                cancel: AppResource.CloseButton);
+                confirmText: AppResource.PinUnlockWithMaster,
+                cancelText: AppResource.CloseButton);
 
             if (confirmed)
                 await LeaveToMasterPasswordAsync(page, MasterUnlockReason.Voluntary);
@@ -183,12 +183,12 @@ namespace jalsaTix.ViewModels.Auth
 
             switch (outcome.Kind)
             {
-                case PinUnlockOutcomeKind.Accepted:
+                case PinUnlockOutcomeKind.Unlocked:
                     await UnlockedAsync();
                     break;
                 // A wrong PIN leaves the user here; the LockedOut outcome sends them to the master
                 // password.
-                case PinUnlockOutcomeKind.Rejected:
+                case PinUnlockOutcomeKind.WrongPin:
                     await ShowWrongPinAsync(outcome.AttemptsLeft);
                     break;
                 case PinUnlockOutcomeKind.LockedOut:

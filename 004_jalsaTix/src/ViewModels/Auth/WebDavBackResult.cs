@@ -1,5 +1,3 @@
-using jalsaTix.Services.Logging;
-
 namespace jalsaTix.ViewModels.Auth;
 
 /// <summary>

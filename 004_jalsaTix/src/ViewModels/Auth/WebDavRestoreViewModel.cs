@@ -325,7 +325,7 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
                 ErrorText = null;
                 // Only HasV2 leads to the master-password screen; OnlyV1 leads to setting a new
                 // password.
-                Stage = m_connectedStatus == WebDavConnectionStatus.HasV2
+                Stage = m_connectedStatus == WebDavConnectionStatus.Connected
                     ? WebDavRestoreStage.VaultPassword
                     : WebDavRestoreStage.NewMasterPassword;
                 return;
@@ -413,10 +413,10 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
             TrackRestoreResult(isV1, result.Kind switch
             {
                 WebDavRestoreResultKind.Completed => "completed",
-                WebDavRestoreResultKind.WrongOrUnsupportedPassword => "wrong_password",
+                WebDavRestoreResultKind.WrongPassword => "wrong_password",
                 WebDavRestoreResultKind.RemoteHeaderInvalid => "header_invalid",
-                WebDavRestoreResultKind.RestoreInsufficientMemory => "insufficient_memory",
-                WebDavRestoreResultKind.RestoreRequiresNoLocalVault => "local_exists",
+                WebDavRestoreResultKind.InsufficientMemory => "insufficient_memory",
+                WebDavRestoreResultKind.LocalVaultAlreadyExists => "local_exists",
                 _ => "failed",
             });
 
@@ -469,7 +469,7 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
                 NewPasswordRepeat = string.Empty;
                 await m_context.Navigator.ShowPinSetupAfterRestoreAsync();
                 break;
-            case WebDavRestoreResultKind.WrongOrUnsupportedPassword:
+            case WebDavRestoreResultKind.WrongPassword:
                 ErrorText = AppResource.VaultRestoreWrongPassword;
                 // Raised only for a rejected password, for example so the view can react to the
                 // master-password field.
@@ -478,7 +478,7 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
             case WebDavRestoreResultKind.RemoteHeaderInvalid:
                 ErrorText = AppResource.VaultRemoteHeaderInvalidMessage;
                 break;
-            case WebDavRestoreResultKind.RestoreInsufficientMemory:
+            case WebDavRestoreResultKind.InsufficientMemory:
                 ErrorText = AuthPlatformText.InsufficientMemory();
                 break;
             default:
@@ -539,7 +539,7 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
         {
             // Any failure, including cancellation or timeout, becomes a transport-unreachable
             // probe.
-            probe = new WebDavServerProbe(WebDavServerProbeResult.Unreachable, WebDavProbeFailure.Transport, null);
+            probe = new WebDavServerProbe(WebDavServerProbeResult.Unreachable, WebDavProbeFailure.Unreachable, null);
         }
         finally
         {
@@ -561,16 +561,16 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
         IsChecking = false;
         var status = WebDavConnectionDecision.StatusFor(probe);
         // NotConnected right after a probe is reported to the user and analytics as Unreachable.
-        var effective = status == WebDavConnectionStatus.NotConnected
+        var effective = status == WebDavConnectionStatus.None
             ? WebDavConnectionStatus.Unreachable
             : status;
         TrackProbe(effective switch
         {
-            WebDavConnectionStatus.HasV2 => "has_v2",
-            WebDavConnectionStatus.OnlyV1 => "only_v1",
-            WebDavConnectionStatus.EmptyFolder => "empty",
+            WebDavConnectionStatus.Connected => "has_v2",
+            WebDavConnectionStatus.ConnectedLegacy => "only_v1",
+            WebDavConnectionStatus.NotFound => "empty",
             WebDavConnectionStatus.Unauthorized => "unauthorized",
-            WebDavConnectionStatus.RemoteHeaderInvalid => "header_invalid",
+            WebDavConnectionStatus.HeaderInvalid => "header_invalid",
             WebDavConnectionStatus.Unreachable => "unreachable",
             _ => effective.ToString().ToLowerInvariant(),
         });
@@ -585,18 +585,18 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
         m_connectedStatus = status;
         switch (status)
         {
-            case WebDavConnectionStatus.HasV2:
-            case WebDavConnectionStatus.OnlyV1:
+            case WebDavConnectionStatus.Connected:
+            case WebDavConnectionStatus.ConnectedLegacy:
                 m_connectedSnapshot = snapshot;
                 SuccessText = FormatSuccess(status, modified);
                 break;
-            case WebDavConnectionStatus.EmptyFolder:
+            case WebDavConnectionStatus.NotFound:
                 ErrorText = AppResource.WebDavErrorNotFound;
                 break;
             case WebDavConnectionStatus.Unauthorized:
                 ErrorText = AppResource.WebDavErrorUnauthorized;
                 break;
-            case WebDavConnectionStatus.RemoteHeaderInvalid:
+            case WebDavConnectionStatus.HeaderInvalid:
                 ErrorText = AppResource.VaultRemoteHeaderInvalidMessage;
                 break;
             default:
@@ -613,7 +613,7 @@ public sealed class WebDavRestoreViewModel : AuthViewModelBase
                 date.ToLocalTime().ToString("d", System.Globalization.CultureInfo.CurrentCulture))
             : string.Format(AppResource.WebDavConnectedFoundNoDate, appName);
         // A v1-only vault adds a note for the legacy format on a new line.
-        return status == WebDavConnectionStatus.OnlyV1 ? text + "\n" + AppResource.WebDavLegacyNote : text;
+        return status == WebDavConnectionStatus.ConnectedLegacy ? text + "\n" + AppResource.WebDavLegacyNote : text;
     }
 
     private void OnConnectionFieldChanged()

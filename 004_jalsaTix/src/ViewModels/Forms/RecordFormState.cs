@@ -62,7 +62,7 @@ public sealed class RecordFormState : ColorPaletteFormState
         else if (key == "secret") OnPropertyChanged(nameof(SecretError));
     }
 
-    public void InitializeHeader(string title, bool isNew, string sectionName, uint sectionColorArgb)
+    public void InitializeHeader(string title, bool isNew, string sectionName, uint sectionColorArgb = 0)
     {
         Title = title;
         IsNew = isNew;

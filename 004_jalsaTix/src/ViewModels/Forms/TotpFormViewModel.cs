@@ -127,7 +127,7 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
 
     /// <summary>Binding to IsPassword editor (PASS-076): True while masked.</summary>
     public bool IsSecretMasked =>
-        SecretField is { Mode: SecretFieldMode.Entry, UsesPasswordMasking: true };
+        SecretField is { Mode: SecretFieldMode.Editing, UsesPasswordMasking: true };
 
     /// <summary>Caption for Show/Hide button.</summary>
     public string SecretToggleText =>
@@ -137,7 +137,7 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
     public bool IsSecretRevealed =>
         SecretField is { }
         && (SecretField.Mode == SecretFieldMode.Revealed
-            || (SecretField.Mode == SecretFieldMode.Entry && !SecretField.UsesPasswordMasking));
+            || (SecretField.Mode == SecretFieldMode.Editing && !SecretField.UsesPasswordMasking));
 
     /// <summary>
     /// Handle for Show/Hide button (PASS-076). Before showing the current secret,
@@ -158,7 +158,7 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
             OnSecretFieldChanged();
             return;
         }
-        if (field.Mode == SecretFieldMode.Entry)
+        if (field.Mode == SecretFieldMode.Editing)
         {
             field.ShowEntered();
             OnSecretFieldChanged();
@@ -311,6 +311,8 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
             System.Globalization.CultureInfo.CurrentCulture, AppResource.TotpDuplicateKey, DescribeAccount(_duplicate.Value.Issuer, _duplicate.Value.Account))
         : null;
 
+    public bool HasDuplicateWarning => _duplicate.HasValue;
+
     /// <summary>
     /// With issuer "Mail" and account "user", this gives "Mail (user)". With an empty account it
     /// gives just "Mail".
@@ -412,7 +414,7 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
 
     // ----- IFormViewModel (PASS-027) -----
 
-    FormKind IFormViewModel.Kind => IsEditMode ? FormKind.Edit : FormKind.Add;
+    FormKind IFormViewModel.Kind => IsEditMode ? FormKind.EditRecord : FormKind.NewRecord;
 
     string IFormViewModel.AnnouncementTitle =>
         IsEditMode ? AppResource.TotpEditTitle : AppResource.NewTOTPPageTitle;
@@ -506,7 +508,7 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
             if (id == 0)
             {
                 Form.SetSaveError(AppResource.ErrorSavingItem);
-                return new FormSaveResult(FormSaveStatus.Failed);
+                return new FormSaveResult(FormSaveStatus.Failed, null);
             }
             AnalyticsService.TrackTOTPAdded(_addMethod);
             AnalyticsFunnel.RecordCreated("totp");
@@ -516,7 +518,7 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
         catch (Exception)
         {
             Form.SetSaveError(AppResource.ErrorSavingItem);
-            return new FormSaveResult(FormSaveStatus.Failed);
+            return new FormSaveResult(FormSaveStatus.Failed, null);
         }
         finally
         {
@@ -551,12 +553,12 @@ public sealed class TotpFormViewModel : INotifyPropertyChanged, IFormViewModel, 
                 AnalyticsService.TrackTOTPUpdated();
                 TotpDataEvents.RaiseChanged();
                 return new FormSaveResult(FormSaveStatus.Saved, source.GUID);
-            case RecordUpdateResult.RecordMissing:
-            case RecordUpdateResult.RecordDeleted:
-                return new FormSaveResult(FormSaveStatus.RecordDeletedElsewhere);
+            case RecordUpdateResult.NotFound:
+            case RecordUpdateResult.DeletedElsewhere:
+                return new FormSaveResult(FormSaveStatus.RecordDeletedElsewhere, null);
             default:
                 Form.SetSaveError(AppResource.ErrorSavingItem);
-                return new FormSaveResult(FormSaveStatus.Failed);
+                return new FormSaveResult(FormSaveStatus.Failed, null);
         }
     }
 

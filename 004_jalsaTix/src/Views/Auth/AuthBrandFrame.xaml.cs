@@ -93,8 +93,8 @@ public partial class AuthBrandFrame : ContentView
     static AuthLayout GetInitialLayout ()
     {
         // Maui has no window-width information until the window exists, so start with the
-        // medium layout and let the first SizeChanged settle it.
-        return AuthLayout.Medium;
+        // single-column layout and let the first SizeChanged settle it.
+        return AuthLayout.SingleColumn;
     }
 
     public AuthBrandFrame ()
@@ -264,7 +264,7 @@ public partial class AuthBrandFrame : ContentView
     void ApplyLayout ()
     {
         // The panel shows only on the split layout, and only when the host has not turned it off.
-        bool showPanel = (m_layout == AuthLayout.Split) && ShowBrandPanel;
+        bool showPanel = (m_layout == AuthLayout.TwoColumn) && ShowBrandPanel;
 
         // Column 0 collapses to zero width whenever the panel is hidden, so the content area takes
         // the whole frame.

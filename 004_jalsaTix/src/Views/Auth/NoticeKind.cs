@@ -1,6 +1,5 @@
 using jalsaTix.Services.Auth;
 using jalsaTix.Services.EmailAuth;
-using jalsaTix.Services.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 

@@ -159,7 +159,7 @@ public partial class PinPadView : Grid, IPinKeyboardTarget
 			return false;
 		}
 
-		if (command == PinKeyCommand.AppendDigit)
+		if (command == PinKeyCommand.Digit)
 		{
 			DigitPressed?.Invoke(this, digit);
 		}
@@ -312,9 +312,9 @@ public partial class PinPadView : Grid, IPinKeyboardTarget
 		// exactly its digit.
 		if (sender is Button { Text: { Length: 1 } text } && int.TryParse(text, out var digit))
 		{
-			HandleKey(PinKeyCommand.AppendDigit, digit);
+			HandleKey(PinKeyCommand.Digit, digit);
 		}
 	}
 
-	private void OnEraseClicked(object? sender, EventArgs e) => HandleKey(PinKeyCommand.Backspace, 0);
+	private void OnEraseClicked(object? sender, EventArgs e) => HandleKey(PinKeyCommand.Erase, 0);
 }

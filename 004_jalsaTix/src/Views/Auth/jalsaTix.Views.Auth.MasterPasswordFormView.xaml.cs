@@ -288,7 +288,7 @@ public partial class MasterPasswordFormView : VerticalStackLayout
     {
         MasterPasswordRule.Length => string.Format(
             AppResource.MasterRuleLength, 15),
-        MasterPasswordRule.Case => AppResource.MasterRuleCase,
+        MasterPasswordRule.MixedCase => AppResource.MasterRuleCase,
         MasterPasswordRule.Digit => AppResource.MasterRuleDigit,
         MasterPasswordRule.Special => AppResource.MasterRuleSpecial,
         _ => AppResource.MasterRuleNotCommon

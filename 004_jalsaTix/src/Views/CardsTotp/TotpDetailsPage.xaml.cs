@@ -84,19 +84,20 @@ public partial class TotpDetailsPage : ContentPage, IFormPresenter
             .ToArray();
 
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.Editor,
-            RecordType.TOTP,
-            Item: _row.Item,
+            FormKind.EditRecord,
+            RecordType.Totp,
+            Section: null,
+            Record: _row.Item,
             Origin: FormOrigin.SidePanelEditButton,
             Presenter: this,
-            SourcePage: this)).ConfigureAwait(true);
+            Host: this)).ConfigureAwait(true);
     }
 
     private async void OnMoreClicked(object? sender, System.EventArgs e)
     {
         var action = await ActionMenuPresenter.ShowAsync(this.MoreButton, TotpMenuActions.ForPanel(_row.IsKeyValid))
             .ConfigureAwait(true);
-        if (action == ItemAction.Export)
+        if (action == ItemAction.ExportQr)
         {
             await TotpExportService.ExportAsync(this, _row, this.MoreButton).ConfigureAwait(true);
             return;
@@ -114,8 +115,8 @@ public partial class TotpDetailsPage : ContentPage, IFormPresenter
 
     void IFormPresenter.Present(FormSession session)
     {
-        if (session.Kind != FormKind.Editor
-            || session.RecordType != RecordType.TOTP
+        if (session.Kind != FormKind.EditRecord
+            || session.RecordType != RecordType.Totp
             || session.Record is not TOTPItem item)
         {
             return;
@@ -125,14 +126,14 @@ public partial class TotpDetailsPage : ContentPage, IFormPresenter
         // captured at edit-open rides along with it.
         session.ViewModel ??= new TotpFormViewModel((TOTPItem)item.Clone(), _existingAccounts);
         var editor = new NewRecordPage();
-        editor.Bind(RecordType.TOTP, session.ViewModel);
+        editor.Bind(RecordType.Totp, session.ViewModel);
         _activeFormPage = editor;
         this.Navigation.PushAsync(editor, animated: false);
     }
 
     void IFormPresenter.Dismiss(FormSession session, FormDismissReason reason)
     {
-        if (session.Kind != FormKind.Editor || session.RecordType != RecordType.TOTP)
+        if (session.Kind != FormKind.EditRecord || session.RecordType != RecordType.Totp)
         {
             return;
         }

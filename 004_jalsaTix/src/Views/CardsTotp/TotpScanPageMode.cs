@@ -2,7 +2,6 @@ using Microsoft.Maui.ApplicationModel;
 using ZXing;
 using ZXing.Net.Maui;
 using ZXing.Net.Maui.Controls;
-using AppTextResources = jalsaTix.Resources.Localization.AppStrings;
 
 namespace jalsaTix.Views.CardsTotp
 {

@@ -19,7 +19,7 @@ public class DocumentCarouselTemplateSelector : DataTemplateSelector
             // Null-conditional check: a card with no BaseModel or Item falls through to the
             // default card rather than throwing.
             if (carouselItem.BaseModel?.Item is not null
-                && carouselItem.BaseModel.Item.DocumentType == DocumentType.ИНН)
+                && carouselItem.BaseModel.Item.DocumentType == DocumentType.INN)
                 return INNCardTemplate;
 
             return DefaultCardTemplate;

@@ -1,4 +1,4 @@
-using jalsaTix.Helpers;
+using jalsaTix.ItemDataLib.Vault;
 using jalsaTix.ViewModels;
 using jalsaTix.ViewModels.Forms;
 using jalsaTix.ItemDataLib.Forms;

@@ -61,7 +61,7 @@ namespace jalsaTix.Views.Forms
             // locked.
             WindowsFileDropService.Attach(
                 CardPreviewHost,
-                DropTargetKind.MediaFile,
+                DropTargetKind.DiscountCardImage,
                 () => !VaultLockService.IsLocked,
                 ApplyDroppedCardPhotoAsync,
                 OnDroppedPhotoRejected);
@@ -71,7 +71,7 @@ namespace jalsaTix.Views.Forms
             {
                 WindowsFileDropService.Attach(
                     codeDropZone,
-                    DropTargetKind.FieldOnlyMediaFile,
+                    DropTargetKind.CodeImage,
                     () => !VaultLockService.IsLocked,
                     async content => await ApplyDroppedCodeImageAsync(content.Content),
                     OnDroppedCodeRejected);
@@ -317,9 +317,9 @@ namespace jalsaTix.Views.Forms
         /// </summary>
         private void ApplyScanMethods()
         {
-            IReadOnlyList<ScanMethod> methods = ScanMethodDecision.Resolve(CodeScanTarget.CardNumber, CurrentScanPlatform);
+            IReadOnlyList<ScanMethod> methods = ScanMethodDecision.Resolve(CodeScanTarget.Card, CurrentScanPlatform);
             bool canCamera = methods.Contains(ScanMethod.Camera);
-            bool canFile = methods.Contains(ScanMethod.File);
+            bool canFile = methods.Contains(ScanMethod.Image);
             bool canScreen = methods.Contains(ScanMethod.Screen);
 
             ScanCameraLink.IsVisible = canCamera;
@@ -340,8 +340,8 @@ namespace jalsaTix.Views.Forms
         {
             // Only camera, file and screen can be started from here, so any other method the
             // policy returns is dropped.
-            return ScanMethodDecision.Resolve(CodeScanTarget.CardNumber, CurrentScanPlatform)
-                .Where(m => m == ScanMethod.Camera || m == ScanMethod.File || m == ScanMethod.Screen)
+            return ScanMethodDecision.Resolve(CodeScanTarget.Card, CurrentScanPlatform)
+                .Where(m => m == ScanMethod.Camera || m == ScanMethod.Image || m == ScanMethod.Screen)
                 .ToList();
         }
 
@@ -369,11 +369,11 @@ namespace jalsaTix.Views.Forms
             string fileName = AppResource.ScanFile;
             string screenName = AppResource.ScanScreen;
             // The names array keeps the same order as launchable, so the chosen name's index maps
-            // straight back to its method. Every method other than File and Screen falls to the
+            // straight back to its method. Every method other than Image and Screen falls to the
             // camera label.
             string[] names = launchable.Select(m => m switch
             {
-                ScanMethod.File => fileName,
+                ScanMethod.Image => fileName,
                 ScanMethod.Screen => screenName,
                 _ => cameraName
             }).ToArray();
@@ -395,7 +395,7 @@ namespace jalsaTix.Views.Forms
         private async void ScanFile_Clicked(object? sender, EventArgs e)
         {
             ClearScanStatus();
-            await RunScanMethodAsync(ScanMethod.File);
+            await RunScanMethodAsync(ScanMethod.Image);
         }
 
         private async void ScanScreen_Clicked(object? sender, EventArgs e)
@@ -411,15 +411,15 @@ namespace jalsaTix.Views.Forms
                 case ScanMethod.Camera:
                     await StartCameraScanAsync();
                     break;
-                case ScanMethod.File:
+                case ScanMethod.Image:
                 {
-                    CodeSourceResult fileResult = await CodeCaptureService.FromFileAsync(CodeScanTarget.CardNumber);
+                    CodeSourceResult fileResult = await CodeCaptureService.FromFileAsync(CodeScanTarget.Card);
                     await ApplyCodeResultAsync(fileResult);
                     break;
                 }
                 case ScanMethod.Screen:
                 {
-                    CodeSourceResult screenResult = await CodeCaptureService.FromScreenAsync(CodeScanTarget.CardNumber);
+                    CodeSourceResult screenResult = await CodeCaptureService.FromScreenAsync(CodeScanTarget.Card);
                     await ApplyCodeResultAsync(screenResult);
                     break;
                 }
@@ -440,7 +440,7 @@ namespace jalsaTix.Views.Forms
                     CardScanOutcome cardOutcome = ScanResultDecision.ForCard(result.Candidates);
                     // An accepted outcome with an empty number is treated the same as finding
                     // nothing.
-                    if (cardOutcome.Kind == CardScanOutcomeKind.Accepted && !string.IsNullOrEmpty(cardOutcome.Number))
+                    if (cardOutcome.Kind == CardScanOutcomeKind.Number && !string.IsNullOrEmpty(cardOutcome.Number))
                     {
                         await _viewModel.ApplyScannedCode(cardOutcome.Number, cardOutcome.Symbology ?? string.Empty);
                         UpdateBarcodePreview();
@@ -577,7 +577,7 @@ namespace jalsaTix.Views.Forms
         private async Task ApplyDroppedCodeImageAsync(byte[] image)
         {
             ClearScanStatus();
-            CodeSourceResult result = await AwaitWithBusyIndicatorAsync(CodeCaptureService.FromBytesAsync(image, CodeScanTarget.CardNumber));
+            CodeSourceResult result = await AwaitWithBusyIndicatorAsync(CodeCaptureService.FromBytesAsync(image, CodeScanTarget.Card));
             await ApplyCodeResultAsync(result);
         }
 
@@ -599,7 +599,7 @@ namespace jalsaTix.Views.Forms
                 {
                     // The picked and processed bitmaps are compressed to bytes at quality 85. The
                     // processed bitmap is then disposed, and the item keeps only the bytes.
-                    CardPhotoService.PhotoResult processedResult = await _cardPhotoService.ProcessCardPhotoFullAsync(result.ImageData, attemptSelfHeal: false);
+                    CardPhotoService.PhotoResult processedResult = await _cardPhotoService.ProcessCardPhotoFullAsync(result.ImageData, detectCard: false);
 
                     if (processedResult.Success && processedResult.ImageData != null)
                     {
@@ -723,15 +723,15 @@ namespace jalsaTix.Views.Forms
             using var bitmap = SKBitmap.Decode(content.Content);
             if (bitmap == null)
             {
-                OnDroppedPhotoRejected(DropVerdict.ProcessingFailed);
+                OnDroppedPhotoRejected(DropVerdict.RejectUnsupported);
                 return;
             }
 
             CardPhotoService.PhotoResult processedResult = await _cardPhotoService
-                .ProcessCardPhotoFullAsync(bitmap, attemptSelfHeal: false);
+                .ProcessCardPhotoFullAsync(bitmap, detectCard: false);
             if (!processedResult.Success || processedResult.ImageData == null)
             {
-                OnDroppedPhotoRejected(DropVerdict.ProcessingFailed);
+                OnDroppedPhotoRejected(DropVerdict.RejectUnsupported);
                 return;
             }
 

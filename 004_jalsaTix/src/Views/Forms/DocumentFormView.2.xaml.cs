@@ -1,10 +1,6 @@
 using CommunityToolkit.Maui.Extensions;
-using jalsaTix.Dialogs;
-using jalsaTix.ItemDataLib.Models.ItemData;
 using jalsaTix.ItemDataLib.Services;
 using jalsaTix.Resources;
-using jalsaTix.Services.ItemCreation;
-using jalsaTix.Services.Photo;
 using jalsaTix.Services.Vault;
 using jalsaTix.ViewModels;
 using jalsaTix.Views;
@@ -156,25 +152,25 @@ public partial class DocumentFormView : ContentView, IRecordFormView
 
         // All three slots share the photo-editing target kind, so the same acceptance rules apply
         // to each.
-        const WinUiDropTargetKind kind = WinUiDropTargetKind.EditPhoto;
+        const WinUiDropTargetKind kind = WinUiDropTargetKind.DocumentImage;
 
         WindowsFileDropService.Attach(
             Photo1Image,
             kind,
-            isEnabled: () => !VaultLockService.IsLocked,
-            onDropped: content => ApplyDroppedPhotoAsync(1, content),
+            isVaultUnlocked: () => !VaultLockService.IsLocked,
+            onAccepted: content => ApplyDroppedPhotoAsync(1, content),
             onRejected: OnDroppedPhotoRejected);
         WindowsFileDropService.Attach(
             Photo2Image,
             kind,
-            isEnabled: () => !VaultLockService.IsLocked,
-            onDropped: content => ApplyDroppedPhotoAsync(2, content),
+            isVaultUnlocked: () => !VaultLockService.IsLocked,
+            onAccepted: content => ApplyDroppedPhotoAsync(2, content),
             onRejected: OnDroppedPhotoRejected);
         WindowsFileDropService.Attach(
             Photo3Image,
             kind,
-            isEnabled: () => !VaultLockService.IsLocked,
-            onDropped: content => ApplyDroppedPhotoAsync(3, content),
+            isVaultUnlocked: () => !VaultLockService.IsLocked,
+            onAccepted: content => ApplyDroppedPhotoAsync(3, content),
             onRejected: OnDroppedPhotoRejected);
     }
 

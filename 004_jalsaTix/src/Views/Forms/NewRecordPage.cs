@@ -21,9 +21,9 @@ public partial class NewRecordPage : ContentPage
         RecordCard.Host = this;
         RecordCard.Bind(recordType, viewModel);
         var metrics = FormMetricsDecision.Resolve(
-            FormKind.InlineFullForm, FormHostKind.CompactFormPage,
-            ContentPaneCount.Single, isEmbedded: true,
-            isMobilePlatform: DeviceInfo.Platform == DevicePlatform.Android);
+            FormKind.NewRecord, FormHostKind.CompactPage,
+            ContentPaneCount.Single, isCompact: true,
+            isAndroid: DeviceInfo.Platform == DevicePlatform.Android, hostPaneWidth: Width);
         RecordCard.ApplyMetrics(metrics);
     }
 
@@ -46,7 +46,7 @@ public partial class NewRecordPage : ContentPage
         // Returning true keeps the platform from popping the page itself; closing is left to the
         // coordinator, which can refuse or confirm. The task is discarded, so its exceptions are
         // not observed here.
-        _ = InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.BackButton);
+        _ = InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Back);
         return true;
     }
 

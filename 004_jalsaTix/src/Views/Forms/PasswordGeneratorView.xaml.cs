@@ -12,9 +12,9 @@ namespace jalsaTix.Views.Forms;
 /// Макет состоит из двух независимых осей:
 /// <list type="bullet">
 ///   <item><see cref="LabelKind"/> — формулировка строки длины
-///     (<see cref="GeneratorLabelKind.Short"/> коротко / <see cref="GeneratorLabelKind.Count"/> «Count simbols»).</item>
-///   <item><see cref="LayoutKind"/> — компоновка (<see cref="GeneratorLayoutKind.Compact"/> сетка в одну строку
-///     / <see cref="GeneratorLayoutKind.FullWidth"/> раздельные строки).</item>
+///     (<see cref="GeneratorLabelKind.WithPanels"/> коротко / <see cref="GeneratorLabelKind.Count"/> «Count simbols»).</item>
+///   <item><see cref="LayoutKind"/> — компоновка (<see cref="GeneratorLayoutKind.Row"/> сетка в одну строку
+///     / <see cref="GeneratorLayoutKind.Stacked"/> раздельные строки).</item>
 /// </list>
 /// </para>
 /// </summary>
@@ -26,12 +26,12 @@ public partial class PasswordGeneratorView : Border
 
     public static readonly BindableProperty LabelKindProperty =
         BindableProperty.Create(nameof(LabelKind), typeof(GeneratorLabelKind), typeof(PasswordGeneratorView),
-            defaultValue: GeneratorLabelKind.Short,
+            defaultValue: GeneratorLabelKind.WithPanels,
             propertyChanged: OnLayoutPropertyChanged);
 
     public static readonly BindableProperty LayoutKindProperty =
         BindableProperty.Create(nameof(LayoutKind), typeof(GeneratorLayoutKind), typeof(PasswordGeneratorView),
-            defaultValue: GeneratorLayoutKind.Compact,
+            defaultValue: GeneratorLayoutKind.Row,
             propertyChanged: OnLayoutPropertyChanged);
 
     public static readonly BindableProperty ChipHeightProperty =
@@ -150,7 +150,7 @@ public partial class PasswordGeneratorView : Border
             return;
         }
 
-        string lengthText = LabelKind == GeneratorLabelKind.Short
+        string lengthText = LabelKind == GeneratorLabelKind.WithPanels
             ? AppResource.GeneratorLengthShort
             : AppResource.CountSimbols;
 
@@ -183,7 +183,7 @@ public partial class PasswordGeneratorView : Border
 
         var chips = BuildChips(state);
 
-        if (LayoutKind == GeneratorLayoutKind.FullWidth)
+        if (LayoutKind == GeneratorLayoutKind.Stacked)
         {
             // Строка «Длина» + бегунок на первой, переключатели — на второй, по центру на всю ширину.
             Root.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -254,10 +254,10 @@ public partial class PasswordGeneratorView : Border
     {
         return new[]
         {
-            CreateChip("abc", AppResource.GeneratorLowercase, PasswordCharSets.CharSetLower, state),
-            CreateChip("ABC", AppResource.GeneratorUppercase, PasswordCharSets.CharSetUpper, state),
-            CreateChip("012", AppResource.GeneratorDigits, PasswordCharSets.CharSetDigits, state),
-            CreateChip("!@#", AppResource.GeneratorSymbols, PasswordCharSets.CharSetSymbols, state),
+            CreateChip("abc", AppResource.GeneratorLowercase, PasswordCharSets.Lower, state),
+            CreateChip("ABC", AppResource.GeneratorUppercase, PasswordCharSets.Upper, state),
+            CreateChip("012", AppResource.GeneratorDigits, PasswordCharSets.Digits, state),
+            CreateChip("!@#", AppResource.GeneratorSymbols, PasswordCharSets.Symbols, state),
         };
     }
 
@@ -315,10 +315,10 @@ public partial class PasswordGeneratorView : Border
                 {
                     chip.IsOn = set switch
                     {
-                        PasswordCharSets.CharSetLower => FormState.IsLowerOn,
-                        PasswordCharSets.CharSetUpper => FormState.IsUpperOn,
-                        PasswordCharSets.CharSetDigits => FormState.IsDigitsOn,
-                        PasswordCharSets.CharSetSymbols => FormState.IsSymbolsOn,
+                        PasswordCharSets.Lower => FormState.IsLowerOn,
+                        PasswordCharSets.Upper => FormState.IsUpperOn,
+                        PasswordCharSets.Digits => FormState.IsDigitsOn,
+                        PasswordCharSets.Symbols => FormState.IsSymbolsOn,
                         _ => false,
                     };
                 }

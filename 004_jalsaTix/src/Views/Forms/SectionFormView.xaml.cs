@@ -209,7 +209,7 @@ public partial class SectionFormView : ContentView
 
     private async void OnCancelClicked(object? sender, EventArgs e)
     {
-        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Cancel);
+        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CancelButton);
     }
 
     private async void OnSaveClicked(object? sender, EventArgs e)

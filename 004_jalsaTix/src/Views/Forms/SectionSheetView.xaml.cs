@@ -89,7 +89,7 @@ public partial class SectionSheetView : ContentView
 
     private async void OnScrimTapped(object? sender, TappedEventArgs e)
     {
-        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Sheet);
+        await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.ScrimTap);
     }
 
     // Track the finger while dragging, snap back on release, and close only
@@ -135,7 +135,7 @@ public partial class SectionSheetView : ContentView
                 if (translation > SwipeDownThreshold
                     || _lastPanVelocity >= SwipeDownVelocityThreshold)
                 {
-                    await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.Swipe);
+                    await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.SheetSwipeDown);
                 }
                 break;
         }

@@ -359,18 +359,18 @@ public partial class TotpFormView : ContentView, IRecordFormView
 
     private void ApplyScanMethods()
     {
-        // Способ вставки плиткой не показывается.
+        // Перетаскивание плиткой не показывается.
         var methods = ScanMethodDecision
-            .Resolve(CodeScanTarget.TotpSeed, CurrentScanPlatform)
-            .Where(m => m != ScanMethod.Paste)
+            .Resolve(CodeScanTarget.Totp, CurrentScanPlatform)
+            .Where(m => m != ScanMethod.Drop)
             .ToList();
 
         var tiles = new Dictionary<ScanMethod, Grid>
         {
             [ScanMethod.Screen] = TileScreen,
-            [ScanMethod.ImageFile] = TileImage,
+            [ScanMethod.Image] = TileImage,
             [ScanMethod.Camera] = TileCamera,
-            [ScanMethod.Clipboard] = TileLink
+            [ScanMethod.Link] = TileLink
         };
 
         MethodsGrid.RowDefinitions.Clear();
@@ -401,13 +401,13 @@ public partial class TotpFormView : ContentView, IRecordFormView
         await RunMethodAsync(ScanMethod.Screen);
 
     private async void OnMethodImageClicked(object? sender, EventArgs e) =>
-        await RunMethodAsync(ScanMethod.ImageFile);
+        await RunMethodAsync(ScanMethod.Image);
 
     private async void OnMethodCameraClicked(object? sender, EventArgs e) =>
         await RunMethodAsync(ScanMethod.Camera);
 
     private async void OnMethodLinkClicked(object? sender, EventArgs e) =>
-        await RunMethodAsync(ScanMethod.Clipboard);
+        await RunMethodAsync(ScanMethod.Link);
 
     private async Task RunMethodAsync(ScanMethod method)
     {
@@ -427,16 +427,16 @@ public partial class TotpFormView : ContentView, IRecordFormView
             {
                 case ScanMethod.Screen:
                     await ApplyResultAsync(await CodeCaptureService.FromScreenAsync(
-                        CodeScanTarget.TotpSeed), fromClipboard: false, null);
+                        CodeScanTarget.Totp), fromClipboard: false, null);
                     break;
-                case ScanMethod.ImageFile:
+                case ScanMethod.Image:
                     await ApplyResultAsync(await CodeCaptureService.FromFileAsync(
-                        CodeScanTarget.TotpSeed), fromClipboard: false, null);
+                        CodeScanTarget.Totp), fromClipboard: false, null);
                     break;
-                case ScanMethod.Clipboard:
+                case ScanMethod.Link:
                     // The token records what was read, so the clipboard can later be cleared only
                     // if it still holds that content.
-                    var (clip, token) = await ClipboardCodeSource.ReadAsync(CodeScanTarget.TotpSeed);
+                    var (clip, token) = await ClipboardCodeSource.ReadAsync(CodeScanTarget.Totp);
                     await ApplyResultAsync(clip, fromClipboard: true, token);
                     break;
                 case ScanMethod.Camera:
@@ -530,9 +530,9 @@ public partial class TotpFormView : ContentView, IRecordFormView
         try
         {
             ClearScanStatus();
-            var (result, token) = await ClipboardCodeSource.ReadAsync(CodeScanTarget.TotpSeed);
+            var (result, token) = await ClipboardCodeSource.ReadAsync(CodeScanTarget.Totp);
             // A failed or empty read does nothing and shows no status.
-            if (result.Status != ScanResultStatus.Succeeded
+            if (result.Status != CodeSourceStatus.Found
                 || string.IsNullOrEmpty(result.Text))
             {
                 return;
@@ -541,7 +541,7 @@ public partial class TotpFormView : ContentView, IRecordFormView
             // Text that classifies as a bare account secret is only placed in the secret field. No
             // account is applied and the clipboard is left as it was.
             if (ScanResultDecision.ForTotpText(result.Text)
-                    .Kind == TotpScanOutcomeKind.AccountSecret)
+                    .Kind == TotpScanOutcomeKind.NotTotp)
             {
                 // The text is trimmed because copied keys often carry surrounding whitespace or
                 // line breaks.
@@ -575,7 +575,7 @@ public partial class TotpFormView : ContentView, IRecordFormView
         // The busy indicator is shown while the dropped image is decoded. The result is applied as
         // a non-clipboard scan, so the clipboard is never touched.
         var result = await AwaitWithBusyIndicatorAsync(
-            CodeCaptureService.FromBytesAsync(image, CodeScanTarget.TotpSeed));
+            CodeCaptureService.FromBytesAsync(image, CodeScanTarget.Totp));
         await ApplyResultAsync(result, fromClipboard: false, null);
     }
 

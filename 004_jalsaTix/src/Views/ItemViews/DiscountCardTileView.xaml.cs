@@ -102,7 +102,7 @@ public partial class DiscountCardTileView : ContentView
 
     private void OnContextMenuShowToCashier(object? sender, EventArgs e)
     {
-        ActionRequested?.Invoke(this, ItemAction.ShowToCashier);
+        ActionRequested?.Invoke(this, ItemAction.ShowBarcode);
     }
 
     private void OnContextMenuEdit(object? sender, EventArgs e)

@@ -34,10 +34,10 @@ namespace jalsaTix.Views.ItemViews {
             ItemActionSetDecision.ResolveMenu(ItemKind.Document);
 
         public static IReadOnlyList<ItemActionDescriptor> DiscountCardRowButtons { get; } =
-            ItemActionSetDecision.ResolveRowButtons(ItemKind.CredentialDiscount);
+            ItemActionSetDecision.ResolveRowButtons(ItemKind.DiscountCard);
 
         public static IReadOnlyList<ItemActionDescriptor> DiscountCardMenu { get; } =
-            ItemActionSetDecision.ResolveMenu(ItemKind.CredentialDiscount);
+            ItemActionSetDecision.ResolveMenu(ItemKind.DiscountCard);
 
         // Card-panel kebab.
         public static IReadOnlyList<ItemActionDescriptor> DiscountCardPanelMenu { get; } =

@@ -269,7 +269,7 @@ public partial class RowActionsPanel : ContentView
 
     private static string GetActionGlyph(ItemAction action) =>
         action switch {
-            ItemAction.MoveToGroup => "▤",
+            ItemAction.Move => "▤",
             _ => "•"
         };
 

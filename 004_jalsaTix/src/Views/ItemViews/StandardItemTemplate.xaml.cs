@@ -54,7 +54,7 @@ public partial class StandardItemTemplate : ContentView
             DeleteItemRequested?.Invoke(this, item);
         }
 
-        MainSwipeView?.Close(isAnimated: true);
+        MainSwipeView?.Close(animated: true);
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public partial class StandardItemTemplate : ContentView
             MoveItemRequested?.Invoke(this, item);
         }
 
-        MainSwipeView?.Close(isAnimated: true);
+        MainSwipeView?.Close(animated: true);
     }
 
     private void OnMoveButtonReleased(object sender, EventArgs e)
@@ -89,7 +89,7 @@ public partial class StandardItemTemplate : ContentView
             EditItemRequested?.Invoke(this, item);
         }
 
-        MainSwipeView?.Close(isAnimated: true);
+        MainSwipeView?.Close(animated: true);
     }
 
     private void OnEditButtonReleased(object sender, EventArgs e)
@@ -223,7 +223,7 @@ public partial class StandardItemTemplate : ContentView
 
     partial void OnRowFocusedCore()
     {
-        RowActionsWinUI?.NotifyFocusChanged(hasFocus: true);
+        RowActionsWinUI?.NotifyFocusChanged(isFocused: true);
     }
 
     private void OnRowFocusButtonClicked(object? sender, EventArgs e)
@@ -246,7 +246,7 @@ public partial class StandardItemTemplate : ContentView
 
     partial void OnRowUnfocusedCore()
     {
-        RowActionsWinUI?.NotifyFocusChanged(hasFocus: false);
+        RowActionsWinUI?.NotifyFocusChanged(isFocused: false);
     }
 
     private void OnRowPointerEntered(object? sender, PointerEventArgs e)

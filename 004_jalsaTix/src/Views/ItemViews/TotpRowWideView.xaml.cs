@@ -111,7 +111,7 @@ public partial class TotpRowWideView : ContentView
 			ActionRequested?.Invoke(this, new TotpRowActionEventArgs(_row, action, source));
 	}
 
-	void OnRowTapped(object? sender, TappedEventArgs e) => Raise(ItemAction.SelectOrOpen, this);
+	void OnRowTapped(object? sender, TappedEventArgs e) => Raise(ItemAction.Open, this);
 
 	void OnRowPointerEntered(object? sender, PointerEventArgs e)
 	{
@@ -129,7 +129,7 @@ public partial class TotpRowWideView : ContentView
 			return;
 
 		_row.HasFocus = true;
-		RowFocused?.Invoke(this, new TotpRowActionEventArgs(_row, ItemAction.SelectOrOpen, FocusButton));
+		RowFocused?.Invoke(this, new TotpRowActionEventArgs(_row, ItemAction.Open, FocusButton));
 	}
 
 	void OnFocusButtonUnfocused(object? sender, FocusEventArgs e)
@@ -137,8 +137,8 @@ public partial class TotpRowWideView : ContentView
 		if (_row is not null) _row.HasFocus = false;
 	}
 
-	void OnFocusButtonClicked(object? sender, EventArgs e) => Raise(ItemAction.SelectOrOpen, FocusButton);
-	void OnCopyButtonClicked(object? sender, EventArgs e) => Raise(ItemAction.Copy, CopyButton);
+	void OnFocusButtonClicked(object? sender, EventArgs e) => Raise(ItemAction.Open, FocusButton);
+	void OnCopyButtonClicked(object? sender, EventArgs e) => Raise(ItemAction.CopyTotp, CopyButton);
 
 	async void OnMenuButtonClicked(object? sender, EventArgs e)
 	{
@@ -163,7 +163,7 @@ public partial class TotpRowWideView : ContentView
 			ActionRequested?.Invoke(this, new TotpRowActionEventArgs(row, selected, FocusTarget));
 	}
 
-	void OnContextMenuCopy(object? sender, EventArgs e) => Raise(ItemAction.Copy, FocusTarget);
+	void OnContextMenuCopy(object? sender, EventArgs e) => Raise(ItemAction.CopyTotp, FocusTarget);
 	void OnContextMenuDetails(object? sender, EventArgs e) => Raise(ItemAction.Details, FocusTarget);
 	void OnContextMenuDelete(object? sender, EventArgs e) => Raise(ItemAction.Delete, FocusTarget);
 

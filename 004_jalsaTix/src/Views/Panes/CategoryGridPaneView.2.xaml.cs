@@ -22,12 +22,12 @@ public partial class CategoryGridPaneView : ContentView
     {
         // Rows without a nearby actions panel are skipped; the panel decides visibility from focus
         // and hover together.
-        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyFocusChanged(focused: true);
+        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyFocusChanged(isFocused: true);
     }
 
     private void OnRowUnfocused(object? sender, FocusEventArgs e)
     {
-        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyFocusChanged(focused: false);
+        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyFocusChanged(isFocused: false);
     }
 
     private void OnRowFocusButtonClicked(object? sender, EventArgs e)
@@ -59,12 +59,12 @@ public partial class CategoryGridPaneView : ContentView
 
     private void OnRowPointerEntered(object? sender, PointerEventArgs e)
     {
-        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyPointerOver(over: true);
+        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyPointerOver(isOver: true);
     }
 
     private void OnRowPointerExited(object? sender, PointerEventArgs e)
     {
-        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyPointerOver(over: false);
+        RowActionsPanelLocator.FindNear(sender as Element)?.NotifyPointerOver(isOver: false);
     }
 
     private void OnRowActionInvoked(object? sender, ItemActionInvokedEventArgs e)
@@ -76,7 +76,7 @@ public partial class CategoryGridPaneView : ContentView
 
         switch (e.Action)
         {
-            case ItemDataLib.Layout.ItemAction.OpenOrBrowse:
+            case ItemDataLib.Layout.ItemAction.Open:
                 CategoryOpenRequested?.Invoke(this, category);
                 break;
             case ItemDataLib.Layout.ItemAction.Edit:

@@ -106,7 +106,7 @@ public partial class CategoryGridPaneView : ContentView
         };
         // The name given to RegisterName must match StyleId so lookups by name reach these same
         // controls.
-        scope.RegisterName("FocusButtonWinUI", focusButton);
+        ((INameScope)scope).RegisterName("FocusButtonWinUI", focusButton);
         focusButton.Focused += OnRowFocused;
         focusButton.Unfocused += OnRowUnfocused;
         focusButton.Clicked += OnRowFocusButtonClicked;
@@ -120,7 +120,7 @@ public partial class CategoryGridPaneView : ContentView
             VerticalOptions = LayoutOptions.Start,
             Margin = new Thickness(0, 8, 6, 0),
         };
-        scope.RegisterName("RowActionsWinUI", rowActions);
+        ((INameScope)scope).RegisterName("RowActionsWinUI", rowActions);
         rowActions.SetBinding(RowActionsPanel.ActionsProperty,
             new Binding(".", converter: (IValueConverter)FindTemplateResource("CategoryRowButtonsConverter")));
         rowActions.SetBinding(RowActionsPanel.MenuActionsProperty,

@@ -1,14 +1,8 @@
-#if WINDOWS
-using jalsaTix.Platforms.Windows;
-#endif
-
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 
 using jalsaTix.Models;
-using jalsaTix.Resources.Localization;
 using jalsaTix.Services.Layout;
-using jalsaTix.Services.Utils;
 using jalsaTix.ViewModels;
 using jalsaTix.ItemDataLib.Layout;
 using jalsaTix.ItemDataLib.Models;
@@ -76,6 +70,7 @@ namespace jalsaTix.Views.Panes
         public CategoryGridPaneView()
         {
             InitializeComponent();
+            LoadCategoryTemplates();
 
             if (m_isWideLayout)
             {

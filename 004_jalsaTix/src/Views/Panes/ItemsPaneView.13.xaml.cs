@@ -9,11 +9,6 @@ namespace jalsaTix.Views.Panes;
 
     public partial class ItemsPaneView : ContentView, IPaneView
     {
-        public ItemsPaneView()
-        {
-            InitializeComponent();
-        }
-
         private DataTemplate CreateDiscountCardSequentialTemplate()
         {
             // The factory runs for each card the list creates, so every card instance gets its own

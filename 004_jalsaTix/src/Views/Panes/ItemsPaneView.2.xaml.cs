@@ -242,7 +242,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		if (!m_isWideLayout)
 			return;
 
-		bool isWide = panes == ContentPaneCount.Two;
+		bool isWide = panes == ContentPaneCount.Dual;
 		ItemsAddRecordButton.ImageSource = isWide ? AddRecordPlusGlyph : ImageSource.FromFile("add.png");
 		m_currentPanes = panes;
 
@@ -253,7 +253,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 	/// <summary>
 	/// Null means not calculated yet; it reads as Modal until RecalculateSidePanelMode runs.
 	/// </summary>
-	public SidePanelMode CurrentSidePanelMode => m_sidePanelMode ?? SidePanelMode.Modal;
+	public SidePanelMode CurrentSidePanelMode => m_sidePanelMode ?? SidePanelMode.Overlay;
 
 	/// <summary>Происходит при пересчёте режима боковой панели.</summary>
 	public event EventHandler? SidePanelModeChanged;
@@ -279,7 +279,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		// A record detail in the panel is released first so the panel body is not left pointing at
 		// a view the list will reuse.
 		ReleaseRecordDetailFromSidePanel();
-		SetSidePanelHost(SidePanelHostKind.RecordDetail);
+		SetSidePanelHost(SidePanelHostKind.Cards);
 		RecordSidePanel.UiPrefix = "CardPanel";
 		RecordSidePanel.ShowHeader = true;
 		RecordSidePanel.Title = title;
@@ -291,7 +291,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		RecalculateSidePanelMode();
 		// Dims at once with the mode computed now, then recalculates again after layout because
 		// Width may not reflect the panel yet.
-		SetFormSlotDimmed(CurrentSidePanelMode == SidePanelMode.Modal);
+		SetFormSlotDimmed(CurrentSidePanelMode == SidePanelMode.Overlay);
 		Dispatcher.Dispatch(RecalculateSidePanelMode);
 		if (wasHidden)
 			RecordSidePanel.PlayShowAnimation();
@@ -304,7 +304,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		m_sidePanelHiding = false;
 		m_sidePanelHoldsForm = true;
 		ReleaseRecordDetailFromSidePanel();
-		SetSidePanelHost(SidePanelHostKind.RecordDetail);
+		SetSidePanelHost(SidePanelHostKind.Cards);
 		RecordSidePanel.UiPrefix = "CardPanel";
 		RecordSidePanel.ShowHeader = false;
 		RecordSidePanel.Body = form;
@@ -382,7 +382,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		m_sidePanelHiding = false;
 		m_sidePanelHoldsForm = false;
 		m_sidePanelHoldsRecordDetail = true;
-		SetSidePanelHost(SidePanelHostKind.ItemsCards);
+		SetSidePanelHost(SidePanelHostKind.Documents);
 		// Re-detaching the same body would remove it from the panel it already sits in, so that
 		// step is skipped.
 		if (!ReferenceEquals(RecordSidePanel.Body, detail))
@@ -394,7 +394,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		RecordSidePanel.ShowHeader = false;
 		RecordSidePanel.IsVisible = true;
 		RecalculateSidePanelMode();
-		SetFormSlotDimmed(CurrentSidePanelMode == SidePanelMode.Modal);
+		SetFormSlotDimmed(CurrentSidePanelMode == SidePanelMode.Overlay);
 		Dispatcher.Dispatch(RecalculateSidePanelMode);
 		if (wasHidden)
 			RecordSidePanel.PlayShowAnimation();
@@ -450,7 +450,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		ItemsListView.InvalidateMeasure();
 
 		// The list stays dimmed with the panel docked when that panel holds a form.
-		SetFormSlotDimmed(mode == SidePanelMode.Modal || m_sidePanelHoldsForm);
+		SetFormSlotDimmed(mode == SidePanelMode.Overlay || m_sidePanelHoldsForm);
 		SidePanelModeChanged?.Invoke(this, EventArgs.Empty);
 
 		// Сетка плиток выбирала бы шаблон по ширине, стоящей до изменения режима.
@@ -742,7 +742,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
 		// Уводят со страницы только по явному выбору записи, не по лишнему событию
 		// ListView: от него переход бы обходил проверку, и форма молча закрывалась.
 		if (!await Services.Forms.InlineFormCoordinator.Current.RequestLeaveAsync(
-			ItemDataLib.Forms.FormTrigger.CardTap))
+			ItemDataLib.Forms.FormTrigger.SelectOtherRecord))
 		{
 			ItemsListView.SelectedItem = null;
 			return;

@@ -418,7 +418,7 @@ namespace jalsaTix.Views.Panes
                 return;
 
             bool detailPaneOpen = RecordSidePanel.IsVisible &&
-                CurrentSidePanelMode == SidePanelMode.Detail;
+                CurrentSidePanelMode == SidePanelMode.Docked;
 
             CardTileGridMetrics metrics = CardTileGridDecision.Resolve(viewWidth, m_currentPanes, detailPaneOpen);
 
@@ -477,7 +477,7 @@ namespace jalsaTix.Views.Panes
             }
 
             ItemListKind? listKind = vm.IsCategoryDiscountCards && vm.DiscountCardView == DiscountCardViewType.TwoColumn
-                ? ItemListKind.DiscountCardTwoColumn
+                ? ItemListKind.DiscountCards
                 : null;
 
             if (listKind == null)
@@ -489,7 +489,7 @@ namespace jalsaTix.Views.Panes
 
             int columns = PaneColumnsDecision.ResolveItemColumns(listKind.Value, viewWidth);
 
-            if (listKind == ItemListKind.DiscountCardTwoColumn)
+            if (listKind == ItemListKind.DiscountCards)
                 columns = Math.Max(2, columns);
 
             if (_lastAppliedItemColumns == columns)

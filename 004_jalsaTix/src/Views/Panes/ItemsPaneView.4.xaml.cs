@@ -36,7 +36,7 @@ namespace jalsaTix.Views.Panes
             // card when the list has no match or is null.
             DiscountCard card = FindDiscountCard(outcome.TargetGuid) ?? e.Card;
 
-            if (outcome.Action == TapActionKind.OpenCardThenShowCashier)
+            if (outcome.Action == TapActionKind.ShowToCashier)
             {
                 // Clearing the stored tap means a third quick tap starts a new sequence and does
                 // not count as a second double tap.
@@ -79,7 +79,7 @@ namespace jalsaTix.Views.Panes
                 case ItemAction.Open:
                     _ = OpenItemAsync(card);
                     break;
-                case ItemAction.ShowCashier:
+                case ItemAction.ShowBarcode:
                     RequestShowCashier(card);
                     break;
                 case ItemAction.Edit:
@@ -173,10 +173,10 @@ namespace jalsaTix.Views.Panes
                 {
                     await InlineFormCoordinator.Current.RequestOpenAsync(
                         new FormOpenRequest(
-                            FormKind.Edit,
+                            FormKind.EditRecord,
                             recordType,
-                            Category: null,
-                            Existing: baseitem,
+                            Section: null,
+                            Record: baseitem,
                             Origin: FormOrigin.RecordRowEdit,
                             Presenter: presenter,
                             Host: Host));
@@ -295,7 +295,7 @@ namespace jalsaTix.Views.Panes
 
             var colorDeleteOrMove = (Color)value;
 
-            foreach (ISwipeItem item in items)
+            foreach (Microsoft.Maui.Controls.ISwipeItem item in items)
             {
                 // This overload expects each item's content to be a Grid holding a Border, while
                 // the overload below expects a Border directly.
@@ -322,7 +322,7 @@ namespace jalsaTix.Views.Panes
 
             var colorDeleteOrMove = (Color)value;
 
-            foreach (ISwipeItem item in items)
+            foreach (Microsoft.Maui.Controls.ISwipeItem item in items)
             {
                 if (item is SwipeItemView itemView && itemView.Content is Border border)
                 {

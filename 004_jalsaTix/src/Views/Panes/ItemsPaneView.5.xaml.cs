@@ -1,6 +1,5 @@
 using jalsaTix.Services.Layout;
 using jalsaTix.ViewModels;
-using jalsaTix.Views.Cards;
 
 namespace jalsaTix.Views.Panes;
 

@@ -155,7 +155,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
     /// size class.
     /// </summary>
     private readonly bool m_isWideLayout = !AdaptiveLayoutService.Current.CurrentLayout.IsCompact;
-    private ContentPaneCount m_currentPanes = ContentPaneCount.One;
+    private ContentPaneCount m_currentPanes = ContentPaneCount.Single;
     private string _addRecordLabel = AppResource.ItemsAddRecord;
     private readonly DataTemplate _recordDetailTemplate = new DataTemplate(() => new RecordDetailSlotView());
     private readonly Dictionary<DataTemplate, DataTemplate> _detailAwareTemplates = new();
@@ -163,6 +163,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
     public ItemsPaneView()
     {
         InitializeComponent();
+        LoadItemTemplates();
         ItemsListView.SizeChanged += OnItemsListViewSizeChanged;
         ItemsListView.HandlerChanged += (_, _) => ConfigureNativeItemsList();
         // Wide-only controls and side-panel events are wired once here; compact builds never
@@ -298,8 +299,8 @@ public partial class ItemsPaneView : ContentView, IPaneView
             {
                 UpdateSortPickerItems();
                 ViewToggleButton.IsVisible = ItemsPaneHeaderDecision.ShouldShowViewToggle(
-                    namesOnlyVisible: false,
-                    isDiscountCards: vm.IsCategoryDiscountCards);
+                    isCompactLayout: false,
+                    isDiscountCardsCategory: vm.IsCategoryDiscountCards);
                 UpdateHeaderViewToggleIcon();
             }
             ApplyDiscountCardHeaderLabels(vm.IsCategoryDiscountCards);
@@ -322,7 +323,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
     {
         // With a single content pane the button shows no text, but its accessible name always
         // carries the full label.
-        var isFullSlot = m_currentPanes == ContentPaneCount.One;
+        var isFullSlot = m_currentPanes == ContentPaneCount.Single;
         ItemsAddRecordButton.Text = isFullSlot ? string.Empty : _addRecordLabel;
         AutomationNameHelper.SetName(ItemsAddRecordButton, _addRecordLabel);
     }
@@ -419,10 +420,10 @@ public partial class ItemsPaneView : ContentView, IPaneView
         }
 
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.Create,
-            RecordType.Item,
+            FormKind.NewRecord,
+            RecordType.Password,
             _headerCategory,
-            OriginatingRecord: null,
+            Record: null,
             Origin: FormOrigin.AddRecordButton,
             presenter,
             host));
@@ -450,10 +451,10 @@ public partial class ItemsPaneView : ContentView, IPaneView
             return;
 
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.Create,
+            FormKind.NewRecord,
             RecordType.Document,
             _headerCategory,
-            OriginatingRecord: null,
+            Record: null,
             Origin: FormOrigin.AddRecordButton,
             presenter,
             Host,
@@ -475,10 +476,10 @@ public partial class ItemsPaneView : ContentView, IPaneView
         }
 
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.Create,
-            RecordType.Card,
+            FormKind.NewRecord,
+            RecordType.CreditCard,
             _headerCategory,
-            OriginatingRecord: null,
+            Record: null,
             Origin: FormOrigin.AddRecordButton,
             presenter,
             host));
@@ -498,10 +499,10 @@ public partial class ItemsPaneView : ContentView, IPaneView
         }
 
         await InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.Create,
+            FormKind.NewRecord,
             RecordType.DiscountCard,
             _headerCategory,
-            OriginatingRecord: null,
+            Record: null,
             Origin: FormOrigin.AddRecordButton,
             presenter,
             host));
@@ -590,7 +591,7 @@ public partial class ItemsPaneView : ContentView, IPaneView
         // view or anchor always goes through PlaceRecordDetail.
         if (keepScroll && (_detailEntry is not null || RecordSlot.Content is not null))
             return;
-        PlaceRecordDetail(animate: true);
+        PlaceRecordDetail(scrollIntoView: true);
     }
 
     internal bool IsRecordDetailView(View view) => ReferenceEquals(_detailView, view);

@@ -220,7 +220,7 @@ public partial class RecordPaneView : MauiControls.ContentView, IPaneView
         // on each card size change.
         var layout = AdaptiveLayoutService.Current.CurrentLayout;
         var metrics = FormMetricsDecision.Resolve(
-            FormKind.Detail, FormHostKind.RecordPaneInline,
+            FormKind.EditRecord, FormHostKind.RecordPane,
             layout.Panes, layout.IsCompact,
             MauiDevices.DeviceInfo.Platform == MauiDevices.DevicePlatform.Android, w);
         _editCard.ApplyMetrics(metrics);
@@ -231,7 +231,7 @@ public partial class RecordPaneView : MauiControls.ContentView, IPaneView
         // An open inline form decides how the close proceeds.
         if (InlineFormCoordinator.Current.IsOpen)
         {
-            await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.ToolbarClose);
+            await InlineFormCoordinator.Current.RequestCloseAsync(FormTrigger.CloseButton);
             return;
         }
 

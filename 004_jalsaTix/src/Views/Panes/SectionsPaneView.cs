@@ -344,7 +344,7 @@ namespace jalsaTix.Views.Panes
 
         private async Task OpenSectionFromFormModeAsync(Category category)
         {
-            if (!await InlineFormCoordinator.Current.RequestLeaveAsync(FormTrigger.SectionSwitch))
+            if (!await InlineFormCoordinator.Current.RequestLeaveAsync(FormTrigger.SelectOtherSection))
             {
                 return;
             }

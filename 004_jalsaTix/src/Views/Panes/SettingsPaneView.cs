@@ -177,7 +177,7 @@ public partial class SettingsPaneView : ContentView, IPaneView
                     SwitchDiscountCardShortcut.IsEnabled = true;
                 }
 
-                if (enableResult != DiscountQuickAccessEnableResult.Success)
+                if (enableResult != DiscountQuickAccessEnableResult.Enabled)
                 {
                     SetQuickAccessSwitchSilently(false);
                     var popup = new MessagePopup(
@@ -335,8 +335,8 @@ public partial class SettingsPaneView : ContentView, IPaneView
             // success.
             _isSyncInProgress = false;
             popup.SetResult(bResult
-                ? PopupProccessing.ResultType.Success
-                : PopupProccessing.ResultType.Error);
+                ? PopupProccessing.ResultType.SuccessFromSetting
+                : PopupProccessing.ResultType.FailedFromSetting);
             if (bResult)
             {
                 LabelLastTimeSync.Text = ViewModel.StringLastTimeSync;
@@ -344,7 +344,7 @@ public partial class SettingsPaneView : ContentView, IPaneView
 
             SettingsPage.RaiseUpdateListItems(this);
             SettingsPage.RaiseUpdateListCategories(this);
-            DiscountQuickAccessService.RequestRefresh(DiscountMirrorRefreshReason.SyncDownload);
+            DiscountQuickAccessService.RequestRefresh(DiscountMirrorRefreshReason.Sync);
         }
     }
 
@@ -427,16 +427,16 @@ public partial class SettingsPaneView : ContentView, IPaneView
             var result = await syncWebDav.SyncAsync(options, cancellationToken);
             switch (result.Kind)
             {
-                case WebDavSyncResultKind.Success:
+                case WebDavSyncResultKind.Completed:
                     await ShowSyncNoticesAsync(result);
                     return true;
 
-                case WebDavSyncResultKind.NeedsRemotePassword:
-                case WebDavSyncResultKind.RemotePasswordWrong:
+                case WebDavSyncResultKind.RemotePasswordRequired:
+                case WebDavSyncResultKind.WrongRemotePassword:
                 {
                     // NeedsRemotePassword shows a clean prompt, while RemotePasswordWrong shows
                     // the same prompt with the wrong-password error text.
-                    var isWrongPasswordRetry = result.Kind == WebDavSyncResultKind.RemotePasswordWrong;
+                    var isWrongPasswordRetry = result.Kind == WebDavSyncResultKind.WrongRemotePassword;
                     remotePassword = await PromptRemoteVaultPasswordAsync(isWrongPasswordRetry);
                     // Null and an empty string are both treated as the user giving up.
                     if (string.IsNullOrEmpty(remotePassword))
@@ -447,7 +447,7 @@ public partial class SettingsPaneView : ContentView, IPaneView
                     continue;
                 }
 
-                case WebDavSyncResultKind.NeedsReplaceConfirm:
+                case WebDavSyncResultKind.ReplaceRemoteConfirmationRequired:
                 {
                     var confirmed = await ConfirmReplaceRemoteVaultAsync();
                     if (!confirmed)
@@ -475,7 +475,7 @@ public partial class SettingsPaneView : ContentView, IPaneView
                     return false;
                 }
 
-                case WebDavSyncResultKind.HeaderInvalid:
+                case WebDavSyncResultKind.LocalHeaderInvalid:
                 {
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
@@ -487,7 +487,7 @@ public partial class SettingsPaneView : ContentView, IPaneView
                     return false;
                 }
 
-                case WebDavSyncResultKind.CryptoMemoryExceeded:
+                case WebDavSyncResultKind.InsufficientMemory:
                 {
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
@@ -513,8 +513,8 @@ public partial class SettingsPaneView : ContentView, IPaneView
             var popup = new PopupPasswordPrompt(
                 AppResource.VaultRemotePasswordPromptTitle,
                 AppResource.VaultRemotePasswordPromptMessage,
-                errorText: isWrongPasswordRetry ? AppResource.VaultRemotePasswordWrong : null,
-                tooltipKind: PasswordPromptKind.MasterPassword);
+                errorMessage: isWrongPasswordRetry ? AppResource.VaultRemotePasswordWrong : null,
+                kind: PasswordPromptKind.MasterPassword);
             await Host!.ShowPopupAsync(popup);
             return popup.Result;
         });
@@ -536,7 +536,7 @@ public partial class SettingsPaneView : ContentView, IPaneView
             // result other than Ok counts as a refusal.
             var tcs = new TaskCompletionSource<bool>();
             popup.Closed += (_, _) =>
-                tcs.TrySetResult(popup.Result == PopupResult.Ok);
+                tcs.TrySetResult(popup.ConfirmResult);
 
             Host!.ShowPopup(popup);
             return await tcs.Task;
@@ -799,8 +799,8 @@ public partial class SettingsPaneView : ContentView, IPaneView
                     // The result popup and the list refresh happen even when the import throws.
                     // The exception then reaches the outer handler, where it is ignored.
                     popup.SetResult(bResult
-                        ? PopupProccessing.ResultType.ImportSuccess
-                        : PopupProccessing.ResultType.ImportError);
+                        ? PopupProccessing.ResultType.SuccessFromImport
+                        : PopupProccessing.ResultType.FailedFromImport);
                     SettingsPage.RaiseUpdateListItems(this);
                     SettingsPage.RaiseUpdateListCategories(this);
                 }

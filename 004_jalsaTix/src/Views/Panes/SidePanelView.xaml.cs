@@ -218,9 +218,9 @@ namespace jalsaTix.Views.Panes
 
         private void ApplyMode()
         {
-            // Any mode other than Breadcrumb shows Close. Exactly one of Back or Close is visible
+            // Any mode other than Overlay shows Close. Exactly one of Back or Close is visible
             // after this runs.
-            bool breadcrumb = _mode == SidePanelMode.Breadcrumb;
+            bool breadcrumb = _mode == SidePanelMode.Overlay;
             BackButton.IsVisible = breadcrumb;
             CloseButton.IsVisible = !breadcrumb;
         }

@@ -4,7 +4,6 @@ using jalsaTix.Resources;
 using jalsaTix.Services;
 using jalsaTix.Services.Accessibility;
 using jalsaTix.Services.Layout;
-using jalsaTix.Services.Settings;
 using jalsaTix.ViewModels;
 using Microsoft.Maui.Controls;
 using jalsaTix.ItemDataLib.Layout;
@@ -59,7 +58,7 @@ public partial class TotpPaneView : ContentView, IPaneView
         // gets the stored count. It is skipped in the narrow layout.
         if (BindingContext is TOTPPageViewModel vm && m_isWideLayout)
         {
-            vm.RowPresentation = TotpRowPresentationDecision.Resolve(inPickerMode: false, m_currentPanes);
+            vm.RowPresentation = TotpRowPresentationDecision.Resolve(isCompact: false, m_currentPanes);
         }
     }
 
@@ -76,12 +75,12 @@ public partial class TotpPaneView : ContentView, IPaneView
 
         if (BindingContext is TOTPPageViewModel vm)
         {
-            vm.RowPresentation = TotpRowPresentationDecision.Resolve(inPickerMode: false, panes);
+            vm.RowPresentation = TotpRowPresentationDecision.Resolve(isCompact: false, panes);
         }
 
         // With only the left pane shown, the add button collapses to an icon with no text. Its
         // automation name is set again so screen readers still announce it.
-        bool collapseAddToPlus = panes == ContentPaneCount.Left;
+        bool collapseAddToPlus = panes == ContentPaneCount.Single;
         AddButton.Text = collapseAddToPlus ? string.Empty : AppResource.TOTPPageAdd;
         AddButton.ImageSource = collapseAddToPlus
             ? ImageSource.FromFile("add.png")

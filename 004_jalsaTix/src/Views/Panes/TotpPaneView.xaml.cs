@@ -5,17 +5,14 @@ using jalsaTix.Services.Vault;
 using jalsaTix.ViewModels;
 using jalsaTix.Views.CardsTotp;
 using jalsaTix.Views.ItemViews;
-using jalsaTix.Views.Layout;
 using jalsaTix.Windows;
 using System.Collections.ObjectModel;
 using jalsaTix.ItemDataLib.Forms;
 using jalsaTix.ItemDataLib.Layout;
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.ItemDataLib.Services;
-using jalsaTix.Services.Logging;
 using Microsoft.Maui.Layouts;
 using jalsaTix.Services.Layout;
-using jalsaTix.Services.Themes;
 
 namespace jalsaTix.Views.Panes;
 
@@ -77,10 +74,10 @@ public partial class TotpPaneView : ContentView, IPaneView
 		{
 			switch (action)
 			{
-				case ItemAction.Invoke:
+				case ItemAction.Open:
 					await HandleRowInvokedAsync(row, source);
 					break;
-				case ItemAction.Copy:
+				case ItemAction.CopyTotp:
 					await TotpCopyService.CopyAsync(row);
 					break;
 				case ItemAction.Details:
@@ -92,7 +89,7 @@ public partial class TotpPaneView : ContentView, IPaneView
 				case ItemAction.Edit:
 					await EditRowAsync(row, source);
 					break;
-				case ItemAction.Export:
+				case ItemAction.ExportQr:
 					if (Host is not null)
 					{
 						await TotpExportService.ExportAsync(Host, row, source);
@@ -115,15 +112,15 @@ public partial class TotpPaneView : ContentView, IPaneView
 		// nothing.
 		switch (ViewModel.RowPresentation.TapAction)
 		{
-			case TotpRowTapAction.RevealAndSelect:
+			case TotpRowTapAction.SelectAndRevealOrHide:
 				RowSelectRequested?.Invoke(
-					this, new TotpRowActionEventArgs(row, ItemAction.Invoke, source));
+					this, new TotpRowActionEventArgs(row, ItemAction.Open, source));
 				await RevealOrHideAsync(row);
 				break;
-			case TotpRowTapAction.RevealOnly:
+			case TotpRowTapAction.RevealOrHide:
 				await RevealOrHideAsync(row);
 				break;
-			case TotpRowTapAction.ExpandOrCopy:
+			case TotpRowTapAction.ExpandThenCopy:
 				await ExpandOrCopyAsync(row);
 				break;
 		}
@@ -143,10 +140,10 @@ public partial class TotpPaneView : ContentView, IPaneView
 		{
 			await InlineFormCoordinator.Current.RequestOpenAsync(
 				new FormOpenRequest(
-					Kind: FormKind.EditExisting,
-					RecordType: RecordType.TotpEntry,
-					Folder: null,
-					ExistingItem: row.Item,
+					Kind: FormKind.EditRecord,
+					RecordType: RecordType.Totp,
+					Section: null,
+					Record: row.Item,
 					Origin: FormOrigin.RecordMenuEdit,
 					Presenter: formPresenter,
 					Host: Host));
@@ -322,7 +319,7 @@ public partial class TotpPaneView : ContentView, IPaneView
 		}
 
 		Color deleteColor = ResolveSwipeDeleteColor();
-		foreach (ISwipeItem item in items)
+		foreach (Microsoft.Maui.Controls.ISwipeItem item in items)
 		{
 			if (item is SwipeItemView swipeItem && swipeItem.Content is Border border)
 			{
@@ -343,7 +340,7 @@ public partial class TotpPaneView : ContentView, IPaneView
 		}
 
 		Color deleteColor = ResolveSwipeDeleteColor();
-		foreach (ISwipeItem item in items)
+		foreach (Microsoft.Maui.Controls.ISwipeItem item in items)
 		{
 			if (item is SwipeItemView swipeItem && swipeItem.Content is Border border)
 			{
@@ -592,7 +589,7 @@ public partial class TotpPaneView : ContentView, IPaneView
 			return;
 		}
 		ItemDataLib.Layout.SidePanelMode next = SidePanelPlacementDecision.Resolve(
-			SidePanelHostKind.List, m_currentPanes, RootGrid.Width, m_sidePanelMode);
+			SidePanelHostKind.Totp, m_currentPanes, RootGrid.Width, m_sidePanelMode);
 		// Layout and events change only when the mode really differs, so repeated size changes
 		// stay cheap.
 		if (next == m_sidePanelMode)
@@ -601,7 +598,7 @@ public partial class TotpPaneView : ContentView, IPaneView
 		}
 		m_sidePanelMode = next;
 		DetailsSidePanel.Mode = next;
-		if (next == ItemDataLib.Layout.SidePanelMode.Split)
+		if (next == ItemDataLib.Layout.SidePanelMode.Docked)
 		{
 			Grid.SetColumn(DetailsSidePanel, 1);
 			Grid.SetColumnSpan(DetailsSidePanel, 1);
@@ -641,8 +638,8 @@ public partial class TotpPaneView : ContentView, IPaneView
 		m_windowsFileDropAttached = true;
 		WindowsFileDropService.Attach(
 			RootGrid,
-			DropTargetKind.Totp,
-			canAcceptDrop: () => !VaultLockService.IsLocked,
+			DropTargetKind.CodeImage,
+			isVaultUnlocked: () => !VaultLockService.IsLocked,
 			onAccepted: content =>
 			{
 				RaiseCodeImageDropped(content.Content);
@@ -665,13 +662,14 @@ public partial class TotpPaneView : ContentView, IPaneView
 	/// Decided once at construction; a later layout change doesn't update this view.
 	/// </summary>
 	private readonly bool m_isWideLayout = !AdaptiveLayoutService.Current.CurrentLayout.IsCompact;
-	private ContentPaneCount m_currentPanes = ContentPaneCount.One;
+	private ContentPaneCount m_currentPanes = ContentPaneCount.Single;
 	private const double WideContentMaxWidth = 700;
 	private const double WideRowSpacing = 8;
 	private bool m_windowsFileDropAttached;
 	public TotpPaneView()
 	{
 		InitializeComponent();
+		LoadRowTemplates();
 		DetailsSidePanel.BackRequested += (_, _) => DetailsSidePanelBackRequested?.Invoke(this, EventArgs.Empty);
 		DetailsSidePanel.CloseRequested += (_, _) => DetailsSidePanelCloseRequested?.Invoke(this, EventArgs.Empty);
 		DetailsSidePanel.EditRequested += (_, _) => DetailsSidePanelEditRequested?.Invoke(this, EventArgs.Empty);

@@ -87,17 +87,17 @@ public partial class DocumentTypeSelectionPopup : Popup
 
     private void OnMilitaryIDClicked(object? sender, EventArgs e)
     {
-        SelectDocumentType(DocumentType.MilitaryId);
+        SelectDocumentType(DocumentType.MilitaryID);
     }
 
     private void OnSNILSClicked(object? sender, EventArgs e)
     {
-        SelectDocumentType(DocumentType.Snils);
+        SelectDocumentType(DocumentType.SNILS);
     }
 
     private void OnINNClicked(object? sender, EventArgs e)
     {
-        SelectDocumentType(DocumentType.Inn);
+        SelectDocumentType(DocumentType.INN);
     }
 
     private void OnBirthCertificateClicked(object? sender, EventArgs e)

@@ -107,7 +107,7 @@ namespace jalsaTix.Views.Popups
                         // The master password is checked against a separate VaultKeyService whose
                         // device key store cannot wrap or compute HMACs, so this check cannot
                         // write device-bound key material.
-                        var keyService = new VaultKeyService(_dataStore.DatabasePath, new ThrowawayDeviceKeyStore());
+                        var keyService = new VaultKeyService(_dataStore.DatabasePath, new ThrowawayDeviceKeyStore(), new UnlockContext());
                         var result = await keyService.UnlockWithPasswordAsync(masterPassword);
                         if (result != PasswordUnlockResult.Success)
                         {
@@ -115,8 +115,7 @@ namespace jalsaTix.Views.Popups
                             {
                                 PasswordUnlockResult.Failed => AppResource.ExportMasterPasswordInvalid,
                                 PasswordUnlockResult.InsufficientMemory => AppResource.KdfInsufficientMemoryMessage,
-                                PasswordUnlockResult.NotInitialized => AppResource.VaultHeaderInvalidMessage,
-                                PasswordUnlockResult.InvalidHeader => AppResource.VaultHeaderInvalidMessage,
+                                PasswordUnlockResult.HeaderInvalid => AppResource.VaultHeaderInvalidMessage,
                                 _ => AppResource.ExportMasterPasswordInvalid,
                             });
                             return;
@@ -167,7 +166,7 @@ namespace jalsaTix.Views.Popups
                     suggestedFileName = ExportService.BuildSuggestedFileName("json");
                 }
 
-                saveResult = await ExportService.SaveAsync(suggestedFileName, fileBytes);
+                saveResult = await ExportService.SaveAsync(suggestedFileName, fileBytes, CancellationToken.None);
                 // Read only after the save returns, so a failed build or serialization reports 0
                 // records.
                 recordsCount = container.TotalRecordsCount;
@@ -195,7 +194,7 @@ namespace jalsaTix.Views.Popups
             if (saveResult == ExportSaveResult.Canceled)
                 return;
 
-            if (saveResult != ExportSaveResult.Success)
+            if (saveResult != ExportSaveResult.Saved)
             {
                 ExportCompleted?.Invoke(this, new ExportResultEventArgs(false, format, 0));
                 ShowError(AppResource.WindowsExportSaveFailed);

@@ -11,10 +11,10 @@ namespace jalsaTix.Views.Popups;
 public partial class SectionDeletePopup : Popup
 {
 	/// <summary>
-	/// Stays Canceled when the popup is dismissed by tapping outside, since no button handler runs
+	/// Stays Cancel when the popup is dismissed by tapping outside, since no button handler runs
 	/// then.
 	/// </summary>
-	public SectionDeleteChoice Result { get; private set; } = SectionDeleteChoice.Canceled;
+	public SectionDeleteChoice Result { get; private set; } = SectionDeleteChoice.Cancel;
 
 	public SectionDeletePopup(string sectionName, int recordCount)
 	{
@@ -24,7 +24,7 @@ public partial class SectionDeletePopup : Popup
 
 		// Only the three-choice layout (records present) shows the message and the
 		// move/delete-with-records buttons; the other layout shows a single delete button.
-		if (SectionDeleteDecision.ResolveDialog(recordCount) == SectionDeleteDialogKind.ThreeChoice)
+		if (SectionDeleteDecision.ResolveDialog(recordCount) == SectionDeleteDialogKind.MoveOrDeleteChoice)
 		{
 			var count = SectionRecordCountFormatter.Format(recordCount);
 			MessageLabel.Text = string.Format(AppResource.SectionDeleteDialogText, count);
@@ -66,7 +66,7 @@ public partial class SectionDeletePopup : Popup
 	private async void OnMoveClicked(object? sender, EventArgs e)
 	{
 		// Set the result before closing so the caller reads the choice after the popup closes.
-		Result = SectionDeleteChoice.MoveItems;
+		Result = SectionDeleteChoice.MoveRecordsToGeneral;
 		await CloseAsync();
 	}
 
@@ -78,13 +78,13 @@ public partial class SectionDeletePopup : Popup
 
 	private async void OnSimpleDeleteClicked(object? sender, EventArgs e)
 	{
-		Result = SectionDeleteChoice.DeleteOnly;
+		Result = SectionDeleteChoice.DeleteEmpty;
 		await CloseAsync();
 	}
 
 	private async void OnCancelClicked(object? sender, EventArgs e)
 	{
-		Result = SectionDeleteChoice.Canceled;
+		Result = SectionDeleteChoice.Cancel;
 		await CloseAsync();
 	}
 }

@@ -111,11 +111,11 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
         // Compact layouts host the form in the second pane and wider layouts host it modally. The
         // same host kind feeds the metrics decision.
         var host = layout.IsCompact
-            ? jalsaTix.ItemDataLib.Forms.FormHostKind.SecondPane
-            : jalsaTix.ItemDataLib.Forms.FormHostKind.Modal;
+            ? jalsaTix.ItemDataLib.Forms.FormHostKind.RecordPane
+            : jalsaTix.ItemDataLib.Forms.FormHostKind.None;
         bool isAndroid = DeviceInfo.Platform == DevicePlatform.Android;
         var metrics = jalsaTix.ItemDataLib.Forms.FormMetricsDecision.Resolve(
-            jalsaTix.ItemDataLib.Forms.FormKind.CreditCard, host, layout.Panes,
+            jalsaTix.ItemDataLib.Forms.FormKind.EditRecord, host, layout.Panes,
             layout.IsCompact, isAndroid, Width);
         m_editForm.ApplyMetrics(metrics);
     }
@@ -167,7 +167,7 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
             return;
 
         InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            jalsaTix.ItemDataLib.Forms.FormKind.CreditCard,
+            jalsaTix.ItemDataLib.Forms.FormKind.EditRecord,
             jalsaTix.ItemDataLib.Forms.RecordType.CreditCard,
             null,
             m_viewModel.Item,
@@ -254,7 +254,8 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
 
         await SecureClipboardService.CopySecretAsync(
             labelToCopy.Text,
-            AppResource.ToastCopyClipboard);
+            AppResource.ToastCopyClipboard,
+            0);
     }
 
     private async void OnItemLabelCVCClicked(object sender, TappedEventArgs e)
@@ -268,7 +269,8 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
 
         await SecureClipboardService.CopySecretAsync(
             secret,
-            AppResource.ToastPasswordCopyClipboard);
+            AppResource.ToastPasswordCopyClipboard,
+            0);
     }
 
     private async void OnItemLabelPINClicked(object sender, TappedEventArgs e)
@@ -279,6 +281,7 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
 
         await SecureClipboardService.CopySecretAsync(
             secret,
-            AppResource.ToastPasswordCopyClipboard);
+            AppResource.ToastPasswordCopyClipboard,
+            0);
     }
 }

@@ -19,82 +19,20 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
 	public event EventHandler? ShowRandomPasswordGeneratorForEdit;
 	public event EventHandler? ReturnRandomPasswordGeneratorForEdit;
 	public event Func<Task<bool>>? Saved;
-	public CreditCardRecordView()
-	{
-		try
-		{
-			InitializeComponent();
-			// Resolves the view model from the app's service container. This needs the application
-			// handler to exist already. If any step fails, the view is left without a
-			// BindingContext and only a debug message is written.
-			var viewModel = App.Current!.Handler!.MauiContext!.Services.GetRequiredService<CreditCardDetailViewModel>();
-			viewModel.loadDataFatum += ViewModel_loadDataFatum;
-			BindingContext = viewModel;
+	// The view's constructor, record binding, secret toggles and label taps are in
+	// CreditCardRecordView.cs; this part builds its layout. This file's own copies of them (the
+	// older in-place field editor, RecordPaneEditorView and its click counter) were merged out.
+	private Label LabelTextValue = null!;
+	private Label LabelCardNumberValue = null!;
+	private Label LabelCardholderNameValue = null!;
+	private Label LabelDateCardValue = null!;
+	private Label LabelCVCValue = null!;
+	private Label LabelPINValue = null!;
+	private Label LabelNote1Value = null!;
+	private ImageButton ImageButtonEyeCVCView = null!;
+	private ImageButton ImageButtonEyePINView = null!;
+	private ContentView EditFormHost = null!;
 
-		}
-		catch (Exception ex)
-		{
-			Debug.WriteLine($"{ex.Message}");
-		}
-	}
-
-	/// <summary>
-	/// Loading another record closes any open field editor, so the editor does not stay attached to
-	/// the previous record.
-	/// </summary>
-	private void ViewModel_loadDataFatum(object? sender, LoadRecordMessage e)
-	{
-		CloseAndDeleteFieldEditor();
-	}
-
-	#region Mаузa
-
-	#region Методы для управления видимостью и работой формы
-	// (ф-я 1) Функция делает видимым редактор формы и отображает данные для редактирования
-	public void OnAirEditButtonMouse(ItemData items)
-	{
-		// Registers this click before the editor opens.
-		ClickCounter(1);
-
-		// Находим название скрытого поля
-		var Name = GetVisibleItemName();
-
-		// Создаем и отображаем панель редактирования
-		Activeform = new RecordPaneEditorView();
-		// The new editor replaces any editor already shown in the host.
-		EditFormHost.Content = Activeform;
-		EditFormHost.IsVisible = true;
-		Activeform.SetData(items, Name);
-
-		// Forwards the editor's generator and save events through this view's own events. When no
-		// Saved handler is attached, the save reports false.
-		if (Activeform is RecordPaneEditorView editor)
-		{
-			editor.ShowRandomPasswordGeneratorForEdit += (s, e) => ShowRandomPasswordGeneratorForEdit?.Invoke(this, EventArgs.Empty);
-			editor.ReturnRandomPasswordGeneratorForEdit += (s, e) => ReturnRandomPasswordGeneratorForEdit?.Invoke(this, EventArgs.Empty);
-			// Reports false when no handler is subscribed to Saved.
-			editor.Saved += () => Saved?.Invoke() ?? Task.FromResult(false);
-		}
-	}
-	#endregion
-
-	#region Методы событий мыши
-	#region Методы для редактирования текста                                                                                                                              
-	private void OnItemLabelClicked(object? sender, EventArgs e)
-	{
-		ItemData? items = (BindingContext as CreditCardDetailViewModel).Item;
-		OnAirEditButtonMouse(items);
-	}
-	private void OnItemLabelCVCClicked(object? sender, EventArgs e)
-	{
-	   OnAirEditButtonMouse((BindingContext as CreditCardDetailViewModel).Item);
-	}
-	private void OnItemLabelPINClicked(object? sender, EventArgs e)
-	{
-		OnAirEditButtonMouse((BindingContext as CreditCardDetailViewModel).Item);
-	}
-	#endregion
-	#endregion
 	#region Методы открытия, закрытия и удаления полей
 	public void CloseAndDeleteFieldEditor()
 	{
@@ -103,149 +41,6 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
 		{
 			EditFormHost.Content = null;
 			EditFormHost.IsVisible = false; // Скрываем контейнер редактора
-		}
-	}
-	#endregion
-	#endregion
-
-	#region Дополнительные методы
-
-	#region Методы безопасности (счетчики кликов за 2 секунды)
-	/// <summary>
-	/// Adds quantity to the click counter and wraps to 1 instead of overflowing int. For example,
-	/// int.MaxValue plus 1 gives 1. Each call starts its own reset wait.
-	/// </summary>
-	private void ClickCounter(long quantity)
-	{
-		// БЕЗОПАСНОСТЬ
-		if (CounterClickView + quantity <= 2147483647)
-			CounterClickView = (int)(CounterClickView + quantity);
-		else CounterClickView = 1;
-
-		// Возвращаем счетчик кликов в исходное состояние через 2 сек
-		TimerClickView(false, 2);
-	}
-	private async void TimerClickView(bool Circle, int seconds)
-	{
-		// Takes a snapshot of the counter before the delay. The counter is reset only if no click
-		// happened during the wait. For example, two clicks 1 second apart leave it at 2 until 2
-		// seconds after the second click.
-		int CounterClickViewNow = CounterClickView;
-		await Task.Delay(TimeSpan.FromSeconds(seconds));
-
-		// Если произошло закрытие нескольких записей подряд то не возвращаем счетчик кликов в исходное
-		if (Circle == false)
-		{
-			// Если время отчитано, а счетчик не ушел вперед то возвращаем счетчик в исходное
-			if (CounterClickViewNow == CounterClickView) CounterClickView = 0;
-		}
-	}
-	#endregion
-	#endregion
-
-	#region Private методы для удобства
-
-	// Поиск Label видимого поля для передачи имени привязанной яч.
-	private string GetVisibleItemName()
-	{
-		// Maps the bound item's ItemName to the StyleId of the matching value label, which is the
-		// field name passed to the editor. Any name not listed, including null, falls back to the
-		// title label.
-		var itemViewModel = (BindingContext as CreditCardDetailViewModel)!.Item.ItemName;
-		var result = itemViewModel == "CardNumber"
-						 ? LabelCardNumberValue.StyleId
-						 : itemViewModel == "cardholderName"
-							 ? LabelCardholderNameValue.StyleId
-							 : itemViewModel == "DateCard"
-								 ? LabelDateCardValue.StyleId
-								 : itemViewModel == "CVC"
-									 ? LabelCVCValue.StyleId
-									 : itemViewModel == "PIN"
-										 ? LabelPINValue.StyleId
-										 : itemViewModel == "Note1"
-											? LabelNote1Value.StyleId
-											: LabelTextValue.StyleId;
-		return result;
-	}
-	#endregion
-	#region GUI обработчики
-
-	private void OnClickedShowPIN(object? sender, EventArgs e)
-	{
-		try
-		{
-			// (ВАЖНО) !!! Этот код расположен в программе 3 раза !!!! в Builder DetailViewModels в нем и
-			// в коде записей
-			var viewModel = (BindingContext as CreditCardDetailViewModel)!;
-			// The hide flag selects the direction. When it is set, an encrypted key is decrypted
-			// in place and the PIN row is shown. Otherwise it is encrypted back and the row is
-			// hidden. A null DetailKey leaves both flags unchanged.
-			if (viewModel.Item.hideKeyOnDetailCard)
-			{
-				if (viewModel.Item.DetailKey != null)
-				{
-					if (viewModel.Item.isKeyEncrypted == 1)
-						viewModel.Item.DetailKey = CryptoService.Decrypt(viewModel.Item.DetailKey);
-
-					viewModel.Item.hideKeyOnDetailCard = false;
-					viewModel.Item.CheckVisibleLabelPIN = true;
-				}
-			}
-			else
-			{
-				if (viewModel.Item.DetailKey != null)
-				{
-					if (viewModel.Item.isKeyEncrypted == 1)
-						viewModel.Item.DetailKey = CryptoService.Encrypt(viewModel.Item.DetailKey);
-
-					viewModel.Item.hideKeyOnDetailCard = true;
-					viewModel.Item.CheckVisibleLabelPIN = false;
-				}
-			}
-			// Item fields are changed directly, so the bindings are refreshed only by this call.
-			viewModel.RaisePropertyChanged();
-		}
-		catch (Exception ex)
-		{
-			Debug.WriteLine($"{ex.Message}");
-		}
-	}
-	private void OnClickedShowCVC(object? sender, EventArgs e)
-	{
-		try
-		{
-			// (ВАЖНО) !!! Этот код расположен в программе 3 раза !!!! в Builder DetailViewModels в нем и
-			// в коде записей
-			var viewModel = (BindingContext as CreditCardDetailViewModel)!;
-			// Same toggle as for the PIN, applied to CVC with its own encrypted flag and hide
-			// flag. A null CVC makes the click do nothing.
-			if (viewModel.Item.hideCodeCVCOnDetailCard)
-			{
-				if (viewModel.Item.CVC != null)
-				{
-					if (viewModel.Item.isCodeCVCEncrypted == 1)
-						viewModel.Item.CVC = CryptoService.Decrypt(viewModel.Item.CVC);
-
-					viewModel.Item.hideCodeCVCOnDetailCard = false;
-					viewModel.Item.CheckVisibleLabelCVC = true;
-				}
-			}
-			else
-			{
-				if (viewModel.Item.CVC != null)
-				{
-					if (viewModel.Item.isCodeCVCEncrypted == 1)
-						viewModel.Item.CVC = CryptoService.Encrypt(viewModel.Item.CVC);
-
-					viewModel.Item.hideCodeCVCOnDetailCard = true;
-					viewModel.Item.CheckVisibleLabelCVC = false;
-				}
-			}
-			viewModel.RaisePropertyChanged();
-		}
-		catch (Exception ex)
-		{
-			Debug.WriteLine($"{ex.Message}");
 		}
 	}
 	#endregion

@@ -34,8 +34,8 @@ public partial class DiscountCardRecordView : ContentView
         BindingContext = card;
         // Compact is read only here, so setting it after Bind leaves the layout unchanged until
         // Bind runs again.
-        Face.Size = Compact ? CardFaceSize.Card : CardFaceSize.Panel;
-        Barcode.Size = Compact ? BarcodeBlockSize.Card : BarcodeBlockSize.Panel;
+        Face.Size = Compact ? CardFaceSize.Compact : CardFaceSize.Panel;
+        Barcode.Size = Compact ? BarcodeBlockSize.Compact : BarcodeBlockSize.Panel;
         RootLayout.Padding = Compact ? new Thickness(16, 14) : new Thickness(0, 8);
         RootLayout.Spacing = Compact ? 14 : 20;
         StoreLineBorder.IsVisible = !Compact;
@@ -53,7 +53,7 @@ public partial class DiscountCardRecordView : ContentView
 
     public void OnPaneAppearing()
     {
-        AnalyticsService.TrackCardDetailPage(fromAdd: false);
+        AnalyticsService.TrackCardDetailPage(isNewCard: false);
     }
 
     public void OnPaneDisappearing()
@@ -68,7 +68,7 @@ public partial class DiscountCardRecordView : ContentView
         // a general card.
         var store = string.IsNullOrEmpty(card.StoreId) ? null : s_storeRecognitionService.GetStoreById(card.StoreId);
         var line = ItemDataLib.Cards.CardStoreLineDecision.Resolve(
-            store?.Name, isGeneral: store == null, card.DateCreate, isStoreDataFresh: false, TimeZoneInfo.Local);
+            store?.Name, isOtherStore: store == null, card.DateCreate, isQuickAccess: false, TimeZoneInfo.Local);
 
         StoreLineBorder.IsVisible = line.IsVisible;
         if (!line.IsVisible)

@@ -77,15 +77,15 @@ public partial class DocumentRecordView : ContentView, IRecordPaneContent, IPane
         // Goes through the shared coordinator instead of setting EditMode directly, so
         // EnterEditMode runs later when the form is actually opened.
         InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            kind: FormKind.Edit,
-            parentType: RecordType.Document,
-            category: null,
-            template: m_viewModel.Item,
-            origin: FormOrigin.RecordEditButton,
-            presenter: host,
-            hostPage: Host,
-            initialValues: null,
-            documentType: null));
+            Kind: FormKind.EditRecord,
+            RecordType: RecordType.Document,
+            Section: null,
+            Record: m_viewModel.Item,
+            Origin: FormOrigin.RecordEditButton,
+            Presenter: host,
+            Host: Host,
+            Prefill: null,
+            DocumentType: null));
     }
 
     public void EnterEditMode()

@@ -8,7 +8,6 @@ using jalsaTix.Services;
 using jalsaTix.Services.Forms;
 using jalsaTix.Services.Layout;
 using jalsaTix.ViewModels;
-using jalsaTix.Views.Cards;
 using jalsaTix.Views.Forms;
 using jalsaTix.ItemDataLib.Forms;
 using jalsaTix.ItemDataLib.Models;
@@ -147,10 +146,10 @@ public partial class PasswordRecordView : ContentView, IRecordPaneContent, IPane
         var layout = AdaptiveLayoutService.Current.CurrentLayout;
         // Compact layouts show the form as a sheet, wider ones as a pane; this choice and the
         // width feed the metric resolution.
-        var placement = layout.IsCompact ? FormHostKind.Sheet : FormHostKind.Pane;
+        var placement = layout.IsCompact ? FormHostKind.CompactOverlay : FormHostKind.RecordPane;
         var android = Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android;
         var metrics = FormMetricsDecision.Resolve(
-            FormKind.Item,
+            FormKind.EditRecord,
             placement,
             layout.Panes,
             layout.IsCompact,
@@ -189,7 +188,7 @@ public partial class PasswordRecordView : ContentView, IRecordPaneContent, IPane
 
         // Plain fields use the service's default clearing; only the password handler passes its
         // own delay.
-        await SecureClipboardService.CopySecretAsync(label.Text, AppResource.ToastCopyClipboard);
+        await SecureClipboardService.CopySecretAsync(label.Text, AppResource.ToastCopyClipboard, 0);
     }
 
     private async void OnItemLabelPasswordClicked(object sender, Microsoft.Maui.Controls.TappedEventArgs e)
@@ -245,10 +244,10 @@ public partial class PasswordRecordView : ContentView, IRecordPaneContent, IPane
         }
 
         _ = InlineFormCoordinator.Current.RequestOpenAsync(new FormOpenRequest(
-            FormKind.Item,
+            FormKind.EditRecord,
             RecordType.Password,
-            Category: null,
-            Item: m_viewModel.Item,
+            Section: null,
+            Record: m_viewModel.Item,
             FormOrigin.RecordEditButton,
             presenter,
             Host));

@@ -1,6 +1,5 @@
 using jalsaTix.ItemDataLib.Models;
 using jalsaTix.ViewModels;
-using static jalsaTix.Views.RecordDetailsPage;
 
 namespace jalsaTix.Views.Records;
 /// <summary>

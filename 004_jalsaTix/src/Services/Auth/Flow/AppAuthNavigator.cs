@@ -35,7 +35,7 @@ public sealed class AppAuthNavigator : IAuthNavigator
     public async Task ShowPinSetupAfterRestoreAsync()
     {
         Services.QuickAccess.DiscountQuickAccessService
-            .RequestRefresh(ItemDataLib.QuickAccess.DiscountMirrorRefreshReason.WebDavReadyToSave);
+            .RequestRefresh(ItemDataLib.QuickAccess.DiscountMirrorRefreshReason.Restore);
         await SetRootPageAsync(await CreatePinSetupRootPageAsync(ShowedPage.None, PinSetupContext.AfterRestore));
     }
 

@@ -1,0 +1,26 @@
+namespace jalsaTix.Views.Panes;
+
+/// <summary>
+/// The row templates of the TOTP list, set in code because their factories subscribe every row
+/// to this pane's handlers: the wide row (TotpPaneView.5) and the compact swipeable row
+/// (<see cref="wv"/>, TotpPaneView.6).
+/// </summary>
+public partial class TotpPaneView
+{
+	private void LoadRowTemplates()
+	{
+		Resources["TotpWideItemTemplate"] = new DataTemplate(LoadDataTemplate);
+		TotpCollectionView.ItemTemplate = new DataTemplate(new wv(this).LoadDataTemplate);
+	}
+
+	private sealed partial class wv
+	{
+		/// <summary>The pane whose handlers and resources the compact rows use.</summary>
+		private readonly TotpPaneView root;
+
+		internal wv(TotpPaneView root)
+		{
+			this.root = root;
+		}
+	}
+}

@@ -1,0 +1,90 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using jalsaTix.ItemDataLib.Vault;
+using Xunit;
+
+namespace WinUI.Tests;
+
+/// <summary>
+/// The program's start as a user starts it: 002's Main on the host's stand-in
+/// (CreateMauiApp, App, CreateWindow), with JALSATIX_DATA naming its data folder.
+/// </summary>
+public class StartTests
+{
+    [Fact]
+    public void EmptyDataFolder_ShowsFirstRunPage()
+    {
+        var data = NewDataFolder();
+        Assert.Equal("jalsaTix.Views.VaultFirstRunPage", StartAndWaitForPage(data, "VaultFirstRunPage"));
+    }
+
+    [Fact]
+    public void VaultWithPin_ShowsPinLockerPage()
+    {
+        var data = NewDataFolder();
+        // The app keeps its vault in FileSystem.AppDataDirectory/vault (the host's Data folder).
+        var vault = Path.Combine(data, "Data", "vault");
+        Directory.CreateDirectory(vault);
+        RuntimeHelpers.RunClassConstructor(typeof(SQLite.SQLiteConnection).TypeHandle);
+        SQLitePCL.Batteries_V2.Init();
+        var keys = new VaultKeyService(vault, new MemoryDeviceKeys(), new UnlockContext());
+        Assert.Equal(CreateVaultResult.Created, keys.CreateVault("Start-Test-Pass-42"));
+        Assert.True(keys.SetPin("1357"));
+
+        Assert.Equal("jalsaTix.Views.PinLockerPage", StartAndWaitForPage(data, "PinLockerPage"));
+    }
+
+    private static string NewDataFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "jalsatix-start-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>Runs the program until it prints a page named <paramref name="expected"/>; returns the last page printed.</summary>
+    private static string StartAndWaitForPage(string dataFolder, string expected)
+    {
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "jalsaTix.WinUI.dll"))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardInput = true,
+            UseShellExecute = false,
+        };
+        start.Environment["JALSATIX_DATA"] = dataFolder;
+        using var process = Process.Start(start)!;
+        string last = "";
+        var deadline = Stopwatch.StartNew();
+        try
+        {
+            while (deadline.Elapsed < TimeSpan.FromSeconds(90))
+            {
+                var read = process.StandardOutput.ReadLineAsync();
+                if (!read.Wait(TimeSpan.FromSeconds(90) - deadline.Elapsed) || read.Result is null)
+                    break;
+                if (read.Result.StartsWith("[page] "))
+                {
+                    last = read.Result["[page] ".Length..].Trim();
+                    if (last.EndsWith("." + expected))
+                        break;
+                }
+            }
+        }
+        finally
+        {
+            process.Kill(entireProcessTree: true);
+        }
+        return last;
+    }
+
+    /// <summary>A device key kept by the test: the vault's PIN file needs one to be written.</summary>
+    private sealed class MemoryDeviceKeys : IDeviceKeyStore
+    {
+        private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
+        public byte[] WrapDeviceKey(byte[] plaintext) => plaintext;
+        public byte[] UnwrapDeviceKey(byte[] wrapped) => wrapped;
+        public byte[] ComputeHmac(byte[] data) => HMACSHA256.HashData(_key, data);
+        public byte[] TryComputeHmacWithExistingKey(byte[] data) => ComputeHmac(data);
+        public void DeleteAllKeys() { }
+    }
+}
