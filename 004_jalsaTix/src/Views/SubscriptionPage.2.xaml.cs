@@ -7,6 +7,7 @@ using jalsaTix.ViewModels;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using jalsaTix.Services;
+using jalsaTix.Services.TBankPayment;
 using jalsaTix.Models;
 
 namespace jalsaTix.Views;
@@ -147,7 +148,7 @@ public partial class SubscriptionPage : ContentPage
     {
         try
         {
-            await ViewModel.ProcessSubscriptionPurchaseAsync(ViewModel.SelectedSubscription?.ProductId, ViewModel.IsAutoRenewAccepted, this);
+            await TBankPaymentHelper.StartTBankSubscriptionAsync(Navigation, ViewModel.SelectedSubscription?.ProductId, this);
         }
         catch (Exception ex)
         {
@@ -253,6 +254,6 @@ public partial class SubscriptionPage : ContentPage
         ViewModel.SelectedSubscription = item;
         // Unlike OnSubscribeClicked, this call has no try/catch, so an exception escapes the async
         // void handler.
-        await ViewModel.ProcessSubscriptionPurchaseAsync(ViewModel.SelectedSubscription?.ProductId, ViewModel.IsAutoRenewAccepted, this);
+        await TBankPaymentHelper.StartTBankSubscriptionAsync(Navigation, ViewModel.SelectedSubscription?.ProductId, this);
     }
 }
