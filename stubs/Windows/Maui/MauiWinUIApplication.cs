@@ -50,6 +50,11 @@ public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application, IPla
     {
         var scope = Services.CreateScope();
         var context = new MauiContext(scope.ServiceProvider);
+        // Windows' ticker fires on the UI thread; MAUI's plain ticker fires on a timer thread, where
+        // it races the main thread's animation list. Its ticks are handed to this thread instead.
+        if (scope.ServiceProvider.GetService<Animations.IAnimationManager>()?.Ticker is { Fire: { } fire } ticker
+            && Dispatching.Dispatcher.GetForCurrentThread() is { } dispatcher)
+            ticker.Fire = () => dispatcher.Dispatch(fire);
         var window = Application.CreateWindow(state == null ? new ActivationState(context) : new ActivationState(context, state));
 
         var handler = new HostWindowHandler();
