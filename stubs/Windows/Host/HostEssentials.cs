@@ -44,6 +44,8 @@ internal static class HostEssentials
         Set(typeof(Launcher), "SetDefault", new HostLauncher());
         Set(typeof(FilePicker), "SetDefault", new HostFilePicker());
         Set(typeof(MediaPicker), "SetDefault", new HostMediaPicker());
+        // Not Essentials, but likewise supplied by the Windows build: XAML's named font sizes.
+        Controls.DependencyService.Register<Controls.Internals.IFontNamedSizeService, HostFontNamedSizeService>();
     }
 
     private static void Set(Type facade, string method, object implementation) =>
