@@ -19,7 +19,7 @@ public partial class DocumentTextView : ContentView
     /// </summary>
     private View CreateTextModeLayout()
     {
-        var colorConverter = new ColorRgbConverter();
+        var colorConverter = new jalsaTix.Converters.ColorRGBToColorConverter();
 
         var container = new Border();
         container.SetBinding(Border.StrokeProperty, new Binding(ColorPath, converter: colorConverter));
@@ -107,41 +107,5 @@ public partial class DocumentTextView : ContentView
         var separator = new BoxView { HeightRequest = 1 };
         separator.SetBinding(BoxView.ColorProperty, new Binding(ColorPath, converter: colorConverter));
         return separator;
-    }
-
-    private sealed class ColorRgbConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            // Anything other than a uint, including null, yields no colour, so the bound property
-            // falls back to its default.
-            if (value is not uint rgb)
-                return null;
-
-            // Packs the colour as 0xRRGGBB; bits above 23 are ignored. Example: 0x3366CC gives red
-            // 0x33 (51), green 0x66 (102), blue 0xCC (204).
-            var color = Color.FromRgb((int)((rgb >> 16) & 0xFF), (int)((rgb >> 8) & 0xFF), (int)(rgb & 0xFF));
-            // Border.Stroke takes a Brush while text and BoxView colours take a Color, so one
-            // converter serves both by checking the target type.
-            if (targetType != null && typeof(Brush).IsAssignableFrom(targetType))
-                return new SolidColorBrush(color);
-            return color;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            // Accepts either a Color or a SolidColorBrush; any other brush or a null value leaves
-            // the source untouched.
-            var color = value as Color ?? (value as SolidColorBrush)?.Color;
-            if (color == null)
-                return Binding.DoNothing;
-
-            // MAUI channels are 0 to 1 floats, so rounding after scaling recovers the byte that
-            // Convert started from. Example: 0.2 * 255 = 51.
-            uint red = (uint)Math.Round(color.Red * 255);
-            uint green = (uint)Math.Round(color.Green * 255);
-            uint blue = (uint)Math.Round(color.Blue * 255);
-            return (red << 16) | (green << 8) | blue;
-        }
     }
 }
