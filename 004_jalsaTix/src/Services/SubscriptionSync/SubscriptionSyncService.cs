@@ -15,6 +15,7 @@ using jalsaTix.ItemDataLib.Subscriptions;
 using jalsaTix.Models;
 using jalsaTix.Services.Auth;
 using jalsaTix.Services.EmailAuth;
+using jalsaTix.Services.GoogleAuth;
 using jalsaTix.Services.TBankAuth;
 using jalsaTix.Services.VKIDAuth;
 using jalsaTix.Subscriptions;
@@ -778,7 +779,7 @@ public sealed class SubscriptionSyncService
     private static readonly SemaphoreSlim ResolveAuthSemaphore = new (1, 1);
 
     /// <summary>
-    /// Providers are tried in a fixed order: jalsatix session first, then VK ID, then TBank. The
+    /// Providers are tried in a fixed order: jalsatix session first, then VK ID, Google, TBank. The
     /// first one with a usable token wins, so a user signed in with several providers is always
     /// identified by the earliest in this order.
     /// </summary>
@@ -809,7 +810,7 @@ public sealed class SubscriptionSyncService
 
                     // On login the VK ID token is refreshed even when it has not expired, so the
                     // server receives a fresh one. If the refresh fails, an unexpired token is
-                    // still used, and an expired one falls through to TBank.
+                    // still used, and an expired one falls through to Google.
                     if (expired || bLogin)
                     {
                         var refreshResult = await VKIDAuthService.RefreshStoredTokensAsync();
@@ -835,6 +836,16 @@ public sealed class SubscriptionSyncService
                     }
 
                     Trace.WriteLine("[SubscriptionSync] VK ID token expired, skipping");
+                }
+            }
+
+            if (await GoogleTokenStorage.IsAuthenticatedAsync())
+            {
+                var token = await GoogleTokenStorage.GetAccessTokenAsync();
+                if (!string.IsNullOrEmpty(token) && !await GoogleTokenStorage.IsTokenExpiredAsync())
+                {
+                    var idToken = await GoogleTokenStorage.GetIdTokenAsync();
+                    return new AuthInfo("google", token, ExtractEmailFromIdToken(idToken), IdToken: idToken);
                 }
             }
 
