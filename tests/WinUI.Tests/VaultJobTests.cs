@@ -1,9 +1,15 @@
 using System.Diagnostics;
+using App.Account.Tests;
 using jalsaTix.Services.Auth.Flow;
 using jalsaTix.Services.Vault;
 using jalsaTix.ViewModels.Auth;
 using jalsaTix.Views;
 using jalsaTix.Views.Auth;
+using jalsaTix.Views.CardsTotp;
+using jalsaTix.Views.Forms;
+using jalsaTix.Views.Panes;
+using jalsaTix.ViewModels;
+using jalsaTix.ViewModels.Forms;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.StandIn;
@@ -27,9 +33,10 @@ namespace WinUI.Tests;
 public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJobTests.RunningApp>
 {
     private const string Master = "Harbour-Lantern-Quiet-73";
+    private const string AccountPassword = "Account-Pass-123";
 
     [Fact]
-    public void Step1_Job1_CreateVaultWithMasterPassword()
+    public void Step01_Job1_CreateVaultWithMasterPassword()
     {
         var firstRun = app.WaitFor<VaultFirstRunPage>();
         app.Click(app.OnUi(() => firstRun.FindByName<AuthChoiceCard>("CardCreate").FindByName<Button>("HitButton")));
@@ -47,7 +54,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step2_Job2_SetPin_ThenPinLockerAsks()
+    public void Step02_Job2_SetPin_ThenPinLockerAsks()
     {
         var setup = app.WaitFor<PinSettingPage>();
         // A repeat that differs is refused and the entry starts over.
@@ -64,7 +71,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step3_Job3_UnlockWithPin()
+    public void Step03_Job3_UnlockWithPin()
     {
         app.EnterPin(app.WaitFor<PinLockerPage>(), "1357");
 
@@ -73,7 +80,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step4_Job9_LockNow_ShowsLockPage()
+    public void Step04_Job9_LockNow_ShowsLockPage()
     {
         app.WaitFor<WelcomeAuthPage>();
         app.OnUi(() => VaultLockService.LockAsync(LockReason.Manual)).Wait(TimeSpan.FromSeconds(20));
@@ -83,7 +90,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step5_Job3_FiveWrongPins_LockOutToMasterPassword()
+    public void Step05_Job3_FiveWrongPins_LockOutToMasterPassword()
     {
         var locker = app.WaitFor<PinLockerPage>();
         for (var attempt = 1; attempt < 5; attempt++)
@@ -99,7 +106,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step6_Job5_UnlockWithMasterPassword_ThenNewPin()
+    public void Step06_Job5_UnlockWithMasterPassword_ThenNewPin()
     {
         var page = app.WaitFor<ForgotPINPage>();
         var form = app.OnUi(() => (MasterUnlockViewModel)page.BindingContext);
@@ -120,6 +127,118 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.WaitFor<WelcomeAuthPage>();
     }
 
+    [Fact]
+    public void Step07_Job14_RegisterByEmail_OpensMainWindow()
+    {
+        var welcome = app.WaitFor<WelcomeAuthPage>();
+        var window = app.OnUi(() => (AccountWindowView)welcome.FindByName<Grid>("Host").Children[0]);
+        app.Click(app.OnUi(() => window.FindByName<Button>("CreateButton")));
+        var email = $"u{Guid.NewGuid():N}@example.test";
+        app.OnUi(() =>
+        {
+            window.ViewModel.EmailFlow.Email = email;
+            window.ViewModel.EmailFlow.NewPassword = AccountPassword;
+        });
+        // Without the consent ticked, the register step refuses.
+        app.Click(app.OnUi(() => window.FindByName<Button>("RegisterButton")));
+        Assert.False(app.OnUi(() => window.ViewModel.EmailFlow.IsCodeStep));
+        app.OnUi(() => window.FindByName<CheckBox>("ConsentCheckBox").IsChecked = true);
+        app.Click(app.OnUi(() => window.FindByName<Button>("RegisterButton")));
+
+        app.Until(() => app.OnUi(() => window.ViewModel.EmailFlow.IsCodeStep), "code step");
+        app.OnUi(() => window.ViewModel.EmailFlow.Code = app.Server.Code(email, "registration"));
+        app.Click(app.OnUi(() => window.FindByName<Button>("ConfirmButton")));
+        // A new account with one sign-in method is offered a second one.
+        app.ClickText("Not now");
+
+        app.WaitFor<AdaptiveShellPage>();
+        Assert.Equal(email, jalsaTix.Services.EmailAuth.TalvetecSession.GetCachedLoginEmail());
+    }
+
+    [Fact]
+    public void Step08_Job44_SettingsCheckForUpdates_ShowsTheVerdict()
+    {
+        var shell = app.WaitFor<AdaptiveShellPage>();
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        app.ClickText("Check for updates");
+
+        app.Until(() => WinUIHost.LastPage?.Contains("label: The update server cannot be reached.") == true, "the check's verdict");
+    }
+
+    [Fact]
+    public void Step09_Job11_ChangePinInSettings_NewPinUnlocks()
+    {
+        app.WaitFor<AdaptiveShellPage>();
+        app.ClickText("PIN");
+        var setup = app.WaitFor<PinSettingPage>();
+        app.EnterPin(setup, "9753");
+        app.EnterPin(setup, "9753");
+        app.WaitFor<AdaptiveShellPage>();
+
+        app.ClickText("Lock now");
+        var locker = app.WaitFor<PinLockerPage>();
+        app.EnterPin(locker, "2468");
+        Assert.Contains("4", app.OnUi(() => ((PinUnlockViewModel)locker.BindingContext).ErrorText));
+        app.EnterPin(locker, "9753");
+        app.WaitFor<AdaptiveShellPage>();
+        Assert.False(VaultLockService.IsLocked);
+    }
+
+    [Fact]
+    public void Step10_Job34_TotpDetailsMenu_ExportQr()
+    {
+        var shell = app.WaitFor<AdaptiveShellPage>();
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonTotp")));
+        app.ClickText("Add");
+        var card = app.Until(() => app.OnUi(() => RunningApp.Descendant<InlineRecordFormCard>(shell)), "the TOTP form");
+        app.OnUi(() =>
+        {
+            var form = (TotpFormViewModel)RunningApp.Descendant<TotpFormView>(card)!.BindingContext;
+            (form.Issuer, form.Account, form.SecretInput) = ("Example", "alice@example.com", "JBSWY3DPEHPK3PXP");
+        });
+        app.Click(app.OnUi(() => card.FindByName<Button>("SaveButton")));
+        var pane = app.Until(() => app.OnUi(() => RunningApp.Descendant<TotpPaneView>(shell)), "the TOTP pane");
+        var more = app.Until(() => app.OnUi(() => pane.SidePanelMoreAnchor is { IsVisible: true } anchor ? anchor : null), "the details panel's menu");
+
+        // The details panel's menu is answered on standard input, as the host asks.
+        Console.SetIn(new StringReader("Export as QR code\n"));
+        app.Click(more);
+        app.ClickText("Show");
+        // Showing the secret asks for the PIN first.
+        app.OnUi(() => RunningApp.Descendant<Entry>(RunningApp.Shown()!)!.Text = "9753");
+        app.ClickText("OK");
+        app.Until(() => app.OnUi(() => RunningApp.Descendant<TotpQrExportView>(shell)), "the QR export");
+        app.ClickText("Close");
+    }
+
+    [Fact]
+    public void Step11_Job17_Job19_LoginMethods_AlertsAnswered_ChangePassword()
+    {
+        var shell = app.WaitFor<AdaptiveShellPage>();
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        app.ClickText("Sign-in methods");
+        app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
+
+        // The confirmation is an alert the host asks on standard input: an empty line cancels.
+        Console.SetIn(new StringReader("\n"));
+        app.ClickText("Sign out on all devices");
+        app.Until(() => app.Printed("[alert] Sign out on all devices"), "the sign-out alert");
+        Assert.True(app.OnUi(() => jalsaTix.Services.EmailAuth.TalvetecSession.IsAuthenticatedAsync()).Wait(TimeSpan.FromSeconds(10)));
+
+        app.ClickText("Change password");
+        var change = app.WaitFor<jalsaTix.Views.Account.ChangePasswordPage>();
+        app.OnUi(() =>
+        {
+            var form = (ChangePasswordViewModel)change.BindingContext;
+            (form.CurrentPassword, form.NewPassword) = (AccountPassword, "Changed-Pass-456");
+        });
+        Console.SetIn(new StringReader("1\n"));
+        app.ClickText("Change password");
+        app.Until(() => app.Printed("[alert] Change password"), "the done alert");
+        app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
+        Assert.True(app.OnUi(() => change.ResultTask).Result);
+    }
+
     /// <summary>One launch of the app on a thread of its own, with a fresh data folder.</summary>
     public sealed class RunningApp : IDisposable
     {
@@ -127,9 +246,13 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         private readonly Thread _thread;
         private Exception? _fatal;
 
+        private readonly List<string> _printed = new();
+
         public RunningApp()
         {
+            WinUIHost.Output += line => { lock (_printed) _printed.Add(line); };
             Environment.SetEnvironmentVariable("JALSATIX_DATA", _data);
+            Environment.SetEnvironmentVariable("JALSATIX_API_BASE_URL", Server.BaseUrl);
             _thread = new Thread(() =>
             {
                 try
@@ -146,24 +269,22 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
 
         public string Vault => Path.Combine(_data, "Data", "vault");
 
+        /// <summary>stubs/ApiServer, which the app reaches through JALSATIX_API_BASE_URL.</summary>
+        public StandInServer Server { get; } = new();
+
         public T OnUi<T>(Func<T> work)
         {
             var done = Until(() => Application.Current?.Dispatcher, "app started")!
                 .DispatchAsync(work);
-            Assert.True(done.Wait(TimeSpan.FromSeconds(30)), "main thread busy");
+            if (!done.Wait(TimeSpan.FromSeconds(30)))
+                throw _fatal != null ? new InvalidOperationException("The app ended", _fatal) : new TimeoutException("main thread busy");
             return done.Result;
         }
 
         public void OnUi(Action work) => OnUi(() => { work(); return 0; });
 
         /// <summary>Waits until the window shows a page of type T (the top modal's current page).</summary>
-        public T WaitFor<T>() where T : Page => (T)Until(() => OnUi(() =>
-        {
-            var root = WinUIHost.Window?.Page;
-            var modal = root?.Navigation.ModalStack;
-            var shown = modal is { Count: > 0 } ? modal[^1] : root;
-            return shown is NavigationPage navigation ? navigation.CurrentPage : shown;
-        }) as T, typeof(T).Name)!;
+        public T WaitFor<T>() where T : Page => (T)Until(() => OnUi(Shown) as T, typeof(T).Name)!;
 
         public T Until<T>(Func<T> probe, string what)
         {
@@ -183,6 +304,40 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         /// <summary>The user clicks the button (it does nothing while disabled).</summary>
         public void Click(Button button) => OnUi(() => ((IButton)button).Clicked());
 
+        /// <summary>Whether the host printed a line starting with this text (a page, a dialog's question).</summary>
+        public bool Printed(string start)
+        {
+            lock (_printed)
+                return _printed.Any(line => line.StartsWith(start));
+        }
+
+        /// <summary>The user clicks the visible button with this text on the page the window shows.</summary>
+        public void ClickText(string text) => Click(Until(() => OnUi(() =>
+            Shown() is { } page ? Find(page, text) : null), $"button \"{text}\""));
+
+        /// <summary>The first element of type T in the element's visual tree.</summary>
+        public static T? Descendant<T>(Element element) where T : Element =>
+            element as T ?? ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()
+                .Select(Descendant<T>).FirstOrDefault(found => found != null);
+
+        public static Page? Shown()
+        {
+            var root = WinUIHost.Window?.Page;
+            var modal = root?.Navigation.ModalStack;
+            var shown = modal is { Count: > 0 } ? modal[^1] : root;
+            return shown is NavigationPage navigation ? navigation.CurrentPage : shown;
+        }
+
+        private static Button? Find(Element element, string text)
+        {
+            if (element is VisualElement { IsVisible: false })
+                return null;
+            if (element is Button button && button.Text == text)
+                return button;
+            return ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()
+                .Select(child => Find(child, text)).FirstOrDefault(found => found != null);
+        }
+
         /// <summary>Clicks the pad's digit keys, each once the pad takes input again (after an error's shake).</summary>
         public void EnterPin(Page page, string pin)
         {
@@ -198,6 +353,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         {
             WinUIHost.Stop();
             _thread.Join(TimeSpan.FromSeconds(10));
+            Server.Dispose();
             try { Directory.Delete(_data, true); } catch (IOException) { }
         }
     }

@@ -219,6 +219,7 @@ public static class ItemActionSetDecision
     {
         return
         [
+            new ItemActionDescriptor(ItemAction.ExportQr, "TotpExportQr", null, isKeyValid, IsDestructive: false),
             Destructive(ItemAction.Delete, "MenuDelete", "Delete")
         ];
     }

@@ -71,7 +71,7 @@ namespace Microsoft.Maui.StandIn
         internal static Task<List<FileResult>> PickVideosAsync() => PickFilesAsync("Open videos", VideoTypes);
 
         // One dialog at a time, as a modal dialog is; the line is read off the main thread.
-        private static async Task<string?> AskAsync(string prompt, CancellationToken cancellationToken)
+        internal static async Task<string?> AskAsync(string prompt, CancellationToken cancellationToken)
         {
             await s_oneDialog.WaitAsync(cancellationToken);
             try

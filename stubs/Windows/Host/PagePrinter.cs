@@ -68,9 +68,11 @@ internal static class PagePrinter
                 Realize(list, list.ItemsSource, list.ItemTemplate, list.IsGroupingEnabled, text);
                 break;
         }
+        // Item views a collection realized were walked in its items' order above.
+        var realized = s_realized.TryGetValue(element, out var views) ? views.Values.ToHashSet() : null;
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren())
         {
-            if (child is Element childElement)
+            if (child is Element childElement && realized?.Contains(childElement) != true)
                 Walk(childElement, text);
         }
     }
@@ -84,7 +86,7 @@ internal static class PagePrinter
     }
 
     /// <summary>Shows each item as its template makes it, or as its text when there is no template.</summary>
-    private static void Realize(BindableObject owner, IEnumerable? source, DataTemplate? template, bool grouped, StringBuilder text)
+    private static void Realize(Element owner, IEnumerable? source, DataTemplate? template, bool grouped, StringBuilder text)
     {
         if (source == null)
             return;
@@ -114,15 +116,19 @@ internal static class PagePrinter
                     };
                     if (view == null)
                         continue;
-                    view.Parent = owner as Element;
                     view.BindingContext = item;
                     realized[item] = view;
+                    // As a platform's items view does, the item's view joins the collection's children.
+                    ((Element)owner).AddLogicalChild(view);
                 }
                 Walk(view, text);
             }
         }
         foreach (var gone in realized.Keys.Where(k => !shown.Contains(k)).ToList())
+        {
+            ((Element)owner).RemoveLogicalChild(realized[gone]);
             realized.Remove(gone);
+        }
     }
 
     private static void Line(StringBuilder text, string kind, string? value)

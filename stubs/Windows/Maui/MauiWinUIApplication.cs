@@ -49,7 +49,7 @@ public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application, IPla
     internal void CreatePlatformWindow(IPersistedState? state)
     {
         var scope = Services.CreateScope();
-        var context = new MauiContext(scope.ServiceProvider);
+        var context = new MauiContext(new HostAlerts.Services(scope.ServiceProvider));
         // Windows' ticker fires on the UI thread; MAUI's plain ticker fires on a timer thread, where
         // it races the main thread's animation list. Its ticks are handed to this thread instead.
         if (scope.ServiceProvider.GetService<Animations.IAnimationManager>()?.Ticker is { Fire: { } fire } ticker
@@ -61,6 +61,7 @@ public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application, IPla
         handler.SetMauiContext(context);
         handler.SetVirtualView(window);
         handler.PlatformView.Closed += (_, _) => scope.Dispose();
+        HostAlerts.Attach((Controls.Window)window);
 
         var size = WinUIHost.WindowSize;
         window.FrameChanged(new Graphics.Rect(0, 0, size.Width, size.Height));

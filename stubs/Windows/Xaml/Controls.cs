@@ -105,6 +105,9 @@ namespace Microsoft.UI.Xaml.Controls
         public string? KeyboardAcceleratorTextOverride { get; set; }
 
         public event RoutedEventHandler? Click;
+
+        // The user chose the item (the host's stand-in for the menu's popup).
+        internal void RaiseClick() => Click?.Invoke(this, new RoutedEventArgs());
     }
 
     public class MenuFlyoutSeparator : MenuFlyoutItemBase
@@ -144,6 +147,8 @@ namespace Microsoft.UI.Xaml.Controls.Primitives
         {
             Target = placementTarget;
             IsOpen = true;
+            if (this is MenuFlyout menu)
+                Microsoft.Maui.StandIn.HostAlerts.ShowMenu(menu);
         }
 
         public void Hide()

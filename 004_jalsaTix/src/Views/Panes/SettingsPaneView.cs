@@ -241,6 +241,13 @@ public partial class SettingsPaneView : ContentView, IPaneView
         }
     }
 
+    /// <summary>Changes the PIN: the setup page in its settings mode opens modally, as PIN setup does elsewhere.</summary>
+    private async void OnClickedPIN(object sender, EventArgs e)
+    {
+        if (Host is not null)
+            await Host.Navigation.PushModalAsync(new NavigationPage(new PinSettingPage(Services.Auth.Flow.PinSetupContext.Settings)), false);
+    }
+
     private void EnabledPIN(bool enable)
     {
         ButtonPIN.IsEnabled = enable;

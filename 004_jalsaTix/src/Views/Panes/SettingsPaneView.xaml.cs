@@ -153,8 +153,7 @@ namespace jalsaTix.Views.Panes
             SettingsAuthLoginView.IsVisible = !isConnected;
             SettingsAuthConnectedView.IsVisible = isConnected;
             SettingsAuthBorder.Stroke = isConnected ? Color.FromArgb("#4CAF50") : Color.FromArgb("#DADCE0");
-            // The login-methods button is hidden in both signed-in and signed-out states.
-            ButtonLoginMethods.IsVisible = false;
+            ButtonLoginMethods.IsVisible = isConnected;
 
             if (!isConnected)
                 return Task.CompletedTask;

@@ -31,9 +31,9 @@ internal static class InstallInfoReader
                         return folder;
                 }
             }
-            catch (Exception exception) when (exception is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+            catch (Exception exception) when (exception is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
             {
-                // An unreadable hive counts as no registration there.
+                // An unreadable hive, or a system with no registry, counts as no registration there.
             }
         }
 

@@ -149,7 +149,7 @@ public sealed class UpdateEnvironment
 
         if (!AppVersion.TryParse(informational, out version))
         {
-            version = default;
+            version = new AppVersion(0, 0, 0, 0);
             return false;
         }
 
@@ -157,7 +157,7 @@ public sealed class UpdateEnvironment
         {
             if (!AppVersion.TryParse(mauiVersionString, out var asset) || asset != version)
             {
-                version = default;
+                version = new AppVersion(0, 0, 0, 0);
                 return false;
             }
         }
