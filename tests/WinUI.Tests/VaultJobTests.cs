@@ -235,8 +235,31 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         Console.SetIn(new StringReader("1\n"));
         app.ClickText("Change password");
         app.Until(() => app.Printed("[alert] Change password"), "the done alert");
-        app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
+        var methods = app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
         Assert.True(app.OnUi(() => change.ResultTask).Result);
+        // Back to the main window.
+        app.OnUi(() => methods.Navigation.PopAsync());
+        app.WaitFor<AdaptiveShellPage>();
+    }
+
+    [Fact]
+    public void Step12_Job41_Language_RussianThenEnglish_RebuildsTheWindow()
+    {
+        ChooseLanguage("Russian");
+        app.Until(() => WinUIHost.LastPage?.Contains("label: Настройки") == true, "the window in Russian");
+        ChooseLanguage("English");
+        app.Until(() => WinUIHost.LastPage?.Contains("label: Settings") == true, "the window in English");
+    }
+
+    private void ChooseLanguage(string language)
+    {
+        var shell = app.Until(() => app.OnUi(() => RunningApp.Shown() as AdaptiveShellPage), "the main window");
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        var picker = app.Until(() => app.OnUi(() =>
+            RunningApp.Descendant<Picker>(shell, p => p.ItemsSource is IList<string> names && names.Contains(language))), "the language picker");
+        app.OnUi(() => picker.SelectedItem = language);
+        // The window gets a new main page, built in the chosen language.
+        app.Until(() => app.OnUi(() => RunningApp.Shown() is AdaptiveShellPage rebuilt && rebuilt != shell), "the rebuilt window");
     }
 
     /// <summary>One launch of the app on a thread of its own, with a fresh data folder.</summary>
@@ -316,9 +339,10 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
             Shown() is { } page ? Find(page, text) : null), $"button \"{text}\""));
 
         /// <summary>The first element of type T in the element's visual tree.</summary>
-        public static T? Descendant<T>(Element element) where T : Element =>
-            element as T ?? ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()
-                .Select(Descendant<T>).FirstOrDefault(found => found != null);
+        public static T? Descendant<T>(Element element, Func<T, bool>? match = null) where T : Element =>
+            element is T found && match?.Invoke(found) != false ? found
+                : ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()
+                    .Select(child => Descendant(child, match)).FirstOrDefault(found => found != null);
 
         public static Page? Shown()
         {

@@ -77,10 +77,10 @@ public partial class SettingsPage : ContentPage, ISubscriptionPage, IAuthButtonH
         return Navigation.NavigationStack.Count <= 1 || base.OnBackButtonPressed();
     }
 
-    private void UpdateUI()
+    internal static void UpdateUI()
     {
         // Replaces the whole root page on the dispatcher so rebuilt views pick up the new culture.
-        this.Dispatcher.DispatchAsync(() =>
+        Microsoft.Maui.Controls.Application.Current!.Dispatcher.DispatchAsync(() =>
         {
             (Microsoft.Maui.Controls.Application.Current as App)!.Windows[0].Page = new NavigationPage(AdaptiveShellHost.BuildRoot(ShowedPage.None, AdaptiveLayoutService.Current.CurrentLayout));
         });

@@ -241,6 +241,16 @@ public partial class SettingsPaneView : ContentView, IPaneView
         }
     }
 
+    /// <summary>A language other than the saved one: the app switches to it and the window is rebuilt in it.</summary>
+    private void OnLanguageChanged(object? sender, EventArgs e)
+    {
+        if (sender is Picker { SelectedItem: string language } && language != ViewModel.SelectedLanguage)
+        {
+            SettingsPage.SetLanguage(language);
+            SettingsPage.UpdateUI();
+        }
+    }
+
     /// <summary>Changes the PIN: the setup page in its settings mode opens modally, as PIN setup does elsewhere.</summary>
     private async void OnClickedPIN(object sender, EventArgs e)
     {
