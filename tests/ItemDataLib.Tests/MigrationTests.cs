@@ -60,6 +60,8 @@ public class MigrationTests
         using var vault = new TestVault(create: false);
         if (situation != "empty-folder")
             await WriteV1Vault(vault.Dir, situation == "low-space" ? V1Password : "");
+        // Only a v1 master file that holds a master password is a vault to convert.
+        Assert.Equal(situation == "low-space", VaultMigrationService.IsMigrationPending(vault.Dir));
 
         var result = await VaultMigrationService.MigrateAsync(vault.Dir, vault.DeviceKeys, vault.Context, new FixedFreeSpace(0));
 

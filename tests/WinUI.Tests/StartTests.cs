@@ -13,10 +13,13 @@ namespace WinUI.Tests;
 public class StartTests
 {
     [Fact]
-    public void EmptyDataFolder_ShowsFirstRunPage()
+    public void EmptyDataFolder_ShowsFirstRunPage_WithNoVaultUpdate()
     {
         var data = NewDataFolder();
-        Assert.Equal("jalsaTix.Views.VaultFirstRunPage", StartAndWaitForPage(data, "VaultFirstRunPage"));
+        var pages = new List<string>();
+        Assert.Equal("jalsaTix.Views.VaultFirstRunPage", StartAndWaitForPage(data, "VaultFirstRunPage", pages));
+        // An empty folder holds no v1 vault, so there is nothing to convert on the way.
+        Assert.DoesNotContain(pages, page => page.Contains("VaultUpdatingPage"));
     }
 
     [Fact]
@@ -43,7 +46,7 @@ public class StartTests
     }
 
     /// <summary>Runs the program until it prints a page named <paramref name="expected"/>; returns the last page printed.</summary>
-    private static string StartAndWaitForPage(string dataFolder, string expected)
+    private static string StartAndWaitForPage(string dataFolder, string expected, List<string>? pages = null)
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "jalsaTix.WinUI.dll"))
         {
@@ -65,6 +68,7 @@ public class StartTests
                 if (read.Result.StartsWith("[page] "))
                 {
                     last = read.Result["[page] ".Length..].Trim();
+                    pages?.Add(last);
                     if (last.EndsWith("." + expected))
                         break;
                 }

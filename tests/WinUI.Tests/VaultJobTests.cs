@@ -8,6 +8,7 @@ using jalsaTix.Views.Auth;
 using jalsaTix.Views.CardsTotp;
 using jalsaTix.Views.Forms;
 using jalsaTix.Views.Panes;
+using jalsaTix.Views.Popups;
 using jalsaTix.ViewModels;
 using jalsaTix.ViewModels.Forms;
 using Microsoft.Maui;
@@ -251,6 +252,35 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.Until(() => WinUIHost.LastPage?.Contains("label: Settings") == true, "the window in English");
     }
 
+    [Fact]
+    public void Step13_Job25_DocumentWithPhoto_PhotoOpensFullScreen()
+    {
+        var shell = app.WaitFor<AdaptiveShellPage>();
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonCategories")));
+        app.ClickRow("Documents");
+        // The type picker, then the form: a name and a photo from a file (the host's open dialog).
+        app.ClickText("Add record");
+        app.ClickRow("Other document");
+        var form = app.Until(() => app.OnUi(() => RunningApp.Descendant<DocumentFormView>(shell)), "the document form");
+        app.OnUi(() => form.FindByName<Entry>("NameEntry").Text = "Lease");
+        var photo = Path.Combine(Path.GetTempPath(), $"jalsatix-photo-{Guid.NewGuid():N}.png");
+        using (var bitmap = new SkiaSharp.SKBitmap(1200, 800))
+        {
+            bitmap.Erase(SkiaSharp.SKColors.SteelBlue);
+            File.WriteAllBytes(photo, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        Console.SetIn(new StringReader(photo + "\n"));
+        app.ClickText("Choose from gallery");
+        app.Until(() => WinUIHost.LastPage?.Contains("button: Delete") == true, "the photo in the form");
+        app.ClickText("Save");
+        app.ClickRow("Lease");
+        var slide = app.Until(() => app.OnUi(() => RunningApp.Descendant<Border>(shell, b => b.BindingContext is DocumentVisualCarouselItem { IsPhoto: true })), "the photo slide");
+        WinUIHost.Tap(slide);
+        app.Until(() => app.OnUi(() => RunningApp.Shown() is { } page ? RunningApp.Descendant<FullScreenImagePopup>(page) : null), "the photo full screen");
+        app.ClickRow("✕");
+        app.WaitFor<AdaptiveShellPage>();
+    }
+
     private void ChooseLanguage(string language)
     {
         var shell = app.Until(() => app.OnUi(() => RunningApp.Shown() as AdaptiveShellPage), "the main window");
@@ -332,6 +362,29 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         {
             lock (_printed)
                 return _printed.Any(line => line.StartsWith(start));
+        }
+
+        /// <summary>
+        /// The user clicks the item (a list row, a tile) showing this text: its focus button where
+        /// it has one (it covers the item), else its tap, else the list selects the item.
+        /// </summary>
+        public void ClickRow(string text)
+        {
+            var click = Until(() => OnUi(() =>
+            {
+                Element? node = Shown() is { } page ? Descendant<Label>(page, l => l.Text == text && l.IsVisible) : null;
+                for (Element? child = null; node != null; child = node, node = node.Parent)
+                {
+                    if ((node as View)?.FindByName<Button>("FocusButton") is { } button)
+                        return () => Click(button);
+                    if (node is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                        return () => WinUIHost.Tap(view);
+                    if (node is SelectableItemsView items && child!.BindingContext is { } item)
+                        return () => OnUi(() => items.SelectedItem = item);
+                }
+                return (Action?)null;
+            }), $"item \"{text}\"");
+            click();
         }
 
         /// <summary>The user clicks the visible button with this text on the page the window shows.</summary>

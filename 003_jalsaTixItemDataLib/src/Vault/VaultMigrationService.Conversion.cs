@@ -45,13 +45,27 @@ public static class VaultMigrationService
     }
 
     /// <summary>
-    /// Only file names are checked: an interrupted conversion, or a v1 master file with no v2
-    /// header beside it.
+    /// An interrupted conversion, or a v1 vault with no v2 header beside it: a v1 master file
+    /// that holds a master password, or that cannot be read (the conversion reports it). The
+    /// legacy store creates an empty master file when it opens; that is no vault.
     /// </summary>
     public static bool IsMigrationPending(string vaultDirectory) =>
         File.Exists(Path.Combine(vaultDirectory, StateFileName))
         || (!File.Exists(Path.Combine(vaultDirectory, UniDataStore.VaultHeaderFileName))
-            && File.Exists(Path.Combine(vaultDirectory, V1MasterFileName)));
+            && File.Exists(Path.Combine(vaultDirectory, V1MasterFileName))
+            && HoldsV1Vault(vaultDirectory));
+
+    private static bool HoldsV1Vault(string dir)
+    {
+        try
+        {
+            return !string.IsNullOrEmpty(ReadV1Data(dir).MasterPassword);
+        }
+        catch (Exception)
+        {
+            return true;
+        }
+    }
 
     /// <summary>
     /// Runs the conversion on the thread pool, one at a time. On Completed the DEK stays in

@@ -111,6 +111,16 @@ public static class WinUIHost
             _ = (Task)sendDrop.Invoke(recognizer, [args])!;
     });
 
+    /// <summary>The user taps (clicks) a view: its tap recognizers for a single primary tap get it.</summary>
+    public static void Tap(View target) => OnMainThread(() =>
+    {
+        // A tap's delivery is internal to MAUI (its platform code makes it).
+        var sendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        foreach (var recognizer in target.GestureRecognizers.OfType<TapGestureRecognizer>()
+                     .Where(r => r.NumberOfTapsRequired == 1 && r.Buttons.HasFlag(ButtonsMask.Primary)).ToList())
+            sendTapped.Invoke(recognizer, [target, null]);
+    });
+
     internal static void Print(string line)
     {
         Console.WriteLine(line);

@@ -36,6 +36,14 @@ public partial class DocumentVisualView : ContentView
     public DocumentVisualView()
     {
         InitializeComponent();
+        // The slides' templates are resource dictionaries, which cannot name a handler here: each
+        // slide gets the tap as the carousel adds it (the handler opens photo slides only).
+        VisualCarousel.ChildAdded += (_, e) =>
+        {
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += OnCarouselPhotoTapped;
+            (e.Element as Border)?.GestureRecognizers.Add(tap);
+        };
     }
     
     protected override void OnBindingContextChanged()
