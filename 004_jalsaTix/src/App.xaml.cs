@@ -465,9 +465,11 @@ public partial class App : Application
     public void HandleOAuthCallbackUri(string uri)
     {
         var redirectUri = new VKIDAuthConfig().RedirectUri;
-        // Only VK ID callbacks are routed here; any other URI passed to this method is ignored.
+        // VK ID and Google callbacks are routed here; any other URI passed to this method is ignored.
         if (OAuthCallbackRouteDecision.Resolve(uri, redirectUri) == OAuthCallbackProvider.VKID)
             HandleVKIDAuthCallback(uri);
+        else if (uri.StartsWith(new Services.GoogleAuth.GoogleAuthConfig().RedirectUri, StringComparison.OrdinalIgnoreCase))
+            HandleGoogleAuthCallback(uri);
     }
 
     public void HandleNewYearSubscriptionUri(string uri)

@@ -89,10 +89,7 @@ public class ProviderJobTests(AppFixture app) : IAsyncLifetime
     public async Task Job13_GoogleSignIn_Pkce_ThenServerLogin()
     {
         var email = NewEmail();
-        // The shipped client id is a placeholder whose '_' no URI scheme may hold, so its redirect
-        // could not be parsed; a client id of Google's form (digits, letters, '-') is put in its place.
-        var config = new GoogleAuthConfig { ClientId = "1234-test.apps.googleusercontent.com", RedirectUri = "com.googleusercontent.apps.1234-test:/oauth2redirect" };
-        var google = new OAuthService(config.ToOAuthConfig());
+        var google = new OAuthService(new GoogleAuthConfig().ToOAuthConfig());
         var done = new TaskCompletionSource<OAuthTokenResponse>();
         google.AuthorizationCompleted += (_, t) => done.TrySetResult(t);
         google.AuthorizationFailed += (_, e) => done.TrySetException(new InvalidOperationException(e));

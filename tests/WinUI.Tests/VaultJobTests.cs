@@ -27,9 +27,11 @@ using Xunit.Sdk;
 namespace WinUI.Tests;
 
 /// <summary>
-/// The vault jobs as a user does them, in one launch of the app (its statics are per process):
+/// The jobs as a user does them, in one launch of the app (its statics are per process): the
+/// vault created and unlocked, an account registered (stubs/ApiServer), then the main window.
 /// 002's App runs on the host's stand-in in this process, and each step clicks the buttons of the
-/// page the window shows, on the host's main thread. The steps run in name order.
+/// page the window shows, on the host's main thread, and answers the host's dialogs, alerts and
+/// menus on standard input. The steps run in name order.
 /// </summary>
 public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJobTests.RunningApp>
 {
@@ -281,6 +283,72 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.WaitFor<AdaptiveShellPage>();
     }
 
+    [Fact]
+    public void Step14_Job46_Subscribe_AsksAutoRenewConsent_ThenUnpaidPaymentEnds()
+    {
+        var shell = app.WaitFor<AdaptiveShellPage>();
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        app.ClickText("Renew subscription");
+        app.WaitFor<SubscriptionPage>();
+
+        // The consent comes before any payment: cancelled, nothing is bought.
+        app.ClickText("Subscribe");
+        app.ClickText("Cancel");
+        app.WaitFor<SubscriptionPage>();
+        Assert.False(app.Printed("[open] " + app.Server.BaseUrl + "/pay/"));
+
+        app.ClickText("Subscribe");
+        app.ClickText("Continue");
+        app.Until(() => app.Printed("[open] " + app.Server.BaseUrl + "/pay/"), "the payment page");
+        // Nobody pays here: the order fails and the app's wait for it ends with no subscription.
+        app.Until(() => !jalsaTix.Services.TBankPayment.PaymentActivityTracker.IsActive, "the end of the payment");
+        Assert.Equal(jalsaTix.Subscriptions.Subscriptions.TypeSubscription.None, jalsaTix.Subscriptions.Subscriptions.Instance.GetCurrentTypeSubscription());
+        app.ClickText("✕");
+        app.WaitFor<AdaptiveShellPage>();
+    }
+
+    [Fact]
+    public void Step15_Job20_SignOutOnAllDevices_Confirmed()
+    {
+        var shell = app.WaitFor<AdaptiveShellPage>();
+        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        app.ClickText("Sign-in methods");
+        app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
+        // The confirmation, then the done message.
+        Console.SetIn(new StringReader("1\n\n"));
+        app.ClickText("Sign out on all devices");
+        app.WaitFor<AdaptiveShellPage>();
+        Assert.False(app.OnUi(() => jalsaTix.Services.EmailAuth.TalvetecSession.IsAuthenticatedAsync()).Result);
+    }
+
+    [Fact]
+    public void Step16_Job13_GoogleSignIn_ReturnsThroughTheProtocolCallback()
+    {
+        // Signed out, the next unlock asks for an account.
+        app.WaitFor<AdaptiveShellPage>();
+        app.ClickText("Lock now");
+        app.EnterPin(app.WaitFor<PinLockerPage>(), "9753");
+        var welcome = app.WaitFor<WelcomeAuthPage>();
+        var window = app.OnUi(() => (AccountWindowView)welcome.FindByName<Grid>("Host").Children[0]);
+        app.Click(app.OnUi(() => window.FindByName<AuthProviderButton>("GoogleButton").FindByName<Button>("HitButton")));
+
+        // The browser signs in at Google (the stand-in server) and is sent to the app's redirect
+        // address, which Windows hands to a new instance of the app; that one passes it on to this one.
+        var address = app.Until(() => app.PrintedLine("[open] " + app.Server.BaseUrl + "/o/oauth2/v2/auth"), "the browser")["[open] ".Length..];
+        var email = $"g{Guid.NewGuid():N}@example.test";
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        var redirect = http.GetAsync(address + "&login_hint=" + Uri.EscapeDataString(email)).Result.Headers.Location!.ToString();
+        var second = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+        second.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "jalsaTix.WinUI.dll"));
+        second.ArgumentList.Add("----ms-protocol:" + redirect);
+        using (var process = Process.Start(second)!)
+            Assert.True(process.WaitForExit(60_000));
+
+        app.WaitFor<AdaptiveShellPage>();
+        Assert.Equal(email, jalsaTix.Services.GoogleAuth.GoogleUserInfoService.GetCachedEmail());
+        Assert.True(app.OnUi(() => jalsaTix.Services.Auth.AuthState.IsAuthenticatedAsync()).Result);
+    }
+
     private void ChooseLanguage(string language)
     {
         var shell = app.Until(() => app.OnUi(() => RunningApp.Shown() as AdaptiveShellPage), "the main window");
@@ -323,7 +391,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         public string Vault => Path.Combine(_data, "Data", "vault");
 
         /// <summary>stubs/ApiServer, which the app reaches through JALSATIX_API_BASE_URL.</summary>
-        public StandInServer Server { get; } = new();
+        public StandInServer Server { get; } = new("--PendingSeconds", "1");
 
         public T OnUi<T>(Func<T> work)
         {
@@ -358,10 +426,13 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         public void Click(Button button) => OnUi(() => ((IButton)button).Clicked());
 
         /// <summary>Whether the host printed a line starting with this text (a page, a dialog's question).</summary>
-        public bool Printed(string start)
+        public bool Printed(string start) => PrintedLine(start) != null;
+
+        /// <summary>The last line the host printed that starts with this text.</summary>
+        public string? PrintedLine(string start)
         {
             lock (_printed)
-                return _printed.Any(line => line.StartsWith(start));
+                return _printed.LastOrDefault(line => line.StartsWith(start));
         }
 
         /// <summary>
@@ -387,7 +458,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
             click();
         }
 
-        /// <summary>The user clicks the visible button with this text on the page the window shows.</summary>
+        /// <summary>The user clicks the visible, enabled button with this text on the page the window shows.</summary>
         public void ClickText(string text) => Click(Until(() => OnUi(() =>
             Shown() is { } page ? Find(page, text) : null), $"button \"{text}\""));
 
@@ -409,7 +480,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         {
             if (element is VisualElement { IsVisible: false })
                 return null;
-            if (element is Button button && button.Text == text)
+            if (element is Button { IsEnabled: true } button && button.Text == text)
                 return button;
             return ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>()
                 .Select(child => Find(child, text)).FirstOrDefault(found => found != null);

@@ -237,7 +237,7 @@ public partial class SubscriptionPage : ContentPage
             FontSize = 18,
             HorizontalOptions = LayoutOptions.Fill
         };
-        BtnSubscription.Clicked += OnSubscribe_Clicked;
+        BtnSubscription.Clicked += OnSubscribeClicked;
         BtnSubscription.SetBinding(VisualElement.IsEnabledProperty, "CanSubscribe");
 
         PurchaseBar = new VerticalStackLayout
@@ -269,6 +269,8 @@ public partial class SubscriptionPage : ContentPage
             Padding = new Thickness(10)
         };
         closeButton.Clicked += OnCloseButtonClicked;
+        // The close button dismisses the page (the left-out markup's dismiss button did).
+        CloseButtonClicked += OnDismissClicked;
 
         Content = new Grid
         {

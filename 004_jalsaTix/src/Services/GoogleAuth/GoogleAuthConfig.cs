@@ -17,12 +17,12 @@ public sealed record GoogleAuthConfig
     /// <summary>
     /// OAuth client id registered in Google Cloud Console.
     /// </summary>
-    public string ClientId { get; init; } = "YOUR_GOOGLE_CLIENT_ID.apps.googleusercontent.com";
+    public string ClientId { get; init; } = "000000000000-yourgoogleclientid.apps.googleusercontent.com";
 
     /// <summary>
     /// Custom-scheme redirect URI derived from the client id.
     /// </summary>
-    public string RedirectUri { get; init; } = "com.googleusercontent.apps.YOUR_GOOGLE_CLIENT_ID:/oauth2redirect";
+    public string RedirectUri { get; init; } = "com.googleusercontent.apps.000000000000-yourgoogleclientid:/oauth2redirect";
     /// <summary>
     /// PKCE challenge method; S256 means the verifier is sent hashed with SHA-256 rather than in
     /// plain text.
