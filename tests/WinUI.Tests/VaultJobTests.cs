@@ -161,8 +161,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step08_Job44_SettingsCheckForUpdates_ShowsTheVerdict()
     {
-        var shell = app.WaitFor<AdaptiveShellPage>();
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Check for updates");
 
         app.Until(() => WinUIHost.LastPage?.Contains("label: The update server cannot be reached.") == true, "the check's verdict");
@@ -190,8 +189,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step10_Job34_TotpDetailsMenu_ExportQr()
     {
-        var shell = app.WaitFor<AdaptiveShellPage>();
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonTotp")));
+        var shell = app.OpenFromRail("ButtonTotp");
         app.ClickText("Add");
         var card = app.Until(() => app.OnUi(() => RunningApp.Descendant<InlineRecordFormCard>(shell)), "the TOTP form");
         app.OnUi(() =>
@@ -217,8 +215,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step11_Job17_Job19_LoginMethods_AlertsAnswered_ChangePassword()
     {
-        var shell = app.WaitFor<AdaptiveShellPage>();
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Sign-in methods");
         app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
 
@@ -226,7 +223,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         Console.SetIn(new StringReader("\n"));
         app.ClickText("Sign out on all devices");
         app.Until(() => app.Printed("[alert] Sign out on all devices"), "the sign-out alert");
-        Assert.True(app.OnUi(() => jalsaTix.Services.EmailAuth.TalvetecSession.IsAuthenticatedAsync()).Wait(TimeSpan.FromSeconds(10)));
+        Assert.True(app.OnUi(() => jalsaTix.Services.EmailAuth.TalvetecSession.IsAuthenticatedAsync()).Result);
 
         app.ClickText("Change password");
         var change = app.WaitFor<jalsaTix.Views.Account.ChangePasswordPage>();
@@ -257,8 +254,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step13_Job25_DocumentWithPhoto_PhotoOpensFullScreen()
     {
-        var shell = app.WaitFor<AdaptiveShellPage>();
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonCategories")));
+        var shell = app.OpenFromRail("ButtonCategories");
         app.ClickRow("Documents");
         // The type picker, then the form: a name and a photo from a file (the host's open dialog).
         app.ClickText("Add record");
@@ -286,8 +282,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step14_Job46_Subscribe_AsksAutoRenewConsent_ThenUnpaidPaymentEnds()
     {
-        var shell = app.WaitFor<AdaptiveShellPage>();
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Renew subscription");
         app.WaitFor<SubscriptionPage>();
 
@@ -310,8 +305,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step15_Job20_SignOutOnAllDevices_Confirmed()
     {
-        var shell = app.WaitFor<AdaptiveShellPage>();
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Sign-in methods");
         app.WaitFor<jalsaTix.Views.Account.LoginMethodsPage>();
         // The confirmation, then the done message.
@@ -352,7 +346,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     private void ChooseLanguage(string language)
     {
         var shell = app.Until(() => app.OnUi(() => RunningApp.Shown() as AdaptiveShellPage), "the main window");
-        app.Click(app.OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>("ButtonSettings")));
+        app.OpenFromRail("ButtonSettings");
         var picker = app.Until(() => app.OnUi(() =>
             RunningApp.Descendant<Picker>(shell, p => p.ItemsSource is IList<string> names && names.Contains(language))), "the language picker");
         app.OnUi(() => picker.SelectedItem = language);
@@ -424,6 +418,14 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
 
         /// <summary>The user clicks the button (it does nothing while disabled).</summary>
         public void Click(Button button) => OnUi(() => ((IButton)button).Clicked());
+
+        /// <summary>The user opens a part of the main window from its navigation rail (ButtonSettings, ButtonTotp...).</summary>
+        public AdaptiveShellPage OpenFromRail(string button)
+        {
+            var shell = WaitFor<AdaptiveShellPage>();
+            Click(OnUi(() => shell.FindByName<NavRailView>("NavRail").FindByName<Button>(button)));
+            return shell;
+        }
 
         /// <summary>Whether the host printed a line starting with this text (a page, a dialog's question).</summary>
         public bool Printed(string start) => PrintedLine(start) != null;
