@@ -115,19 +115,18 @@ internal static class HostAlerts
     /// <summary>Prints numbered buttons and reads a number or a button's text; null when cancelled.</summary>
     private static async Task<int?> ChooseAsync(string kind, string? title, string? message, IReadOnlyList<string> buttons, string? cancel = null)
     {
-        var text = string.Join("  ", buttons.Select((b, i) => $"[{i + 1}] {b}"));
         var question = string.Join(": ", new[] { title, message }.Where(t => !string.IsNullOrEmpty(t)));
-        var empty = cancel ?? buttons[^1];
+        var choices = string.Join("  ", buttons.Select((b, i) => $"[{i + 1}] {b}"));
+        var prompt = string.Join(" ", new[] { kind, question, choices, $"(an empty line is \"{cancel ?? buttons[^1]}\")" }.Where(p => p.Length > 0));
         while (true)
         {
-            var line = await HostDialogs.AskAsync($"{kind} {question} {text} (an empty line is \"{empty}\")".Replace("  (", " ("), CancellationToken.None);
+            var line = await HostDialogs.AskAsync(prompt, CancellationToken.None);
             if (line == null)
                 return cancel == null ? buttons.Count - 1 : null;
-            if (int.TryParse(line, out var number) && number >= 1 && number <= buttons.Count)
-                return number - 1;
-            var named = buttons.Select((b, i) => (b, i)).FirstOrDefault(x => string.Equals(x.b, line, StringComparison.OrdinalIgnoreCase));
-            if (named.b != null)
-                return named.i;
+            var index = int.TryParse(line, out var number) ? number - 1
+                : buttons.ToList().FindIndex(b => string.Equals(b, line, StringComparison.OrdinalIgnoreCase));
+            if (index >= 0 && index < buttons.Count)
+                return index;
             WinUIHost.Print($"{kind} no such button: {line}");
         }
     }
