@@ -825,10 +825,9 @@ public partial class App : Application
     {
         try
         {
-            // The result is discarded, so this call does not affect the language chosen on the
-            // next line.
-            Preferences.Get("language", "");
-            SettingsPage.SetLanguage(SettingsPage.GetCultureLanguage(System.Threading.Thread.CurrentThread.CurrentCulture));
+            // The language the user chose, else the system's.
+            var language = Preferences.Get("language", "");
+            SettingsPage.SetLanguage(language.Length > 0 ? language : SettingsPage.GetCultureLanguage(System.Threading.Thread.CurrentThread.CurrentCulture));
 
             // Применяем выбранную пользователем тему
             var preferredTheme = ThemeService.GetPreferredTheme();

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using jalsaTix.ItemDataLib.Vault;
 using Xunit;
 
@@ -29,13 +27,24 @@ public class StartTests
         // The app keeps its vault in FileSystem.AppDataDirectory/vault (the host's Data folder).
         var vault = Path.Combine(data, "Data", "vault");
         Directory.CreateDirectory(vault);
-        RuntimeHelpers.RunClassConstructor(typeof(SQLite.SQLiteConnection).TypeHandle);
-        SQLitePCL.Batteries_V2.Init();
-        var keys = new VaultKeyService(vault, new MemoryDeviceKeys(), new UnlockContext());
+        // The SQLite provider is set as the app sets it (TestSupport's module initializer).
+        var keys = new VaultKeyService(vault, new ItemDataLib.Tests.MemoryDeviceKeyStore(), new UnlockContext());
         Assert.Equal(CreateVaultResult.Created, keys.CreateVault("Start-Test-Pass-42"));
         Assert.True(keys.SetPin("1357"));
 
         Assert.Equal("jalsaTix.Views.PinLockerPage", StartAndWaitForPage(data, "PinLockerPage"));
+    }
+
+    [Fact]
+    public void StoredLanguage_FirstPageInIt()
+    {
+        var data = NewDataFolder();
+        // The choice as the settings picker stores it: the name it showed, here in Russian (the
+        // host keeps preferences in Settings/preferences.json).
+        Directory.CreateDirectory(Path.Combine(data, "Settings"));
+        File.WriteAllText(Path.Combine(data, "Settings", "preferences.json"), """{"":{"language":"Китайский (упрощенный)"}}""");
+
+        Assert.Equal("jalsaTix.Views.VaultFirstRunPage", StartAndWaitForPage(data, "VaultFirstRunPage", label: "欢迎"));
     }
 
     private static string NewDataFolder()
@@ -45,8 +54,11 @@ public class StartTests
         return dir;
     }
 
-    /// <summary>Runs the program until it prints a page named <paramref name="expected"/>; returns the last page printed.</summary>
-    private static string StartAndWaitForPage(string dataFolder, string expected, List<string>? pages = null)
+    /// <summary>
+    /// Runs the program until it prints a page named <paramref name="expected"/> (with this label,
+    /// where one is given); returns the last page printed.
+    /// </summary>
+    private static string StartAndWaitForPage(string dataFolder, string expected, List<string>? pages = null, string? label = null)
     {
         var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "jalsaTix.WinUI.dll"))
         {
@@ -69,26 +81,15 @@ public class StartTests
                 {
                     last = read.Result["[page] ".Length..].Trim();
                     pages?.Add(last);
-                    if (last.EndsWith("." + expected))
-                        break;
                 }
+                if (last.EndsWith("." + expected) && (label == null || read.Result == "  label: " + label))
+                    return last;
             }
         }
         finally
         {
             process.Kill(entireProcessTree: true);
         }
-        return last;
-    }
-
-    /// <summary>A device key kept by the test: the vault's PIN file needs one to be written.</summary>
-    private sealed class MemoryDeviceKeys : IDeviceKeyStore
-    {
-        private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
-        public byte[] WrapDeviceKey(byte[] plaintext) => plaintext;
-        public byte[] UnwrapDeviceKey(byte[] wrapped) => wrapped;
-        public byte[] ComputeHmac(byte[] data) => HMACSHA256.HashData(_key, data);
-        public byte[] TryComputeHmacWithExistingKey(byte[] data) => ComputeHmac(data);
-        public void DeleteAllKeys() { }
+        return label == null ? last : $"{last} without \"{label}\"";
     }
 }

@@ -37,6 +37,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
 {
     private const string Master = "Harbour-Lantern-Quiet-73";
     private const string AccountPassword = "Account-Pass-123";
+    private const string ChangedPassword = "Changed-Pass-456";
 
     [Fact]
     public void Step01_Job1_CreateVaultWithMasterPassword()
@@ -136,7 +137,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         var welcome = app.WaitFor<WelcomeAuthPage>();
         var window = app.OnUi(() => (AccountWindowView)welcome.FindByName<Grid>("Host").Children[0]);
         app.Click(app.OnUi(() => window.FindByName<Button>("CreateButton")));
-        var email = $"u{Guid.NewGuid():N}@example.test";
+        var email = app.Email;
         app.OnUi(() =>
         {
             window.ViewModel.EmailFlow.Email = email;
@@ -165,12 +166,29 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.ClickText("Check for updates");
 
         app.Until(() => WinUIHost.LastPage?.Contains("label: The update server cannot be reached.") == true, "the check's verdict");
+        // The update row and the app's version label read the program's one version.
+        Assert.Equal(2, WinUIHost.LastPage!.Split('\n').Count(line => line.Trim() == "label: Version 1.0.0.0"));
     }
 
     [Fact]
-    public void Step09_Job11_ChangePinInSettings_NewPinUnlocks()
+    public void Step09_Job41_TypedPasswordLifetimeAndClipboardTime_KeptWhenSettingsIsLeft()
     {
-        app.WaitFor<AdaptiveShellPage>();
+        var shell = app.OpenFromRail("ButtonSettings");
+        app.OnUi(() =>
+        {
+            var entries = shell.FindByName<SettingsPaneView>("SettingsPane").GetVisualTreeDescendants()
+                .OfType<Entry>().Where(entry => entry.Keyboard == Keyboard.Numeric).ToList();
+            (entries[0].Text, entries[1].Text) = ("120", "45");
+        });
+        app.OpenFromRail("ButtonTotp");
+
+        app.Until(() => BaseViewModel.SharedDataStore.GetSettingsData() is { PasswordTimeValid: 120, TimeClearClipboard: 45 }, "the typed values stored");
+    }
+
+    [Fact]
+    public void Step10_Job11_ChangePinInSettings_NewPinUnlocks()
+    {
+        app.OpenFromRail("ButtonSettings");
         app.ClickText("PIN");
         var setup = app.WaitFor<PinSettingPage>();
         app.EnterPin(setup, "9753");
@@ -187,7 +205,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step10_Job34_TotpDetailsMenu_ExportQr()
+    public void Step11_Job34_TotpDetailsMenu_ExportQr()
     {
         var shell = app.OpenFromRail("ButtonTotp");
         app.ClickText("Add");
@@ -213,7 +231,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step11_Job17_Job19_LoginMethods_AlertsAnswered_ChangePassword()
+    public void Step12_Job17_Job19_LoginMethods_AlertsAnswered_ChangePassword()
     {
         var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Sign-in methods");
@@ -230,7 +248,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.OnUi(() =>
         {
             var form = (ChangePasswordViewModel)change.BindingContext;
-            (form.CurrentPassword, form.NewPassword) = (AccountPassword, "Changed-Pass-456");
+            (form.CurrentPassword, form.NewPassword) = (AccountPassword, ChangedPassword);
         });
         Console.SetIn(new StringReader("1\n"));
         app.ClickText("Change password");
@@ -243,16 +261,19 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step12_Job41_Language_RussianThenEnglish_RebuildsTheWindow()
+    public void Step13_Job41_Language_RussianThenEnglish_RebuildsTheWindow()
     {
         ChooseLanguage("Russian");
         app.Until(() => WinUIHost.LastPage?.Contains("label: Настройки") == true, "the window in Russian");
+        // From the Russian window, another language: the picker's names are those it was built with.
+        ChooseLanguage("Chinese (Simplified)");
+        app.Until(() => WinUIHost.LastPage?.Contains("label: 设置") == true, "the window in Chinese");
         ChooseLanguage("English");
         app.Until(() => WinUIHost.LastPage?.Contains("label: Settings") == true, "the window in English");
     }
 
     [Fact]
-    public void Step13_Job25_DocumentWithPhoto_PhotoOpensFullScreen()
+    public void Step14_Job25_DocumentWithPhoto_PhotoOpensFullScreen()
     {
         var shell = app.OpenFromRail("ButtonCategories");
         app.ClickRow("Documents");
@@ -280,7 +301,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step14_Job46_Subscribe_AsksAutoRenewConsent_ThenUnpaidPaymentEnds()
+    public void Step15_Job46_Subscribe_AsksAutoRenewConsent_ThenUnpaidPaymentEnds()
     {
         var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Renew subscription");
@@ -303,7 +324,29 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step15_Job20_SignOutOnAllDevices_Confirmed()
+    public void Step16_Job20_SignOutFromSettingsTile_SignInAgain_TileShowsTheAccount()
+    {
+        var shell = app.OpenFromRail("ButtonSettings");
+        var pane = app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane"));
+        WinUIHost.Tap(app.OnUi(() => pane.FindByName<Border>("SettingsAuthBorder")));
+        app.ClickText("Sign out");
+
+        var welcome = app.WaitFor<WelcomeAuthPage>();
+        var window = app.OnUi(() => (AccountWindowView)welcome.FindByName<Grid>("Host").Children[0]);
+        app.Click(app.OnUi(() => window.FindByName<Button>("EmailButton")));
+        app.OnUi(() =>
+        {
+            window.ViewModel.EmailFlow.Email = app.Email;
+            window.ViewModel.EmailFlow.SignInPassword = ChangedPassword;
+        });
+        app.Click(app.OnUi(() => window.FindByName<Button>("SignInButton")));
+
+        app.Until(() => app.OnUi(() => RunningApp.Shown() == shell && pane.FindByName<Button>("ButtonLoginMethods").IsVisible), "the tile showing the account");
+        Assert.True(app.OnUi(() => pane.FindByName<HorizontalStackLayout>("SettingsAuthConnectedView").IsVisible));
+    }
+
+    [Fact]
+    public void Step17_Job20_SignOutOnAllDevices_Confirmed()
     {
         var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Sign-in methods");
@@ -313,10 +356,13 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.ClickText("Sign out on all devices");
         app.WaitFor<AdaptiveShellPage>();
         Assert.False(app.OnUi(() => jalsaTix.Services.EmailAuth.TalvetecSession.IsAuthenticatedAsync()).Result);
+        // Settings, still open under the page, shows this device signed out.
+        app.Until(() => app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane").FindByName<HorizontalStackLayout>("SettingsAuthLoginView").IsVisible), "the signed-out tile");
+        Assert.False(app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane").FindByName<Button>("ButtonLoginMethods").IsVisible));
     }
 
     [Fact]
-    public void Step16_Job13_GoogleSignIn_ReturnsThroughTheProtocolCallback()
+    public void Step18_Job13_GoogleSignIn_ReturnsThroughTheProtocolCallback()
     {
         // Signed out, the next unlock asks for an account.
         app.WaitFor<AdaptiveShellPage>();
@@ -343,6 +389,29 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         Assert.True(app.OnUi(() => jalsaTix.Services.Auth.AuthState.IsAuthenticatedAsync()).Result);
     }
 
+    [Fact]
+    public void Step19_Job40_AutoSyncOn_NextLaunchSyncsAndShowsTheResult()
+    {
+        using var server = new ItemDataLib.Tests.RcloneServer();
+        var shell = app.OpenFromRail("ButtonSettings");
+        var pane = app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane"));
+        app.OnUi(() =>
+        {
+            var entries = pane.GetVisualTreeDescendants().OfType<Entry>().Where(entry => entry.Keyboard != Keyboard.Numeric).ToList();
+            (entries[0].Text, entries[1].Text, entries[2].Text) = (server.Address.ToString(), ItemDataLib.Tests.RcloneServer.User, ItemDataLib.Tests.RcloneServer.Pass);
+            pane.FindByName<Microsoft.Maui.Controls.Switch>("SwitchAutoSync").IsToggled = true;
+        });
+        app.Until(() => BaseViewModel.SharedDataStore.GetSettingsData().IsAutoSync, "auto-sync stored");
+
+        // The next launch of the main window (after an unlock) syncs on its own.
+        app.ClickText("Lock now");
+        app.EnterPin(app.WaitFor<PinLockerPage>(), "9753");
+        app.Until(() => WinUIHost.LastPage?.Contains("label: Sync complete.") == true, "the sync's result");
+        app.ClickText("Close");
+        Assert.True(File.Exists(Path.Combine(server.Root, "jalsaTix", jalsaTix.ItemDataLib.Services.UniDataStore.VaultHeaderFileName)));
+        Assert.NotEqual(DateTime.MinValue, BaseViewModel.SharedDataStore.GetSettingsData().LastTimeSync);
+    }
+
     private void ChooseLanguage(string language)
     {
         var shell = app.Until(() => app.OnUi(() => RunningApp.Shown() as AdaptiveShellPage), "the main window");
@@ -366,6 +435,8 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         public RunningApp()
         {
             WinUIHost.Output += line => { lock (_printed) _printed.Add(line); };
+            // The app reads its version from its entry assembly: 002, as when its Main starts it.
+            System.Reflection.Assembly.SetEntryAssembly(typeof(jalsaTix.WinUI.App).Assembly);
             Environment.SetEnvironmentVariable("JALSATIX_DATA", _data);
             Environment.SetEnvironmentVariable("JALSATIX_API_BASE_URL", Server.BaseUrl);
             _thread = new Thread(() =>
@@ -383,6 +454,9 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         }
 
         public string Vault => Path.Combine(_data, "Data", "vault");
+
+        /// <summary>The e-mail the user registers with (Step07) and signs in with again.</summary>
+        public string Email { get; } = $"u{Guid.NewGuid():N}@example.test";
 
         /// <summary>stubs/ApiServer, which the app reaches through JALSATIX_API_BASE_URL.</summary>
         public StandInServer Server { get; } = new("--PendingSeconds", "1");

@@ -494,10 +494,20 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
         await _postLoginSyncLock.WaitAsync();
         try
         {
-            await PostLoginSubscriptionSync.RunAsync(this, _authController, isAppLaunch, () =>
+            if (!await PostLoginSubscriptionSync.RunAsync(this, _authController, isAppLaunch, () =>
             {
                 Subscriptions.Subscriptions.Instance.EventInitBillingRuStoreSuccess += OnEventInitBillingRuStoreSuccess;
                 Subscriptions.Subscriptions.Instance.EventSubscriptionError += OnEventSubscriptionError;
+            }))
+                return;
+
+            // As CategoryPage does: after the subscription step, the WebDAV sync when auto-sync is
+            // on, here through Settings' Sync (it shows its result), with the settings as stored.
+            await MainThread.InvokeOnMainThreadAsync(async () =>
+            {
+                AdaptiveSessionState.Current.Settings.InitData();
+                if (AdaptiveSessionState.Current.Settings.IsAutoSync())
+                    await SettingsPane.SyncAsync();
             });
         }
         catch (Exception ex)
@@ -569,6 +579,10 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
 
         if (AdaptiveSessionState.Current.SelectedSection == ShellSection.Totp && TotpPane.IsVisible)
             TotpPane.OnPaneAppearing();
+        // Likewise Settings, whose account tile shows the state a page over it (sign-in, sign-in
+        // methods) may have changed.
+        if (AdaptiveSessionState.Current.SelectedSection == ShellSection.Settings && SettingsPane.IsVisible)
+            SettingsPane.OnPaneAppearing();
 
         _ = TryOpenPendingAutofillSaveAsync();
         CopyNotifier.Register(Toast);

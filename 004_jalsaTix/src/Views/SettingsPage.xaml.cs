@@ -88,17 +88,19 @@ public partial class SettingsPage : ContentPage, ISubscriptionPage, IAuthButtonH
 
     public static void SetLanguage(string selectedLanguage)
     {
-        // Any label not matched below, including an unknown one, falls back to English.
+        // Any label not matched below, including an unknown one, falls back to English. A label
+        // matches in any of the app's languages: the picker's names and the stored choice may be
+        // in another language than the app's.
         var culture = new CultureInfo("en");
-        if (selectedLanguage == AppResource.LanguageRu)
+        if (IsNameOf(selectedLanguage, nameof(AppResource.LanguageRu)))
         {
             culture = new CultureInfo("ru");
         }
-        else if (selectedLanguage == AppResource.LanguageChineSimple)
+        else if (IsNameOf(selectedLanguage, nameof(AppResource.LanguageChineSimple)))
         {
             culture = new CultureInfo("zh-Hans");
         }
-        else if (selectedLanguage == AppResource.LanguageChineTradic)
+        else if (IsNameOf(selectedLanguage, nameof(AppResource.LanguageChineTradic)))
         {
             culture = new CultureInfo("zh-Hant");
         }
@@ -114,6 +116,10 @@ public partial class SettingsPage : ContentPage, ISubscriptionPage, IAuthButtonH
         CultureInfo.DefaultThreadCurrentCulture = culture;
         CultureInfo.DefaultThreadCurrentUICulture = culture;
     }
+
+    private static bool IsNameOf(string label, string resourceKey) =>
+        new[] { "en", "ru", "zh-Hans", "zh-Hant" }
+            .Any(language => AppResource.ResourceManager.GetString(resourceKey, new CultureInfo(language)) == label);
 
     public static string GetCultureLanguage(CultureInfo culture)
     {

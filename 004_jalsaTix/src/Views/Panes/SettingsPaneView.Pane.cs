@@ -137,9 +137,14 @@ public partial class SettingsPaneView
         target.Toggled += handler;
     }
 
+    /// <summary>Keeps what was typed in the pane (password lifetime, clipboard clear, WebDAV account) when it is left.</summary>
     public void OnPaneDisappearing()
     {
         UnsubscribeWindowResumed();
+        if (IsVisible && BindingContext is SettingsViewModel viewModel)
+        {
+            _ = viewModel.SaveData();
+        }
     }
 
     private async Task RefreshPaneAsync(SettingsViewModel viewModel)

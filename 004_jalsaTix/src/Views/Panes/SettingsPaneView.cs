@@ -295,7 +295,10 @@ public partial class SettingsPaneView : ContentView, IPaneView
     /// Only one manual sync can run at a time. A second tap while one is running is dropped, not
     /// queued.
     /// </summary>
-    private async void OnClickedSync(object sender, EventArgs e)
+    private async void OnClickedSync(object sender, EventArgs e) => await SyncAsync();
+
+    /// <summary>The sync behind the Sync button; auto-sync after launch runs it too.</summary>
+    internal async Task SyncAsync()
     {
         if (Host is null)
         {
