@@ -357,8 +357,9 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.WaitFor<AdaptiveShellPage>();
         Assert.False(app.OnUi(() => jalsaTix.Services.EmailAuth.TalvetecSession.IsAuthenticatedAsync()).Result);
         // Settings, still open under the page, shows this device signed out.
-        app.Until(() => app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane").FindByName<HorizontalStackLayout>("SettingsAuthLoginView").IsVisible), "the signed-out tile");
-        Assert.False(app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane").FindByName<Button>("ButtonLoginMethods").IsVisible));
+        var pane = app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane"));
+        app.Until(() => app.OnUi(() => pane.FindByName<HorizontalStackLayout>("SettingsAuthLoginView").IsVisible), "the signed-out tile");
+        Assert.False(app.OnUi(() => pane.FindByName<Button>("ButtonLoginMethods").IsVisible));
     }
 
     [Fact]
