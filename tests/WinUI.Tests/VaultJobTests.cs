@@ -147,13 +147,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.Click(app.OnUi(() => window.FindByName<Button>("RegisterButton")));
         Assert.False(app.OnUi(() => window.ViewModel.EmailFlow.IsCodeStep));
         app.OnUi(() => window.FindByName<CheckBox>("ConsentCheckBox").IsChecked = true);
-        app.Click(app.OnUi(() => window.FindByName<Button>("RegisterButton")));
-
-        app.Until(() => app.OnUi(() => window.ViewModel.EmailFlow.IsCodeStep), "code step");
-        app.OnUi(() => window.ViewModel.EmailFlow.Code = app.Server.Code(email, "registration"));
-        app.Click(app.OnUi(() => window.FindByName<Button>("ConfirmButton")));
-        // A new account with one sign-in method is offered a second one.
-        app.ClickText("Not now");
+        app.Register(window, email);
 
         app.WaitFor<AdaptiveShellPage>();
         Assert.Equal(email, jalsaTix.Services.EmailAuth.TalvetecSession.GetCachedLoginEmail());
@@ -173,13 +167,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     [Fact]
     public void Step09_Job41_TypedPasswordLifetimeAndClipboardTime_KeptWhenSettingsIsLeft()
     {
-        var shell = app.OpenFromRail("ButtonSettings");
-        app.OnUi(() =>
-        {
-            var entries = shell.FindByName<SettingsPaneView>("SettingsPane").GetVisualTreeDescendants()
-                .OfType<Entry>().Where(entry => entry.Keyboard == Keyboard.Numeric).ToList();
-            (entries[0].Text, entries[1].Text) = ("120", "45");
-        });
+        TypeLifetimeAndClipboardTime("120", "45");
         app.OpenFromRail("ButtonTotp");
 
         app.Until(() => BaseViewModel.SharedDataStore.GetSettingsData() is { PasswordTimeValid: 120, TimeClearClipboard: 45 }, "the typed values stored");
@@ -346,7 +334,31 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step17_Job20_SignOutOnAllDevices_Confirmed()
+    public void Step17_Job20_SignOutFromSettingsTile_RegisterAnother_RailShowsThem()
+    {
+        var shell = app.OpenFromRail("ButtonSettings");
+        WinUIHost.Tap(app.OnUi(() => shell.FindByName<SettingsPaneView>("SettingsPane").FindByName<Border>("SettingsAuthBorder")));
+        app.ClickText("Sign out");
+
+        var welcome = app.WaitFor<WelcomeAuthPage>();
+        var window = app.OnUi(() => (AccountWindowView)welcome.FindByName<Grid>("Host").Children[0]);
+        app.Click(app.OnUi(() => window.FindByName<Button>("CreateButton")));
+        var other = $"o{Guid.NewGuid():N}@example.test";
+        app.OnUi(() =>
+        {
+            window.ViewModel.EmailFlow.Email = other;
+            window.ViewModel.EmailFlow.NewPassword = AccountPassword;
+            window.FindByName<CheckBox>("ConsentCheckBox").IsChecked = true;
+        });
+        app.Register(window, other);
+
+        // Back on the main window, built before: its rail's account button shows the new account.
+        app.Until(() => app.OnUi(() => RunningApp.Shown() == shell
+            && shell.FindByName<NavRailView>("NavRail").FindByName<Label>("AuthLabel").Text == other), "the rail showing the new account");
+    }
+
+    [Fact]
+    public void Step18_Job20_SignOutOnAllDevices_Confirmed()
     {
         var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Sign-in methods");
@@ -363,7 +375,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step18_Job13_GoogleSignIn_ReturnsThroughTheProtocolCallback()
+    public void Step19_Job13_GoogleSignIn_ReturnsThroughTheProtocolCallback()
     {
         // Signed out, the next unlock asks for an account.
         app.WaitFor<AdaptiveShellPage>();
@@ -391,7 +403,7 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     }
 
     [Fact]
-    public void Step19_Job40_AutoSyncOn_NextLaunchSyncsAndShowsTheResult()
+    public void Step20_Job40_AutoSyncOn_NextLaunchSyncsAndShowsTheResult()
     {
         using var server = new ItemDataLib.Tests.RcloneServer();
         var shell = app.OpenFromRail("ButtonSettings");
@@ -411,6 +423,30 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.ClickText("Close");
         Assert.True(File.Exists(Path.Combine(server.Root, "jalsaTix", jalsaTix.ItemDataLib.Services.UniDataStore.VaultHeaderFileName)));
         Assert.NotEqual(DateTime.MinValue, BaseViewModel.SharedDataStore.GetSettingsData().LastTimeSync);
+    }
+
+    [Fact]
+    public void Step21_Job41_TypedValues_KeptWhenTheWindowIsClosedOnSettings()
+    {
+        TypeLifetimeAndClipboardTime("33", "22");
+        WinUIHost.CloseWindow();
+        app.Until(() => app.Ended, "the program's end");
+
+        // The next start: the vault unlocked by PIN, as its lock page does, holds the typed values.
+        Assert.Equal(jalsaTix.ItemDataLib.Vault.PinUnlockResult.Success, BaseViewModel.CreateSharedVaultKeyService().UnlockWithPin("9753"));
+        Assert.True(BaseViewModel.SharedDataStore.GetSettingsData() is { PasswordTimeValid: 33, TimeClearClipboard: 22 });
+    }
+
+    /// <summary>Types the password lifetime and the clipboard clear time in Settings.</summary>
+    private void TypeLifetimeAndClipboardTime(string lifetime, string clipboard)
+    {
+        var shell = app.OpenFromRail("ButtonSettings");
+        app.OnUi(() =>
+        {
+            var entries = shell.FindByName<SettingsPaneView>("SettingsPane").GetVisualTreeDescendants()
+                .OfType<Entry>().Where(entry => entry.Keyboard == Keyboard.Numeric).ToList();
+            (entries[0].Text, entries[1].Text) = (lifetime, clipboard);
+        });
     }
 
     private void ChooseLanguage(string language)
@@ -489,6 +525,22 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
                 Thread.Sleep(50);
             }
             throw new TimeoutException($"No {what}; the window shows: {WinUIHost.LastPage}");
+        }
+
+        /// <summary>Whether the app's launch has ended (its window closed).</summary>
+        public bool Ended => !_thread.IsAlive;
+
+        /// <summary>
+        /// The user, with the account window's form filled in and its consent ticked, registers: the
+        /// code the server mailed, then "Not now" to the offer of a second sign-in method.
+        /// </summary>
+        public void Register(AccountWindowView window, string email)
+        {
+            Click(OnUi(() => window.FindByName<Button>("RegisterButton")));
+            Until(() => OnUi(() => window.ViewModel.EmailFlow.IsCodeStep), "code step");
+            OnUi(() => window.ViewModel.EmailFlow.Code = Server.Code(email, "registration"));
+            Click(OnUi(() => window.FindByName<Button>("ConfirmButton")));
+            ClickText("Not now");
         }
 
         /// <summary>The user clicks the button (it does nothing while disabled).</summary>

@@ -584,6 +584,12 @@ public partial class AdaptiveShellPage : ContentPage, IAccountWindowHost, ISubsc
         if (AdaptiveSessionState.Current.SelectedSection == ShellSection.Settings && SettingsPane.IsVisible)
             SettingsPane.OnPaneAppearing();
 
+        // As the compact CategoryPage: the rail's account button follows a sign-in or sign-out
+        // made on a page over the shell, with a spinner left by a flow while hidden cleared first.
+        if (_authController.IsAuthInProgress)
+            _authController.SetAuthButtonLoading(false);
+        _ = _authController.UpdateAuthButtonAsync();
+
         _ = TryOpenPendingAutofillSaveAsync();
         CopyNotifier.Register(Toast);
 

@@ -16,6 +16,9 @@ public static class VaultLockService
     /// <summary>Raised after the key is dropped, on the thread that locked.</summary>
     public static event EventHandler<LockReason>? Locked;
 
+    /// <summary>Raised before pending writes are awaited, so a view can start saving what was typed in it.</summary>
+    public static event EventHandler<LockReason>? Locking;
+
     public static bool IsLocked => !BaseViewModel.SharedUnlockContext.IsUnlocked;
 
     public static async Task LockAsync(LockReason reason)
@@ -28,6 +31,7 @@ public static class VaultLockService
             if (IsLocked)
                 return;
 
+            Locking?.Invoke(null, reason);
             await BaseViewModel.WaitForPendingWritesAsync(PendingWritesTimeout);
             BaseViewModel.SharedUnlockContext.Clear();
             BaseViewModel.CloseSharedDataStore();

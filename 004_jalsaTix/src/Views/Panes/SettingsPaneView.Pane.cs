@@ -3,6 +3,7 @@ using jalsaTix.Resources;
 using jalsaTix.Services;
 using jalsaTix.Services.Auth;
 using jalsaTix.Services.QuickAccess;
+using jalsaTix.Services.Vault;
 using jalsaTix.ViewModels;
 
 namespace jalsaTix.Views.Panes;
@@ -74,6 +75,8 @@ public partial class SettingsPaneView
     public void OnPaneAppearing()
     {
         UnsubscribeWindowResumed();
+        VaultLockService.Locking -= OnVaultLocking;
+        VaultLockService.Locking += OnVaultLocking;
         _resumeWindow = Window;
         if (_resumeWindow is not null)
         {
@@ -141,11 +144,15 @@ public partial class SettingsPaneView
     public void OnPaneDisappearing()
     {
         UnsubscribeWindowResumed();
+        VaultLockService.Locking -= OnVaultLocking;
         if (IsVisible && BindingContext is SettingsViewModel viewModel)
         {
             _ = viewModel.SaveData();
         }
     }
+
+    /// <summary>A lock while the pane shows (window closed, Lock now, idle) keeps what was typed, before the store closes.</summary>
+    private void OnVaultLocking(object? sender, LockReason reason) => OnPaneDisappearing();
 
     private async Task RefreshPaneAsync(SettingsViewModel viewModel)
     {
