@@ -251,8 +251,9 @@ namespace jalsaTix.ItemDataLib.QuickAccess
             }
 
             // Off means either an unreadable state for any reason other than I/O (missing, corrupt
-            // or invalid), or a readable state with Enabled=false.
-            bool featureOff = !stateReadable && error != DiscountQuickAccessStateError.IoError
+            // or invalid, unless TryGetState accepts it as an enabled revert record), or a readable
+            // state with Enabled=false.
+            bool featureOff = !stateReadable && error != DiscountQuickAccessStateError.IoError && !TryGetState(out _)
                               || (stateReadable && state != null && !state.Enabled);
             if (!featureOff)
             {
