@@ -675,7 +675,7 @@ namespace jalsaTix.ItemDataLib.Services
                 return null;
             }
             List<Item> result = await (from p in m_database.Table<Item>()
-                                       where p.DateModify != DateTime.MinValue && ((!string.IsNullOrEmpty(p.Text) && p.Text.Contains(query, StringComparison.CurrentCultureIgnoreCase)) || (!string.IsNullOrEmpty(p.Email) && p.Email.StartsWith(query, StringComparison.CurrentCultureIgnoreCase)) || (!string.IsNullOrEmpty(p.WebSite) && p.WebSite.Contains(query)) || (!string.IsNullOrEmpty(p.Note1) && p.Note1.Contains(query)))
+                                       where p.DateModify != DateTime.MinValue && p.Flag != (int)ERecordFlag.Delete && ((!string.IsNullOrEmpty(p.Text) && p.Text.Contains(query, StringComparison.CurrentCultureIgnoreCase)) || (!string.IsNullOrEmpty(p.Email) && p.Email.StartsWith(query, StringComparison.CurrentCultureIgnoreCase)) || (!string.IsNullOrEmpty(p.WebSite) && p.WebSite.Contains(query)) || (!string.IsNullOrEmpty(p.Note1) && p.Note1.Contains(query)))
                                        select p).ToListAsync();
             return result;
         }
