@@ -366,7 +366,7 @@ namespace jalsaTix.ItemDataLib.Services
             httpRequest.Headers.Add("Overwrite", "T");
             // Example: a stream of 100 bytes at position 40 sends 60 bytes.
             httpRequest.ContentLength = streamReader.Length - streamReader.Position;
-            httpRequest.SendChunked = true;
+            httpRequest.SendChunked = false;
             httpRequest.Timeout = 60000;
             httpRequest.ReadWriteTimeout = 60000;
 
