@@ -76,16 +76,14 @@ public class WebDavTests
             File.ReadAllBytes(RemoteFile(server, UniDataStore.VaultHeaderFileName)));
     }
 
-    [Fact]
-    public async Task V1Backup_RestoredUnderNewMasterPassword_ServerMovedToV2()
+    /// <summary>A v1 vault as the old app wrote it: master row, then plain data and settings files.</summary>
+    private static async Task<string> WriteV1Vault(RcloneServer server)
     {
-        using var server = new RcloneServer();
         var remoteDir = Path.Combine(server.Root, "jalsaTix");
         Directory.CreateDirectory(remoteDir);
         var v1Dir = TestSetup.NewDir();
         try
         {
-            // A v1 vault as the old app wrote it: master row, then plain data and settings files.
             var v1 = new UniDataStore(v1Dir);
             Assert.True(v1.SaveMasterData(new MasterData { MasterPwd = "old-v1-pass" }));
             Assert.True(v1.ConnectDB());
@@ -98,6 +96,30 @@ public class WebDavTests
         {
             TestSetup.DeleteDir(v1Dir);
         }
+        return remoteDir;
+    }
+
+    [Fact]
+    public async Task SyncWithOnlyAV1VaultOnServer_MergesIt_AndReportsThePlainCopiesRemoved()
+    {
+        using var server = new RcloneServer();
+        var remoteDir = await WriteV1Vault(server);
+        using var a = new TestVault();
+        await a.Store.SaveItemAsync(new Item { Text = "from-a" });
+        await server.SaveTo(a.Store);
+
+        var result = await Sync(a);
+        Assert.Equal((WebDavSyncResultKind.Completed, true, false),
+            (result.Kind, result.RemovedPlaintextFromServer, result.OldAppVersionDetected));
+        Assert.Equal(new[] { "from-a", "legacy" }, await Texts(a));
+        Assert.False(File.Exists(Path.Combine(remoteDir, "jalsatix.talvetec")));
+    }
+
+    [Fact]
+    public async Task V1Backup_RestoredUnderNewMasterPassword_ServerMovedToV2()
+    {
+        using var server = new RcloneServer();
+        var remoteDir = await WriteV1Vault(server);
 
         using var b = new TestVault(create: false);
         var restore = new WebDavRestoreService(kdfOptions: TestSetup.FastKdf);

@@ -248,7 +248,7 @@ public class WebDAVSync
     private async Task<WebDavSyncResult> EmptyServerFlowAsync(IWebDavClient client, UniDataStore dataStore, CancellationToken ct)
     {
         if (!await UploadV2WithReconnectAsync(client, dataStore, ct)) return WebDavSyncResult.Failed("upload_failed");
-        return WebDavSyncResult.Completed(removedPlaintextFromServer: false, oldAppVersionDetected: false);
+        return WebDavSyncResult.Completed(uploadedNewHeader: false, deletedV1FromServer: false);
     }
 
     private async Task<WebDavSyncResult> OnlyV1FlowAsync(IWebDavClient client, UniDataStore dataStore, CancellationToken ct)
@@ -265,7 +265,7 @@ public class WebDAVSync
             // V1 is deleted from the server only after the V2 upload succeeds, so the server data
             // is never left missing.
             var deleted = await WebDavSyncHelpers.DeleteV1FromServerAsync(client, "jalsaTix", dataStore.StandartNames, ct);
-            return WebDavSyncResult.Completed(deleted, false);
+            return WebDavSyncResult.Completed(false, deleted);
         }
         finally { WebDavSyncHelpers.DeleteTempDir(tempDir); }
     }
@@ -281,7 +281,7 @@ public class WebDAVSync
             finally { remoteStore.CloseDB(); }
 
             if (!await UploadV2WithReconnectAsync(client, dataStore, ct)) return WebDavSyncResult.Failed("upload_failed");
-            return WebDavSyncResult.Completed(removedPlaintextFromServer: false, oldAppVersionDetected: false);
+            return WebDavSyncResult.Completed(uploadedNewHeader: false, deletedV1FromServer: false);
         }
         finally { WebDavSyncHelpers.DeleteTempDir(tempDir); }
     }

@@ -34,8 +34,9 @@ namespace jalsaTix.ItemDataLib.Services
             OldAppVersionDetected = oldAppVersionDetected;
         }
 
-        public static WebDavSyncResult Completed(bool removedPlaintextFromServer = false, bool oldAppVersionDetected = false) =>
-            new WebDavSyncResult(WebDavSyncResultKind.Completed, null, removedPlaintextFromServer, oldAppVersionDetected);
+        // The V1 files deleted from the server are its plain copies.
+        public static WebDavSyncResult Completed(bool uploadedNewHeader = false, bool deletedV1FromServer = false) =>
+            new WebDavSyncResult(WebDavSyncResultKind.Completed, null, deletedV1FromServer, uploadedNewHeader);
 
         public static WebDavSyncResult Locked() =>
             new WebDavSyncResult(WebDavSyncResultKind.Locked, null, false, false);
