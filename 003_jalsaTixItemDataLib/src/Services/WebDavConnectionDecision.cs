@@ -23,7 +23,7 @@ public static class WebDavConnectionDecision
             WebDavServerProbeResult.V2HeaderInvalid => WebDavConnectionStatus.HeaderInvalid,
             _ => probe.Failure == WebDavProbeFailure.Unauthorized
                 ? WebDavConnectionStatus.Unauthorized
-                : WebDavConnectionStatus.NotFound,
+                : WebDavConnectionStatus.Unreachable,
         };
     }
 
