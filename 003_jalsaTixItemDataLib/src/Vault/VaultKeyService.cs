@@ -424,6 +424,11 @@ public sealed class VaultKeyService
         if (!TryReadJson<PinWrapData>(PinWrapPath, out var data) || data == null)
             return PinUnlockResult.NotConfigured;
 
+        // A PIN file still present after a lockout (its delete failed, or a copy was restored)
+        // stays locked until a master-password unlock.
+        if (IsPinLockedOut())
+            return PinUnlockResult.PinLockedOut;
+
         byte[] salt;
         byte[] nonce;
         byte[] wrappedDek;
