@@ -215,7 +215,7 @@ public sealed class AuthButtonController
 					if (categoryPage is not null && categoryPage != _page)
 					{
 						categoryPage.AuthController?.SetAuthButtonLoading(false);
-						await categoryPage.AuthController?.UpdateAuthButtonAsync();
+						await (categoryPage.AuthController?.UpdateAuthButtonAsync() ?? Task.CompletedTask);
 					}
 
 					// Обновляем состояние кнопки аккаунта на странице настроек (вкладка главного экрана)
@@ -498,11 +498,16 @@ public sealed class AuthButtonController
 			if (loginResult.Status == LoginStatus.IdentityUnlinked ||
 				loginResult.Status == LoginStatus.SessionEnded)
 			{
-				// Google tokens are not cleared on this path. Only e-mail and VK ID sessions are
-				// dropped.
+				// Only the local credentials of the method just used are dropped.
 				if (loginMethod == "email")
 				{
 					await TalvetecSession.ClearAsync();
+				}
+				else if (loginMethod == "google")
+				{
+					GoogleTokenStorage.ClearTokens();
+					GoogleUserInfoService.ClearCachedUserInfo();
+					CleanupGoogleAuthState();
 				}
 				else if (loginMethod == "vk")
 				{
