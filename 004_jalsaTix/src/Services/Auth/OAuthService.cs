@@ -238,6 +238,10 @@ public sealed class OAuthService : IOAuthWebFlow
         {
             AuthorizationFailed?.Invoke(this, $"[{_config.ProviderName}] Network error: {ex.Message}");
         }
+        catch (TaskCanceledException ex)
+        {
+            AuthorizationFailed?.Invoke(this, $"[{_config.ProviderName}] Network error: {ex.Message}");
+        }
         catch (JsonException)
         {
             AuthorizationFailed?.Invoke(this, $"[{_config.ProviderName}] Failed to parse server response");
