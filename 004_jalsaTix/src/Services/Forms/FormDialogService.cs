@@ -180,11 +180,16 @@ public static class FormDialogService
             // awaited below.
             host.ShowPopup(popup);
 
-            // If the operation throws, CloseAsync is skipped, but the finally block still releases
-            // the flag.
-            var result = await operation;
-            await popup.CloseAsync();
-            return result;
+            // If the operation throws, the popup is still closed, and the outer finally block
+            // releases the flag.
+            try
+            {
+                return await operation;
+            }
+            finally
+            {
+                await popup.CloseAsync();
+            }
         }
         finally
         {
