@@ -191,6 +191,10 @@ namespace jalsaTix.Services.Layout
             _debounceCts?.Cancel();
             _debounceCts?.Dispose();
             _debounceCts = null;
+
+            // The cancelled task no longer owns the token source, so the idle signal is completed
+            // here.
+            _idleSignal.TrySetResult();
         }
 
         /// <summary>
