@@ -163,12 +163,19 @@ public static class SecureClipboardService
         });
     }
 
-    private static Task<string?> TryReadClipboardTextAsync()
+    private static async Task<string?> TryReadClipboardTextAsync()
     {
-        return RunOnMainThreadWithRetryAsync(async () =>
+        try
         {
-            return await WindowsClipboardWriter.TryGetTextAsync().ConfigureAwait(false);
-        });
+            return await RunOnMainThreadWithRetryAsync(async () =>
+            {
+                return await WindowsClipboardWriter.TryGetTextAsync().ConfigureAwait(false);
+            }).ConfigureAwait(false);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
     }
 
     private static Task ClearClipboardAsync()
@@ -198,7 +205,7 @@ public static class SecureClipboardService
                 {
                     result = await action().ConfigureAwait(false);
                 }
-                catch (Exception) { }
+                catch (Exception) { throw; }
             }
         }).ConfigureAwait(false);
         return result;
