@@ -108,15 +108,18 @@ namespace jalsaTix.Services
             // returns immediately.
             _isRunning = false;
 
+            var cts = _cancellationToken;
+            var animation = m_animation;
+
             try
             {
-                _cancellationToken?.Cancel();
+                cts?.Cancel();
 
-                if (m_animation != null)
+                if (animation != null)
                 {
                     try
                     {
-                        await m_animation;
+                        await animation;
                     }
                     catch (OperationCanceledException)
                     {
@@ -133,11 +136,14 @@ namespace jalsaTix.Services
             {
                 // Runs even if waiting fails, so a later Start always creates a fresh token source
                 // and looks the elements up again.
-                _cancellationToken?.Dispose();
-                _cancellationToken = null;
+                cts?.Dispose();
+                if (ReferenceEquals(_cancellationToken, cts))
+                {
+                    _cancellationToken = null;
 
-                _cachedOverlay = null;
-                _cachedGradient = null;
+                    _cachedOverlay = null;
+                    _cachedGradient = null;
+                }
             }
         }
 
