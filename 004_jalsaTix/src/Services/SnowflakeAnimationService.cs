@@ -19,6 +19,7 @@ namespace jalsaTix.Services
         private CancellationTokenSource? _mistCts;
         private bool _isRunning;
         private bool _isStopping;
+        private int _runId;
 
         /// <summary>
         /// These symbols render as the flakes, so the UI font must contain glyphs for them.
@@ -51,6 +52,7 @@ namespace jalsaTix.Services
             s_isAllreadyStarted = true;
             _isRunning = true;
             _isStopping = false;
+            _runId++;
             _cts = new CancellationTokenSource();
             _mistCts = new CancellationTokenSource();
 
@@ -169,6 +171,7 @@ namespace jalsaTix.Services
 
         private async Task SpawnSnowflakesAsync(CancellationToken ct)
         {
+            var runId = _runId;
             try
             {
                 while (!ct.IsCancellationRequested)
@@ -188,8 +191,11 @@ namespace jalsaTix.Services
                 // Running and stopping are cleared only after the visible flakes are gone, so
                 // Start cannot begin a new run while old flakes are still falling.
                 await WaitForAllSnowflakesToFinishAsync();
-                _isRunning = false;
-                _isStopping = false;
+                if (runId == _runId)
+                {
+                    _isRunning = false;
+                    _isStopping = false;
+                }
             }
         }
 
