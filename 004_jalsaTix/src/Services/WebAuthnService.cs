@@ -198,9 +198,9 @@ public class WebAuthnService
         var challengeHash = SHA256.HashData(challenge);
         var dataToSign = authenticatorData.Concat(challengeHash).ToArray();
 
-        // SignData hashes again with SHA-256 and returns the IEEE P1363 r||s form (64 bytes for
-        // P-256), not DER.
-        return ecdsa.SignData(dataToSign, HashAlgorithmName.SHA256);
+        // SignData hashes again with SHA-256 and returns the DER-encoded signature that WebAuthn
+        // expects.
+        return ecdsa.SignData(dataToSign, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
     }
 
     // Stores passkey in UniDataStore as special category item
