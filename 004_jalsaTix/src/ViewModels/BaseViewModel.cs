@@ -41,17 +41,19 @@ public class BaseViewModel : INotifyPropertyChanged
     {
         ArgumentNullException.ThrowIfNull(action);
 
+        bool started = false;
         try
         {
             if (MainThread.IsMainThread)
             {
+                started = true;
                 action();
                 return;
             }
 
-            await MainThread.InvokeOnMainThreadAsync(action);
+            await MainThread.InvokeOnMainThreadAsync(() => { started = true; action(); });
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException) when (!started)
         {
             action();
         }
@@ -65,17 +67,19 @@ public class BaseViewModel : INotifyPropertyChanged
     {
         ArgumentNullException.ThrowIfNull(action);
 
+        bool started = false;
         try
         {
             if (MainThread.IsMainThread)
             {
+                started = true;
                 action();
                 return;
             }
 
             MainThread.BeginInvokeOnMainThread(action);
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException) when (!started)
         {
             action();
         }
