@@ -140,6 +140,7 @@ namespace jalsaTix.ViewModels
 
             // Color must be set before SyncFormFromItem pushes it into the form.
             ApplyDefaultColor();
+            ItemReal = Item.Clone() as CreditCard;
 
             InitData();
             SyncFormFromItem();
@@ -158,6 +159,7 @@ namespace jalsaTix.ViewModels
             };
 
             ApplyDefaultColor();
+            ItemReal = Item.Clone() as CreditCard;
 
             InitData();
             SyncFormFromItem();
