@@ -442,8 +442,8 @@ namespace jalsaTix.ViewModels
                 (string.IsNullOrEmpty(Item.Symbology) || string.IsNullOrEmpty(Item.StoreId)))
             {
                 bool recognized = await TryRecognizeStoreAsync();
-                // When no store matches, a format guessed from the number is used for the preview
-                // only.
+                // When no store matches, a format guessed from the number is used for the preview;
+                // the record keeps it only when it has no format of its own.
                 if (!recognized)
                 {
                     // Определяем тип штрихкода для отображения в превью (легковесный DetectBarcodeFormat)
@@ -592,8 +592,8 @@ namespace jalsaTix.ViewModels
         public async Task<bool> GenerateBarcodeImage(string? symbology = null)
         {
             var effective = string.IsNullOrEmpty(symbology) ? Item.Symbology : symbology;
-            // A detected symbology passed in for preview overrides Item.Symbology; on success line
-            // 568 writes it back into the record, so a preview can change the saved barcode type.
+            // A detected symbology passed in for preview overrides Item.Symbology for rendering; it
+            // is written back into the record only when the record has none yet.
             if (string.IsNullOrEmpty(Item.CardNumber) || string.IsNullOrEmpty(effective))
             {
                 Item.BarcodeImage = null;
@@ -621,7 +621,8 @@ namespace jalsaTix.ViewModels
                 // unchanged.
                 if (imageBytes != null)
                 {
-                    Item.Symbology = effective;
+                    if (string.IsNullOrEmpty(Item.Symbology))
+                        Item.Symbology = effective;
                     return true;
                 }
                 return false;
