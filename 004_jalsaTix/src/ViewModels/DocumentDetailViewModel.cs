@@ -61,6 +61,7 @@ namespace jalsaTix.ViewModels
             // The colour must be set before SyncFormFromItem, which reads Item.Color into the
             // form.
             ApplyDefaultColor();
+            ItemReal = Item.Clone() as DocumentItem;
             ToggleDetailsCommand = new Command(OnToggleDetails);
             InitData();
             SyncFormFromItem();
@@ -71,6 +72,7 @@ namespace jalsaTix.ViewModels
             _editMode = true;
             Item = new DocumentItem { Text = "", CategoryGUID = category.GUID, DocumentType = DocumentType.Passport };
             ApplyDefaultColor();
+            ItemReal = Item.Clone() as DocumentItem;
             ToggleDetailsCommand = new Command(OnToggleDetails);
             InitData();
             SyncFormFromItem();
