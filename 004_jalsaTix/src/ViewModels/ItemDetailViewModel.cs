@@ -145,14 +145,15 @@ namespace jalsaTix.ViewModels
 
         public ItemDetailViewModel(Category category)
         {
-            // A new record inherits its category's GUID and color; ItemReal stays unset, so
-            // CancelEdit cannot run on this instance.
+            // A new record inherits its category's GUID and color; ItemReal holds the empty
+            // starting record so CancelEdit can restore it.
             Item = new Item
             {
                 Text = "",
                 CategoryGUID = category.GUID,
                 Color = category.ColorRGB
             };
+            ItemReal = Item.Clone() as Item;
             InitData();
             SyncFormFromItem();
             _newRecordSectionName = category.Name;
