@@ -109,7 +109,14 @@ public class WelcomeAuthViewModel : BaseViewModel
         {
             var syncService = new SubscriptionSyncService();
             // Called with true, matching the VK and Google paths.
-            await syncService.LoginAsync(true);
+            var result = await syncService.LoginAsync(true);
+            if (result.Status == LoginStatus.Failed)
+            {
+                AnalyticsService.TrackAuthLoginFailed("email", "server_login_failed");
+                await MainThread.InvokeOnMainThreadAsync(() =>
+                    AuthFailed?.Invoke(this, AppResource.AuthErrorMessage));
+                return;
+            }
             AnalyticsService.TrackAuthLoginSuccess("email");
             await MainThread.InvokeOnMainThreadAsync(() =>
                 AuthCompleted?.Invoke(this, EventArgs.Empty));
@@ -204,10 +211,13 @@ public class WelcomeAuthViewModel : BaseViewModel
         }
         catch (Exception)
         {
-            // No AuthFailed here; the user sees no message from this path, only the flag reset in
-            // finally.
+            // Saved tokens are discarded and AuthFailed is raised; the flag is reset in finally.
+            VKIDTokenStorage.ClearTokens();
+            VKIDUserInfoStorage.ClearCachedUserInfo();
             AnalyticsService.TrackAuthLoginFailed("vk", "token_exchange_failed");
-            // Не вызываем AuthFailed здесь, так как AuthorizationFailed уже был вызван с детальной ошибкой
+            // Сообщаем пользователю об ошибке входа
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                AuthFailed?.Invoke(this, AppResource.AuthErrorMessage));
         }
         finally
         {
@@ -368,7 +378,11 @@ public class WelcomeAuthViewModel : BaseViewModel
         }
         catch (Exception)
         {
+            GoogleTokenStorage.ClearTokens();
+            GoogleUserInfoService.ClearCachedUserInfo();
             AnalyticsService.TrackAuthLoginFailed("google", "token_exchange_failed");
+            await MainThread.InvokeOnMainThreadAsync(() =>
+                AuthFailed?.Invoke(this, AppResource.AuthErrorMessage));
         }
         finally
         {
