@@ -131,11 +131,13 @@ public partial class TotpScanPage : ContentPage
 		// one code is handled only once.
 		_isHandling = true;
 		CameraView.IsDetecting = false;
+		bool succeeded = false;
 		try
 		{
 			string? error = await ResultHandler(result, fromClipboard);
 			if (error == null)
 			{
+				succeeded = true;
 				// The clipboard is cleared only after a successful result, and only if its content
 				// has not changed since it was read.
 				if (fromClipboard && token is { } captured)
@@ -150,7 +152,7 @@ public partial class TotpScanPage : ContentPage
 		{
 			_isHandling = false;
 			// Detection resumes after an error only when the camera permission was granted.
-			CameraView.IsDetecting = _cameraGranted;
+			CameraView.IsDetecting = _cameraGranted && !succeeded;
 		}
 	}
 
