@@ -188,9 +188,9 @@ public partial class ColorChoiceView : ContentView
         // width plus one gap. Example: width 400 gives circlesWidth 340, reservedWidth 32*2+10 =
         // 74, and floor((340-74-10)/42) = floor(6.09) = 6.
         int swatchesThatFit = (int)System.Math.Floor((circlesWidth - reservedWidth - 10) / (CircleWidth + CircleSpacing));
-        // The count is capped by the swatch count minus the two reserved slots, and the result may
-        // be negative. For example, with 8 swatches the cap is 6.
-        swatchesThatFit = System.Math.Min(swatchesThatFit, _swatchBorders.Length - reservedCircles);
+        // The count is capped by the swatch count minus the always-shown first swatch (the palette
+        // is not in this array). For example, with 8 swatches the cap is 7.
+        swatchesThatFit = System.Math.Min(swatchesThatFit, _swatchBorders.Length - 1);
         // On very narrow widths the formula goes negative. Clamping to 0 leaves only the first
         // swatch and the palette visible.
         swatchesThatFit = System.Math.Max(0, swatchesThatFit);
