@@ -124,10 +124,12 @@ public partial class DiscountCardTileView : ContentView
 
     private void SetNativeArrowNavigation()
     {
+#if WINDOWS
         var native = FocusButton.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.Button;
         if (native != null)
         {
             native.XYFocusKeyboardNavigation = Microsoft.UI.Xaml.Input.XYFocusKeyboardNavigationMode.Enabled;
         }
+#endif
     }
 }
