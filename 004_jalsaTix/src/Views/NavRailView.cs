@@ -49,10 +49,12 @@ public partial class NavRailView
     {
         // The native name is set only once a WinUI handler exists; on other platforms, or before
         // the handler is attached, the MAUI name alone applies.
+#if WINDOWS
         if (button.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.Button nativeButton)
         {
             Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(nativeButton, name);
         }
+#endif
     }
 
     /// <summary>
