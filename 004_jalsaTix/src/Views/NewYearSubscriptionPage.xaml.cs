@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
@@ -27,6 +28,8 @@ namespace jalsaTix.Views
         public event EventHandler ViewAllPlansClicked;
         public event EventHandler RemindLaterClicked;
 
+        private bool _isClosing;
+
      
 
         public NewYearSubscriptionPage()
@@ -43,7 +46,14 @@ namespace jalsaTix.Views
 
         protected override void OnDisappearing()
         {
-            // The flag clears on every disappearing. Setting the events to null drops all
+            // While another page covers this modal, the flag and subscribers are kept.
+            if (!_isClosing && Navigation.ModalStack.Contains(this))
+            {
+                base.OnDisappearing();
+                return;
+            }
+
+            // The flag clears when the page closes. Setting the events to null drops all
             // subscribers, so a later tap reaches no one.
             s_isVisible = false;
             
@@ -146,6 +156,7 @@ namespace jalsaTix.Views
             
             // The subscribers are notified before the modal is popped, while OnDisappearing has
             // not yet cleared them.
+            _isClosing = true;
             await Navigation.PopModalAsync(false);
         }
 
@@ -159,6 +170,7 @@ namespace jalsaTix.Views
             
             RemindLaterClicked?.Invoke(this, EventArgs.Empty);
             // The event is raised before the pop because OnDisappearing clears every handler.
+            _isClosing = true;
             await Navigation.PopModalAsync(false);
         }
 
