@@ -58,8 +58,8 @@ public partial class OAuthAuthPage : ContentPage
 
         Title = authService.ProviderName;
 
-        // Subscribed once in the constructor but removed in OnDisappearing, so a page shown again
-        // after disappearing no longer receives results.
+        // Subscribed in the constructor, removed in OnDisappearing and restored in OnAppearing, so a
+        // page shown again after disappearing still receives results.
         _authService.AuthorizationCompleted += OnAuthorizationCompleted;
         _authService.AuthorizationFailed += OnAuthorizationFailed;
     }
@@ -82,6 +82,12 @@ public partial class OAuthAuthPage : ContentPage
                 _unsubscribeDeepLink = _subscribeDeepLink(app, OnDeepLinkCallback);
             }
         }
+
+        // Removing first keeps a single subscription when the constructor already added one.
+        _authService.AuthorizationCompleted -= OnAuthorizationCompleted;
+        _authService.AuthorizationFailed -= OnAuthorizationFailed;
+        _authService.AuthorizationCompleted += OnAuthorizationCompleted;
+        _authService.AuthorizationFailed += OnAuthorizationFailed;
 
         StartAuthorization();
     }
