@@ -14,21 +14,32 @@ public partial class ItemsPaneView : ContentView, jalsaTix.Services.Layout.IPane
 {
     private readonly IFingerprintAuthService? _fp;
 
+    private static WeakReference<ItemsPaneView>? _navigateTarget;
+    private static bool _navigateSubscribed;
+
     public ItemsPaneView()
     {
         InitializeComponent();
 
-        DataTemplateComponents.ItemTypes.DataTemplates.ViewDataTemplateMap.NavigateToMastercardDetailRequested += (s, token) =>
+        _navigateTarget = new WeakReference<ItemsPaneView>(this);
+        Loaded += (_, _) => _navigateTarget = new WeakReference<ItemsPaneView>(this);
+
+        if (!_navigateSubscribed)
         {
-            void Navigate(MasterCardItem item)
+            _navigateSubscribed = true;
+            DataTemplateComponents.ItemTypes.DataTemplates.ViewDataTemplateMap.NavigateToMastercardDetailRequested += (s, token) =>
             {
-                var page = new Page1.MasterCardDetailPage(item, token?.CategoryTitle ?? "MasterCard");
-                _ = Navigation.PushAsync(page);
-            }
-            // The page is pushed on the main thread. Its title falls back to "MasterCard" when the
-            // token carries none.
-            _ = MainThread.InvokeOnMainThreadAsync(() => Navigate(token!.CardItem));
-        };
+                if (_navigateTarget is null || !_navigateTarget.TryGetTarget(out var pane)) return;
+                void Navigate(MasterCardItem item)
+                {
+                    var page = new Page1.MasterCardDetailPage(item, token?.CategoryTitle ?? "MasterCard");
+                    _ = pane.Navigation.PushAsync(page);
+                }
+                // The page is pushed on the main thread. Its title falls back to "MasterCard" when the
+                // token carries none.
+                _ = MainThread.InvokeOnMainThreadAsync(() => Navigate(token!.CardItem));
+            };
+        }
 
         _ = DataTemplateComponents.ItemTypes.DataTemplates.ViewDataTemplateMap.ReloadTemplateMapAsync();
     }
