@@ -237,10 +237,12 @@ namespace jalsaTix.Views.Panes
 
         private void ConfigureNativeItemsList()
         {
+#if WINDOWS
             if (ItemsListView.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.ListViewBase list)
                 return;
 
             list.ItemContainerTransitions = null;
+#endif
         }
 
         private void UpdateCollectionViewLayout()
