@@ -126,13 +126,13 @@ namespace jalsaTix.Views.Panes
             if (Host == null)
                 return;
 
-            // Outside a record pane host, a discount card opens its detail page with false rather
-            // than the editable true. This happens before the swipe view is closed. In quick
-            // access or when the card is locked, nothing happens.
-            if (baseitem is DiscountCard discount && Host is not IRecordPaneHost)
+            // Outside a record pane host, an unlocked discount card opens its detail page in edit
+            // mode. In quick access or when the card is locked, the general flow below applies.
+            if (baseitem is DiscountCard discount && Host is not IRecordPaneHost && !IsQuickAccess && !discount.IsLocked)
             {
-                if (!IsQuickAccess && !discount.IsLocked)
-                    await ShowDiscountCardDetailPage(discount, false);
+                CloseSwipeView();
+                (Host as ItemsPage)?.CloseFabMenu();
+                await ShowDiscountCardDetailPage(discount, true);
                 return;
             }
 
@@ -229,6 +229,7 @@ namespace jalsaTix.Views.Panes
 
             if (item?.IsLocked == true)
             {
+                m_bLockSelectItem = false;
                 await SubscriptionView.ShowSubscriptionOfferAsync(Host);
                 return;
             }
