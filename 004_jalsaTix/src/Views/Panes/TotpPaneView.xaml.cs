@@ -241,7 +241,15 @@ public partial class TotpPaneView : ContentView, IPaneView
 			// An open swipe to the left means delete.
 			if (swipeEvent.SwipeDirection == SwipeDirection.Left && _swipedRow is not null)
 			{
-				await DeleteRowAsync(_swipedRow);
+				try
+				{
+					await DeleteRowAsync(_swipedRow);
+				}
+				catch (Exception exception)
+				{
+					CopyNotifier.Show(
+						string.Format(AppResource.TOTPCopyFailedMessage, exception.GetType().Name));
+				}
 			}
 		}
 		else if (Math.Abs(_swipeOffset) < _swipeMin && row is not null)
@@ -540,6 +548,10 @@ public partial class TotpPaneView : ContentView, IPaneView
 		// m_sidePanelHiding.
 		DetailsSidePanel.PlayHideAnimation(() =>
 		{
+			if (!m_sidePanelHiding)
+			{
+				return;
+			}
 			DetailsSidePanel.IsVisible = false;
 			DetailsSidePanel.Body = null;
 			DetailsSidePanel.LeadingContent = null;
