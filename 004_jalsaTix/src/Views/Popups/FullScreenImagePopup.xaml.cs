@@ -69,7 +69,7 @@ namespace jalsaTix.Views.Popups
                 return;
             }
 
-            if (e.Status == GestureStatus.Completed && _currentScale < 1.0)
+            if (e.Status == GestureStatus.Completed && _currentScale <= 1.0)
             {
                 ResetImage(image);
             }
