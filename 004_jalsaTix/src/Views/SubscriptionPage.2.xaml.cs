@@ -132,9 +132,10 @@ public partial class SubscriptionPage : ContentPage
             // Service → VM → page, then load — mirrors what the command does but via the service.
             var svc = SubscriptionService.Instance;
             await svc.GetSubscriptionsAsync();
-            // Only BindingContext is swapped here; the ViewModel property keeps the old instance,
-            // so the count read on the next line comes from that old instance.
-            BindingContext = svc.ViewModel!;
+            // The ViewModel property and BindingContext are both switched to the service's instance,
+            // so the count read below comes from that instance.
+            ViewModel = svc.ViewModel!;
+            BindingContext = ViewModel;
             _lastItemsCount = ViewModel.ListSubscriptions?.Count ?? 0;
             System.Diagnostics.Debug.WriteLine($"[SubscriptionPage] OnRetryClicked complete — {(_lastItemsCount == 0 ? "no subscriptions" : $"{_lastItemsCount} subscription(s) available")}");
         }
