@@ -34,9 +34,9 @@ public partial class SubscriptionPage : ContentPage
             Application.Current.Resources.TryGetValue("BorderPageBackgroundColorLight", out object colorResource);
             Application.Current.Resources.TryGetValue("BorderSubscriptionInfoLight", out object borderResource);
 
-            // PageRoot and BenefitsBlock share one border style here. If a key is missing, the
+            // BenefitsBlock takes the theme border style here. If a key is missing, the
             // cast yields null and clears the style.
-            PageRoot.Style = BenefitsBlock.Style = (Style)borderResource;
+            BenefitsBlock.Style = (Style)borderResource;
             BackgroundColor = (Color)colorResource;
         }
         else
@@ -44,7 +44,7 @@ public partial class SubscriptionPage : ContentPage
             Application.Current.Resources.TryGetValue("BorderPageBackgroundColorDark", out object colorResource);
             Application.Current.Resources.TryGetValue("BorderSubscriptionInfoDark", out object borderResource);
 
-            PageRoot.Style = BenefitsBlock.Style = (Style)borderResource;
+            BenefitsBlock.Style = (Style)borderResource;
             BackgroundColor = (Color)colorResource;
         }
     }
@@ -374,6 +374,7 @@ public partial class SubscriptionPage : ContentPage
 
             Grid.SetRow(BenefitsBlock, 0);
             Grid.SetColumn(BenefitsBlock, 0);
+            BenefitsBlock.Style = FindResource<Style>(Application.Current.RequestedTheme != AppTheme.Dark ? "BorderSubscriptionInfoLight" : "BorderSubscriptionInfoDark");
 
             Grid.SetRow(TariffsColumn, 1);
             Grid.SetColumn(TariffsColumn, 0);
