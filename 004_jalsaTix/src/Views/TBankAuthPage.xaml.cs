@@ -9,8 +9,8 @@ namespace jalsaTix.Views;
 public partial class TBankAuthPage : ContentPage
 {
     /// <summary>
-    /// Service events are subscribed in the constructor but released in OnDisappearing, so a page
-    /// shown again after disappearing no longer hears token or failure results.
+    /// Service events are subscribed in the constructor and again in OnAppearing, and released in
+    /// OnDisappearing, so a page shown again still hears token or failure results.
     /// </summary>
     private readonly TBankAuthService _authService;
     /// <summary>
@@ -38,6 +38,11 @@ public partial class TBankAuthPage : ContentPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
+
+        _authService.AuthorizationCompleted -= OnAuthorizationCompleted;
+        _authService.AuthorizationFailed -= OnAuthorizationFailed;
+        _authService.AuthorizationCompleted += OnAuthorizationCompleted;
+        _authService.AuthorizationFailed += OnAuthorizationFailed;
 
         if (Application.Current is App app)
         {
