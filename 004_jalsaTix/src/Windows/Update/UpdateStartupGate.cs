@@ -41,8 +41,7 @@ public static class UpdateStartupGate
                 return;
             }
 
-            // A corrupted state file or a missing helper result ends start-up handling without
-            // saving or launching anything.
+            // A corrupted state file ends start-up handling without saving or launching anything.
             if (!TakeAndProcess(env, out var document, out var processing))
             {
                 return;
@@ -85,7 +84,7 @@ public static class UpdateStartupGate
         var resultPath = Path.Combine(env.UpdatesDirectory, "install-result.json");
         if (!InstallContractJson.TryTakeResult(resultPath, out var result))
         {
-            return false;
+            return true;
         }
 
         processing = UpdateStartupRules.Process(
