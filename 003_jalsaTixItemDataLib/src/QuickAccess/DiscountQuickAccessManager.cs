@@ -13,7 +13,7 @@ using jalsaTix.ItemDataLib.Vault;
 namespace jalsaTix.ItemDataLib.QuickAccess
 {
     /// <summary>
-    /// Оркестратор шифрованного кэша скидочных карт (план v8 §4.5/§4.6/§4.7/§4.10/§4.4.10а).
+    /// Оркестратор шифрованного кэша скидочных карт.
     /// </summary>
     public sealed class DiscountQuickAccessManager : IVaultConversionObserver
     {
@@ -81,7 +81,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
 
         private static string ToSourceString(DiscountConsentSource source) => source == DiscountConsentSource.User ? "user" : "migrated_v1";
 
-        /// <summary>Тип активного хранилища. v4 > v1 > v2 (план §4.7).</summary>
+        /// <summary>Тип активного хранилища. v4 > v1 > v2.</summary>
         public DiscountQuickAccessVaultKind GetVaultKind()
         {
             if (File.Exists(Path.Combine(_vaultDirectory, V4VaultFileName)))
@@ -175,7 +175,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
             return TryGetState(out DiscountQuickAccessState? state) ? state : null;
         }
 
-        /// <summary>Пользователь включил быстрый доступ (план v8 §4.6.4) и есть полный состав DCQ.</summary>
+        /// <summary>Пользователь включил быстрый доступ и есть полный состав DCQ.</summary>
         public bool IsFeatureEnabled()
         {
             // An unsupported key store counts as disabled even when a valid state file exists,
@@ -194,7 +194,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
         }
 
         /// <summary>
-        /// Одноразовая миграция согласия v1 (план v8 §4.6.3): true → записано состояние
+        /// Одноразовая миграция согласия v1: true → записано состояние
         /// с Enabled=true и source=migrated_v1.
         /// </summary>
         public bool MigrateLegacyConsent(bool legacyFlagEnabled)
@@ -213,8 +213,8 @@ namespace jalsaTix.ItemDataLib.QuickAccess
                 return false;
             }
 
-            // v3 revert-состояние: Enabled=true с полным составом v1-уровня (план v8 §4.6.3,
-            // поправка 4) — без ключа и зеркала; enable / refresh доводят до полного состава.
+            // v3 revert-состояние: Enabled=true с полным составом v1-уровня — без ключа и зеркала;
+            // enable / refresh доводят до полного состава.
             var state = new DiscountQuickAccessState
             {
                 FormatVersion = 1,
@@ -238,7 +238,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
         }
 
         /// <summary>
-        /// Fail-closed-очистка кэша при выключенной фиче (план v8 §4.10): кэш есть лишь при включённом consent.
+        /// Fail-closed-очистка кэша при выключенной фиче: кэш есть лишь при включённом consent.
         /// </summary>
         public void CleanupIfDisabled()
         {
@@ -305,10 +305,10 @@ namespace jalsaTix.ItemDataLib.QuickAccess
                         return DiscountQuickAccessEnableResult.NoVault;
                     }
 
-                    // отменить отложенный refresh до удаления (план v8 §4.10).
+                    // отменить отложенный refresh до удаления.
                     CancelPendingRefresh();
 
-                    // чисто: зеркало, ключ, state — затем build (§4.15).
+                    // чисто: зеркало, ключ, state — затем build.
                     DiscountCardMirrorFile.DeleteAll(_quickAccessDirectory);
                     CleanupStateTmpFiles();
                     _keyStore.DeleteKey();
@@ -323,7 +323,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
                     // later reports SkippedNotV2 for it until conversion produces a v4 vault.
                     if (kind == DiscountQuickAccessVaultKind.LegacyV1)
                     {
-                        // v3 revert-состояние v1-уровня (план v8 §4.6.3): без зеркала/ключа.
+                        // v3 revert-состояние v1-уровня: без зеркала/ключа.
                         var revert = new DiscountQuickAccessState
                         {
                             FormatVersion = 1,
@@ -439,7 +439,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
             _keyStore.DeleteKey();
         }
 
-        /// <summary>Явное выключение (план v8 §4.6.5, §4.10); идемпотентно.</summary>
+        /// <summary>Явное выключение; идемпотентно.</summary>
         public async Task DisableAsync(CancellationToken ct = default)
         {
             await _gate.WaitAsync(ct).ConfigureAwait(false);
@@ -477,7 +477,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
             }
         }
 
-        /// <summary>Refresh по событиям (план v8 §4.10): debounce-объединение.</summary>
+        /// <summary>Refresh по событиям: debounce-объединение.</summary>
         public void RequestRefresh(DiscountMirrorRefreshReason reason)
         {
             CancellationTokenSource cts;
@@ -554,7 +554,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
         }
 
         /// <summary>
-        /// Источник DEK конкретной операции (план v8 §4.7): refresh после конвертации
+        /// Источник DEK конкретной операции: refresh после конвертации
         /// использует только что отпертый контекст, а не контекст открытой сессии.
         /// </summary>
         private async Task<DiscountMirrorRefreshOutcome> RefreshCoreAsync(
@@ -665,7 +665,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
                         }
                     }
 
-                    // Rebuild: ключ get-or-create (план v8 §4.7).
+                    // Rebuild: ключ get-or-create.
                     bool freshKey = false;
                     byte[]? wrappedBytes = null;
                     if (mirrorKey == null)
@@ -802,7 +802,7 @@ namespace jalsaTix.ItemDataLib.QuickAccess
             }
         }
 
-        /// <summary>Чтение кэша для отображения (план v8 §4.6.1/§4.6.6).</summary>
+        /// <summary>Чтение кэша для отображения.</summary>
         public Task<DiscountQuickAccessLoadResult> LoadForDisplayAsync(DiscountQuickAccessSource source, CancellationToken ct = default)
         {
             return Task.Run(() =>

@@ -442,7 +442,7 @@ public sealed class VaultKeyService
         }
         catch (FormatException)
         {
-            // Порченый/обрывочный файл — расходуем попытку (S-26: на 5-й защёлка).
+            // Порченый/обрывочный файл — расходуем попытку (на 5-й — защёлка).
             return RegisterFailedPinAttempt(data);
         }
 
@@ -474,7 +474,7 @@ public sealed class VaultKeyService
         }
         catch (CryptographicException)
         {
-            // Неверный PIN = расход попытки (S-26). На 5-й — защёлка.
+            // Неверный PIN = расход попытки. На 5-й — защёлка.
             return RegisterFailedPinAttempt(data);
         }
         catch (Exception)
@@ -492,7 +492,7 @@ public sealed class VaultKeyService
     }
 
     /// <summary>
-    /// Учесть неверную PIN-попытку (S-26). На 5-й — защёлка и удаление PIN-wrap;
+    /// Учесть неверную PIN-попытку. На 5-й — защёлка и удаление PIN-wrap;
     /// защёлка снимается через <see cref="ClearPinLockout"/>.
     /// </summary>
     private PinUnlockResult RegisterFailedPinAttempt(PinWrapData data)
@@ -522,7 +522,7 @@ public sealed class VaultKeyService
         return data.FailedAttempts;
     }
 
-    /// <summary>Осталось попыток PIN-unlock из максимума <see cref="MaxPinAttempts"/> (S-26).</summary>
+    /// <summary>Осталось попыток PIN-unlock из максимума <see cref="MaxPinAttempts"/>.</summary>
     public static int ComputeAttemptsLeft(int failedAttempts)
     {
         // Clamped at 0 so a count above the maximum from a hand-edited file never goes negative.
@@ -576,12 +576,12 @@ public sealed class VaultKeyService
     public bool IsPinConfigured() => File.Exists(PinWrapPath);
 
     /// <summary>
-    /// S-26: защёлка исчерпанных PIN-попыток — переживает рестарт приложения.
+    /// Защёлка исчерпанных PIN-попыток — переживает рестарт приложения.
     /// Снимается успешным мастер-unlock и <see cref="SetPin"/>.
     /// </summary>
     public bool IsPinLockedOut() => File.Exists(PinLockoutPath);
 
-    /// <summary>S-26: снять защёлку исчерпанных PIN-попыток.</summary>
+    /// <summary>Снять защёлку исчерпанных PIN-попыток.</summary>
     public void ClearPinLockout() => DeleteFileIfExists(PinLockoutPath);
 
     private void WritePinLockoutMark()

@@ -440,7 +440,7 @@ namespace jalsaTix.ViewModels
         private TotpRowPresentation _presentation;
 
         /// <summary>
-        /// The row's composed screen name (spec §3.2, locale format string) —
+        /// The row's composed screen name (locale format string) —
         /// precomputed on the reveal/timer state machine, not by per-frame
         /// XAML string triggers.
         /// </summary>
@@ -643,7 +643,7 @@ namespace jalsaTix.ViewModels
 
         /// <summary>
         /// The row's composed screen name, ready for
-        /// SemanticProperties.Description (spec §3.2).
+        /// SemanticProperties.Description.
         /// </summary>
         public string AutomationName
         {
@@ -686,7 +686,7 @@ namespace jalsaTix.ViewModels
 
         /// <summary>
         /// Composes <see cref="AutomationName"/> on the reveal/timer state
-        /// machine (spec §3.2) — the four state permutations compose in code,
+        /// machine — the four state permutations compose in code,
         /// never in a XAML string trigger evaluated every frame.
         /// </summary>
         private void RefreshAutomationName()

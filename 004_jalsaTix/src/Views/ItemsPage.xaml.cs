@@ -16,7 +16,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
     private bool m_bLockSelectItem;
     private Category m_category;
 
-    // Form-session plumbing (#598): the exclusive New Record sub-page we push onto
+    // Form-session plumbing: the exclusive New Record sub-page we push onto
     // this page's navigation stack for Create, so subsequent state calls can attach to
     // it. IFormPresenter drives a single sub-page here — no modal, no inline pane.
     private Views.Forms.NewRecordPage? _activeNewRecordPage;
@@ -50,7 +50,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
             InitializeComponent();
 
             // The ItemsPaneView hosts the search strip, the record list and the FAB strip and
-            // drives every per-item action (#570/#571).
+            // drives every per-item action.
             ItemsPane.Host = this;
             ItemsPane.SetInitialCheckValidPassword(false);
             ItemsPane.SetHeaderCategory(m_category);
@@ -85,7 +85,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
             InitializeComponent();
 
             // The ItemsPaneView hosts the search strip, the record list and the FAB strip and
-            // drives every per-item action (#570/#571).
+            // drives every per-item action.
             ItemsPane.Host = this;
             ItemsPane.SetInitialCheckValidPassword(true);
             ItemsPane.SetHeaderCategory(m_category);
@@ -229,7 +229,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
     {
         Loaded -= ItemsPage_Loaded;
 
-        // Reset the pane to idle (#570).
+        // Reset the pane to idle.
         ItemsPane.ClearItemsSource();
 
         // Закрываем FAB меню при уходе со страницы
@@ -249,7 +249,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
 	{
         base.OnAppearing();
 
-        // (Re)subscribe the pane's UI events and refresh the list on each return (#570).
+        // (Re)subscribe the pane's UI events and refresh the list on each return.
         ItemsPane.OnPaneAppearing();
     }
 
@@ -272,7 +272,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
         // Отключаемся от событий подписки при уходе со страницы
         jalsaTix.Subscriptions.Subscriptions.Instance.EventSubscriptionError -= OnEventSubscriptionError;
 
-        // Release the pane's buffered tiles/images (#570).
+        // Release the pane's buffered tiles/images.
         ItemsPane.OnPaneDisappearing();
     }
 
@@ -530,7 +530,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
         => OnEventSubscriptionError(sender, e);
 
     // -----------------------------------------------------------------------
-    // IFormPresenter (#598) — the create-form host.
+    // IFormPresenter — the create-form host.
     //
     // One session at a time. NewRecord (Create) pushes an exclusive NewRecordPage onto
     // this page's navigation stack; other form kinds are ignored here.
@@ -573,7 +573,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
         if (session.Kind != ItemDataLib.Forms.FormKind.NewRecord) return;
         _activeNewRecordPage = null;
 
-        // Re-enable adding records now that the form page is gone (#599).
+        // Re-enable adding records now that the form page is gone.
         ItemsPane.SetAddRecordInteractionEnabled(true);
 
         if (reason != Services.Forms.FormDismissReason.Destroyed)
@@ -606,7 +606,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
     }
 
     /// <summary>
-    /// Reveal the just-saved record once the form has cleared, per #600's
+    /// Reveal the just-saved record once the form has cleared, with
     /// filter-aware orchestration.
     /// </summary>
     private async Task RevealNewRecordSavedAsync(Services.Forms.FormSession session, Services.Forms.FormSaveResult result)
@@ -626,7 +626,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
 
         if (action == ItemDataLib.Forms.PostSaveAction.ClearSearchThenHighlight)
         {
-            // Clear query THEN reload — read the live `Items`, not a snapshot (#600).
+            // Clear query THEN reload — read the live `Items`, not a snapshot.
             ItemsPane.ClearSearchQuery();
             await viewModel.ReloadAsync();
             saved = viewModel.Items.FirstOrDefault(i => i.GUID == savedGuid);
@@ -637,7 +637,7 @@ public partial class ItemsPage : ContentPage, Subscriptions.ISubscriptionPage, S
     }
 
     /// <summary>
-    /// Enables or disables the FAB and the search (#591).
+    /// Enables or disables the FAB and the search.
     /// </summary>
     internal void ShowFabButton(bool bShow)
     {
