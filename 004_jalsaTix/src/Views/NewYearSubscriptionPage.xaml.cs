@@ -16,14 +16,14 @@ namespace jalsaTix.Views
 {
     public partial class NewYearSubscriptionPage : ContentPage
     {
-        // –î–æ–±–∞–≤–ª—è–µ–º —Å—Ç–∞—Ç–∏—á–µ—Å–∫–∏–π –ø—É–±–ª–∏—á–Ω—ã–π –¥–æ—Å—Ç—É–ø –∫ –ø—Ä–∏–≤–∞—Ç–Ω–æ–º—É –ø–æ–ª—é
+        // Добавляем статический публичный доступ к приватному полю
         private static bool s_isVisible = false;
         /// <summary>
         /// This is static and shared by all instances, so it tracks whether any instance is open.
         /// </summary>
         public static bool IsVisible => s_isVisible;
         
-        // –°–æ–±—ã—Ç–∏–µ –¥–ª—è –ø–µ—Ä–µ–¥–∞—á–∏ –¥–µ–π—Å—Ç–≤–∏–π –≤ MainPage
+        // Событие для передачи действий в MainPage
         public event EventHandler SubscribeClicked;
         public event EventHandler ViewAllPlansClicked;
         public event EventHandler RemindLaterClicked;
@@ -40,7 +40,7 @@ namespace jalsaTix.Views
             // yet shown already blocks ShouldShowNewYearPromotion.
             s_isVisible = true;
             
-            // –¢—Ä–µ–∫–∏–Ω–≥ –ø–æ–∫–∞–∑–∞ —Å—Ç—Ä–∞–Ω–∏—Ü—ã
+            // Трекинг показа страницы
             AnalyticsService.TrackNewYearSubscriptionShown();
         }
 
@@ -57,7 +57,7 @@ namespace jalsaTix.Views
             // subscribers, so a later tap reaches no one.
             s_isVisible = false;
             
-            // –û—á–∏—â–∞–µ–º –æ–±—Ä–∞–±–æ—Ç—á–∏–∫–∏ —Å–æ–±—ã—Ç–∏–π –ø—Ä–∏ —Å–∫—Ä—ã—Ç–∏–∏
+            // Очищаем обработчики событий при скрытии
             SubscribeClicked = null;
             ViewAllPlansClicked = null;
             RemindLaterClicked = null;
@@ -74,7 +74,7 @@ namespace jalsaTix.Views
 
         private void OnBenefitsInfoTapped(object sender, TappedEventArgs e)
         {
-            // –ü–æ–∫–∞–∑—ã–≤–∞–µ–º –≤—Å–ø–ª—ã–≤–∞—é—â–µ–µ –æ–∫–Ω–æ —Å –ø—Ä–µ–∏–º—É—â–µ—Å—Ç–≤–∞–º–∏
+            // Показываем всплывающее окно с преимуществами
             var popup = new BenefitsPopup
             {
                 BackgroundColor = SKColors.Transparent.ToMauiColor()
@@ -83,19 +83,19 @@ namespace jalsaTix.Views
             // The popup is not awaited, so the event is tracked as soon as it opens.
             this.ShowPopup(popup);
             
-            // –¢—Ä–µ–∫–∏–Ω–≥ –ø—Ä–æ—Å–º–æ—Ç—Ä–∞ –∏–Ω—Ñ–æ—Ä–º–∞—Ü–∏–∏ –æ –ø—Ä–µ–∏–º—É—â–µ—Å—Ç–≤–∞—Ö
+            // Трекинг просмотра информации о преимуществах
             AnalyticsService.TrackEvent("new_year_benefits_info_shown");
         }
 
         private async void OnSubscribeClicked(object sender, EventArgs e)
         {
-            // –ü–æ–º–µ—á–∞–µ–º, —á—Ç–æ —Å—Ç—Ä–∞–Ω–∏—Ü–∞ –±—ã–ª–∞ –∑–∞—Å—á–∏—Ç–∞–Ω–∞ (–ø–æ–∫–∞–∑–∞–Ω–∞)
+            // Помечаем, что страница была засчитана (показана)
             Preferences.Default.Set("NewYearSubscriptionLastShown", DateTime.UtcNow);
             
-            // –¢—Ä–µ–∫–∏–Ω–≥ –Ω–∞–∂–∞—Ç–∏—è –∫–Ω–æ–ø–∫–∏ –ø–æ–¥–ø–∏—Å–∫–∏
+            // Трекинг нажатия кнопки подписки
             AnalyticsService.TrackNewYearSubscriptionSubscribeClicked();
             
-            // –ó–∞–ø—É—Å–∫–∞–µ–º –ø—Ä–æ—Ü–µ—Å—Å –ø–æ–∫—É–ø–∫–∏ –ø–æ–¥–ø–∏—Å–∫–∏
+            // Запускаем процесс покупки подписки
             SubscribeClicked?.Invoke(this, EventArgs.Empty);
 
             // This is not awaited. Subscribe is async void, so its exceptions surface on the UI
@@ -109,7 +109,7 @@ namespace jalsaTix.Views
             var isSubscriptionReady = jalsaTix.Subscriptions.Subscriptions.Instance.IsReady();
             if (isSubscriptionReady)
             {
-                // –ü–æ–¥–ø–∏—Å–∫–∞ –≥–æ—Ç–æ–≤–∞, –º–æ–∂–µ–º –ø–µ—Ä–µ–π—Ç–∏ –Ω–∞ —Å—Ç—Ä–∞–Ω–∏—Ü—É –≤—ã–±–æ—Ä–∞ –ø–æ–¥–ø–∏—Å–∫–∏
+                // Подписка готова, можем перейти на страницу выбора подписки
                 var productId = jalsaTix.Subscriptions.Subscriptions.Instance.GetNewYearSubscriptionId();
                 // The page is passed to the purchase so it can present the purchase flow from
                 // here.
@@ -145,13 +145,13 @@ namespace jalsaTix.Views
 
         private async void OnViewAllPlansClicked(object sender, EventArgs e)
         {
-            // –ü–æ–º–µ—á–∞–µ–º, —á—Ç–æ —Å—Ç—Ä–∞–Ω–∏—Ü–∞ –±—ã–ª–∞ –∑–∞—Å—á–∏—Ç–∞–Ω–∞ (–ø–æ–∫–∞–∑–∞–Ω–∞)
+            // Помечаем, что страница была засчитана (показана)
             Preferences.Default.Set("NewYearSubscriptionLastShown", DateTime.UtcNow);
             
-            // –¢—Ä–µ–∫–∏–Ω–≥ –Ω–∞–∂–∞—Ç–∏—è –∫–Ω–æ–ø–∫–∏ "–í—Å–µ —Ç–∞—Ä–∏—Ñ—ã"
+            // Трекинг нажатия кнопки "Все тарифы"
             AnalyticsService.TrackNewYearSubscriptionViewAllClicked();
             
-            // –ü–µ—Ä–µ–¥–∞–µ–º —Å–æ–±—ã—Ç–∏–µ –≤ MainPage –¥–ª—è –ø–µ—Ä–µ—Ö–æ–¥–∞ –Ω–∞ —Å—Ç—Ä–∞–Ω–∏—Ü—É –≤—ã–±–æ—Ä–∞ –ø–æ–¥–ø–∏—Å–∫–∏
+            // Передаем событие в MainPage для перехода на страницу выбора подписки
             ViewAllPlansClicked?.Invoke(this, EventArgs.Empty);
             
             // The subscribers are notified before the modal is popped, while OnDisappearing has
@@ -162,10 +162,10 @@ namespace jalsaTix.Views
 
         private async void OnRemindLaterClicked(object sender, EventArgs e)
         {
-            // –ü–æ–º–µ—á–∞–µ–º, —á—Ç–æ —Å—Ç—Ä–∞–Ω–∏—Ü–∞ –±—ã–ª–∞ –∑–∞—Å—á–∏—Ç–∞–Ω–∞ (–ø–æ–∫–∞–∑–∞–Ω–∞)
+            // Помечаем, что страница была засчитана (показана)
             Preferences.Default.Set("NewYearSubscriptionLastShown", DateTime.UtcNow);
             
-            // –¢—Ä–µ–∫–∏–Ω–≥ –Ω–∞–∂–∞—Ç–∏—è –∫–Ω–æ–ø–∫–∏ "–ù–∞–ø–æ–º–Ω–∏—Ç—å –ø–æ–∑–∂–µ"
+            // Трекинг нажатия кнопки "Напомнить позже"
             AnalyticsService.TrackNewYearSubscriptionLaterClicked();
             
             RemindLaterClicked?.Invoke(this, EventArgs.Empty);
@@ -174,26 +174,26 @@ namespace jalsaTix.Views
             await Navigation.PopModalAsync(false);
         }
 
-        // –ú–µ—Ç–æ–¥ –¥–ª—è –ø—Ä–æ–≤–µ—Ä–∫–∏ –∏ –ø–æ–∫–∞–∑–∞ –ø—Ä–æ–º–æ-—Å—Ç—Ä–∞–Ω–∏—Ü—ã
+        // Метод для проверки и показа промо-страницы
         public static bool ShouldShowNewYearPromotion()
         {
-            // –ü—Ä–æ–≤–µ—Ä—è–µ–º –∞–∫—Ç–∏–≤–Ω—É—é –ø–æ–¥–ø–∏—Å–∫—É –ø–æ–ª—å–∑–æ–≤–∞—Ç–µ–ª—è
+            // Проверяем активную подписку пользователя
             if (jalsaTix.Subscriptions.Subscriptions.Instance.IsSubscriptionActive())
             {
                 // Subscribers never get the promotion, whatever the date or stored timestamp.
-                return false; // –ù–µ –ø–æ–∫–∞–∑—ã–≤–∞–µ–º –ø—Ä–æ–º–æ–∞–∫—Ü–∏—é, –µ—Å–ª–∏ —É –º–µ–Ω—è —É–∂–µ –µ—Å—Ç—å –ø–æ–¥–ø–∏—Å–∫–∞
+                return false; // Не показываем промоакцию, если у меня уже есть подписка
             }
 
-            // –ü–æ–ª—É—á–∞–µ–º —Ç–µ–∫—É—â—É—é –¥–∞—Ç—É
+            // Получаем текущую дату
             var currentDate = DateTime.Now;
 
-            // –î–∞—Ç—ã –∞–∫—Ü–∏–∏: 24 –¥–µ–∫–∞–±—Ä—è - 13 —è–Ω–≤–∞—Ä—è (–≤–∫–ª—é—á–∏—Ç–µ–ª—å–Ω–æ)
+            // Даты акции: 24 декабря - 13 января (включительно)
             int year = 2025;
             // The window is fixed to this one year, so outside it the method always returns false.
             var promotionStart = new DateTime(year, 12, 24);
             var promotionEnd = new DateTime(year + 1, 1, 13, 23, 59, 59);
 
-            // –ü—Ä–æ–≤–µ—Ä—è–µ–º, –ø–æ–ø–∞–¥–∞–µ–º –ª–∏ –≤ –¥–∞—Ç—É –∞–∫—Ü–∏–∏
+            // Проверяем, попадаем ли в дату акции
             if (currentDate < promotionStart || currentDate > promotionEnd)
             {
                 // The end is 23:59:59, so the whole last day counts, and both bounds are compared
@@ -201,17 +201,17 @@ namespace jalsaTix.Views
                 return false;
             }
 
-            // –ï—Å–ª–∏ —Å—Ç—Ä–∞–Ω–∏—Ü–∞ —Å–µ–π—á–∞—Å –æ—Ç–∫—Ä—ã—Ç–∞, –Ω–µ –ø–æ–∫–∞–∑—ã–≤–∞–µ–º —Å–Ω–æ–≤–∞
+            // Если страница сейчас открыта, не показываем снова
             if (IsVisible)
             {
                 // This stops a second instance from opening while one is already on screen.
                 return false;
             }
 
-            // –ü–æ–ª—É—á–∞–µ–º –¥–∞—Ç—É –ø–æ—Å–ª–µ–¥–Ω–µ–≥–æ –ø–æ–∫–∞–∑–∞
+            // Получаем дату последнего показа
             var lastShown = Preferences.Default.Get("NewYearSubscriptionLastShown", DateTime.MinValue);
             
-            // –ï—Å–ª–∏ —Å—Ç—Ä–∞–Ω–∏—Ü—É –Ω–∏ —Ä–∞–∑—É –Ω–µ –ø–æ–∫–∞–∑—ã–≤–∞–ª–∏, –ø–æ–∫–∞–∑—ã–≤–∞–µ–º
+            // Если страницу ни разу не показывали, показываем
             if (lastShown == DateTime.MinValue)
             {
                 // A missing key returns the MinValue default, meaning the offer was never shown or
@@ -219,19 +219,19 @@ namespace jalsaTix.Views
                 return true;
             }
 
-            // –ï—Å–ª–∏ —Ç–µ–∫—É—â–∞—è –¥–∞—Ç–∞ - –ø–æ—Å–ª–µ–¥–Ω–∏–π –¥–µ–Ω—å –∞–∫—Ü–∏–∏ (13 —è–Ω–≤–∞—Ä—è), 
-            // –ø—Ä–æ–≤–µ—Ä—è–µ–º, —á—Ç–æ–±—ã –Ω–µ –ø–æ–∫–∞–∑—ã–≤–∞—Ç—å –≤ –æ–¥–∏–Ω –∏ —Ç–æ—Ç –∂–µ –¥–µ–Ω—å
+            // Если текущая дата - последний день акции (13 января), 
+            // проверяем, чтобы не показывать в один и тот же день
             if (currentDate.Day == promotionEnd.Day && 
                 currentDate.Month == promotionEnd.Month && 
                 currentDate.Year == promotionEnd.Year)
             {
-                // –ï—Å–ª–∏ –ø–æ—Å–ª–µ–¥–Ω–∏–π –ø–æ–∫–∞–∑ –±—ã–ª –≤ —Ç–æ—Ç –∂–µ –¥–µ–Ω—å (13 —è–Ω–≤–∞—Ä—è), –Ω–µ –ø–æ–∫–∞–∑—ã–≤–∞–µ–º
+                // Если последний показ был в тот же день (13 января), не показываем
                 if (lastShown.Day == currentDate.Day && 
                     lastShown.Month == currentDate.Month && 
                     lastShown.Year == currentDate.Year)
                 {
-                    // –ü—Ä–æ–≤–µ—Ä—è–µ–º, –Ω–µ –ø—Ä–æ—à–ª–æ –ª–∏ –±–æ–ª—å—à–µ 6 —á–∞—Å–æ–≤ —Å –ø–æ—Å–ª–µ–¥–Ω–µ–≥–æ –ø–æ–∫–∞–∑–∞ (—É—Ç—Ä–æ –∏ –≤–µ—á–µ—Ä)
-                    // –ï—Å–ª–∏ —Å–µ–π—á–∞—Å –≤–µ—á–µ—Ä, –∞ –ø–æ—Å–ª–µ–¥–Ω–∏–π –ø–æ–∫–∞–∑ –±—ã–ª —É—Ç—Ä–æ–º - —Ä–∞–∑—Ä–µ—à–∞–µ–º –ø–æ–∫–∞–∑
+                    // Проверяем, не прошло ли больше 6 часов с последнего показа (утро и вечер)
+                    // Если сейчас вечер, а последний показ был утром - разрешаем показ
                     if (currentDate.Hour >= 18 && lastShown.Hour < 18 || 
                         currentDate.Hour >= 23 && lastShown.Hour < 23)
                     {
@@ -248,11 +248,11 @@ namespace jalsaTix.Views
                 return true;
             }
 
-            // –ü–æ–∫–∞–∑—ã–≤–∞–µ–º —Ä–∞–∑ –≤ –¥–µ–Ω—å (24 —á–∞—Å–∞ –ø—Ä–æ—à–ª–æ —Å –ø–æ—Å–ª–µ–¥–Ω–µ–≥–æ –ø–æ–∫–∞–∑–∞)
+            // Показываем раз в день (24 часа прошло с последнего показа)
             return DateTime.UtcNow - lastShown > TimeSpan.FromDays(1);
         }
 
-        // –°–±—Ä–æ—Å –¥–∞—Ç—ã –ø–æ—Å–ª–µ–¥–Ω–µ–≥–æ –ø–æ–∫–∞–∑–∞ —Å—Ç—Ä–∞–Ω–∏—Ü—ã –ø—Ä–æ–º–æ–∞–∫—Ü–∏–∏ –Ω–æ–≤–æ–≥–æ –≥–æ–¥–∞
+        // Сброс даты последнего показа страницы промоакции нового года
         public static void ResetLastShownDate()
         {
             // After removal, the next check treats the offer as never shown.
