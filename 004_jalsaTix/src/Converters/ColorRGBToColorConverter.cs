@@ -7,7 +7,7 @@ namespace jalsaTix.Converters;
 
 /// <summary>
 /// Цвет записи или категории (ColorRGB, 0xRRGGBB) в Color; для свойств типа Brush — в SolidColorBrush.
-/// Moved here from DocumentTextView.2, where it was private, so the XAML can name it.
+/// Moved here from DocumentTextView.TextModeLayout, where it was private, so the XAML can name it.
 /// </summary>
 public sealed class ColorRGBToColorConverter : IValueConverter
 {

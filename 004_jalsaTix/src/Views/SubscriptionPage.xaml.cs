@@ -18,7 +18,7 @@ public partial class SubscriptionPage : ContentPage
     Label LabelAutoRenewConsentPrice;
     Button BtnSubscription;
 
-    // ViewModel is SubscriptionPage.2.xaml.cs's (set with BindingContext when the page appears).
+    // ViewModel is SubscriptionPage.Lifecycle.cs's (set with BindingContext when the page appears).
 
     public event EventHandler CloseButtonClicked;
 
@@ -321,7 +321,7 @@ public partial class SubscriptionPage : ContentPage
     static string UiId(string id) =>
         ((IMarkupExtension<string>)new UiIdExtension { Id = id }).ProvideValue(null);
 
-    // OnAppearing and OnDisappearing are SubscriptionPage.2.xaml.cs's (the fuller ones).
+    // OnAppearing and OnDisappearing are SubscriptionPage.Lifecycle.cs's (the fuller ones).
 
     void OnSelectionChanged(object sender, EventArgs e)
     {

@@ -2,8 +2,8 @@ namespace jalsaTix.Views.Panes;
 
 /// <summary>
 /// The row templates of the TOTP list, set in code because their factories subscribe every row
-/// to this pane's handlers: the wide row (TotpPaneView.5) and the compact swipeable row
-/// (<see cref="wv"/>, TotpPaneView.6).
+/// to this pane's handlers: the wide row (TotpPaneView.WideRowTemplate) and the compact swipeable row
+/// (<see cref="wv"/>, TotpPaneView.SwipeRowTemplate).
 /// </summary>
 public partial class TotpPaneView
 {

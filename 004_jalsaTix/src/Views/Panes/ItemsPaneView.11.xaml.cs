@@ -1,7 +1,0 @@
-using jalsaTix.Services.Layout;
-
-namespace jalsaTix.Views.Panes;
-
-public partial class ItemsPaneView : ContentView, IPaneView
-{
-}
