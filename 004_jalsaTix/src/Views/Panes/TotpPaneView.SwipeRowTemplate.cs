@@ -2,7 +2,7 @@
 namespace jalsaTix.Views.Panes;
 public partial class TotpPaneView : global::Microsoft.Maui.Controls.ContentView, global::jalsaTix.Services.Layout.IPaneView
 {
-private sealed partial class wv
+private sealed partial class SwipeRowTemplate
 {
 	/// <summary>
 	/// Builds a new SwipeView for each item, so no controls are shared between rows.
