@@ -51,7 +51,7 @@ public static class CardTileGridDecision
         var maximumSpan = panes == ContentPaneCount.Single ? 3 : 4;
         // Counts columns of a 224 tile plus one gap, adding one gap back since n tiles carry n-1
         // gaps. Example: 700 wide gives floor(712/236) = 3.
-        var span = (int)Math.Floor((availableWidth + Gap) / (TileMaxWidth + 12));
+        var span = (int)Math.Floor((availableWidth + Gap) / (TileMaxWidth + Gap));
         span = Math.Clamp(span, minimumSpan, maximumSpan);
         // After clamping the span up to its minimum, tiles may fall below 224 to fit; a narrow
         // width can make this small or negative.
