@@ -201,11 +201,7 @@ public static class SecureClipboardService
             catch (Exception)
             {
                 await Task.Delay(250).ConfigureAwait(false);
-                try
-                {
-                    result = await action().ConfigureAwait(false);
-                }
-                catch (Exception) { throw; }
+                result = await action().ConfigureAwait(false);
             }
         }).ConfigureAwait(false);
         return result;

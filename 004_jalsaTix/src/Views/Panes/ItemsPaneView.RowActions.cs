@@ -126,16 +126,6 @@ namespace jalsaTix.Views.Panes
             if (Host == null)
                 return;
 
-            // Outside a record pane host, an unlocked discount card opens its detail page in edit
-            // mode. In quick access or when the card is locked, the general flow below applies.
-            if (baseitem is DiscountCard discount && Host is not IRecordPaneHost && !IsQuickAccess && !discount.IsLocked)
-            {
-                CloseSwipeView();
-                (Host as ItemsPage)?.CloseFabMenu();
-                await ShowDiscountCardDetailPage(discount, true);
-                return;
-            }
-
             CloseSwipeView();
             (Host as ItemsPage)?.CloseFabMenu();
 

@@ -16,8 +16,8 @@ public partial class ItemsPaneView
         var twoColumn = new DataTemplate(LoadDataTemplate);
         Resources["DiscountCardTemplateSequential"] = sequential;
         Resources["DiscountCardTemplateTwoColumn"] = twoColumn;
-        // The wide two-column tile, wired as ItemsPaneView.CardTileTemplate (left out) wired it: taps and tile
-        // actions go to OnCardTileTapped / OnCardTileActionRequested.
+        // The wide two-column tile, wired as ItemsPaneView.CardTileTemplate (left out) wired it:
+        // taps and tile actions go to OnCardTileTapped / OnCardTileActionRequested.
         Resources["DiscountCardTileTemplate"] = new DataTemplate(() =>
         {
             var view = new DiscountCardTileView();
