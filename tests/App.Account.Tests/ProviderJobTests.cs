@@ -84,6 +84,21 @@ public class ProviderJobTests(AppFixture app) : IAsyncLifetime
         Assert.Equal(LoginStatus.ExistingUser, (await SignInVkAsync(email)).Status);
     }
 
+    /// <summary>
+    /// The browser that the welcome page's VK ID button opened is closed unfinished, and the offer
+    /// of the built-in window that follows is not taken: once the wait for the return is over, the
+    /// sign-in buttons work again.
+    /// </summary>
+    [Fact]
+    public async Task Job12_VkIdBrowserClosedUnfinished_SignInButtonsWorkAgain()
+    {
+        var welcome = new WelcomeAuthViewModel();
+        welcome.LoginVKCommand.Execute(null);
+        Assert.False(welcome.LoginGoogleCommand.CanExecute(null));
+        await Task.Delay(TimeSpan.FromSeconds(185));
+        Assert.True(welcome.LoginGoogleCommand.CanExecute(null));
+    }
+
     /// <summary>WelcomeAuthViewModel.LoginGoogle / OnGoogleAuthCompleted: PKCE code exchange, profile, server login.</summary>
     [Fact]
     public async Task Job13_GoogleSignIn_Pkce_ThenServerLogin()

@@ -21,9 +21,11 @@ public sealed class AppFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("JALSATIX_DATA", _data);
         Environment.SetEnvironmentVariable("JALSATIX_API_BASE_URL", Server.BaseUrl);
-        // What the host's start (WinUIHost.OnStarting) does; the installer is internal to the host stand-in.
+        // What the host's start (WinUIHost.OnStarting) does; both installers are internal.
         Type.GetType("Microsoft.Maui.StandIn.HostEssentials, Windows", true)!
             .GetMethod("Install", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, null);
+        typeof(Microsoft.Maui.ApplicationModel.MainThread).GetMethod("SetCustomImplementation", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, [(Func<bool>)(() => true), (Action<Action>)(action => action())]);
     }
 
     public void Dispose()

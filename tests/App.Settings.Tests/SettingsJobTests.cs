@@ -109,6 +109,12 @@ public class SettingsJobTests(AppFixture app)
     {
         await SecureClipboardService.CopySecretAsync("job23-pass", "Copied", 1);
         Assert.Equal("job23-pass", await ClipboardAfter(0));
+        // The user leaves the record, card or TOTP pane at once: the clear still runs.
+        new jalsaTix.Views.Records.PasswordRecordView().OnPaneDisappearing();
+        new jalsaTix.Views.Records.CreditCardRecordView().OnPaneDisappearing();
+        var totp = new TOTPPageViewModel();
+        new jalsaTix.Views.Panes.TotpPaneView { BindingContext = totp }.OnPaneDisappearing();
+        totp.Detach();
 
         Assert.Null(await ClipboardAfter(1600));
         Assert.False(SecureClipboardService.HasOwnedContent);

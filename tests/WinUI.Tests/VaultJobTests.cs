@@ -293,7 +293,9 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
     {
         var shell = app.OpenFromRail("ButtonSettings");
         app.ClickText("Renew subscription");
-        app.WaitFor<SubscriptionPage>();
+        var offer = app.WaitFor<SubscriptionPage>();
+        // Windows lays the shown page out (the host stand-in lays out none): it stays open.
+        app.OnUi(() => ((Microsoft.Maui.IView)offer).Arrange(new Microsoft.Maui.Graphics.Rect(0, 0, 1280, 800)));
 
         // The consent comes before any payment: cancelled, nothing is bought.
         app.ClickText("Subscribe");
@@ -383,11 +385,18 @@ public class VaultJobTests(VaultJobTests.RunningApp app) : IClassFixture<VaultJo
         app.EnterPin(app.WaitFor<PinLockerPage>(), "9753");
         var welcome = app.WaitFor<WelcomeAuthPage>();
         var window = app.OnUi(() => (AccountWindowView)welcome.FindByName<Grid>("Host").Children[0]);
-        app.Click(app.OnUi(() => window.FindByName<AuthProviderButton>("GoogleButton").FindByName<Button>("HitButton")));
+        var google = app.OnUi(() => window.FindByName<AuthProviderButton>("GoogleButton").FindByName<Button>("HitButton"));
+        var openAuth = "[open] " + app.Server.BaseUrl + "/o/oauth2/v2/auth";
+        app.Click(google);
+        // The user closes the browser unfinished: no callback comes, and once the wait for one is
+        // over (three minutes) the button starts a new sign-in.
+        var abandoned = app.Until(() => app.PrintedLine(openAuth), "the browser");
+        Thread.Sleep(TimeSpan.FromSeconds(185));
+        app.Click(google);
 
         // The browser signs in at Google (the stand-in server) and is sent to the app's redirect
         // address, which Windows hands to a new instance of the app; that one passes it on to this one.
-        var address = app.Until(() => app.PrintedLine("[open] " + app.Server.BaseUrl + "/o/oauth2/v2/auth"), "the browser")["[open] ".Length..];
+        var address = app.Until(() => app.PrintedLine(openAuth) is { } line && line != abandoned ? line : null, "the browser again")["[open] ".Length..];
         var email = $"g{Guid.NewGuid():N}@example.test";
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         var redirect = http.GetAsync(address + "&login_hint=" + Uri.EscapeDataString(email)).Result.Headers.Location!.ToString();

@@ -24,7 +24,7 @@ public class WelcomeAuthViewModel : BaseViewModel
     private VKIDAuthLauncher? _vkAuthLauncher;
     /// <summary>
     /// How long to wait for the app to regain control after launching VK ID before raising
-    /// VKReturnTimedOut.
+    /// VKReturnTimedOut, and for the Google callback before that sign-in ends.
     /// </summary>
     private static readonly TimeSpan ReturnTimeout = TimeSpan.FromSeconds(180);
 
@@ -317,6 +317,8 @@ public class WelcomeAuthViewModel : BaseViewModel
             // Returns once the browser opens; the result arrives later through the deep-link
             // callback.
             await Browser.Default.OpenAsync(new Uri(authorizationUrl), BrowserLaunchMode.SystemPreferred);
+            // A browser closed unfinished sends no callback, so the wait for it ends on its own.
+            _ = EndGoogleAuthWithoutCallbackAsync(_googleAuthService);
         }
         catch (Exception)
         {
@@ -404,6 +406,20 @@ public class WelcomeAuthViewModel : BaseViewModel
         });
     }
 
+    private async Task EndGoogleAuthWithoutCallbackAsync(OAuthService service)
+    {
+        await Task.Delay(ReturnTimeout);
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            // Ends only this attempt, and only while it still waits: a callback detaches it from
+            // the app's event, and a newer attempt replaces the service.
+            if (_googleAuthService != service || _unsubscribeGoogleCallback == null)
+                return;
+            CleanupGoogleAuthState();
+            IsAuthInProgress = false;
+        });
+    }
+
     private void CleanupGoogleAuthState()
     {
         _unsubscribeGoogleCallback?.Invoke();
@@ -434,6 +450,10 @@ public class WelcomeAuthViewModel : BaseViewModel
             return;
 
         await MainThread.InvokeOnMainThreadAsync(() =>
-            VKReturnTimedOut?.Invoke(this, EventArgs.Empty));
+        {
+            // The wait is over, so both login commands work again whatever the user answers.
+            IsAuthInProgress = false;
+            VKReturnTimedOut?.Invoke(this, EventArgs.Empty);
+        });
     }
 }

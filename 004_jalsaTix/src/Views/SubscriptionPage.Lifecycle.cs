@@ -161,17 +161,16 @@ public partial class SubscriptionPage : ContentPage
     // ── Lifecycle ─────────────────────────────────────────────────────────
 
     /// <summary>
-    /// SizeChanged is fired on every layout pass — only process the first one.
-    /// Uses static s_isVisible flag as a visibility guard; the page is closed only
-    /// while it is the top modal page.
+    /// SizeChanged is fired on every layout pass — passes while the page is shown do nothing.
+    /// Uses static s_isVisible flag as a visibility guard; a pass after it was cleared closes
+    /// the page, and only while it is the top modal page.
     /// </summary>
     protected override void OnSizeAllocated(double width, double height)
     {
         base.OnSizeAllocated(width, height);
 
-        // Only the first layout pass after s_isVisible is set does any work; clearing the flag
-        // before the posted pop runs makes later SizeChanged calls return here.
-        if (!s_isVisible)
+        // Layout passes while s_isVisible is set (the page is shown) return here.
+        if (s_isVisible)
             return;
 
         System.Diagnostics.Debug.WriteLine("[SubscriptionPage] OnSizeAllocated → set Visible=false");

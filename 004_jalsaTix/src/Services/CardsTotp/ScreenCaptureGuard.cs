@@ -11,6 +11,10 @@ public static class ScreenCaptureGuard
     /// <summary>Ссылочный счётчик потоков захвата экрана, открытых в данный момент.</summary>
     private static int s_count;
     /// <summary>
+    /// Counted up by each <see cref="ReleaseAll"/>; a token from an earlier round releases nothing.
+    /// </summary>
+    private static int s_round;
+    /// <summary>
     /// Every change to the count and the flag happens under this lock, so the first acquire and
     /// last release switch the flag exactly once.
     /// </summary>
@@ -22,6 +26,7 @@ public static class ScreenCaptureGuard
     /// </summary>
     public static IDisposable Acquire()
     {
+        int round;
         lock (s_gate)
         {
             s_count++;
@@ -29,16 +34,17 @@ public static class ScreenCaptureGuard
             {
                 SetSecureFlag(enabled: true);
             }
+            round = s_round;
         }
 
         // The token is made outside the lock; each token releases at most once.
-        return new Token();
+        return new Token(round);
     }
 
     /// <summary>
     /// Сбрасывает счётчик и снимает флаг независимо от оставшихся токенов.
-    /// Последующий <see cref="IDisposable.Dispose"/> таких токенов ничего не делает при нулевом
-    /// счётчике — это проверяет <see cref="Release"/>.
+    /// Последующий <see cref="IDisposable.Dispose"/> таких токенов ничего не делает: их раунд
+    /// завершён, это проверяет <see cref="Release"/>.
     /// </summary>
     public static void ReleaseAll()
     {
@@ -51,16 +57,18 @@ public static class ScreenCaptureGuard
             }
 
             s_count = 0;
+            s_round++;
             SetSecureFlag(false);
         }
     }
 
-    private static void Release()
+    private static void Release(int round)
     {
         lock (s_gate)
         {
-            // Tokens disposed after ReleaseAll find a zero count and must not drive it negative.
-            if (s_count == 0)
+            // Tokens disposed after ReleaseAll belong to an earlier round and must not release
+            // the holders acquired since.
+            if (round != s_round || s_count == 0)
             {
                 return;
             }
@@ -77,7 +85,7 @@ public static class ScreenCaptureGuard
     {
     }
 
-    private sealed class Token : IDisposable
+    private sealed class Token(int round) : IDisposable
     {
         private bool _disposed;
 
@@ -89,7 +97,7 @@ public static class ScreenCaptureGuard
             }
 
             _disposed = true;
-            Release();
+            Release(round);
         }
     }
 }

@@ -140,10 +140,8 @@ public partial class TotpPaneView : ContentView, IPaneView
 
     public void OnPaneDisappearing()
     {
-        // Codes stop refreshing while the pane is hidden. Any pending clipboard clear is also
-        // cancelled.
+        // Codes stop refreshing while the pane is hidden. A pending clipboard clear still runs.
         ViewModel.StopUpdates();
-        SecureClipboardService.CancelPendingClear();
     }
 
     private async void OnSubscriptionButtonClicked(object? sender, EventArgs e)

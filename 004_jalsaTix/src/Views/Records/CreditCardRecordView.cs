@@ -86,8 +86,7 @@ public partial class CreditCardRecordView : ContentView, IRecordPaneContent, IPa
 
     public void OnPaneDisappearing()
     {
-        // Leaving the pane cancels the pending clipboard clear through SecureClipboardService.
-        SecureClipboardService.CancelPendingClear();
+        // A clipboard clear that a copy here scheduled still runs after the pane is left.
     }
 
     protected override void OnSizeAllocated(double width, double height)

@@ -118,9 +118,7 @@ public partial class PasswordRecordView : ContentView, IRecordPaneContent, IPane
 
     public void OnPaneDisappearing()
     {
-        // Leaving the pane cancels any scheduled clipboard clear, so a password copied just before
-        // leaving is not cleared by this view.
-        SecureClipboardService.CancelPendingClear();
+        // A clipboard clear that a copy here scheduled still runs after the pane is left.
     }
 
     /// <inheritdoc />
